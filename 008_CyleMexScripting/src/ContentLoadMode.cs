@@ -1,0 +1,11 @@
+namespace CyleMex.Scripting
+{
+    /// <summary>
+    /// How much content is loaded.
+    /// </summary>
+    public enum ContentLoadMode
+    {
+        Full = 0,
+        Presentation = 1,
+    }
+}

@@ -1,0 +1,12 @@
+namespace CyleMex.Scripting
+{
+    /// <summary>
+    /// Validation depth; values start at one.
+    /// </summary>
+    public enum ValidationLevel
+    {
+        Static = 1,
+        Load = 2,
+        Smoke = 3,
+    }
+}

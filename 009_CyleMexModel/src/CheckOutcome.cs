@@ -1,0 +1,15 @@
+namespace CyleMex.Model
+{
+    /// <summary>
+    /// What CheckContact decided about one axis flag — the value written to the local shadow (M1).
+    /// </summary>
+    public enum CheckOutcome : byte
+    {
+        /// <summary>No fact either way — the shadow keeps its last known value.</summary>
+        Ignored = 0,
+        /// <summary>The pair is apart.</summary>
+        Apart = 1,
+        /// <summary>The pair is touching.</summary>
+        Touching = 2,
+    }
+}

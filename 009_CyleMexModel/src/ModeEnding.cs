@@ -1,0 +1,15 @@
+namespace CyleMex.Model
+{
+    /// <summary>
+    /// The endings a mode may request (DESIGN §5.9). None requests no ending.
+    /// </summary>
+    public enum ModeEnding
+    {
+        /// <summary>
+        /// None requests no ending.
+        /// </summary>
+        None,
+        Round,
+        Match
+    }
+}

@@ -1,0 +1,14 @@
+namespace CyleMex.Model
+{
+    /// <summary>
+    /// How a spawned actor moves: not at all, or as a projectile (DESIGN §3d).
+    /// </summary>
+    public enum MovementMode
+    {
+        /// <summary>
+        /// None means the actor stays put.
+        /// </summary>
+        None,
+        Projectile
+    }
+}

@@ -1,0 +1,23 @@
+namespace CyleMex.Model
+{
+    /// <summary>
+    /// How a proxy (other) relates to its owner (own) for split contact resolution and packetization (DESIGN §5.2).
+    /// </summary>
+    public enum PairMode
+    {
+        /// <summary>Full contact resolution.</summary>
+        Full,
+
+        /// <summary>Pushes only.</summary>
+        PushOnly,
+
+        /// <summary>Resolved as a transaction.</summary>
+        Transaction,
+
+        /// <summary>The event lane carries hits.</summary>
+        RemoteOnOwn,
+
+        /// <summary>No contact.</summary>
+        None,
+    }
+}

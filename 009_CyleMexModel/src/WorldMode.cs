@@ -1,0 +1,18 @@
+namespace CyleMex.Model
+{
+    /// <summary>
+    /// The ownership mode of a running world (DESIGN §8c9). A single discriminant — rather than a
+    /// flags pair — because the modes are mutually exclusive.
+    /// </summary>
+    public enum WorldMode
+    {
+        /// <summary>One process owns every party's timeline.</summary>
+        Authoritative,
+
+        /// <summary>Only local-origin facts may mutate persistent Model state.</summary>
+        Replica,
+
+        /// <summary>A hidden derived lane.</summary>
+        Prediction
+    }
+}
