@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UIFactory = GameCommons.Unity.UIFactory;
+using UIFactory = CyleMex.Game.UIFactory;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -80,6 +80,9 @@ namespace CyleMex.Game
             panel.raycastTarget = raycast;
             return panel;
         }
+
+        /// <summary>Plain white text, set through SafeText.</summary>
+        public static Text Text(string name, Transform parent, string text, int size) => Text(name, parent, text, size, Color.white);
 
         /// <summary>Plain text, set through SafeText.</summary>
         public static Text Text(string name, Transform parent, string text, int size,

@@ -1,0 +1,133 @@
+// Stand-in for UnityEngine.EventSystems (uGUI's event system): the selection and the handler
+// dispatch are real; there is no raycasting, so nothing is ever under the pointer.
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void Start() { }
+        protected virtual void OnDisable() { }
+        protected virtual void OnDestroy() { }
+
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+
+        private GameObject selected;
+        private bool selecting;
+
+        public GameObject currentSelectedGameObject => selected;
+        public bool alreadySelecting => selecting;
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (current == null) current = this;
+        }
+
+        protected override void OnDisable()
+        {
+            if (current == this) current = null;
+            base.OnDisable();
+        }
+
+        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
+
+        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        {
+            // A selection changed from inside OnSelect / OnDeselect is ignored, as in Unity.
+            if (selecting || selected == this.selected) return;
+            selecting = true;
+            try
+            {
+                if (this.selected != null) ExecuteEvents.Execute(this.selected, pointer, ExecuteEvents.deselectHandler);
+                this.selected = selected;
+                if (selected != null) ExecuteEvents.Execute(selected, pointer, ExecuteEvents.selectHandler);
+            }
+            finally { selecting = false; }
+        }
+
+        public bool IsPointerOverGameObject() => false;
+        public bool IsPointerOverGameObject(int pointerId) => false;
+
+        protected virtual void Update()
+        {
+            if (selected != null && !selected.activeInHierarchy) selected = null;
+            var module = GetComponent<BaseInputModule>();
+            if (module != null && module.isActiveAndEnabled) module.Process();
+        }
+    }
+
+    public abstract class BaseInputModule : UIBehaviour
+    {
+        protected EventSystem eventSystem => GetComponent<EventSystem>();
+
+        /// <summary>Once a frame, from the event system: the selected object hears about the
+        /// frame (an input field reads its typing there).</summary>
+        public virtual void Process() => SendUpdateEventToSelectedObject();
+
+        /// <summary>True when the selected object used the event.</summary>
+        protected bool SendUpdateEventToSelectedObject()
+        {
+            var es = eventSystem;
+            if (es == null || es.currentSelectedGameObject == null) return false;
+            var data = new BaseEventData(es);
+            ExecuteEvents.Execute(es.currentSelectedGameObject, data, ExecuteEvents.updateSelectedHandler);
+            return data.used;
+        }
+    }
+
+    public abstract class BaseRaycaster : UIBehaviour { }
+
+    public abstract class AbstractEventData
+    {
+        protected bool m_Used;
+        public virtual bool used => m_Used;
+        public virtual void Use() => m_Used = true;
+        public virtual void Reset() => m_Used = false;
+    }
+
+    public class BaseEventData : AbstractEventData
+    {
+        private readonly EventSystem eventSystem;
+        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
+        public BaseInputModule currentInputModule => eventSystem == null ? null : eventSystem.GetComponent<BaseInputModule>();
+        public GameObject selectedObject
+        {
+            get => eventSystem == null ? null : eventSystem.currentSelectedGameObject;
+            set => eventSystem?.SetSelectedGameObject(value, this);
+        }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+
+        public InputButton button { get; set; }
+        public int clickCount { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public bool dragging { get; set; }
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
+        public GameObject pointerDrag { get; set; }
+    }
+
+    public class AxisEventData : BaseEventData
+    {
+        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
+
+        public Vector2 moveVector { get; set; }
+        public MoveDirection moveDir { get; set; }
+    }
+
+    public enum MoveDirection { Left, Up, Right, Down, None }
+}
