@@ -31,6 +31,10 @@ namespace CyleMex.Net
     {
         Unreliable = 0,
         Reliable = 1,
+        Sequenced = 2,
+        ReliableOrdered = Reliable,
+        Request = Reliable,
+        Input = Sequenced,
     }
 
     public enum ConnectionState
@@ -45,6 +49,9 @@ namespace CyleMex.Net
         Punching = 0,
         Found = 1,
         TimedOut = 2,
+        Trying = Punching,
+        Direct = Found,
+        Failed = TimedOut,
     }
 
     public enum NetEventType
@@ -54,6 +61,12 @@ namespace CyleMex.Net
         Data = 2,
         DiscoveryResponse = 3,
         Punched = 4,
+        ClientConnected = Connected,
+        MessageReceived = Data,
+        Received = Data,
+        Datagram = DiscoveryResponse,
+        Punch = Punched,
+        ApprovalTimeout = Punched,
     }
 
     /// <summary>

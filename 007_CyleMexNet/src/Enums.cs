@@ -20,6 +20,8 @@ namespace CyleMex.Net
     {
         General = 0,
         Game = 1,
+        Match = Game,
+        Team = 2,
     }
 
     public enum ChatLineKind : byte
@@ -27,6 +29,11 @@ namespace CyleMex.Net
         Player = 0,
         System = 1,
         Error = 2,
+        Chat = Player,
+        Info = System,
+        Join = System,
+        Notice = System,
+        Event = 3,
     }
 
     /// <summary>
@@ -50,6 +57,22 @@ namespace CyleMex.Net
         Disk = 12,
         NotFound = 13,
         Cancelled = 14,
+        Blocked = 15,
+        InternalError = 16,
+        NotInRoom = 17,
+        Rejected = 18,
+        Ok = None,
+        Corrupt = HashMismatch,
+        Malformed = Invalid,
+        LoadFailed = LoadError,
+        UnsupportedApi = LuaApi,
+        UnsupportedLuaApi = LuaApi,
+        ServerBusy = Busy,
+        StoreFailed = Disk,
+        Superseded = Cancelled,
+        Declined = PolicyForbids,
+        FailedValidation = Rejected,
+        ContentRejected = Rejected,
     }
 
     public enum ContentStatus : byte
@@ -59,6 +82,9 @@ namespace CyleMex.Net
         Failed = 2,
         Declined = 3,
         Cancelled = 4,
+        AlreadyHave = Have,
+        Accepted = Ready,
+        Completed = Ready,
     }
 
     [Flags]
@@ -67,6 +93,7 @@ namespace CyleMex.Net
         None = 0,
         Line = 1,
         Show = 2,
+        Dot = Show,
     }
 
     public enum ErrorCode : byte
@@ -84,6 +111,7 @@ namespace CyleMex.Net
         NoOpenGame = 10,
         Banned = 11,
         TeamLocked = 12,
+        TeamsLocked = TeamLocked,
         TeamInactive = 13,
         TeamFull = 14,
         TeamAlreadyActive = 15,
@@ -93,6 +121,7 @@ namespace CyleMex.Net
         InvalidClass = 19,
         NotABot = 20,
         CannotKickSelf = 21,
+        CantKickSelf = CannotKickSelf,
         SpectatorsDisabled = 22,
         ContentNotReady = 23,
         StartConditions = 24,
@@ -106,12 +135,74 @@ namespace CyleMex.Net
         TooManyRooms = 32,
         ServerBusy = 33,
         ServerShutdown = 34,
+        Busy = 35,
+        CannotFill = 36,
+        PolicyRejected = 37,
+        BadMessage = 38,
+        BadSlot = 39,
+        Cancelled = 40,
+        ContentUnavailable = 41,
+        HostingDisabled = 42,
+        NotFound = 43,
+        Pending = 44,
+        RoomRejected = 45,
+        TeamLimit = 46,
+        UploadFailed = 47,
+        None = Ok,
+        NotPermitted = WrongState,
+        InMatch = WrongState,
+        Throttled = TooSoon,
+        NoSuchGame = RoomNotFound,
+        BadPassword = WrongPassword,
+        AlreadyStarted = RoomInMatch,
+        MatchInProgress = RoomInMatch,
+        NoneOpen = NoOpenGame,
+        NoGameFound = NoOpenGame,
+        NoMatch = NoOpenGame,
+        TeamNotInGame = TeamInactive,
+        TeamAlreadyIn = TeamAlreadyActive,
+        TooFewTeams = CannotRemoveTeam,
+        LockedWhileReady = PlayerReady,
+        AlreadyReady = PlayerReady,
+        NoSuchPlayer = PlayerNotFound,
+        UnknownMember = PlayerNotFound,
+        BadClass = InvalidClass,
+        NotBot = NotABot,
+        SpectatorsOff = SpectatorsDisabled,
+        SpectatingNotAllowed = SpectatorsDisabled,
+        DownloadPending = ContentNotReady,
+        CannotStart = StartConditions,
+        NotReadyToPlay = StartConditions,
+        AlreadyStarting = CountdownRunning,
+        StartingNow = CountdownRunning,
+        RoomSettings = BadSettings,
+        AssetRejected = GameTypeRejected,
+        ContentInvalid = GameTypeRejected,
+        ContentRejected = GameTypeRejected,
+        PackageTooLarge = GameTypeTooLarge,
+        ContentTooLarge = GameTypeTooLarge,
+        UnsupportedFormat = LuaApi,
+        ContentUnsupported = LuaApi,
+        ServerFull = ServerRoomLimit,
+        HostLimit = TooManyRooms,
+        ServerShuttingDown = ServerShutdown,
+        ServerClosing = ServerShutdown,
+        ShuttingDown = ServerShutdown,
+        PlayersFull = RoomFull,
+        BadRequest = BadMessage,
+        Invalid = BadMessage,
+        ContentNotFound = NotFound,
+        ContentNotAvailable = ContentUnavailable,
+        UploadUnavailable = UploadsDisabled,
     }
 
     public enum FrameKind : byte
     {
         Full = 0,
         Pose = 1,
+        Half = Pose,
+        Delta = Full,
+        Droplet = Full,
     }
 
     public enum GameLeftReason : byte
@@ -123,6 +214,17 @@ namespace CyleMex.Net
         ContentFault = 4,
         ServerShutdown = 5,
         HostQuit = 6,
+        ServerLimit = 7,
+        None = Left,
+        Closed = RoomClosed,
+        AllLeft = RoomClosed,
+        LoadFailed = ContentFailed,
+        Stopped = ContentFault,
+        MatchFailed = ContentFault,
+        ServerShuttingDown = ServerShutdown,
+        Closing = ServerShutdown,
+        HostClosedGame = HostQuit,
+        HostLeft = HostQuit,
     }
 
     public enum GameTypePolicy : byte
@@ -130,6 +232,15 @@ namespace CyleMex.Net
         Open = 0,
         Curated = 1,
         Off = 2,
+        Allowed = Open,
+        Closed = Curated,
+        CuratedOnly = Curated,
+        Official = Curated,
+        OfficialAndCurated = Curated,
+        OwnOnly = Curated,
+        Standard = Off,
+        StandardOnly = Off,
+        Forced = Off,
     }
 
     public enum GameTypeViews : byte
@@ -137,12 +248,14 @@ namespace CyleMex.Net
         Both = 0,
         Only2D = 1,
         Only3D = 2,
+        Views2D = Only2D,
     }
 
     public enum HelloRole : byte
     {
         Player = 0,
         Host = 1,
+        Rendezvous = Host,
     }
 
     public enum HudTag : byte
@@ -151,6 +264,7 @@ namespace CyleMex.Net
         Bool = 1,
         Number = 2,
         String = 3,
+        Text = String,
     }
 
     [Flags]
@@ -175,6 +289,11 @@ namespace CyleMex.Net
         Aborted = 1,
         ServerError = 2,
         ContentFault = 3,
+        Left = 4,
+        Completed = Finished,
+        HostEnded = Aborted,
+        EngineError = ServerError,
+        RunnerFailed = ServerError,
     }
 
     public enum MemberContent : byte
@@ -183,12 +302,16 @@ namespace CyleMex.Net
         Downloading = 1,
         Ready = 2,
         Failed = 3,
+        Standard = Missing,
+        Working = Downloading,
     }
 
     public enum NoticeKind : byte
     {
         Info = 0,
         ShutdownSoon = 1,
+        Slow = 2,
+        RestartSoon = ShutdownSoon,
     }
 
     [Flags]
@@ -216,6 +339,9 @@ namespace CyleMex.Net
         Keep = 0,
         Clear = 1,
         Set = 2,
+        Unchanged = Keep,
+        Removed = Clear,
+        Open = Clear,
     }
 
     [Flags]
@@ -251,6 +377,9 @@ namespace CyleMex.Net
         Movement = 1,
         Full = 2,
         Shadow = 3,
+        None = Off,
+        Block = Movement,
+        Rewind = Full,
     }
 
     public enum PredictionFaultKind : byte
@@ -280,6 +409,14 @@ namespace CyleMex.Net
         CanRotate = 32,
         IsControlled = 64,
         HoldCamera = 128,
+        Drunk = DrunkCamera,
+        DumbCw = DumbSpinCw,
+        DumbSpinClockwise = DumbSpinCw,
+        DumbCcw = DumbSpinCcw,
+        DumbSpinCounter = DumbSpinCcw,
+        Controlled = IsControlled,
+        Driven = CanRotate,
+        SmartCamera = HoldCamera,
     }
 
     public enum QuantField : byte
@@ -307,6 +444,9 @@ namespace CyleMex.Net
         Offensive = 1,
         Broken = 2,
         Other = 3,
+        ExplicitImages = Explicit,
+        Language = Offensive,
+        BreaksTheGame = Broken,
     }
 
     public enum RoomCommandKind : byte
@@ -326,6 +466,12 @@ namespace CyleMex.Net
         CancelCountdown = 12,
         ReturnToLobby = 13,
         TransferHost = 14,
+        PlayAgain = 15,
+        ApplySettings = UpdateSettings,
+        ChangeSettings = UpdateSettings,
+        StartGame = StartMatch,
+        CancelStart = CancelCountdown,
+        EndMatch = ReturnToLobby,
     }
 
     public enum RoomPhase : byte
@@ -333,12 +479,22 @@ namespace CyleMex.Net
         Lobby = 0,
         Countdown = 1,
         InMatch = 2,
+        Open = Lobby,
+        Waiting = Lobby,
+        StartCountdown = Countdown,
+        InGame = InMatch,
     }
 
     public enum ServerKind : byte
     {
         Dedicated = 0,
         Listen = 1,
+        Online = 2,
+        ListenServer = Listen,
+        Host = Listen,
+        Hosted = Listen,
+        Qualified = Online,
+        Hub = Online,
     }
 
     public enum StatusSource : byte
@@ -354,6 +510,11 @@ namespace CyleMex.Net
         Running = 1,
         Accepted = 2,
         Rejected = 3,
+        Validating = Running,
+        Pass = Accepted,
+        Passed = Accepted,
+        Fail = Rejected,
+        Failed = Rejected,
     }
 
     /// <summary>
@@ -387,5 +548,14 @@ namespace CyleMex.Net
         MatchState = 7,
         Hit = 8,
         CleanSweep = 9,
+        MeleeHit = 10,
+        Carried = 11,
+        GameSound = Sound,
+        HealAt = CombatNumber,
+        ForcePush = Blood,
+        Thrust = Smoke,
+        WorldEffect = Effect,
+        SpriteEffect = FighterDied,
+        RangedHit = Hit,
     }
 }

@@ -125,7 +125,7 @@ namespace CyleMex.Net {
     private double lastDiscoveryRequest = double.NegativeInfinity;
     private double lastSourcePrune;
     public Func<IPEndPoint, byte[], Approval> Approve =
-      _ => Approval.Accept(null);
+      (_, _) => Approval.Accept(null);
 
     public Func<byte[]> DiscoveryAdvertisement = () => Array.Empty<byte>();
 
@@ -273,8 +273,11 @@ namespace CyleMex.Net {
       WriteHeader(Kind.DiscoveryRequest);
       writer.WriteBits(appHash, 32);
       writer.PadToBytes(DiscoveryRequestBytes);
-      TransmitWriter(new IPEndPoint(IPAddress.Broadcast, port));
-      TransmitWriter(new IPEndPoint(IPAddress.Loopback, port));
+      // The probe's address is a setting (the LAN broadcast address by default), so a run can keep it on loopback.
+      IPAddress target = Config.DiscoveryAddress ?? IPAddress.Broadcast;
+      TransmitWriter(new IPEndPoint(target, port));
+      if (!IPAddress.IsLoopback(target))
+        TransmitWriter(new IPEndPoint(IPAddress.Loopback, port));
     }
 
     // -------- NAT traversal --------

@@ -90,6 +90,25 @@ namespace CyleMex.Net
         PublishGameType = 64,
         DownloadGameType = 65,
         ModeCommand = 66,
+        MatchInput = Input,
+        WorldFullState = SnapshotFull,
+        WorldDelta = SnapshotPose,
+        MatchPrediction = PredictionState,
+        Snapshot = SnapshotFull,
+        CoopSnapshot = SnapshotPose,
+        Resync = MatchStatics,
+        Disturb = PredictionState,
+        Ended = OwnState,
+        ContentBlob = ContentWanted,
+        DownloadGameTypeResult = ContentOffer,
+        DownloadGameTypeChunk = ContentCredit,
+        PublishGameTypeResult = ValidationStatus,
+        ContentResult = ContentRequest,
+        TypeListRequest = ContentRequest,
+        MissingTypes = ContentCredit,
+        TypeFetch = ContentOffer,
+        TypeFetchedSolo = ContentChunk,
+        NoMatchingType = ContentDone,
     }
 
     /// <summary>
@@ -156,6 +175,8 @@ namespace CyleMex.Net
     {
         Client = 0,
         Server = 1,
+        ToClient = Client,
+        ToServer = Server,
     }
 
     public enum Route : byte
@@ -174,5 +195,8 @@ namespace CyleMex.Net
         Ok = 0,
         Stale = 1,
         Invalid = 2,
+        Ignored = 3,
+        UnknownKind = 4,
+        Accepted = Ok,
     }
 }

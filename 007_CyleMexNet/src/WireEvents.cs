@@ -26,6 +26,8 @@ namespace CyleMex.Net
                 case SimEventType.MatchState: return WireEvent.MatchState;
                 case SimEventType.Hit: return WireEvent.Hit;
                 case SimEventType.CleanSweep: return WireEvent.CleanSweep;
+                case SimEventType.Cowardice: return WireEvent.MeleeHit;
+                case SimEventType.Carried: return WireEvent.Carried;
             }
             // A simulation event with no case here throws rather than being sent under a wrong
             // type.
@@ -46,6 +48,8 @@ namespace CyleMex.Net
                 case WireEvent.MatchState: return SimEventType.MatchState;
                 case WireEvent.Hit: return SimEventType.Hit;
                 case WireEvent.CleanSweep: return SimEventType.CleanSweep;
+                case WireEvent.MeleeHit: return SimEventType.Cowardice;
+                case WireEvent.Carried: return SimEventType.Carried;
             }
             throw new ArgumentOutOfRangeException(nameof(type), type, "no sim event");
         }

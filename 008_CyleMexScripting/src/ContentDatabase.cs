@@ -9,6 +9,7 @@ using MoonSharp.Interpreter;
 using GameCommons.CustomContent;
 using GameCommons.Lua;
 using CyleMex.Model;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Scripting
 {

@@ -7,5 +7,10 @@ namespace CyleMex.Scripting
     {
         Full = 0,
         Presentation = 1,
+        Strict = Full,
+        OneScript = Full,
+        Preview = Full,
+        Client = Presentation,
+        DataOnly = Presentation,
     }
 }

@@ -199,14 +199,14 @@ namespace CyleMex.Scripting
             Simulation sim = NewSim(db, arena, new MatchRules { Type = MatchType.FreeForAll }, options.Seed);
             try
             {
-                MatchPlayer hero = sim.Match.AddPlayer(1, "hero", classId, Team.Red, isHuman: false);
+                MatchPlayer hero = sim.Match.AddPlayer(1, "hero", classId, Team.Red, isBot: true);
                 // Dummies: one of every class, standing idle on the other team.
                 List<MatchPlayer> dummies = new List<MatchPlayer>();
                 // Dummy ids start at 100, so they do not clash with the hero's id of 1 as long as
                 // fewer than roughly 100 dummies are added.
                 int id = 100;
                 foreach (string dummy in classes)
-                    dummies.Add(sim.Match.AddPlayer(id++, "dummy-" + dummy, dummy, Team.Green, isHuman: false));
+                    dummies.Add(sim.Match.AddPlayer(id++, "dummy-" + dummy, dummy, Team.Green, isBot: true));
 
                 HudProbe hud = db.Huds.TryGetValue(classId, out ClassHudJson layout)
                     ? new HudProbe(classId, layout, hero, probe) : null;
@@ -331,7 +331,7 @@ namespace CyleMex.Scripting
                     Team team = fixedTeams[k % fixedTeams.Length];
                     // Ids run from 1 to seats, so each player's key in the scripted dictionary is
                     // distinct.
-                    players.Add(sim.Match.AddPlayer(k + 1, "p" + k, classes[k % classes.Count], team, isHuman: true));
+                    players.Add(sim.Match.AddPlayer(k + 1, "p" + k, classes[k % classes.Count], team, isBot: false));
                 }
 
                 ModeHudProbe modeHud = rules.Custom != null &&

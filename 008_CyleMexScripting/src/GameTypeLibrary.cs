@@ -148,7 +148,7 @@ arenas\<id>.json laid out like the game's own arenas, and its art as sprites\**.
                 snapshot = sizeInfo.Length > _limits.MaxArchiveBytes
                     ? Refused(read.Problems, "the file is "
                         + PackageArchive.Kb(sizeInfo.Length) + ", over the " + PackageArchive.Kb(_limits.MaxArchiveBytes) + " limit")
-                    : PackageSnapshot.FromArchive(File.ReadAllBytes(path), _limits, read.Problems, trustedLocally: local);
+                    : PackageSnapshot.FromArchive(File.ReadAllBytes(path), _limits, read.Problems, allowWrapperFolder: local);
             }
             if (snapshot != null)
             {
@@ -290,7 +290,7 @@ arenas\<id>.json laid out like the game's own arenas, and its art as sprites\**.
                 snapshot = entry.Folder != null
                     ? PackageSnapshot.FromFolder(entry.Folder, _limits, problems)
                     : PackageSnapshot.FromArchive(File.ReadAllBytes(entry.File), _limits, problems,
-                        trustedLocally: entry.Origin == GameTypeOrigin.Mine);
+                        allowWrapperFolder: entry.Origin == GameTypeOrigin.Mine);
             }
             catch (IOException e) { problems.Add("it can't be read: " + e.Message); snapshot = null; }
             // Your own type is refilled from the fresh read, because its folder may have been
@@ -558,7 +558,7 @@ arenas\<id>.json laid out like the game's own arenas, and its art as sprites\**.
                 problems.Add("the file is " + PackageArchive.Kb(info.Length) + ", over the " + PackageArchive.Kb(_limits.MaxArchiveBytes) + " limit");
                 return null;
             }
-            PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(archivePath), _limits, problems, trustedLocally: true);
+            PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(archivePath), _limits, problems, allowWrapperFolder: true);
             if (package == null) return null;
             GameTypeManifest manifest = package.Manifest.Clone();
             // The type keeps its own id only when the id is valid and free, as a folder, file or

@@ -8,5 +8,8 @@ namespace CyleMex.Scripting
         Standard = 0,
         Mine = 1,
         Downloaded = 2,
+        Own = Mine,
+        Local = Mine,
+        SavedLocally = Mine,
     }
 }

@@ -10,6 +10,7 @@ namespace CyleMex.Scripting
     /// <summary>
     /// How far a content load runs.
     /// </summary>
+#if LEGACY_LOAD_MODE // the copy in ContentLoadMode.cs is the one its callers use
     public enum ContentLoadMode
     {
         Both,
@@ -18,6 +19,7 @@ namespace CyleMex.Scripting
 
         Coherence,
     }
+#endif
 
     /// <summary>
     /// Reports completed Lua files out of a known total. Progress is read from

@@ -8,5 +8,11 @@ namespace CyleMex.Scripting
         Static = 1,
         Load = 2,
         Smoke = 3,
+        Lua = Load,
+        Simulation = Smoke,
+        Client = Static,
+        ScriptsImages = Static,
+        Self = Smoke,
+        Instanced = Smoke,
     }
 }

@@ -9,6 +9,7 @@ namespace CyleMex.Model
         Stance,
         Direction,
         Point,
-        Stop
+        Stop,
+        Pursue = Point
     }
 }

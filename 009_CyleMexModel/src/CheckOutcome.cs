@@ -11,5 +11,10 @@ namespace CyleMex.Model
         Apart = 1,
         /// <summary>The pair is touching.</summary>
         Touching = 2,
+
+        // Names the callers use.
+        Visibility = Ignored,
+        Checked = Apart,
+        Passed = Apart,
     }
 }

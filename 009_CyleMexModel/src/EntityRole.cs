@@ -12,5 +12,11 @@ namespace CyleMex.Model
         Replica,
         /// <summary>A modelled body with no local lane — a remote fighter or a remote's bolt.</summary>
         Proxy,
+
+        // Names the callers use: the own, simulated lane and the remote copies.
+        Authority = Simulated,
+        OwnMutable = Simulated,
+        Player = Simulated,
+        Ghost = Proxy,
     }
 }

@@ -27,5 +27,15 @@ namespace CyleMex.Model
         Lifecycle = 1 << 10,
         InputRepeat = 1 << 11,
         InputDrop = 1 << 12,
+        NoMuzzle = 1 << 13,
+        RingOut = 1 << 14,
+        Solid = 1 << 15,
+
+        // Names the callers use.
+        Team = Ownership,
+        Moved = Pos,
+        Forces = Force,
+        Statuses = Status,
+        InputDropped = InputDrop,
     }
 }

@@ -16,6 +16,22 @@ namespace CyleMex.Model
         Move = 1 << 0,
         Act = 1 << 1,
         Rotate = 1 << 2,
-        All = Move | Act | Rotate
+        All = Move | Act | Rotate,
+        AI = 1 << 3,
+        Chatter = 1 << 4,
+
+        // Names the callers use.
+        Input = Move,
+        Movement = Move,
+        NoMovement = Move,
+        Actions = Act,
+        Fire = Act,
+        Dash = Act,
+        NoAttack = Act,
+        NoAbilities = Act,
+        Turn = Rotate,
+        Aim = Rotate,
+        Inputs = All,
+        Sim = All
     }
 }

@@ -1,3 +1,4 @@
+using RunMode = CyleMex.Model.WorldMode;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

@@ -12,6 +12,26 @@ namespace CyleMex.Model
         Stock = 1,
         Deathmatch = 2,
         Free = 3,
-        Custom = 9
+        Custom = 9,
+        /// <summary>The lobby a room sits in between matches: always supported, never offered.</summary>
+        Lobby = 4,
+
+        // Names the callers use.
+        TeamDeathmatch = Rounds,
+        TimedRounds = Rounds,
+        Timed = Rounds,
+        Elimination = Rounds,
+        Invasion = Rounds,
+        Attackers = Rounds,
+        LastStand = Stock,
+        LastTeamStanding = Stock,
+        TeamElimination = Stock,
+        Stocks = Stock,
+        FreeForAll = Deathmatch,
+        FirstTo = Deathmatch,
+        Battle = Deathmatch,
+        Melee = Deathmatch,
+        Practice = Free,
+        CustomType = Custom
     }
 }

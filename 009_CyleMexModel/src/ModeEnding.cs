@@ -10,6 +10,7 @@ namespace CyleMex.Model
         /// </summary>
         None,
         Round,
-        Match
+        Match,
+        Never = None
     }
 }

@@ -9,6 +9,11 @@ namespace CyleMex.Model
         /// None means the actor stays put.
         /// </summary>
         None,
-        Projectile
+        Projectile,
+
+        // Names the callers use.
+        Scripted = None,
+        StartTile = Projectile,
+        Moving = Projectile
     }
 }

@@ -19,5 +19,12 @@ namespace CyleMex.Model
 
         /// <summary>No contact.</summary>
         None,
+
+        /// <summary>Hits resolve in full, but the pair does not push.</summary>
+        WeakFull,
+
+        // Names the callers use.
+        NoInteraction = None,
+        Weak = PushOnly,
     }
 }

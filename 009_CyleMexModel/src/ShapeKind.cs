@@ -9,6 +9,10 @@ namespace CyleMex.Model
         /// Box or circle footprint.
         /// </summary>
         Box,
-        Circle
+        Circle,
+        /// <summary>A circle swept along the length.</summary>
+        Capsule,
+        Rect = Box,
+        Rectangle = Box
     }
 }

@@ -41,6 +41,19 @@ namespace CyleMex.Model
         Scored,
         MatchState,
         Hit,
-        CleanSweep
+        CleanSweep,
+        Cowardice,
+        Carried,
+
+        // Names the callers use.
+        PlaySound = Sound,
+        Death = FighterDied,
+        HitBlood = Blood,
+        Cavitation = Blood,
+        SmokeTrail = Smoke,
+        Spawn = Smoke,
+        TickDamage = CombatNumber,
+        ProjectileHit = Hit,
+        Narration = MatchState
     }
 }

@@ -14,6 +14,24 @@ namespace CyleMex.Model
         Blue,
         Orange,
         Purple,
-        Green
+        Green,
+        /// <summary>Nobody's team.</summary>
+        None,
+
+        // Names the callers use.
+        NoTeam = None,
+        Neutral = None,
+        FFA = None,
+        P0 = Black,
+        P1 = Red,
+        P2 = Yellow,
+        P3 = Blue,
+        P4 = Orange,
+        P5 = Purple,
+        P6 = Green,
+        A = Red,
+        Brown = Black,
+        Pink = Yellow,
+        Violet = Purple
     }
 }

@@ -13,6 +13,11 @@ namespace CyleMex.Model
         Replica,
 
         /// <summary>A hidden derived lane.</summary>
-        Prediction
+        Prediction,
+
+        // Names the callers use: the game's and the server's world both own every timeline.
+        Game = Authoritative,
+        Server = Authoritative,
+        Predict = Prediction
     }
 }

@@ -39,6 +39,7 @@ namespace CyleMex.Scripting.Creator
         public int SheetFrameWidth = 64;
         public int SheetFrameHeight = 64;
         public int SheetStunRow = 4;
+        public int StunRow { get => SheetStunRow; set => SheetStunRow = value; }
         public bool ArtKeepBackground;
         public PngDecoder.Image ArtImage;
         public const string ModelAuto = "auto";

@@ -5,8 +5,8 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GameCommons.CustomContent;
-using PngDecoder = CyleMex.Scripting.Editor.PngDecoder;
-using PngEncoder = CyleMex.Scripting.Editor.PngEncoder;
+using PngDecoder = CyleMex.Scripting.PngDecoder;
+using PngEncoder = CyleMex.Scripting.PngEncoder;
 
 namespace CyleMex.Scripting.Creator
 {

@@ -8,5 +8,6 @@ namespace CyleMex.Scripting.Creator
         Number = 0,
         Choice = 1,
         Toggle = 2,
+        Options = Choice,
     }
 }

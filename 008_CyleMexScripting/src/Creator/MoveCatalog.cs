@@ -160,6 +160,14 @@ namespace CyleMex.Scripting.Creator
             return neq ? got != want : got == want;
         }
 
+        /// <summary>A value as this knob keeps it: a snapped number, a known choice, a yes/no; the default otherwise.</summary>
+        public object Clean(object value) => Type switch
+        {
+            FieldType.Number => Number!.Snap(value is IConvertible c && !(value is string || value is bool) ? Convert.ToDouble(c, System.Globalization.CultureInfo.InvariantCulture) : Number.Default),
+            FieldType.Choice => value is string s && (DynamicOptions != null || Options.Any(o => o.Id == s)) ? s : DefaultChoice,
+            _ => value is bool b ? b : DefaultToggle
+        };
+
         public string Format(object value) => Type switch
         {
             FieldType.Number => Number!.Format(value is double d ? d : Number.Default),

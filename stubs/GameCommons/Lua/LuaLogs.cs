@@ -26,7 +26,6 @@ namespace GameCommons.Lua
         private readonly List<(Level Level, string Message)> lines = new List<(Level, string)>();
 
         public IReadOnlyList<(Level Level, string Message)> Lines => lines;
-        public IEnumerable<string> Errors { get { foreach (var l in lines) if (l.Level == Level.Error) yield return l.Message; } }
 
         public void Info(string message) { lock (lines) lines.Add((Level.Info, message)); }
         public void Warning(string message) { lock (lines) lines.Add((Level.Warning, message)); }

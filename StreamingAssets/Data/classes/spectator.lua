@@ -1,0 +1,2 @@
+-- The spectator flies over the arena and takes no part.
+return {}

@@ -1,0 +1,33 @@
+-- The wizard: Primary throws a fireball where it aims.
+local wizard = {}
+
+local function cooldown(f) return f.vars.cooldown or 0 end
+
+wizard.actions = {
+  fireball = {
+    start = function(f, s)
+      f.vars.cooldown = tuning.wizard.fireball.cooldown
+      return "cast"
+    end,
+    cast = function(f, s, ticks)
+      if ticks < tuning.wizard.fireball.cast_time then return end
+      local angle = f:angleToPoint(f.aimX, f.aimY)
+      local reach = f.width * 0.5 + 10
+      f:spawn("fireball", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
+      f:sound("fireball")
+      return DONE
+    end,
+  },
+}
+
+function wizard.onAct(f)
+  if cooldown(f) > 0 then f.vars.cooldown = cooldown(f) - 1 end
+  if f.busy or not f.canAct then return end
+  if f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("fireball") end
+end
+
+function wizard.hud(f)
+  return { ready = 1 - cooldown(f) / tuning.wizard.fireball.cooldown }
+end
+
+return wizard
