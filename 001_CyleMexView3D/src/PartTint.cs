@@ -8,5 +8,7 @@ namespace CyleMex.View3D
         Any = 0,
         Plain = 1,
         Tinted = 2,
+        Game = Any,
+        Always = Any,
     }
 }

@@ -217,11 +217,11 @@ namespace CyleMex.View3D
             entityRoot.SetParent(root.transform, false);
             blood = BloodField.Create(root.transform, "Blood", assets.Texture("DEBUG/white"), 6000,
                 Space3D.FlatOrder(0.8f),
-                useFog: false, anchored: true, sidewaysStain: false);
+                dieWhenStopped: false, flat: true, fade: false);
             smoke = BloodField.Create(root.transform, "Smoke", assets.Texture("DEBUG/white"), 1500,
-                Space3D.FlatOrder(0.79f), useFog: true, anchored: false, sidewaysStain: false);
+                Space3D.FlatOrder(0.79f), dieWhenStopped: true, flat: false, fade: false);
             sparks = BloodField.Create(root.transform, "Sparks", assets.Texture("DEBUG/white"), 1500,
-                Space3D.FlatOrder(0.25f), useFog: false, anchored: false, sidewaysStain: true);
+                Space3D.FlatOrder(0.25f), dieWhenStopped: false, flat: false, fade: true);
 
             debug = new DebugOverlay(root.transform, assets);
 
@@ -412,7 +412,7 @@ namespace CyleMex.View3D
             tilt.Update(frame.FrameTicks);
             follow.ShakeScale = frame.ShakeScale;
             CameraIntent intent = frame.Camera;
-            follow.Follow(ref intent, frame.FrameTicks,
+            follow.Follow(in intent, frame.FrameTicks,
                 Input.mouseScrollDelta.y, Input.mousePosition,
                 new Vector2(Screen.width, Screen.height));
             PlaceCamera();
@@ -510,12 +510,12 @@ namespace CyleMex.View3D
             Entity e = stand.Entity;
             LookHints look = stand.Look;
             Color ghost = default;
-            bool visible = frame.ShouldDraw(e, ref ghost);
+            bool visible = frame.ShouldDraw(e, out ghost);
             // A hidden look with no model of its own is not drawn at all.
             if (look.Hidden && stand.Actor == null) visible = false;
             Vector2 at = frame.Interpolation.Position(e);
             Fighter over = null;
-            if (stand.Actor != null && frame.RidesOn(e, look, ref over))
+            if (stand.Actor != null && frame.RidesOn(e, look, out over))
             {
                 // A rider is drawn where the fighter it rides on is drawn.
                 at = frame.Interpolation.Position(over) - new Vector2(0f, look.RidesOver);
@@ -604,7 +604,7 @@ namespace CyleMex.View3D
                     // length in simulation pixels.
                     card.transform.localScale = new Vector3(e.Width / px.x, e.Length / px.y, 1f)
                         * FlatLift;
-                    Color c = EntityLook.Body(e, ghost, look);
+                    Color c = EntityLook.Body(e, ghost, look, 0f);
                     c.a *= 0.7f;
                     card.color = c;
                 }
@@ -616,7 +616,7 @@ namespace CyleMex.View3D
                     card.transform.rotation = Space3D.Lie(at) *
                         Space3D.FlatSprite(rotation, e.SpriteSpin);
                     card.transform.localScale = new Vector3(size * look.Scale.x, size * look.Scale.y, 1f);
-                    card.color = EntityLook.Body(e, ghost, look);
+                    card.color = EntityLook.Body(e, ghost, look, 0f);
                 }
                 card.sortingOrder = Space3D.FlatOrder(layer, e.Id);
 
@@ -846,7 +846,7 @@ namespace CyleMex.View3D
                     stand.Squash.Kick(blow.Direction, strength);
                 sparks.Sparks(blow.Position, blow.Direction, strength, ground,
                     BodyHeight(target.FinalSizeMultiplier) * 0.8f);
-                follow.Shake(HitFeel.Shake(ref blow, frame, strength));
+                follow.Shake(HitFeel.Shake(in blow, frame, strength));
             }
             hits.Clear();
             // Deaths were queued by Handle for this shake. Their blood and bursts were handled
@@ -854,7 +854,7 @@ namespace CyleMex.View3D
             foreach (SimEvent death in deaths)
             {
                 SimEvent kill = death;
-                follow.Shake(HitFeel.DeathShake(ref kill, frame));
+                follow.Shake(HitFeel.DeathShake(in kill, frame));
             }
             deaths.Clear();
         }

@@ -276,7 +276,7 @@ namespace CyleMex.Client {
             }
             Envelope probe = default;
             if (!MessageCodec.TryDecode(encodedInput, Delivery.Input, Side.ToServer,
-                                        ref probe, out _)
+                                        out probe, out _)
                 || probe.Type != MsgType.Input
                 || probe.Match.MatchSerial != Match.MatchSerial) {
                 return false;
@@ -1025,7 +1025,7 @@ namespace CyleMex.Client {
             // channel ends the session at once.
             bool unreliable = delivery == Delivery.Input;
             Envelope m = default;
-            if (!MessageCodec.TryDecode(data, delivery, Side.ToClient, ref m,
+            if (!MessageCodec.TryDecode(data, delivery, Side.ToClient, out m,
                                         out var error)) {
                 // A mangled unreliable packet doesn't by itself mean the
                 // connection is lost: it's counted; only a burst of them

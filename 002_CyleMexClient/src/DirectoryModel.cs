@@ -35,6 +35,7 @@ namespace CyleMex.Client
 
         public bool HasMore => pages.HasMore;
         public bool Loading => pages.Loading;
+        public BackendStatus Status => pages.UpdatedAt >= 0 ? BackendStatus.Ready : pages.Loading ? BackendStatus.Loading : BackendStatus.Offline;
 
         /// <summary>Clock value of the newest applied page, or negative while nothing has loaded.</summary>
         public double UpdatedAt => pages.UpdatedAt;

@@ -107,6 +107,7 @@ namespace CyleMex.Client
                 // The same protocol number as Compatible's check; changing one without the other
                 // marks every game incompatible.
                 var config = new NetConfig { ProtocolVersion = 25, Clock = clock };
+                config.DiscoveryAddress = LanAddress.Override ?? config.DiscoveryAddress;
                 tune?.Invoke(config);
                 peer = new NetPeer(config);
                 Problem = null;

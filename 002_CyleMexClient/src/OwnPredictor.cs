@@ -134,7 +134,7 @@ namespace CyleMex.Client
                 : null;
             World.ApplyMode(new MatchRules { Type = (MatchType)start.MatchType, Custom = custom,
                                              RespawnTicks = start.RespawnTicks, Mode = start.Mode });
-            content.ApplyModeTuning(ref start.Mode, custom);
+            content.ApplyModeTuning(in start.Mode, custom);
 
             // The arena's level objects by id, so a proxy of one is spawned with its arguments.
             arenaObjects = ArenaObjects.ById(content.Arenas.Get(start.ArenaId), content, start.LevelObjects);

@@ -78,7 +78,7 @@ namespace CyleMex.Client
         public void JoinHosted(in HostIntro hostIntro, IPEndPoint relayServer, string password,
             bool asSpectator, string playerName, byte[] secret, double now)
         {
-            Begin(HopKind.Hosted, HostedLabel(hostIntro.HostName), password, asSpectator, playerName, secret);
+            Begin(HopKind.Match, HostedLabel(hostIntro.HostName), password, asSpectator, playerName, secret);
             intro = hostIntro;
             this.relayServer = relayServer;
 

@@ -10,12 +10,13 @@ using CyleMex.Scripting.Creator;
 using CyleMex.Net;
 using UnityEngine;
 using Png = CyleMex.Scripting.PngDecoder;
+using Random = System.Random;
 
 namespace CyleMex.Game
 {
 	// The page's brain: the recipe being built, the files it comes from and returns to, and what the
 	// page may say about it.
-	public sealed class CharacterCreator
+	public sealed partial class CharacterCreator
 	{
 		public CreatorCatalog Catalog { get; }
 		public MoveCatalog Moves => Catalog.Moves;
@@ -140,7 +141,7 @@ namespace CyleMex.Game
 			Begin(from, character, false);
 		}
 
-		public void StartNew(string baseId)
+		public void StartNew(string baseId = null)
 		{
 			CharacterRecipe recipe;
 			var game = Fighters.Get(baseId);
@@ -205,7 +206,7 @@ namespace CyleMex.Game
 			return Recipe.RemovedButtons.Contains(button) ? Slot.Off : Slot.Original;
 		}
 
-		public MoveRecipe AddMove(string button, string presetId)
+		public MoveRecipe AddMove(string button, string presetId = null)
 		{
 			if (Recipe == null || Moves.Button(button) == null) return null;
 			// Replacing the move on a button that already has one doesn't count against MaxMoves.
@@ -721,8 +722,8 @@ namespace CyleMex.Game
 			if (mode == "sheet")
 			{
 				var guess = CharacterArt.GuessFrame(Catalog, image);
-				Recipe.SheetFrameWidth = guess.width;
-				Recipe.SheetFrameHeight = guess.height;
+				Recipe.SheetFrameWidth = guess.Width;
+				Recipe.SheetFrameHeight = guess.Height;
 				// A sheet of the standard size gets the standard stun row.
 				if (image.Width == Catalog.SheetWidth && image.Height == Catalog.SheetHeight) Recipe.SheetStunRow = Catalog.StunRow + 1;
 				Recipe.Normalize(Catalog);

@@ -153,7 +153,7 @@ namespace CyleMex.Game {
 			// The move's own steps are swing 1, so combo entry 0 is shown as swing 2 and each
 			// later entry one higher.
 			Words(card, "Title", string.Format("SWING {0}", index + 2), 16, 3, 300, 34, 19, Heading).fontStyle = FontStyle.Bold;
-			var remove = LobbyStyle.CloseX("RemoveSwing", card, ()=>Creator.RemoveComboSwing(move, part));
+			var remove = LobbyStyle.CloseX("RemoveSwing", card, ()=>Creator.RemoveComboSwing(move, part), LobbyStyle.ErrorText);
 			UIFactory.Place(remove.transform as UnityEngine.RectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(728, -3), new Vector2(40, 34));
 			HoverTip.Add(remove, ()=>string.Format("Take swing {0} out of the combo", index + 2));
 			FieldGrid("SwingFields_" + index, Moves.VariantFields.Where(f=>f.Applies(part.Values, move.Button, flags)).ToList(),
@@ -224,7 +224,7 @@ namespace CyleMex.Game {
 			copy.interactable = steps.Count < Moves.MaxSteps;
 			// The chooser is closed before removing, since an open chooser key holds this step's
 			// index and would otherwise point at the step that slides into its place.
-			var remove = LobbyStyle.CloseX("Remove", card, ()=>{ chooser = null; Creator.RemoveStep(steps, step); });
+			var remove = LobbyStyle.CloseX("Remove", card, ()=>{ chooser = null; Creator.RemoveStep(steps, step); }, LobbyStyle.ErrorText);
 			UIFactory.Place(remove.transform as UnityEngine.RectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(728, -5), new Vector2(40, 34));
 			HoverTip.Add(remove, ()=>"Remove this step");
 			FieldGrid(string.Format("StepFields_{0}_{1}", scope, index), kind.Fields.Where(f=>f.Applies(step.Values, move.Button, Recipe.FlagsFor(move))).ToList(),

@@ -141,14 +141,14 @@ namespace CyleMex.Game
                     // Both arrows wrap around: ◄ from the first option goes to the last, and ►
                     // from the last goes to the first.
                     Small(parent, "Prev_" + f.Key, "◄", cx, y + 1f, 30f, () =>
-                        set(options[(i2 + options.Count - 1) % options.Count].Id), anchor: 32f);
+                        set(options[(i2 + options.Count - 1) % options.Count].Id), h: 32f);
                     var box = LobbyStyle.Panel("Box_" + f.Key, parent, LobbyStyle.Hex("00000059"), false);
                     UIFactory.Place(box.rectTransform, new Vector2(0, 1), new Vector2(0, 1),
                         new Vector2(cx + 34f, -y - 1f), new Vector2(cw - 68f, 32f));
                     UIFactory.Stretch(LobbyStyle.Text("Text", box.transform,
-                        options.Count > 0 ? options[i2].Name : "").rectTransform);
+                        options.Count > 0 ? options[i2].Name : "", 16).rectTransform);
                     Small(parent, "Next_" + f.Key, "►", cx + cw - 30f, y + 1f, 30f, () =>
-                        set(options[(i2 + 1) % options.Count].Id), anchor: 32f);
+                        set(options[(i2 + 1) % options.Count].Id), h: 32f);
                     break;
                 default:
                     // Anything but a true bool shows as No.
@@ -197,7 +197,7 @@ namespace CyleMex.Game
                 // Bumping rebuilds asks for the screen to be built again.
                 var reset = Small(block, "Reset", "Reset", 660f, 6f, 100f,
                     () => { Creator.ResetStat(knob); rebuilds++; },
-                    () => built != null ? "Back to the " + built.Name + "'s" : "Back to normal", anchor: 30f);
+                    () => built != null ? "Back to the " + built.Name + "'s" : "Back to normal", h: 30f);
                 var slider = LobbyStyle.Slider("Slider", block, 0, knob.Steps,
                     knob.IndexOf(Stat(knob)), i => Creator.SetStat(knob, knob.At(i)),
                     i => knob.Format(knob.At(i)));
@@ -228,7 +228,7 @@ namespace CyleMex.Game
             var add = Small(Block("AddBar", 46f), "AddBarButton", "+  Add a bar", 0f, 4f, 200f,
                 () => { Creator.AddBar(); rebuilds++; },
                 () => Recipe.Bars.Count >= Moves.MaxBars
-                    ? $"A fighter has at most {Moves.MaxBars} bars" : "A new bar for its moves to spend", anchor: 38f);
+                    ? $"A fighter has at most {Moves.MaxBars} bars" : "A new bar for its moves to spend", h: 38f);
             // Adding is turned off once the fighter has MaxBars bars; the tooltip explains why.
             add.interactable = Recipe.Bars.Count < Moves.MaxBars;
             add.targetGraphic.color = Picked;
@@ -365,8 +365,8 @@ namespace CyleMex.Game
             {   int t = Creator.SheetGridType(img, Recipe.SheetFrameWidth, Recipe.SheetFrameHeight);
                 // Partial frames count as a whole one. For example, a 1000 px width with 64 px
                 // frames gives ⌈15.6⌉ = 16 across.
-                SafeText.Set(info, CharacterCreator.Explain(Math.CeilDiv(img.Width, Recipe.SheetFrameWidth))
-                    + " across and " + CharacterCreator.Explain(Math.CeilDiv(img.Height, Recipe.SheetFrameHeight))
+                SafeText.Set(info, CharacterCreator.Explain((img.Width + Recipe.SheetFrameWidth - 1) / Recipe.SheetFrameWidth)
+                    + " across and " + CharacterCreator.Explain((img.Height + Recipe.SheetFrameHeight - 1) / Recipe.SheetFrameHeight)
                     + " down, " + Recipe.SheetRows + " animations.\nLooks like: " + CharacterCreator.GridTypeName(t));
             }
             refreshers.Add(Shown);
@@ -390,10 +390,10 @@ namespace CyleMex.Game
                 () => Recipe.StunRow, v => Creator.SetStunRow(Recipe.StunRow = (int)v));
             Small(view, "Square", "Square frames", 250f, 196f, 160f, () =>
             {   Creator.SetSheetSize(Creator.SheetFrameSide, Creator.SheetFrameSide, layoutMatched: false);
-                Shown(); }, () => "Every frame is a square (the most common layout)", anchor: 30f);
+                Shown(); }, () => "Every frame is a square (the most common layout)", h: 30f);
             Small(view, "Guess", "Guess again", 420f, 196f, 160f, () =>
             {   Creator.LearnSheetFromImage();
-                Shown(); }, () => CharacterCreator.ArtSheetGuide, anchor: 30f);
+                Shown(); }, () => CharacterCreator.ArtSheetGuide, h: 30f);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using CyleMex.Model;
 using CyleMex.Net;
 using CyleMex.Presentation;
 using CyleMex.Scripting;
@@ -130,7 +131,7 @@ namespace CyleMex.Game
         {
             var def = content?.GetFighter(id)?.Sprite;
             if (def == null) return null;
-            return assets?.Trimmed(def);
+            return assets?.Trimmed(def, 0, 0);
         }
 
         Sprite PortraitOf(CharacterRecipe r, List<Texture2D> owner = null)

@@ -340,7 +340,7 @@ namespace CyleMex.Game
             }
 
             const float textLeft = 76;
-            var title = UITheme.Label("Title", row, tip.title ?? id, 24);
+            var title = UITheme.Label("Title", row, tip.title ?? id, 24, UITheme.Bright);
             UIFactory.Place(title.rectTransform, new Vector2(0, 1), new Vector2(0, 1),
                             new Vector2(textLeft, -2), new Vector2(400, 30));
 

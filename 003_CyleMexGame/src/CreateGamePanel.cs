@@ -13,7 +13,7 @@ namespace CyleMex.Game
     /// <summary>The room's own screen: which game type, which arena, which match type and what the match plays by, split
     /// over tabs. Opened from Create Custom Game (a new room) or for a room you're in (its settings to edit, or only to
     /// view when it isn't yours)</summary>
-    public sealed class CreateGamePanel : MonoBehaviour
+    public sealed partial class CreateGamePanel : MonoBehaviour
     {
         public RoomSettings Form => form;
         public UnityEngine.UI.Button SubmitButton { get; private set; }
@@ -519,7 +519,7 @@ namespace CyleMex.Game
                 foreach (var obj in tabObjects[tab])
                     obj.SetActive(tab == shownTab);
             // tabRow can be null when a tab is shown before the card is built.
-            tabRow?.Select(shownTab);
+            tabRow?.Select(shownTab, false);
         }
 
         /// <summary>Bumpers step between the tabs too, like the tab rows across the other screens</summary>

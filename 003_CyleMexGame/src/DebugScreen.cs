@@ -3,6 +3,7 @@ using CyleMex.Net;
 using CyleMex.Presentation;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Input = UnityEngine.Input;
 using UnityEngine.UI;
 
 namespace CyleMex.Game

@@ -9,9 +9,7 @@ using UI = UnityEngine.UI;
 using GameCommons;
 using GameCommons.CustomContent;
 using GameCommons.Lua;
-using GameCommons.Model;
 using CyleMex.Client;
-using CyleMex.Client.Backend;
 using CyleMex.Model;
 using CyleMex.Net;
 using CyleMex.Presentation;
@@ -436,7 +434,7 @@ namespace CyleMex.Game
         public void SetContent(IContentSource source) { baseContent = source; content = null; }
 
         /// <summary>Stops any earlier host and starts a new one; null on success, else why it failed.</summary>
-        public string Start(RoomSettings settings, string password, string hostName, byte[] secret, RendezvousSetup rendezvous, PackageSnapshot gameType = null)
+        public string Start(Net.RoomSettings settings, string password, string hostName, byte[] secret, RendezvousSetup rendezvous, PackageSnapshot gameType = null)
         {
             // Only one host at a time; an earlier one is always stopped first.
             Stop();

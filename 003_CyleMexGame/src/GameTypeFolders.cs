@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using GameCommons.Unity;
+using CyleMex.Scripting;
 using UnityEngine;
 
 namespace CyleMex.Game

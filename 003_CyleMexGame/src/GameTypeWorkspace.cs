@@ -13,6 +13,7 @@ using CyleMex.Model;
 using CyleMex.Scripting;
 using ValidationLevel = CyleMex.Scripting.ValidationLevel;
 using ValidationOptions = CyleMex.Scripting.ValidationOptions;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
@@ -110,7 +111,7 @@ namespace CyleMex.Game
             // At is compared with UtcNow, so it must be recorded in UTC.
             string when = Ago(DateTime.UtcNow - last.Value.At);
             return last.Value.Accepted ? "Valid (checked " + when + ")."
-                                       : "Failed its check (" + when + "): " + FirstLine(last.Value.Detail);
+                                       : "Failed its check (" + when + "): " + FirstLine(last.Value.Summary);
         }
 
         /// <summary>What the type changes, or what it needs to change: cached.</summary>
@@ -152,7 +153,7 @@ namespace CyleMex.Game
             return null;
         }
 
-        public GameTypeEntry CreateNew(string name, GameTypeEntry from)
+        public GameTypeEntry CreateNew(string name, GameTypeEntry from = null)
         {
             try
             {
@@ -186,7 +187,7 @@ namespace CyleMex.Game
             catch (Exception ex) { Failed?.Invoke("Export", ex.Message); return null; }
         }
 
-        public void OpenFolder(GameTypeEntry entry)
+        public void OpenFolder(GameTypeEntry entry = null)
         {
             // This uses the entry's folder, else the folder of its file. It falls back to the
             // library root when the entry is null or has neither.

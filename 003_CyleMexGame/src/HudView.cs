@@ -11,6 +11,7 @@ using CyleMex.Scripting;
 using Model = CyleMex.Model;
 using UnityEngine.InputSystem;
 using Input = UnityEngine.Input;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

@@ -12,6 +12,7 @@ using CyleMex.Presentation;
 using CyleMex.Scripting;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
@@ -1360,7 +1361,7 @@ namespace CyleMex.Game
 
         public void MoreGames() => Online.Games.More();
 
-        public void JoinGame(ushort roomId, string password, bool asSpectator)
+        public void JoinGame(ushort roomId, string password, bool asSpectator = false)
         {
             string why = WhyNotBrowse();
             RoomSummary info;
@@ -1965,7 +1966,7 @@ namespace CyleMex.Game
                         return;
                     }
                 }
-                onlineRoom.Model.UpdateSettings(wire);
+                onlineRoom.Model.UpdateSettings(wire, string.IsNullOrEmpty(settings.Password) ? PasswordMode.Keep : PasswordMode.Set, settings.Password);
                 if (toRoom) SetScreen(ContentScreen.Room);
                 return;
             }
@@ -2218,7 +2219,7 @@ namespace CyleMex.Game
             RoomChanged();
         }
 
-        public void AddBot(Team? team)
+        public void AddBot(Team? team = null)
         {
             var room = Model.Room;
             if (room == null) return;

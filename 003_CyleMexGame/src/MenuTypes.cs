@@ -81,6 +81,7 @@ namespace CyleMex.Game
         Waiting = 4,
         Options = 5,
         Report = 6,
+        AskName = Name,
     }
 
     public enum ServerStatus
@@ -88,11 +89,13 @@ namespace CyleMex.Game
         Offline = 0,
         Connecting = 1,
         Online = 2,
+        Connected = Online,
     }
 
     public enum SessionKind
     {
         Test = 0,
         Competitive = 1,
+        Practice = Test,
     }
 }

@@ -731,14 +731,14 @@ namespace CyleMex.Game
             if (memberId != Model.MyPlayerId)
             {
                 Net.RoomPlayer target = default(Net.RoomPlayer);
-                if (!Model.TryGetPlayer(ToId(memberId), ref target))
+                if (!Model.TryGetPlayer(ToId(memberId), out target))
                     return "That player isn't in the game anymore.";
                 if (!target.IsBot)
                     return "Players pick their own class.";
                 string reason;
                 return Model.CanHostEdit(out reason) ? null : reason;
             }
-            if (!Model.TryGetMe(ref me))
+            if (!Model.TryGetMe(out me))
                 return "Waiting for the room…";
             // The local player can change class only in the lobby phase, and only while not ready.
             if (Model.Phase == Net.RoomPhase.Countdown)

@@ -46,7 +46,7 @@ namespace CyleMex.Game
             s.plus = MenuButton.Create("Plus", root, "+", () => s.Set(s.current + s.step), ButtonStyle.Normal, 28);
             UIFactory.Place(s.plus.Rect, new Vector2(1, .5f), new Vector2(1, .5f), Vector2.zero, new Vector2(52, 48));
 
-            var box = UITheme.Box("Value", root, fill: UITheme.Sunken, border: UITheme.Ink, width: 2, inset: 6);
+            var box = UITheme.Box("Value", root, fill: UITheme.Sunken, border: UITheme.Ink, borderWidth: 2, radius: 6);
             UIFactory.Stretch(box.Root, 0);
             box.Root.offsetMin = new Vector2(60, 0);
             box.Root.offsetMax = new Vector2(-60, 0);
@@ -158,7 +158,7 @@ namespace CyleMex.Game
     {
         public static InputField Create(Transform parent, string value, Action<string> onEndEdit, int maxLength = 16)
         {
-            var box = UITheme.Box("Field", parent, fill: UITheme.Sunken, border: UITheme.Line, width: 2, inset: 6);
+            var box = UITheme.Box("Field", parent, fill: UITheme.Sunken, border: UITheme.Line, borderWidth: 2, radius: 6);
             var field = box.Root.gameObject.AddComponent<InputField>();
             // The border is set to white so the colors from the ColorBlock below decide its shade;
             // a tinted base would mix with them.

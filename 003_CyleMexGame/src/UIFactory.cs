@@ -63,6 +63,10 @@ namespace CyleMex.Game
             return rt;
         }
 
+        /// A UI component's transform is its RectTransform: the same placement, reached through <c>x.transform</c>.
+        public static RectTransform Place(this Transform t, Vector2 anchor, Vector2 pivot,
+            Vector2 offset, Vector2 size) => Place((RectTransform)t, anchor, pivot, offset, size);
+
         public static RectTransform Stretch(this RectTransform rt, float inset = 0f)
         {
             rt.anchorMin = Vector2.zero;

@@ -187,7 +187,7 @@ namespace CyleMex.View2D
 
                     // Float a little above the top of the hit box, at the
                     // interpolated position.
-                    e.HitBox.GetBounds(out _, out var top);
+                    Vector2 bottom = default, top = default; e.HitBox.GetBounds(ref bottom, ref top);
                     var at = ctx.Interpolation.Position(e);
                     // At least 10 units above the position even when the box top is lower or
                     // missing, plus 6 units of margin.

@@ -496,7 +496,7 @@ namespace CyleMex.View2D
                 entity.box = boxObject.AddComponent<SpriteRenderer>();
                 if (boxSprite == null)
                 {
-                    boxSprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4),
+                    boxSprite = UnityEngine.Sprite.Create(Texture2D.whiteTexture, new Rect(0, 0, 4, 4),
                         new Vector2(0, 1), 4f);  // pivot top-left, like a draw rectangle
                 }
                 entity.box.sprite = boxSprite;

@@ -125,7 +125,7 @@ namespace CyleMex.View2D
             ViewFrame rules = ctx.Frame;
 
             Color tint = default(Color);
-            bool visible = rules.ShouldDraw(e, ref tint);
+            bool visible = rules.ShouldDraw(e, out tint);
 
             drawPosition = ctx.Interpolation.Position(e);
             Fighter rider;
@@ -328,7 +328,7 @@ namespace CyleMex.View2D
 
             // Mount cast bar: a back with a fill that sweeps across as the cast completes.
             float castProgress = 0f;
-            bool castOn = ctx.Frame.ShowsMountCast(f, visible, ref castProgress);
+            bool castOn = ctx.Frame.ShowsMountCast(f, visible, out castProgress);
             SetActive(castBack, castOn);
             // The fill is hidden at zero progress, because a zero-width scale would still leave a
             // degenerate renderer.

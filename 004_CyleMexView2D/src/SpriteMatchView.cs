@@ -96,7 +96,7 @@ using UnityEngine;
       foreach (var death in deaths)
       {
         var e = death;
-        cameraRig.Shake(HitFeel.DeathShake(ref e, frame));
+        cameraRig.Shake(HitFeel.DeathShake(in e, frame));
       }
       deaths.Clear();
 

@@ -59,7 +59,7 @@ namespace CyleMex.Presentation
                 MatchRules rules = match?.Rules;
                 // A custom match's id is passed only for MatchType.Custom; any other type tunes by
                 // mode alone.
-                float? tuned = content.EffectiveTuning(status.CastBarTuning,
+                double? tuned = content.EffectiveTuning(status.CastBarTuning,
                     rules != null ? rules.Mode : default,
                     rules != null && rules.Type == MatchType.Custom ? rules.Custom?.Id : null);
                 if (tuned.HasValue) length = (float)tuned.Value;

@@ -16,5 +16,18 @@ namespace CyleMex.Presentation
         Info = 8,
         Stats = 16,
         Network = 32,
+        Hitboxes = HitBoxes,
+        Shapes = HitBoxes,
+        HitboxShapes = Grid,
+        CollisionGrid = Grid,
+        Broadphase = Grid,
+        Sensors = Checks,
+        HitChecks = Checks,
+        EntityInfo = Info,
+        ConnectionInfo = Network,
+        Cells = 64,
+        MoveData = 128,
+        Chat = 256,
+        PlayerNames = 512,
     }
 }

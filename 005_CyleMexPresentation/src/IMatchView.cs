@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace CyleMex.Presentation
 {
+#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.2.cs and IModelPreview.cs are the ones built
     /// <summary>
     /// How this world looks. Read-only on the world: a view observes ids, colours and feelings, and
     /// decides what to draw.
@@ -39,6 +40,7 @@ namespace CyleMex.Presentation
         /// <summary>True while a jump is being shown; the world waits on its clock until it lands.</summary>
         bool IsJumping { get; }
     }
+#endif
 
     /// <summary>
     /// Everything the width a view needs from its surroundings, besides the world — so a view can be
@@ -54,6 +56,7 @@ namespace CyleMex.Presentation
         public ISoundPlayer Sounds;
     }
 
+#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.2.cs and IModelPreview.cs are the ones built
     /// <summary>
     /// Draws a 3D model for a world object from a content mod's <c>Models3D</c> files. The
     /// host supplies the component while the <c>voxel</c> view is mounted; without it a view
@@ -72,6 +75,7 @@ namespace CyleMex.Presentation
         Texture Render(string modelId, float[] eyeRatio, Color headgearColour,
             Color tunicColour, Color bootColour, uint headgearId, uint skinId, uint coatId);
     }
+#endif
 
     /// <summary>
     /// The views a match can be shown in, registered by id and ordered for the picker.

@@ -126,7 +126,7 @@ namespace CyleMex.Server
             }
 
             // The filter may rewrite text in place; a false result refuses the whole message.
-            if (!config.BadWords.TryFilter(text, ref text))
+            if (!config.BadWords.TryFilter(text, out text))
             {
                 Reject(from, "That message couldn't be sent.");
                 return null;

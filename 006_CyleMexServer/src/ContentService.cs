@@ -186,7 +186,7 @@ namespace CyleMex.Server
             var provider = new ContentProvider(NextTransferId(), package.PackageHash, archive,
                 (ushort)package.Package.Manifest.LuaApi, s.Now);
             downloads[session] = new Download { Session = session, Room = room, Hash = package.PackageHash, Provider = provider };
-            room.SetMemberContent(member, MemberContent.Missing);
+            room.SetMemberContent(member, MemberContent.Missing, 0);
             s.Outbox.Send(session, provider.Offer);
         }
 

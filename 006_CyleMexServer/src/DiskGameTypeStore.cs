@@ -154,7 +154,7 @@ namespace CyleMex.Server
             if (!File.Exists(file)) return null;
             List<string> problems = new List<string>();
             PackageSnapshot snapshot = PackageSnapshot.FromArchive(File.ReadAllBytes(file),
-                PackageLimits.Protocol, problems, extractScripts: false);
+                PackageLimits.Protocol, problems, allowWrapperFolder: false);
             // A file whose contents hash differently from its name is refused, so a renamed or
             // altered file is never served under the wrong hash.
             if (snapshot == null || snapshot.Hash != hash)
@@ -177,7 +177,7 @@ namespace CyleMex.Server
             foreach (string file in Directory.GetFiles(Path.Combine(root, "curated"), "*.nqgt").OrderBy(f => f, StringComparer.Ordinal))
             {
                 List<string> problems = new List<string>();
-                PackageSnapshot snapshot = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, problems, extractScripts: false);
+                PackageSnapshot snapshot = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, problems, allowWrapperFolder: false);
                 if (snapshot == null)
                 {
                     log.Error("curated game type " + Path.GetFileName(file) + " doesn't read: " + string.Join("; ", problems));
@@ -354,7 +354,7 @@ namespace CyleMex.Server
             {
                 string file = Path.Combine(root, folder, hex + ".nqgt");
                 if (!File.Exists(file)) continue;
-                PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, new List<string>(), extractScripts: false);
+                PackageSnapshot package = PackageSnapshot.FromArchive(File.ReadAllBytes(file), PackageLimits.Protocol, new List<string>(), allowWrapperFolder: false);
                 if (package != null)
                     foreach (string image in package.ImagePaths)
                         blockedImages.Add(PackageHash.OfBytes(package.GetBytes(image)).ToHex());

@@ -69,7 +69,7 @@ namespace CyleMex.Server
             // The packages this host serves, in RAM: the base game always; a hosted custom game's
             // package once it is added or pinned.
             var store = options.BaseSource != null ? StoreFor(null, options.BaseSource) : null;
-            var content = options.Content;
+            GameTypeContent content = options.Content;
             // A zero hash means the base game, which needs no package of its own.
             if (!settings.GameType.IsZero)
             {

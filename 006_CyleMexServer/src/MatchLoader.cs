@@ -4,6 +4,7 @@ using System.Linq;
 using CyleMex.Model;
 using CyleMex.Net;
 using CyleMex.Scripting;
+using GameCommons.Lua;
 
 using UnityEngine;
 

@@ -6,6 +6,7 @@ using GameCommons.CustomContent;
 using CyleMex.Model;
 using CyleMex.Net;
 using UnityEngine;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Server
 {

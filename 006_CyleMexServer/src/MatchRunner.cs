@@ -136,7 +136,7 @@ namespace CyleMex.Server
         {
             try
             {
-                luaLog = new ServerLuaLog(options.Log, threaded: false);
+                luaLog = new ServerLuaLog(options.Log, deferred: false);
                 BecomeReady(MatchLoader.Load(baseSource, setup, luaLog));
             }
             catch (LuaLoadFaultException fault) { Fault(RunnerFault.Lua, fault.Message); }
@@ -147,7 +147,7 @@ namespace CyleMex.Server
         // that would freeze every other room on the server.
         private void StartLoaderThread()
         {
-            luaLog = new ServerLuaLog(options.Log, threaded: true);
+            luaLog = new ServerLuaLog(options.Log, deferred: true);
             ServerLuaLog log = luaLog;
             loader = new Thread(() =>
             {

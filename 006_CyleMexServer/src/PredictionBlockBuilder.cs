@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CyleMex.Model;
 using CyleMex.Net;
 using UnityEngine;
+using Force = CyleMex.Model.ForceState;
 
 namespace CyleMex.Server
 {

@@ -389,7 +389,7 @@ namespace CyleMex.Server
     /// It keeps each host's connection open so a join for its game can be introduced, lists the room the host
     /// declared, and opens relays for the joins that need one.
     /// </summary>
-    public sealed class RendezvousService : IRelayForwarder
+    public sealed partial class RendezvousService : IRelayForwarder
     {
         /// <summary>
         /// How long a host may hold a connection without registering a game before it is dropped.

@@ -87,7 +87,7 @@ namespace CyleMex.Server
             this.password = RoomPassword.From(password);
             CreatedAt = s.Now;
             ActiveTeams = TeamOrder.FirstTeams(settings.TeamCount);
-            Chat = new ChatChannelLog(ChatChannel.Game, capacity: 20);
+            Chat = new ChatChannelLog(ChatChannel.Game, historyLines: 20);
             // The creator joins unassigned like anyone else and then becomes host.
             Host = AddHuman(host, RoomSlot.Unassigned);
             hostActiveAt = CreatedAt;

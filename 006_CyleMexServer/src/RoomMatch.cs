@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using CyleMex.Model;
 using CyleMex.Net;
 
@@ -203,7 +205,7 @@ internal sealed class RoomMatch : IDisposable
         WireInputFrame wireInput = seat.Next();
         PredictedInput prediction = seat.LastPrediction;
         // A repeated frame drops the predicted position.
-        if (seat.LastRepeat != NoRepeat.No) prediction = prediction.WithoutPos();
+        if (seat.LastRepeat != InputRepeat.Zero) prediction = prediction.WithoutPos();
         if (prediction.Mode != PredMode.None)
             prediction = prediction.WithLead(LagCompensation.MeasuredLeadTicks(m.Session.Connection.RoundTrip, seat.Depth));
         return new(m.PlayerId, wireInput, prediction, SeatQueueStats.Of(seat));

@@ -221,7 +221,7 @@ public sealed partial class ServerHost : IDisposable
         var netEvent = default(NetEvent);
         // Every queued event is handled before the rooms tick, so input that arrived before this
         // step counts in this tick.
-        while (peer.Poll(ref netEvent))
+        while (peer.Poll(out netEvent))
         {
             Dispatch(netEvent);
         }
@@ -339,7 +339,7 @@ public sealed partial class ServerHost : IDisposable
         var hello = default(Hello);
         string? hailError = null;
         // Nothing is read from the hail until it decodes.
-        if (!MessageCodec.TryDecodeHello(hail, ref hello, ref hailError))
+        if (!MessageCodec.TryDecodeHello(hail, out hello, out hailError))
         {
             return Reasons.Make("hello", hailError);
         }
@@ -460,7 +460,7 @@ public sealed partial class ServerHost : IDisposable
         string? markError = null;
         // The hail is decoded a second time here; only Approve checked it before. Any hail that
         // isn't a host hail opens a normal session.
-        if (rendezvous != null && MessageCodec.TryDecodeHello(hail, ref mark, ref markError) && mark.Role == HelloRole.Host)
+        if (rendezvous != null && MessageCodec.TryDecodeHello(hail, out mark, out markError) && mark.Role == HelloRole.Host)
         {
             // A host link that dropped between approval and this event is not opened.
             if (connection.State == ConnectionState.Connected)
@@ -575,7 +575,7 @@ public sealed partial class ServerHost : IDisposable
 
         var message = default(Envelope);
         string? decodeError = null;
-        if (!MessageCodec.TryDecode(data, delivery, Side.Server, ref message, ref decodeError))
+        if (!MessageCodec.TryDecode(data, delivery, Side.Server, out message, out decodeError))
         {
             // Protocol violation: logged, metered, connection dropped (§16.2). No defined reply.
             Stats.ProtocolErrors++;

@@ -236,7 +236,7 @@ namespace CyleMex.Server
             for (int i = 0; i < 7; i++)
             {
                 if (!match.Scores.TryGetValue((Team)i, out int score)) continue;
-                frame.Scores.Add(new TeamScore(i, score,
+                frame.Scores.Add(new Net.TeamScore(i, score,
                     Mathf.Clamp(match.ScoreSixtieths.TryGetValue((Team)i, out int sixtieths) ? sixtieths : 0, 0, 59)));
             }
             DeathRing ring = match.World.Ring;

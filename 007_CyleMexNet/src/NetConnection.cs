@@ -7,8 +7,9 @@ namespace CyleMex.Net
     /// <summary>
     /// One remote peer: the handshake state NetPeer keeps, and the data channels.
     /// <para>
-    /// A data packet (after NetPeer's magic, kind and token) is: u16 packet sequence, u16 latest
-    /// packet sequence heard, u64 bits for the 64 before it, then parts until fewer than 8 bits
+    /// A data packet (after NetPeer's magic, kind and token) is: u16 packet sequence, a bit saying
+    /// whether any packet was heard, and if so the u16 latest packet sequence heard and u64 bits
+    /// for the 64 before it, then parts until fewer than 8 bits
     /// remain. A part is: 2-bit channel, u16 message sequence, 1 bit "split" (then varuint part
     /// index and varuint part count), varuint length, bytes. Reliable parts are resent until a
     /// packet carrying them is acknowledged; sequenced parts likewise, for a short while, and the
@@ -192,9 +193,14 @@ namespace CyleMex.Net
             inFlight.RemoveAll(p => p.Acked || Expired(p, now));
             ushort seq = nextPacket++;
             w.WriteUShort(seq);
-            w.WriteUShort(remoteLatest);
-            w.WriteBits((uint)remoteBits, 32);
-            w.WriteBits((uint)(remoteBits >> 32), 32);
+            // Nothing heard yet means nothing to acknowledge, not packet 0.
+            w.WriteBool(heardAny);
+            if (heardAny)
+            {
+                w.WriteUShort(remoteLatest);
+                w.WriteBits((uint)remoteBits, 32);
+                w.WriteBits((uint)(remoteBits >> 32), 32);
+            }
             ackOwed = false;
             lastSendTime = now;
 
@@ -260,11 +266,14 @@ namespace CyleMex.Net
         public void ReadDataPacket(BitReader r, double now, List<(byte[], Delivery)> delivered)
         {
             ushort seq = r.ReadUShort();
-            ushort ack = r.ReadUShort();
-            ulong bits = r.ReadBits(32) | ((ulong)r.ReadBits(32) << 32);
+            if (r.ReadBool())
+            {
+                ushort ack = r.ReadUShort();
+                ulong bits = r.ReadBits(32) | ((ulong)r.ReadBits(32) << 32);
+                TakeAcks(ack, bits, now);
+            }
             LastReceiveTime = now;
             AnyAcked = true;
-            TakeAcks(ack, bits, now);
 
             bool elicits = false;
             while (r.BitsRemaining >= 8)

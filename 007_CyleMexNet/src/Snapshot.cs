@@ -776,7 +776,7 @@ namespace CyleMex.Net
                 bytes = MessageCodec.Encode(in frame, wire);
                 return true;
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException || e is ArgumentException)
             {
                 bytes = null;
                 return false;

@@ -392,6 +392,9 @@ namespace CyleMex.Net
     {
         private static int Fit(int value, int min, int max) => value <= 0 ? 0 : Math.Clamp(value, min, max);
 
+        /// <summary>Clamps the settings in place, and returns them.</summary>
+        public static ModeTuning Clamped(ref ModeTuning mode) => mode = Clamped(mode);
+
         public static ModeTuning Clamped(ModeTuning m)
         {
             m.MountSpeedPercent = Fit(m.MountSpeedPercent, Limits.MinMountSpeedPercent, Limits.MaxMountSpeedPercent);

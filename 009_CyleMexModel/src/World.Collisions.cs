@@ -51,6 +51,13 @@ namespace CyleMex.Model
             for (int i = 0; i < registered.Count; i++)
             {
                 registered[i].HitBox.GetBounds(ref lo, ref hi);
+                // A fighter's rewound shape may lie anywhere within the lag compensation's reach.
+                if (HitBoxSource != null && registered[i] is Fighter)
+                {
+                    var reach = new Vector2(HitBoxSource.Reach, HitBoxSource.Reach);
+                    lo -= reach;
+                    hi += reach;
+                }
                 int x0 = Mathf.FloorToInt(lo.x / size), x1 = Mathf.FloorToInt(hi.x / size);
                 int y0 = Mathf.FloorToInt(lo.y / size), y1 = Mathf.FloorToInt(hi.y / size);
                 if (x1 - x0 > 64) x1 = x0 + 64;
@@ -90,7 +97,9 @@ namespace CyleMex.Model
             if (a.IsDead || b.IsDead) { Check(a, b, CheckOutcome.Ignored); return; }
             var mode = ContactPolicy?.Classify(a, b) ?? PairMode.Full;
             bool sameTeam = a.Team == b.Team;
-            if (mode == PairMode.None || !CollisionProfile.CanCollide(a.Collision, b.Collision, sameTeam))
+            // A remote's contact on the own side arrives by the event lane, not from here.
+            if (mode == PairMode.None || mode == PairMode.RemoteOnOwn
+                || !CollisionProfile.CanCollide(a.Collision, b.Collision, sameTeam))
             {
                 Check(a, b, CheckOutcome.Ignored);
                 return;
@@ -112,8 +121,12 @@ namespace CyleMex.Model
                 return;
             }
             Check(a, b, CheckOutcome.Touching);
+            // A transaction runs between an own entity and a proxy, only when the policy opens it.
+            Entity own = a.Role == EntityRole.Simulated ? a : b, proxy = own == a ? b : a;
+            if (mode == PairMode.Transaction && !ContactPolicy.BeginTransaction(own, proxy)) return;
             if (mode != PairMode.PushOnly) Meet(a, b, ContactOf(a, b, normal, depth), ContactOf(b, a, -normal, depth), selfHit);
             if (mode != PairMode.WeakFull) Push(a, b, normal, depth);
+            if (mode == PairMode.Transaction) ContactPolicy.EndTransaction(own, proxy);
         }
 
         private Contact ContactOf(Entity self, Entity other, Vector2 normal, float depth)

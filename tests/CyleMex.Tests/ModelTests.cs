@@ -282,6 +282,21 @@ namespace CyleMex.Tests
             Assert.Equal(510f, target.Position.x, 3);
         }
 
+        [Fact]
+        public void TimeScaleAndHitPauseDecideHowManyStepsATickRuns()
+        {
+            var world = NewWorld(new Content());
+            var f = world.AddFighter(Class(new Gunner()), Team.Red, 1, "A", new Vector2(100, 500));
+            f.RawInput = new InputFrame { MoveX = 1f, Aim = new Vector2(1000, 500) };
+            f.TimeScale = 0.5f;
+            for (int i = 0; i < 4; i++) Step(world);
+            Assert.Equal(110f, f.Position.x);
+            f.TimeScale = 2f;
+            f.HitPauseTicks = 1;
+            for (int i = 0; i < 2; i++) Step(world);
+            Assert.Equal(120f, f.Position.x);
+        }
+
         // ---- solids ----
 
         [Fact]

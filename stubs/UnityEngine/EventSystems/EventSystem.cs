@@ -21,7 +21,6 @@ namespace UnityEngine.EventSystems
         private bool selecting;
 
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
 
         protected override void OnEnable()
         {
@@ -52,11 +51,9 @@ namespace UnityEngine.EventSystems
         }
 
         public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
 
         protected virtual void Update()
         {
-            if (selected != null && !selected.activeInHierarchy) selected = null;
             var module = GetComponent<BaseInputModule>();
             if (module != null && module.isActiveAndEnabled) module.Process();
         }
@@ -88,14 +85,12 @@ namespace UnityEngine.EventSystems
         protected bool m_Used;
         public virtual bool used => m_Used;
         public virtual void Use() => m_Used = true;
-        public virtual void Reset() => m_Used = false;
     }
 
     public class BaseEventData : AbstractEventData
     {
         private readonly EventSystem eventSystem;
         public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => eventSystem == null ? null : eventSystem.GetComponent<BaseInputModule>();
         public GameObject selectedObject
         {
             get => eventSystem == null ? null : eventSystem.currentSelectedGameObject;
@@ -113,12 +108,8 @@ namespace UnityEngine.EventSystems
         public int clickCount { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public bool dragging { get; set; }
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public class AxisEventData : BaseEventData

@@ -12,11 +12,8 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
-        public string name { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string groups { get; set; }
-        public string action { get; set; }
         public string effectivePath => overridePath ?? path;
     }
 
@@ -32,7 +29,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public InputActionType type { get; }
-        public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => m_Bindings.ToArray();
 
         /// <summary>Every control of every device that one of the bindings' effective paths names.</summary>
@@ -56,7 +52,7 @@ namespace UnityEngine.InputSystem
 
         public InputAction AddBinding(string path)
         {
-            m_Bindings.Add(new InputBinding { path = path, action = name });
+            m_Bindings.Add(new InputBinding { path = path });
             return this;
         }
 
@@ -76,8 +72,6 @@ namespace UnityEngine.InputSystem
 
         public InputActionRebindingExtensions.RebindingOperation PerformInteractiveRebinding(int bindingIndex = -1)
             => new InputActionRebindingExtensions.RebindingOperation(this, bindingIndex < 0 ? 0 : bindingIndex);
-
-        public override string ToString() => actionMap != null ? actionMap.name + "/" + name : name;
     }
 
     public sealed class InputActionMap
@@ -93,7 +87,7 @@ namespace UnityEngine.InputSystem
         {
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("An action must have a name", nameof(name));
             if (FindAction(name) != null) throw new InvalidOperationException($"Cannot add action with duplicate name '{name}' to set '{this.name}'");
-            var action = new InputAction(name, type) { actionMap = this };
+            var action = new InputAction(name, type);
             if (!string.IsNullOrEmpty(binding)) action.AddBinding(binding);
             m_Actions.Add(action);
             return action;
@@ -130,10 +124,7 @@ namespace UnityEngine.InputSystem
             }
 
             public InputAction action { get; }
-            public InputControl selectedControl { get; private set; }
-            public bool started { get; private set; }
-            public bool completed { get; private set; }
-            public bool canceled { get; private set; }
+            private bool started;
 
             public RebindingOperation WithExpectedControlType(string layoutName) { expectedControlType = layoutName; return this; }
             public RebindingOperation WithCancelingThrough(string binding) { cancels.Add(binding); return this; }
@@ -146,7 +137,6 @@ namespace UnityEngine.InputSystem
             {
                 if (started) return this;
                 started = true;
-                completed = canceled = false;
                 s_Active.Add(this);
                 return this;
             }
@@ -155,7 +145,6 @@ namespace UnityEngine.InputSystem
             {
                 if (!started) return;
                 started = false;
-                canceled = true;
                 s_Active.Remove(this);
                 onCancel?.Invoke(this);
             }
@@ -192,11 +181,9 @@ namespace UnityEngine.InputSystem
 
             private void Complete(InputControl control)
             {
-                selectedControl = control;
                 string relative = control.path.Substring(control.device.path.Length);
                 action.ApplyBindingOverride(bindingIndex, "<" + control.device.layout + ">" + relative);
                 started = false;
-                completed = true;
                 s_Active.Remove(this);
                 onComplete?.Invoke(this);
             }

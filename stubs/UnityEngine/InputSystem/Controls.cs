@@ -22,9 +22,7 @@ namespace UnityEngine.InputSystem
                 return c as InputDevice;
             }
         }
-        public IReadOnlyList<InputControl> children => m_Children;
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public InputControl this[string path] => InputControlPath.TryFindChild(this, path);
 
         internal T Add<T>(T child, string name, string displayName, string shortName = null) where T : InputControl
         {
@@ -56,7 +54,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public abstract TValue ReadValueFromPreviousFrame();
     }
 }
 
@@ -67,7 +64,6 @@ namespace UnityEngine.InputSystem.Controls
         internal float value, previous;
 
         public override float ReadValue() => value;
-        public override float ReadValueFromPreviousFrame() => previous;
 
         internal override void Roll() { previous = value; base.Roll(); }
         internal override void Clear() { value = 0f; base.Clear(); }
@@ -105,7 +101,6 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         public override Vector2 ReadValue() => new Vector2(x.value, y.value);
-        public override Vector2 ReadValueFromPreviousFrame() => new Vector2(x.previous, y.previous);
 
         internal virtual void Set(Vector2 v)
         {

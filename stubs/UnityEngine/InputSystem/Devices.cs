@@ -13,11 +13,9 @@ namespace UnityEngine.InputSystem
     {
         private List<InputControl> m_AllControls;
 
-        public int deviceId { get; internal set; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; } = true;
         public bool wasUpdatedThisFrame { get; internal set; }
-        public double lastUpdateTime { get; internal set; }
 
         public IReadOnlyList<InputControl> allControls
         {

@@ -58,14 +58,6 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        internal static InputControl TryFindChild(InputControl control, string path)
-        {
-            InputControl found = control;
-            foreach (var part in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
-                if ((found = Child(found, part)) == null) return null;
-            return found;
-        }
-
         private static InputControl Resolve(string path, InputControl control)
         {
             var device = control?.device;

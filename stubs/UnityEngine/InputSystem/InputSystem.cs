@@ -23,7 +23,6 @@ namespace UnityEngine.InputSystem
         private static readonly List<(InputDevice device, object state)> s_Queue = new List<(InputDevice, object)>();
         private static InputSettings s_Settings;
         private static bool s_Started;
-        private static int s_NextDeviceId = 1;
 
         public static InputSettings settings
         {
@@ -64,7 +63,6 @@ namespace UnityEngine.InputSystem
             for (int i = 1; s_Devices.Any(d => string.Equals(d.name, unique, StringComparison.OrdinalIgnoreCase)); i++) unique = baseName + i;
             device.name = unique;
             device.displayName = baseName;
-            device.deviceId = s_NextDeviceId++;
             device.added = true;
             device.enabled = true;
             s_Devices.Add(device);
@@ -104,8 +102,8 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Start of a frame: last frame's values become the previous ones, then each
         /// device takes its oldest queued state (so a press and a release queued together hold
-        /// the key for one frame; the device becomes current), then running rebinds look at
-        /// the presses.</summary>
+        /// the key for one frame; the device becomes current), then the key presses go to the
+        /// IMGUI event queue and running rebinds look at the presses.</summary>
         internal static void BeginFrame()
         {
             EnsureStarted();
@@ -121,11 +119,11 @@ namespace UnityEngine.InputSystem
                 if (!device.added || !device.enabled) continue;
                 device.Apply(state);
                 device.wasUpdatedThisFrame = true;
-                device.lastUpdateTime = Time.realtimeSinceStartupAsDouble;
                 device.MakeCurrent();
             }
             s_Queue.Clear();
             s_Queue.AddRange(later);
+            Event.BeginFrame(s_Devices);
             InputActionRebindingExtensions.RebindingOperation.UpdateAll();
         }
     }

@@ -26,9 +26,6 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | bit : high & ~bit;
         }
 
-        public void Press(Key key) => Set(key, true);
-        public void Release(Key key) => Set(key, false);
-
         public bool Get(Key key)
         {
             int k = (int)key;
@@ -71,11 +68,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 rightStick;
         public float leftTrigger;
         public float rightTrigger;
-
-        public GamepadState(params GamepadButton[] buttons) : this()
-        {
-            foreach (var b in buttons ?? Array.Empty<GamepadButton>()) WithButton(b);
-        }
 
         /// <summary>The triggers are analog: pressing one sets it fully down.</summary>
         public GamepadState WithButton(GamepadButton button, bool value = true)

@@ -12,15 +12,9 @@ namespace UnityEngine.UI
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
@@ -33,17 +27,12 @@ namespace UnityEngine.UI
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillCenter { get; set; } = true;
-        public int fillOrigin { get; set; }
         public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic
@@ -56,14 +45,10 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public float lineSpacing { get; set; } = 1f;
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
 
         public float pixelsPerUnit
         {
@@ -79,9 +64,7 @@ namespace UnityEngine.UI
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
             font = font, fontSize = fontSize, fontStyle = fontStyle, lineSpacing = lineSpacing, richText = supportRichText,
-            scaleFactor = pixelsPerUnit, textAnchor = alignment, horizontalOverflow = horizontalOverflow,
-            verticalOverflow = verticalOverflow, generationExtents = extents,
-            pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f)
+            scaleFactor = pixelsPerUnit, horizontalOverflow = horizontalOverflow, generationExtents = extents
         };
 
         public virtual float preferredWidth => cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;

@@ -1,26 +1,8 @@
 // Stand-in for uGUI's InputField (UnityEngine.UI): focus, the text with its limits and
-// validation, and the change / end-edit events are real; there is no caret drawing and no
-// IMGUI key queue feeding it (text comes through the text property or Append).
+// validation, typing from the IMGUI key events, and the change / submit / end-edit events are
+// real; the caret is kept as data (at the end of the text) and not drawn.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
-
-namespace UnityEngine
-{
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, ValidateCommand = 13, ExecuteCommand = 14, Used = 12 }
-
-    /// <summary>Unity's IMGUI event. The stand-in has no IMGUI event source, so the queue is
-    /// always empty.</summary>
-    public sealed class Event
-    {
-        public EventType type { get; set; }
-        public EventType rawType => type;
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public string commandName { get; set; }
-
-        public static bool PopEvent(Event outEvent) => false;
-    }
-}
 
 namespace UnityEngine.UI
 {
@@ -48,13 +30,12 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
         public LineType lineType { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
+        private bool multiLine => lineType != LineType.SingleLine;
         public CharacterValidation characterValidation { get; set; }
         public bool readOnly { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public bool customCaretColor { get; set; }
         public int caretWidth { get; set; } = 1;
-        public float caretBlinkRate { get; set; } = 0.85f;
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public int caretPosition { get; set; }
         public int selectionAnchorPosition { get; set; }
@@ -265,8 +246,6 @@ namespace UnityEngine.UI
             selectionAnchorPosition = 0;
             caretPosition = selectionFocusPosition = m_Text.Length;
         }
-
-        public void ForceLabelUpdate() => UpdateLabel();
 
         protected void UpdateLabel()
         {

@@ -36,7 +36,6 @@ namespace UnityEngine.UI
         IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
 
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
@@ -48,7 +47,6 @@ namespace UnityEngine.UI
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         public bool interactable
         {
@@ -104,16 +102,6 @@ namespace UnityEngine.UI
 
         protected virtual void DoStateTransition(SelectionState state, bool instant) { }
 
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !hasSelection;
-        protected bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
-
-        public virtual void Select()
-        {
-            var es = EventSystem.current;
-            if (es == null || es.alreadySelecting) return;
-            es.SetSelectedGameObject(gameObject);
-        }
-
         /// <summary>The selectable in that direction: of those ahead of this one's edge, the one
         /// scoring best on nearness and straightness (Unity's automatic navigation).</summary>
         public Selectable FindSelectable(Vector3 dir)
@@ -126,7 +114,7 @@ namespace UnityEngine.UI
             Selectable found = null;
             foreach (var sel in s_Selectables)
             {
-                if (sel == this || !sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
+                if (sel == null || sel == this || !sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
                 var srt = sel.transform as RectTransform;
                 Vector3 center = srt != null ? sel.transform.TransformPoint(srt.rect.center) : sel.transform.position;
                 Vector3 to = center - pos;
@@ -234,12 +222,10 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition { None, Fade }
         public class ToggleEvent : UnityEvent<bool> { }
 
         private bool m_IsOn;
 
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
 
@@ -290,12 +276,6 @@ namespace UnityEngine.UI
         {
             get => wholeNumbers ? Mathf.Round(m_Value) : m_Value;
             set => Set(value, true);
-        }
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
         }
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
@@ -351,7 +331,6 @@ namespace UnityEngine.UI
 
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
 

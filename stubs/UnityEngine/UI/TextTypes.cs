@@ -21,9 +21,6 @@ namespace UnityEngine
 
     public struct CharacterInfo
     {
-        public int index;
-        public int size;
-        public FontStyle style;
         public int advance;
     }
 
@@ -42,7 +39,7 @@ namespace UnityEngine
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal)
         {
             if (size <= 0) size = fontSize > 0 ? fontSize : 14;
-            info = new CharacterInfo { index = ch, size = size, style = style, advance = Mathf.RoundToInt(TextMetrics.Advance(ch, style) * size) };
+            info = new CharacterInfo { advance = Mathf.RoundToInt(TextMetrics.Advance(ch, style) * size) };
             return true;
         }
     }
@@ -55,11 +52,8 @@ namespace UnityEngine
         public float lineSpacing;
         public bool richText;
         public float scaleFactor;
-        public TextAnchor textAnchor;
         public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
         public Vector2 generationExtents;
-        public Vector2 pivot;
     }
 
     public sealed class TextGenerator

@@ -157,7 +157,6 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
             uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
@@ -167,7 +166,7 @@ namespace UnityEngine
             return new Sprite
             {
                 texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit, border = border
+                pixelsPerUnit = pixelsPerUnit
             };
         }
     }

@@ -1,0 +1,24 @@
+using System;
+using System.Net;
+
+namespace CyleMex.Client
+{
+    /// <summary>
+    /// -nq-lan-address ADDRESS: where this run's LAN discovery probes go instead of the broadcast
+    /// address (tests and CI pass 127.0.0.1, so nothing leaves the machine).
+    /// </summary>
+    public static class LanAddress
+    {
+        public const string Flag = "-nq-lan-address";
+
+        /// <summary>The run's address, or null when the flag is absent or not an IPv4 address.</summary>
+        public static IPAddress Override { get; } = Read(Environment.GetCommandLineArgs());
+
+        public static IPAddress Read(string[] args)
+        {
+            int at = Array.IndexOf(args, Flag);
+            return at >= 0 && at + 1 < args.Length && IPAddress.TryParse(args[at + 1], out var address)
+                && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? address : null;
+        }
+    }
+}

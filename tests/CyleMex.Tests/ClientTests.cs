@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using CyleMex.Client;
+using CyleMex.Net;
+using Xunit;
+
+namespace CyleMex.Tests
+{
+    /// <summary>The client: ClientSession against a scripted server peer on 127.0.0.1, on a shared clock.</summary>
+    public class ClientTests
+    {
+        private sealed class Clock { public double Now; }
+
+        private static readonly byte[] Secret = new byte[16];
+
+        /// <summary>A server peer that welcomes "Ann", refuses anyone else with `deny`, and answers JoinGame for room 7.</summary>
+        private static NetPeer Server(Clock clock, string deny)
+        {
+            var server = new NetPeer(new NetConfig { AcceptConnections = true, BindAddress = IPAddress.Loopback, Clock = () => clock.Now });
+            server.Approve = (from, hail) => MessageCodec.TryDecodeHello(hail, out var hello, out _) && hello.Name == "Ann"
+                ? Approval.Accept(null) : Approval.Deny(deny);
+            return server;
+        }
+
+        private static void Run(Clock clock, double seconds, NetPeer server, ClientSession client)
+        {
+            for (double end = clock.Now + seconds; clock.Now < end;)
+            {
+                clock.Now += 1 / 60.0;
+                server.Update();
+                while (server.Poll(out var e))
+                {
+                    if (e.Type == NetEventType.Connected)
+                    {
+                        var welcome = new ServerWelcome { PlayerId = 1, Name = "Ann", ServerKind = ServerKind.Listen, ServerName = "test", Motd = "", ServerVersion = "" };
+                        server.Send(e.Connection, MessageCodec.Encode(in welcome), Delivery.Request);
+                    }
+                    else if (e.Type == NetEventType.Data
+                        && MessageCodec.TryDecode(e.Data, e.Delivery, Side.ToServer, out Envelope m, out _) && m.Type == MsgType.JoinGame)
+                    {
+                        var joined = new GameJoined { Seq = m.JoinGame.Seq, RoomId = m.JoinGame.RoomId, IsHost = true };
+                        server.Send(e.Connection, MessageCodec.Encode(in joined), Delivery.Request);
+                    }
+                }
+                client.Update();
+            }
+        }
+
+        [Fact]
+        public void SessionConnectsIsWelcomedAndJoinsARoomThroughItsRequests()
+        {
+            var clock = new Clock();
+            using var server = Server(clock, "name: That name isn't allowed.");
+            using var client = new ClientSession(new ClientConfig(), () => clock.Now);
+            var states = new List<ClientState>();
+            client.StateChanged += states.Add;
+
+            var early = client.JoinGame(7, "", false);
+            Assert.True(early.IsDone && !early.Result.Succeeded && early.Seq == 0);
+            Assert.Equal(LobbyTexts.NotConnected, early.Result.Message);
+
+            client.Connect("127.0.0.1", server.LocalPort, "Ann", Secret);
+            Run(clock, 1, server, client);
+            Assert.Equal(new[] { ClientState.Resolving, ClientState.Connecting, ClientState.Welcoming, ClientState.Online }, states);
+            Assert.Equal(1, client.Welcome.PlayerId);
+
+            // Quick Match needs the online server; this one is a player's game.
+            Assert.Equal(LobbyTexts.NeedsOnlineServer, client.QuickMatch(false).Result.Message);
+
+            var join = client.JoinGame(7, "", false);
+            Assert.False(join.IsDone);
+            Assert.True(client.Requests.IsJoining);
+            Assert.Equal(LobbyTexts.StillWaiting, client.JoinGame(8, "", false).Result.Message);
+            Run(clock, 1, server, client);
+            Assert.True(join.IsDone && join.Result.Succeeded);
+            Assert.Equal(RoomPresence.InRoom, client.Presence);
+            Assert.Equal((ushort)7, client.RoomId);
+            Assert.Equal(LobbyTexts.LeaveRoomFirst, client.JoinGame(8, "", false).Result.Message);
+
+            // The scripted server never answers room commands: the request times out.
+            var ready = client.SendRoomCommand(new RoomCommand { Kind = RoomCommandKind.SetReady, Ready = true });
+            Run(clock, client.Config.RequestTimeoutSeconds + 1, server, client);
+            Assert.True(ready.IsDone && !ready.Result.Succeeded);
+            Assert.Equal(LobbyTexts.NoAnswer, ready.Result.Message);
+            Assert.Equal(0, client.Requests.Count);
+        }
+
+        [Fact]
+        public void RefusedConnectionsRetryOnlyWhenRetryingCanHelp()
+        {
+            foreach (var (deny, retry) in new[] { ("name: That name isn't allowed.", false), ("busy: the host's game is still starting", true) })
+            {
+                var clock = new Clock();
+                using var server = Server(clock, deny);
+                using var client = new ClientSession(new ClientConfig(), () => clock.Now);
+                DisconnectInfo lost = null;
+                client.Disconnected += info => lost = info;
+                client.Connect("127.0.0.1", server.LocalPort, "Bob", Secret);
+                Run(clock, 0.5, server, client);
+                Assert.NotNull(lost);
+                Assert.Equal(Reasons.CodeOf(deny), lost.Code);
+                Assert.Equal(retry, lost.Retry);
+                Assert.Equal(retry ? ClientState.Reconnecting : ClientState.Offline, client.State);
+                Assert.Equal(retry ? ReconnectPolicy.Delay(0) : 0, lost.RetryInSeconds);
+            }
+        }
+
+        [Fact]
+        public void LanBrowserListsAGameThatAnswersOnLoopbackAndForgetsItWhenQuiet()
+        {
+            var clock = new Clock();
+            using var host = new NetPeer(new NetConfig { AnswerDiscovery = true, BindAddress = IPAddress.Loopback, Clock = () => clock.Now });
+            var advert = new LanAdvert
+            {
+                WireVersion = Protocol.WireVersion, ServerName = "Ann's PC", Port = (ushort)host.LocalPort,
+                Room = new RoomSummary { Name = "Duel", HostName = "Ann", ModeName = "", ArenaName = "", GameTypeName = "", MaxPlayers = 8 },
+            };
+            host.DiscoveryAdvertisement = () => MessageCodec.EncodeLanAdvert(in advert);
+            using var browser = new LanBrowser(() => clock.Now, c => c.DiscoveryAddress = IPAddress.Loopback, new[] { host.LocalPort });
+            browser.Start();
+            for (int i = 0; i < 60 && browser.Games.Count == 0; i++)
+            {
+                clock.Now += 1 / 60.0;
+                browser.Update();
+                host.Update();
+                while (host.Poll(out _)) { }
+            }
+            var game = Assert.Single(browser.Games);
+            Assert.True(game.Compatible);
+            Assert.Equal("Duel", game.Advert.Room.Name);
+
+            // The host stops answering: seven quiet seconds and the game is gone.
+            clock.Now += 8;
+            Assert.True(browser.Update());
+            Assert.Empty(browser.Games);
+        }
+    }
+}
