@@ -320,7 +320,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>The newest input samples, newest first; Frames[i] is tick NewestSeq - i.</summary>
-    public sealed class Input : IMatchMessage
+    public struct Input : IMatchMessage
     {
         public uint NewestSeq;
         public PredMode PredMode;

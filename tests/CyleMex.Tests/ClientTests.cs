@@ -1,13 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using CyleMex.Client;
 using CyleMex.Net;
+using CyleMex.Server;
+using MatchType = CyleMex.Model.MatchType;
 using Xunit;
 
 namespace CyleMex.Tests
 {
-    /// <summary>The client: ClientSession against a scripted server peer on 127.0.0.1, on a shared clock.</summary>
+    /// <summary>The client: lobbies on the online server, then ClientSession against a scripted peer on a shared clock, and the LAN browser; all on 127.0.0.1.</summary>
     public class ClientTests
     {
         private sealed class Clock { public double Now; }
@@ -47,8 +51,64 @@ namespace CyleMex.Tests
             }
         }
 
+        /// <summary>Pumps the lobbies on the wall clock until `done` holds (10 s at most).</summary>
+        private static void Until(Func<bool> done, params OnlineLobby[] lobbies)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < 10, "timed out");
+                foreach (var lobby in lobbies) { lobby.Session.Update(); lobby.Update(); }
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
         [Fact]
-        public void SessionConnectsIsWelcomedAndJoinsARoomThroughItsRequests()
+        public void TwoPlayersMeetOnTheOnlineServerOneCreatesAGameTheOtherFindsAndJoinsIt()
+        {
+            var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-client-" + Guid.NewGuid().ToString("N"));
+            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }, NullServerLog.Instance);
+            try
+            {
+                var config = new ClientConfig { BaseHash = server.Host.Config.BaseHash };
+                using var host = new OnlineLobby(new ClientSession(config));
+                using var guest = new OnlineLobby(new ClientSession(config));
+                host.Session.Connect("127.0.0.1", server.Host.Port, "Ann", Secret);
+                guest.Session.Connect("127.0.0.1", server.Host.Port, "Bob", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 });
+                Until(() => host.Session.IsOnline && guest.Session.IsOnline, host, guest);
+                Assert.True(host.CanQuickMatch(out _));
+
+                RoomModel entered = null;
+                host.RoomEntered += room => entered = room;
+                var create = host.CreateGame(new RoomSettings
+                {
+                    Name = "Duel", ArenaId = "arena", MatchType = (int)MatchType.Deathmatch, ScoreToWin = 10, Lives = 3,
+                    RespawnSeconds = 3, MaxPlayers = 8, TeamCount = 2, AllowSpectators = true,
+                }, "");
+                Until(() => create.IsDone, host, guest);
+                Assert.True(create.Result.Succeeded, create.Result.Message);
+                Assert.Same(entered, host.Room);
+
+                guest.Games.Refresh();
+                Until(() => guest.Games.Status == BackendStatus.Ready, host, guest);
+                var row = Assert.Single(guest.Games.Rows);
+                Assert.Equal("Duel", row.Name);
+                var join = guest.JoinGame(row.RoomId, "", false);
+                Until(() => join.IsDone && host.Room?.Players.Count == 2, host, guest);
+                Assert.True(join.Result.Succeeded, join.Result.Message);
+                Assert.Equal(RoomPresence.InRoom, guest.Session.Presence);
+                Assert.Equal(row.RoomId, guest.Room.RoomId);
+            }
+            finally
+            {
+                server.Runner.Dispose();
+                server.Host.Dispose();
+                Directory.Delete(gameTypes, true);
+            }
+        }
+
+        [Fact]
+        public void RequestsAreRefusedLocallyWhenTheyCannotBeAnsweredAndTimeOutUnanswered()
         {
             var clock = new Clock();
             using var server = Server(clock, "name: That name isn't allowed.");

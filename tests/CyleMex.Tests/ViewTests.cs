@@ -23,8 +23,9 @@ namespace CyleMex.Tests
             { Source = ContentSources.LoadBase(ScriptingTests.DataRoot()), Log = new CollectingLuaLog() });
         static ArenaJson Arena => Db.Arenas.Get("arena");
 
-        /// <summary>A wizard and a bully played by bots until something is flying.</summary>
-        static Simulation Start(MatchRules rules)
+        /// <summary>A wizard and a bully played by bots until something is flying, each tick shown through the view
+        /// (its events handed over) when there is one.</summary>
+        static Simulation Start(MatchRules rules, IMatchView view = null)
         {
             var sim = Db.CreateSimulation(new WorldConfig { Bounds = Arena.Bounds, BaseSizeMultiplier = Db.BaseSizeMultiplier }, rules, 5);
             sim.Match.SpawnPoints.AddRange(Arena.BuildSpawnPoints());
@@ -32,6 +33,8 @@ namespace CyleMex.Tests
             sim.Match.AddPlayer(1, "hero", "wizard", Team.Red, true);
             sim.Match.AddPlayer(2, "foe", "bully", Team.Green, true);
             var brains = new[] { Db.Bots.Create(BotSkill.Hard, 1), Db.Bots.Create(BotSkill.Hard, 2) };
+            var frame = Frame(sim);
+            var events = new List<SimEvent>();
             for (int tick = 0; tick < 600 && (tick < 30 || !sim.World.AllEntities().Any(e => e is Actor)); tick++)
             {
                 Db.Lua.BeginTick();
@@ -39,7 +42,11 @@ namespace CyleMex.Tests
                     if (sim.Match.FindPlayer(id).Fighter is Fighter f) sim.SetInput(id, brains[id - 1].Think(f, sim.World));
                 sim.Step();
                 Db.Lua.EndTick();
-                sim.DrainEvents(new List<SimEvent>());
+                sim.DrainEvents(events);
+                if (view == null) continue;
+                events.ForEach(view.Handle);
+                events.Clear();
+                Present(view, frame);
             }
             return sim;
         }
@@ -74,8 +81,8 @@ namespace CyleMex.Tests
         [Fact]
         public void SpriteViewDrawsEveryBodyWhereTheSimulationHasIt()
         {
-            var sim = Start(new MatchRules { Type = MatchType.Deathmatch });
             var view = Show(new SpriteMatchView(), out Transform host);
+            var sim = Start(new MatchRules { Type = MatchType.Deathmatch }, view);
             Present(view, Frame(sim));
             var entities = sim.World.AllEntities().ToList();
             Assert.Contains(entities, e => e is Actor);
@@ -124,8 +131,8 @@ namespace CyleMex.Tests
         [Fact]
         public void PlaceholderViewStandsUpABodyPerEntity()
         {
-            var sim = Start(new MatchRules { Type = MatchType.Deathmatch });
             var view = Show(new PlaceholderMatchView(), out Transform host);
+            var sim = Start(new MatchRules { Type = MatchType.Deathmatch }, view);
             Present(view, Frame(sim));
             Transform stands = host.Find("View 3D/Entities");
             var entities = sim.World.AllEntities().ToList();
