@@ -14,6 +14,7 @@ using CyleMex.Net;
 using CyleMex.Presentation;
 using CyleMex.Scripting;
 using CyleMex.Server;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

@@ -16,6 +16,7 @@ using PInput = UnityEngine.InputSystem.Mouse;
 using PKey = UnityEngine.InputSystem.Key;
 using PKeyboard = UnityEngine.InputSystem.Keyboard;
 using PMouse = UnityEngine.InputSystem.Mouse;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

@@ -28,7 +28,7 @@ namespace CyleMex.Game
             CreateGamePanel panel = view.CreateForm;
             RoomSettings form = panel.Form.Clone();
             form.Host = HostMode.Offline;
-            panel.Open(form, hostLocked: false, public_: false);
+            panel.Open(form, edit: false, viewOnly: false);
             yield return Frames(2);
             // The guard caps the arena loop at 20 presses, so a rotation that never reaches Powder
             // Run, or a missing Next button, ends the loop and the check below reports it instead
@@ -92,19 +92,18 @@ namespace CyleMex.Game
                 // Inside one unit of the cart the stick is released, so the fighter does not
                 // jitter across it; otherwise it pushes at full stick, 127.
                 push = push.sqrMagnitude > 1f ? push.normalized * 127f : default;
-                FighterButtons buttons = 0;
+                int buttons = ActionCodes.None;
                 // The subtraction form compares tick distances, so it stays correct if the tick
                 // counter wraps. Mobility is pressed from 180 ticks after start, or from 9 ticks
                 // when the rule lets Mobility also interact.
                 if (startTick + 180 - root.Session.Sim.Tick < 0
-                    || root.Session.Sim.Cache<PayloadState>().Rule.InteractOnMobility && startTick + 9 - root.Session.Sim.Tick < 0)
+                    || false /* no payload rule in this model lets Mobility interact */ && startTick + 9 - root.Session.Sim.Tick < 0)
                 {
-                    buttons |= FighterButtons.Mobility;
+                    buttons = ActionCodes.Mobility;
                     ridingTicks++;
                 }
-                // The frame is stamped 6 ticks ahead of the current tick, so it is always
-                // scheduled in the future rather than for a tick already simulated.
-                return new InputFrame(fighter.Index, root.Session.Sim.Tick + 6, push, default, buttons);
+                // The stick pushes toward the cart, as a fraction of full stick.
+                return new InputFrame { MoveX = push.x / 127f, MoveY = push.y / 127f, Action = buttons, Aim = onCart.Position, Facing = fighter.Rotation };
             };
             // ridingTicks only counts ticks with Mobility held, so this waits for 50 presses or
             // 1200 frames, whichever comes first.

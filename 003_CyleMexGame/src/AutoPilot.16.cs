@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Cursor = UnityEngine.Cursor;
 using Debug = UnityEngine.Debug;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

@@ -190,7 +190,7 @@ namespace CyleMex.Game
 
                 controller.StartTest(heroId);
                 Expect(controller.Session?.LocalFighter?.Def.Id == heroId, $"practice did not start {heroId}");
-                controller.SpawnSparringBot(onSameTeam: false);
+                controller.SpawnSparringBot(smart: false);
                 controller.SpawnPlayerBot(BotSkill.Easy);
                 controller.SpawnPlayerBot(BotSkill.Hard);
                 // The local fighter plays as a Hard bot; seeding from the hero id gives each hero
@@ -202,7 +202,7 @@ namespace CyleMex.Game
                 yield return Frames(360);
                 yield return Shot("02_test_" + heroId + "_b");
 
-                if (controller.Content.Huds.TryGetValue(heroId, out HudDef hudDef) && hudDef.abilities != null)
+                if (controller.Content.Huds.TryGetValue(heroId, out CyleMex.Scripting.ClassHudJson hudDef) && hudDef.abilities != null)
                 {
                     foreach (var shotSlot in hudDef.abilities)
                     {

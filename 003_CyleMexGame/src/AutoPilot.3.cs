@@ -9,6 +9,7 @@ using CyleMex.Presentation;
 using CyleMex.Scripting;
 using UnityEngine;
 using UnityEngine.UI;
+using Creator = CyleMex.Scripting.Creator;
 
 namespace CyleMex.Game
 {

@@ -10,6 +10,7 @@ using CyleMex.Server;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Creator = CyleMex.Scripting.Creator;
 
 namespace CyleMex.Game
 {
@@ -211,12 +212,12 @@ namespace CyleMex.Game
             internal bool IsSeated() { return lobby.OnlineRoom?.Local is { OnTeam: true, ClassId: string c } && !string.IsNullOrEmpty(c); }
         }
 
-        private sealed class FeelRun
+        private sealed class FeelRunState
         {
             public List<float> frameMs;
             public GameRoot root;
             public FeelProbe probe;
-            public FeelRun() { }
+            public FeelRunState() { }
             /// <summary>
             /// Records the real frame time in milliseconds, unaffected by time scale, and then
             /// samples feel on the same frame.

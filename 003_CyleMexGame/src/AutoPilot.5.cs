@@ -121,7 +121,7 @@ namespace CyleMex.Game
             view.CreatorForm.Show3D(false);
 
             // To the fight itself, against one who holds still.
-            mrc.SaveCharacter(andTryIt: true);
+            mrc.SaveCharacter(thenTry: true);
             // Waits up to 2400 frames for Save & Try It to open a session. If none opens, the test
             // stops here instead of hanging.
             for (var i = 0; i < 2400 && root.Session == null; i++) yield return null;

@@ -12,6 +12,7 @@ using CyleMex.Net;
 using CyleMex.Presentation;
 using CyleMex.Scripting;
 using CyleMex.Server;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
@@ -25,14 +26,14 @@ namespace CyleMex.Game
             master.OpenCreate();
             yield return Frames(5);
 
-            View.CreateGameForm create = view.CreateForm;
+            CreateGamePanel create = view.CreateForm;
             // Edit a clone and reopen the form with it, so the form takes all the settings at
             // once.
             var switchForm = create.Form.Clone();
             switchForm.Host = HostMode.ThisPc;
             switchForm.Type = MatchType.Rounds;
             switchForm.Mode = new ModeTuning { Mounts = 1, RoundWins = 1 };
-            create.Open(switchForm, isNew: false);
+            create.Open(switchForm, edit: false);
             yield return Frames(3);
             Expect(create.Form.Type == MatchType.Rounds,
                 "the switches' form is on " + create.Form.Type + ", not Rounds");
@@ -69,7 +70,7 @@ namespace CyleMex.Game
             // Clearing Mode lets the arena's own defaults fill it in, which is what the
             // default-mounts check further down relies on.
             ctfForm.Mode = default;
-            create.Open(ctfForm, isNew: false);
+            create.Open(ctfForm, edit: false);
             yield return Frames(2);
             // Step through at most 20 arenas looking for Banner Gulch. Stop early if the Next
             // button is missing.
@@ -177,18 +178,18 @@ namespace CyleMex.Game
             master.OpenCreate();
             yield return Frames(5);
 
-            View.CreateGameForm create = view.CreateForm;
+            CreateGamePanel create = view.CreateForm;
             var deathmatch = create.Form.Clone();
             deathmatch.Host = HostMode.Offline;
             deathmatch.Type = MatchType.Deathmatch;
-            create.Open(deathmatch, isNew: false);
+            create.Open(deathmatch, edit: false);
             yield return Frames(3);
             Expect(Child("CleanSweep") == null, "a Clean Sweep switch on Deathmatch");
 
             var rounds = create.Form.Clone();
             rounds.Type = MatchType.Rounds;
             rounds.ScoreToWin = 50;
-            create.Open(rounds, isNew: false);
+            create.Open(rounds, edit: false);
             yield return Frames(3);
             var sweep = Child("CleanSweep")?.GetComponent<Toggle>();
             Expect(sweep != null, "no Clean Sweep switch on Rounds");
@@ -206,7 +207,7 @@ namespace CyleMex.Game
             full.Mode.Fog = 1;
             full.Mode.FriendlyFire = 1;
             full.Mode.HitPause = 1;
-            create.Open(full, isNew: false);
+            create.Open(full, edit: false);
             yield return Frames(3);
             ChipCheck("with the Fog of War, Friendly Fire and Hit Pause on");
             Expect(create.Form.Mode.CleanSweep == 1, "reopening the form lost Clean Sweep");

@@ -15,6 +15,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

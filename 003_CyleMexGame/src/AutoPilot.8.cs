@@ -11,6 +11,7 @@ using CyleMex.Presentation;
 using CyleMex.Server;
 using UnityEngine;
 using UnityEngine.UI;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

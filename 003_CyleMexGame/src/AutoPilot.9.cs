@@ -10,6 +10,7 @@ using CyleMex.Presentation;
 using CyleMex.Scripting;
 using UnityEngine;
 using UnityEngine.UI;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
@@ -144,6 +145,7 @@ namespace CyleMex.Game
 			if (!model.Online) yield break;
 			lobby.OpenJoin();
 			RoomSummary row = default;
+			bool Shown() { foreach (var r in lobby.Games.Rows) if (r.GameTypeName != null && r.GameTypeName.StartsWith("Big Slow Baseball")) { row = r; return true; } return false; }
 			// Waits up to 18000 frames, as the host may need a long time to put its typed room up.
 			for (int i = 0; i < 18000 && !Shown(); i++) yield return null;
 			Expect(Shown(), "the host's typed room never showed in Join Custom");

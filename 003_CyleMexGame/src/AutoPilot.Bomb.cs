@@ -8,6 +8,7 @@ using CyleMex.Model;
 using CyleMex.Presentation;
 using UnityEngine;
 using UnityEngine.UI;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {

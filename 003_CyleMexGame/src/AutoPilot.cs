@@ -13,6 +13,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
+using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
@@ -314,11 +315,11 @@ namespace CyleMex.Game
             }
         }
 
-        private static void SetPad(Gamepad pad, Vector2 left = default, Vector2 right = default, float rightTrigger = 0f, GamepadButton? button = null)
+        private static void SetPad(Gamepad pad, Vector2 leftStick = default, Vector2 rightStick = default, float fire = 0f, GamepadButton? button = null)
         {
             // The state is built from defaults, so every stick, trigger and button not given here
             // is released.
-            GamepadState state = new GamepadState { leftStick = left, rightStick = right, rightTrigger = rightTrigger };
+            GamepadState state = new GamepadState { leftStick = leftStick, rightStick = rightStick, rightTrigger = fire };
             if (button.HasValue)
             {
                 state = state.WithButton(button.Value);

@@ -1,14 +1,69 @@
+using System;
+using System.IO;
+using System.Linq;
+using CyleMex.Client;
+using CyleMex.Model;
+using CyleMex.Presentation;
+using CyleMex.Scripting;
+using MoonSharp.Interpreter;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace CyleMex.Game
 {
     /// <summary>The game: the one object that owns and drives everything. Bootstrap creates it once the first scene has loaded.</summary>
-    public sealed class GameRoot : MonoBehaviour
+    public sealed class GameRoot : MonoBehaviour, IGameFlow, IDebugMenu, IOnlineMatchView
     {
+        /// <summary>The name under which the menu Lua reaches the game's flow (GameLua).</summary>
+        private const string LuaGlobal = "game";
+
         public static GameRoot Instance { get; private set; }
 
         /// <summary>The boot-time progress screen.</summary>
         public LoadingScreen Loading { get; private set; }
+        /// <summary>The lobby is built.</summary>
+        public bool Booted { get; private set; }
+        /// <summary>The Play database is in.</summary>
+        public bool PlayContentReady { get; private set; }
+
+        public MasterRoomController MasterRoom { get; private set; }
+        public MasterRoomView MasterRoomView { get; private set; }
+        public MenuHost Menus { get; private set; }
+        public string OpenMenuId => Menus?.OpenId;
+        /// <summary>The database holding the Lua menus.</summary>
+        public ContentDatabase Shell { get; private set; }
+        /// <summary>The content of the current play; a game type's own database while one is tried.</summary>
+        public ContentDatabase Content { get; private set; }
+        public AssetService Assets { get; private set; }
+        public MatchSession Session { get; private set; }
+        public RemoteMatch OnlineMatch => online?.Match;
+        /// <summary>What the online match draws from: the replica's ticks eased between.</summary>
+        public RenderInterpolation OnlineDrawn { get; } = new RenderInterpolation();
+        public IMatchView View { get; private set; }
+        public ViewFrame Frame { get; } = new ViewFrame();
+        public Vector2? WatchedCursor => Frame.WatchedCursor;
+        public HudView Hud { get; private set; }
+        public ScoreboardView Scoreboard { get; private set; }
+        /// <summary>Forces the scoreboard open.</summary>
+        public bool ShowScoreboard { get; set; }
+        public ModeScreensView ModeScreens { get; private set; }
+        public LocalInput LocalInput { get; private set; }
+        public ControlBindings Bindings { get; private set; }
+        public DebugOptions Options { get; } = new DebugOptions();
+
+        private ContentPreload.Step shownStep = (ContentPreload.Step)(-1);
+        private IContentSource baseSource;
+        private ContentDatabase play;
+        private AudioService audio;
+        private AutoPilot pilot;
+        private Transform viewParent;
+        private string viewId = MatchViews.DefaultId;
+        private string queuedTest;
+        private bool lobbySettled;
+        private float speed = 1;
+        private bool paused;
+        private OfflineRoom customRoom;
+        private OnlineMatchDriver online;
 
         private void Awake()
         {
@@ -17,12 +72,459 @@ namespace CyleMex.Game
             UIFactory.Font = Font.CreateDynamicFontFromOSFont("Arial", 32);
             UIFactory.EnsureEventSystem();
             Loading = LoadingScreen.Create(transform, Application.version);
-            Loading.Stage("Loading...", 0, 1, 5);
         }
+
+        private void Update()
+        {
+            FollowPreload();
+            if (!Booted) return;
+            LocalInput.BeginFrame();
+            MasterRoom.Tick();
+            SettleLoading();
+            HandleKeys();
+            if (Session != null) RunSession();
+            else if (online.Active) RunOnline();
+        }
+
+        private void OnApplicationFocus(bool focus) => MasterRoom?.SetFocused(focus);
 
         private void OnDestroy()
         {
+            online?.Dispose();
+            MasterRoom?.Dispose();
+            Session?.End();
             if (Instance == this) Instance = null;
         }
+
+        // ==============================================================================================
+        // Boot
+        // ==============================================================================================
+
+        /// <summary>Moves the loading screen through the preload's stages; builds the lobby once the menus are in and takes the Play database when it comes.</summary>
+        private void FollowPreload()
+        {
+            if (PlayContentReady) return;
+            var run = ContentPreload.Current;
+            if (run == null) { LoadNow(); return; }
+            var step = run.Current;
+            if (step == ContentPreload.Step.Play) Loading.Fraction = run.PlayProgress.Fraction;
+            if (step != shownStep)
+            {
+                shownStep = step;
+                switch (step)
+                {
+                    case ContentPreload.Step.ReadingFiles: Loading.Stage("Reading the game's files...", 0, 0.2f, 1); break;
+                    case ContentPreload.Step.Presentation: Loading.Stage("Preparing the art...", 0.2f, 0.35f, 0.5f); break;
+                    case ContentPreload.Step.Menus: Loading.Stage("Building the menus...", 0.35f, 0.5f, 0.5f); break;
+                    case ContentPreload.Step.Play: Loading.Stage("Loading the fighters...", 0.5f, 1, 3); break;
+                }
+            }
+            if (run.Error != null) { Debug.LogError("[Startup] The content could not be read: " + run.Error); Loading.Finish(run.Error); PlayContentReady = true; return; }
+            if (!Booted && run.LobbyReady) BuildLobby(run.Base, run.Presentation, run.Shell);
+            if (run.PlayReady) TakePlay(run.Play);
+        }
+
+        /// <summary>No preload is running: the content is read here, on the main thread.</summary>
+        private void LoadNow()
+        {
+            Loading.Stage("Loading...", 0, 1, 3);
+            var source = ContentSources.LoadBase(Path.Combine(Application.streamingAssetsPath, "Data"));
+            var db = ContentDatabase.Load(new ContentLoadOptions { Source = source, IncludeMenus = true });
+            BuildLobby(source, db, db);
+            TakePlay(db);
+        }
+
+        private void BuildLobby(IContentSource source, ContentDatabase presentation, ContentDatabase shell)
+        {
+            baseSource = source;
+            Shell = shell;
+            Content = presentation;
+            Assets = new AssetService();
+            audio = gameObject.AddComponent<AudioService>();
+            audio.Init(Assets, presentation);
+            string dataRoot = Path.Combine(Application.streamingAssetsPath, "Data");
+            string outDir = AutoPilot.RequestedOutputDir();
+            Bindings = new ControlBindings(ControlSettings.Load(dataRoot),
+                Path.Combine(outDir ?? Application.persistentDataPath, "bindings.json"));
+            LocalInput = new LocalInput { Bindings = Bindings };
+            KeyLabels.Input = LocalInput;
+
+            viewParent = new GameObject("View").transform;
+            viewParent.SetParent(transform, false);
+            Hud = new GameObject("Hud").AddComponent<HudView>();
+            Hud.transform.SetParent(transform, false);
+            Hud.Init(Assets, presentation, UIFactory.CreateCanvas("HudCanvas", 10));
+            Scoreboard = new GameObject("Scoreboard").AddComponent<ScoreboardView>();
+            Scoreboard.transform.SetParent(transform, false);
+            Scoreboard.Init(Assets, transform);
+            var screens = UIFactory.CreateCanvas("ModeScreens", 20);
+            screens.transform.SetParent(transform, false);
+            ModeScreens = new ModeScreensView(Assets, (RectTransform)screens.transform);
+            ModeScreens.Command += (command, arg) => Session?.QueueModeCommand(command, arg);
+            var menuCanvas = UIFactory.CreateCanvas("Menus", 50);
+            menuCanvas.transform.SetParent(transform, false);
+            Menus = new MenuHost(menuCanvas);
+
+            if (shell.RunsLua) shell.Lua.SetGlobal(LuaGlobal, UserData.Create(new GameLua(this)));
+            MasterRoom = new MasterRoomController(this, presentation, Assets, Menus, audio,
+                Path.Combine(outDir ?? Application.persistentDataPath, "profile.json"), outDir != null,
+                source, GameTypeFolders.Root(outDir));
+            MasterRoomView = MasterRoomView.Create(transform, MasterRoom, presentation, Assets);
+            online = new OnlineMatchDriver(MasterRoom.Session);
+            online.SetContent(presentation, presentation.BaseHash);
+            online.Started += OnOnlineStarted;
+            online.Ended += (match, end) => EndOnline();
+            online.Failed += reason => { Debug.LogWarning("[Online] " + reason); EndOnline(); };
+            MountView(viewId);
+            Booted = true;
+            StartupClock.Mark("lobby built");
+            pilot = AutoPilot.TryStart(this);
+        }
+
+        private void TakePlay(ContentDatabase db)
+        {
+            play = Content = db;
+            PlayContentReady = true;
+            MasterRoom.SetContent(db, baseSource);
+            online.SetContent(db, db.BaseHash);
+            MasterRoomView.SetContent(db);
+            audio.Content = db;
+            Hud.Content = db;
+            StartupClock.Mark("play content in");
+            if (queuedTest != null) { string id = queuedTest; queuedTest = null; StartTest(id); }
+        }
+
+        /// <summary>The loading screen stays up until the lobby has connected, or has settled offline.</summary>
+        private void SettleLoading()
+        {
+            if (lobbySettled || !PlayContentReady) return;
+            var model = MasterRoom.Model;
+            if (model.Connection == ServerStatus.Connecting) return;
+            lobbySettled = true;
+            Loading.Finish("Ready");
+            StartupClock.Finish("lobby " + model.Connection);
+        }
+
+        private void MountView(string id)
+        {
+            View?.Dispose();
+            var entry = MatchViews.Find(id) ?? MatchViews.Find(MatchViews.DefaultId);
+            viewId = entry.Id;
+            View = entry.Create();
+            View.Init(new ViewServices { Assets = Assets, Sounds = audio }, viewParent);
+            View.Content = Content;
+            ModelPreviews.Factory = null;
+            if (Session != null) View.ShowArena(Session.Arena);
+        }
+
+        // ==============================================================================================
+        // Frames
+        // ==============================================================================================
+
+        private void HandleKeys()
+        {
+            var keyboard = Keyboard.current;
+            bool esc = keyboard != null && keyboard[Key.Escape].wasPressedThisFrame
+                       || Gamepad.current != null && Gamepad.current.startButton.wasPressedThisFrame;
+            if (esc)
+            {
+                if (Menus.IsOpen) Menus.Cancel();
+                else if (Session != null) OpenMenu("esc_menu");
+                else MasterRoom.Escape();
+            }
+            foreach (var command in DebugCommands.All)
+                if (DebugCommands.Keys(command).Any(Input.GetKeyDown)) Run(command);
+        }
+
+        private void RunSession()
+        {
+            var s = Session;
+            bool blocked = Menus.BlocksGameInput;
+            s.Events.Clear();
+            s.Advance(Time.deltaTime, f => blocked ? new InputFrame()
+                : BoundInputs.Apply(s.LocalPlayerId, pilot?.ScriptedInput?.Invoke(f) ?? pilot?.LocalBrain?.Think(f, s.World) ?? LocalInput.Read(View, f, s.World)));
+            foreach (var e in s.Events) View.Handle(e);
+
+            var local = s.LocalFighter;
+            Frame.World = s.World;
+            Frame.Match = s.Match;
+            Frame.Interpolation = s.Interpolation;
+            Frame.Local = local;
+            Frame.Watched = local;
+            Frame.CameraTarget = local;
+            Frame.Cursor = View.ScreenToSim(Input.mousePosition);
+            Frame.FrameTicks = Time.deltaTime * 60f;
+            Frame.ClockTicks = s.World.Tick;
+            Frame.Debug = Options.Layers;
+            Frame.Prepare();
+            View.Present(Frame);
+
+            Hud.Camera = View;
+            Hud.Render(local, s.Match, s.Kind, s.World.Tick, Frame.FrameTicks, LocalInput.AttackHeld);
+            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), s.Match, s.Content, s.LocalPlayerId);
+            if (s.Match.State == MatchState.Win && Menus.OpenId != "win_menu" && s.Kind == SessionKind.Competitive)
+            {
+                var def = Shell.Menus.Get("win_menu");
+                if (def != null) Menus.Show(VictoryScreen.For(def, s.Match, s.Content, Assets, s.LocalPlayerId));
+            }
+        }
+
+        private void OnOnlineStarted(RemoteMatch match)
+        {
+            Menus.Close();
+            View.Content = match.Content;
+            View.ShowArena(match.Arena);
+            Hud.Content = match.Content;
+            MasterRoomView.gameObject.SetActive(false);
+        }
+
+        private void RunOnline()
+        {
+            var match = online.Match;
+            online.Frame(Time.deltaTime, this);
+            if (!online.Active || !match.Rendering) return;
+            var local = match.LocalFighter;
+            Frame.World = match.World;
+            Frame.Match = match.Match;
+            Frame.Interpolation = OnlineDrawn;
+            Frame.Local = local;
+            Frame.Watched = match.WatchedFighter;
+            Frame.CameraTarget = online.CameraTarget ?? local;
+            Frame.Cursor = View.ScreenToSim(Input.mousePosition);
+            Frame.FrameTicks = Time.deltaTime * 60f;
+            Frame.ClockTicks = match.Tick;
+            Frame.Debug = Options.Layers;
+            Frame.Prepare();
+            View.Present(Frame);
+            Hud.Camera = View;
+            Hud.Render(local, match.Match, SessionKind.Competitive, match.Tick, Frame.FrameTicks, LocalInput.AttackHeld, match.Hud, match.ModeHud);
+            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), match.Match, match.Content, match.LocalPlayerId);
+        }
+
+        private void EndOnline()
+        {
+            Menus.Close();
+            View.ClearPersistentEffects();
+            View.ShowIdle(LobbyStyle.Backdrop);
+            Hud.Render(null, null, SessionKind.Test, 0, 0, false);
+            Scoreboard.Render(false, null, null, 0);
+            MasterRoomView.gameObject.SetActive(true);
+            MasterRoom.ReturnedFromOnlineMatch();
+        }
+
+        Action<World> IOnlineMatchView.BeforeTick => null;
+        bool IOnlineMatchView.InputBlocked => Menus.BlocksGameInput;
+
+        void IOnlineMatchView.Route(System.Collections.Generic.List<SimEvent> events, Fighter local)
+        {
+            foreach (var e in events) View.Handle(e);
+        }
+
+        InputFrame IOnlineMatchView.ReadInput(Fighter own, World world) =>
+            BoundInputs.Apply(online.Match.LocalPlayerId, pilot?.ScriptedInput?.Invoke(own) ?? pilot?.LocalBrain?.Think(own, world) ?? LocalInput.Read(View, own, world));
+
+        // ==============================================================================================
+        // IGameFlow
+        // ==============================================================================================
+
+        public string CurrentMode => Session == null ? "MasterRoom" : Session.Kind.ToString();
+        public bool IsOnlineMatch => online != null && online.Active;
+        public bool IsOnlineHost => IsOnlineMatch && online.IsHost;
+
+        public void StartTest(string classId)
+        {
+            // Before the Play database is in, practice waits behind the loading screen.
+            if (!PlayContentReady) { queuedTest = classId; Loading.Stage("Loading the fighters...", Loading.Shown, 1, 3); return; }
+            StartSession(new MatchSession(SessionKind.Test, play, DefaultArena(play), new MatchRules()), classId);
+            SpawnSparringBot(false);
+        }
+
+        public void StartTypeTest(ContentDatabase typeContent, string typeName, string classId)
+        {
+            StartSession(new MatchSession(SessionKind.Test, typeContent, DefaultArena(typeContent), new MatchRules()), classId);
+        }
+
+        /// <summary>A bot of the local fighter's class on the other team: a standing dummy, or one that fights.</summary>
+        public void SpawnSparringBot(bool smart) => AddBot(Session?.LocalFighter?.Def.Id, smart ? BotSkill.Default : null);
+
+        public void SpawnPlayerBot(BotSkill skill) => AddBot(NextClass(Session?.LocalFighter?.Def.Id), skill);
+
+        private string lastBotClass;
+
+        /// <summary>Adds a bot against the local fighter; a null skill gives a dummy with no brain.</summary>
+        private void AddBot(string classId, BotSkill skill)
+        {
+            if (Session == null || classId == null) return;
+            var local = Session.LocalFighter;
+            lastBotClass = classId;
+            Session.AddBot(classId, local != null && local.Team == Team.Red ? Team.Blue : Team.Red,
+                skill == null ? null : Session.Content.Bots.Create(skill, Session.World.Tick + Session.Match.Players.Count));
+        }
+
+        /// <summary>The playable class after this one, in the order the content lists them.</summary>
+        private string NextClass(string classId)
+        {
+            var ids = Session.Content.Fighters.AllJson.Where(c => c.id != Session.Content.SpectatorClassId).Select(c => c.id).ToList();
+            if (ids.Count == 0) return classId;
+            return ids[(ids.IndexOf(classId) + 1) % ids.Count];
+        }
+
+        public void StartCustomMatch(OfflineRoom room)
+        {
+            customRoom = room;
+            var content = room.Content ?? play;
+            var arena = content.Arenas.Get(room.Settings.ArenaId) ?? DefaultArena(content);
+            var session = new MatchSession(SessionKind.Competitive, content, arena, room.Settings.ToRules(content));
+            int seed = 1;
+            foreach (var m in room.Members.Where(m => m.OnTeam))
+            {
+                if (m.IsBot) session.AddBot(m.ClassId, m.Team, content.Bots.Create(SkillOf(m.Skill), seed++), m.Name);
+                else session.AddLocal(m.Name, m.ClassId, m.Team);
+            }
+            StartSession(session, null);
+        }
+
+        public void GoToLobby()
+        {
+            EndSession();
+            if (customRoom != null) { customRoom = null; MasterRoom.CloseRoom(); }
+            MasterRoom.ReturnedFromMatch(null);
+        }
+
+        public void BackToRoom()
+        {
+            EndSession();
+            MasterRoom.ReturnedFromMatch(null);
+        }
+
+        public void PlayAgain()
+        {
+            if (customRoom != null) { Menus.Close(); StartCustomMatch(customRoom); }
+            else if (Session != null) StartTest(Session.LocalFighter?.Def.Id);
+        }
+
+        public void ExitGame() => Application.Quit();
+        public void CloseMenu() => Menus.Close();
+
+        public void OpenControls()
+        {
+            string back = Menus.OpenId;
+            Menus.Show(ControlsScreen.For(Bindings, () => Back(back)));
+        }
+
+        public void OpenAudio()
+        {
+            string back = Menus.OpenId;
+            Menus.Show(AudioScreen.For(MasterRoom, () => Back(back)));
+        }
+
+        public void OpenDebugMenu() => Menus.Show(DebugScreen.For(this));
+
+        public MenuScreen OpenMenu(string id)
+        {
+            var def = Shell.Menus.Get(id);
+            if (def == null) { Debug.LogWarning("[Menus] No menu " + id); return null; }
+            MenuScreen screen;
+            switch (def.Json.kind)
+            {
+                case "classes": screen = ClassSelectScreen.ForMenu(def, Content, Assets); break;
+                case "victory": screen = VictoryScreen.For(def, Session?.Match, Content, Assets, Session?.LocalPlayerId ?? 0); break;
+                default: screen = ListMenuScreen.For(def); break;
+            }
+            return Menus.Show(screen);
+        }
+
+        public void OnlinePlayAgain() { Menus.Close(); online.PlayAgain(); }
+        public void LeaveOnlineMatch() { online.Leave(); EndOnline(); }
+
+        /// <summary>Back to the menu a screen was opened from, or closed when it was opened on its own.</summary>
+        private void Back(string from)
+        {
+            if (from != null && Shell.Menus.Get(from) != null) OpenMenu(from);
+            else Menus.Close();
+        }
+
+        // ==============================================================================================
+        // IDebugMenu
+        // ==============================================================================================
+
+        public bool Practice => Session != null && Session.Kind == SessionKind.Test;
+        public bool CenteredCamera { get => View != null && View.CenteredCamera; set { if (View != null) View.CenteredCamera = value; } }
+        public string ViewName => MatchViews.Find(viewId)?.Name;
+        public bool ViewsToSwitch => MatchViews.All.Count > 1;
+        public bool Paused => Session != null && Session.Paused;
+        public float Speed { get => speed; set { speed = value; if (Session != null) Session.Speed = value; } }
+
+        public void Run(DebugCommand command)
+        {
+            if (DebugCommands.PracticeOnly(command) && !Practice) return;
+            var local = Session?.LocalFighter;
+            switch (command)
+            {
+                case DebugCommand.OpenMenu: if (Menus.OpenId == "debug") Menus.Close(); else if (Session != null) OpenDebugMenu(); break;
+                case DebugCommand.HitboxView: Options.ToggleHitboxView(); break;
+                case DebugCommand.CenterCamera: CenteredCamera = !CenteredCamera; break;
+                case DebugCommand.NetworkView: Options.Toggle(DebugLayers.ConnectionInfo); break;
+                case DebugCommand.NextView:
+                    var all = MatchViews.All.ToList();
+                    MountView(all[(all.FindIndex(e => e.Id == viewId) + 1) % all.Count].Id);
+                    break;
+                case DebugCommand.Pause: Session.Paused = !Session.Paused; break;
+                case DebugCommand.Step: if (Session.Paused) Session.StepOnce(f => LocalInput.Read(View, f, Session.World)); break;
+                case DebugCommand.NextClass: if (local != null) Session.Match.ChangeLoadout(Session.LocalPlayerId, NextClass(local.Def.Id), local.Team); break;
+                case DebugCommand.NextTeam: if (local != null) Session.Match.ChangeLoadout(Session.LocalPlayerId, local.Def.Id, local.Team == Team.Red ? Team.Blue : Team.Red); break;
+                case DebugCommand.AddEnergy: if (local != null) local.Energy = local.MaxEnergy; break;
+                case DebugCommand.TakeOverNext: Session.PossessNext(); break;
+                case DebugCommand.AddDummy: AddBot(local?.Def.Id, null); break;
+                case DebugCommand.AddEasyBot: AddBot(NextClass(local?.Def.Id), BotSkill.Easy); break;
+                case DebugCommand.AddMediumBot: AddBot(NextClass(local?.Def.Id), BotSkill.Medium); break;
+                case DebugCommand.AddHardBot: AddBot(NextClass(local?.Def.Id), BotSkill.Hard); break;
+                case DebugCommand.AddAnotherBot: AddBot(NextClass(lastBotClass ?? local?.Def.Id), BotSkill.Default); break;
+                case DebugCommand.AddBotOfYourClass: AddBot(local?.Def.Id, BotSkill.Default); break;
+                case DebugCommand.RemoveBot:
+                    var bot = Session.Match.Players.LastOrDefault(p => Session.IsBot(p.PlayerId));
+                    if (bot != null) Session.RemoveBot(bot.PlayerId);
+                    break;
+            }
+        }
+
+        public string KeyHint(DebugCommand command) => string.Join("/", DebugCommands.Keys(command).Select(DebugCommands.KeyName));
+
+        // ==============================================================================================
+        // Sessions
+        // ==============================================================================================
+
+        private void StartSession(MatchSession session, string localClass)
+        {
+            EndSession();
+            Menus.Close();
+            Session = session;
+            if (localClass != null) session.AddLocal(MasterRoom.Model.PlayerName, localClass, Team.Red);
+            session.Speed = speed;
+            Content = session.Content;
+            View.Content = session.Content;
+            View.ShowArena(session.Arena);
+            Hud.Content = session.Content;
+            MasterRoomView.gameObject.SetActive(false);
+        }
+
+        private void EndSession()
+        {
+            if (Session == null) return;
+            Session.End();
+            Session = null;
+            Content = play;
+            Menus.Close();
+            View.ClearPersistentEffects();
+            View.ShowIdle(LobbyStyle.Backdrop);
+            Hud.Render(null, null, SessionKind.Test, 0, 0, false);
+            Scoreboard.Render(false, null, null, 0);
+            MasterRoomView.gameObject.SetActive(true);
+        }
+
+        private static ArenaJson DefaultArena(ContentDatabase content) =>
+            content.Arenas.Get("arena") ?? content.Arenas.All.FirstOrDefault();
+
+        private static BotSkill SkillOf(string name) => BotSkill.Find(name) ?? BotSkill.Default;
     }
 }

@@ -14,6 +14,13 @@ namespace CyleMex.Model
         /// <summary>A script drives its input; nothing from outside does.</summary>
         public bool IsControlled;
 
+        /// <summary>The team, as the side a fighter stands on.</summary>
+        public Team Side => Team;
+        /// <summary>The facing as a unit vector.</summary>
+        public Vector2 Direction { get => SimMath.Direction(Rotation); set => Rotation = SimMath.Angle(value); }
+        /// <summary>The facing the view draws from: last tick's, which the drawn frame eases from.</summary>
+        public Vector2 VisualDirection { get => SimMath.Direction(LastRotation); set => LastRotation = SimMath.Angle(value); }
+
         public InputFrame RawInput;
         /// <summary>This tick's input, after statuses had their say.</summary>
         public InputFrame Input;

@@ -80,6 +80,9 @@ namespace CyleMex.Model
 
         public bool IsOpen(Vector2 p) => CellOf(p, out int x, out int y) && !blocked[y * width + x];
 
+        /// <summary>Whether something stands in the way from a to b.</summary>
+        public bool Blocked(Vector2 a, Vector2 b) => !LineOpen(a, b, 1);
+
         /// <summary>Whether a body walks straight from a to b, sampled every step half-cells.</summary>
         public bool LineOpen(Vector2 a, Vector2 b, int step)
         {

@@ -136,5 +136,12 @@ namespace UnityEngine
     {
         // Nothing is shipped as a resource, so nothing is found; callers fall back as in Unity.
         public static T Load<T>(string path) where T : Object => null;
+        // MoonSharp looks for Lua scripts shipped as text assets here when it sees an engine assembly.
+        public static Object[] LoadAll(string path, System.Type type) => new Object[0];
+    }
+
+    public class TextAsset : Object
+    {
+        public string text { get; } = "";
     }
 }

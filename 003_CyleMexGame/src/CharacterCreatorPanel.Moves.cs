@@ -51,22 +51,17 @@ namespace CyleMex.Game
             var slot = Creator.SlotOf(mbSel.Id);
             if (slot == CharacterCreator.Slot.New)
             {
+                // The editor carries the button's own actions: start over, remove (bringing the original back).
                 BuildMoveEditor(Recipe.MoveOn(mbSel.Id), mbSel, scope.orig);
-                var row = Block("MoveActions", 46);
-                if (scope.orig != null)
-                    Small(row, "BringBack", "Bring back the " + scope.orig.Title, 0, 4, 300, scope.TurnOn,
-                        () => "Drops your move: " + mbSel.Label + " does the " + scope.baseName + "'s " + scope.orig.Title + " again");
-                else
-                    Small(row, "RemoveMove", "Remove this move", 0, 4, 220, () => Creator.RemoveMove(mbSel.Id),
-                        () => mbSel.Label + " goes back to doing nothing");
                 return;
             }
 
-            var actionsRow = Block("SlotActions", 46);
+            RectTransform actionsRow;
             switch (slot)
             {
                 case CharacterCreator.Slot.Original:
                     Section(mbSel.Label.ToUpperInvariant() + ": THE " + (scope.baseName ?? "").ToUpperInvariant() + "'S " + scope.orig.Title.ToUpperInvariant(), scope.orig.Description);
+                    actionsRow = Block("SlotActions", 46);
                     Small(actionsRow, "Replace", "Replace it", 0, 4, 160, scope.ReplaceWithPreset, scope.ReplaceTip);
                     Small(actionsRow, "MakeOwn", "Make my own", 170, 4, 160, scope.AddMove, () => "A blank move on " + mbSel.Label + " to build step by step");
                     Small(actionsRow, "TurnOff", "Turn it off", 340, 4, 160, scope.TurnOff, scope.OffTip);
@@ -74,12 +69,14 @@ namespace CyleMex.Game
                     break;
                 case CharacterCreator.Slot.Off:
                     Section(mbSel.Label.ToUpperInvariant() + ": TURNED OFF", "It does nothing in a match.");
+                    actionsRow = Block("SlotActions", 46);
                     Small(actionsRow, "TurnOn", "Turn it on", 0, 4, 160, scope.TurnOn, () => "The " + scope.baseName + "'s move comes back");
                     Small(actionsRow, "Preset", "Ready-made move", 170, 4, 200, scope.PickPreset, () => "Put a ready-made move on " + mbSel.Label);
                     Small(actionsRow, "MakeOwn", "Make my own", 380, 4, 160, scope.AddMove, () => "A blank move on " + mbSel.Label + " to build step by step");
                     break;
                 default:
                     Section(mbSel.Label.ToUpperInvariant() + ": NOTHING YET", "Give it a ready-made move, or build one of your own.");
+                    actionsRow = Block("SlotActions", 46);
                     Small(actionsRow, "Preset", "Ready-made move", 0, 4, 200, scope.ChoosePreset, () => "Put a ready-made move on " + mbSel.Label);
                     Small(actionsRow, "MakeOwn", "Make my own", 210, 4, 160, scope.AddMove,
                         () => Recipe.Moves.Count >= Moves.MaxMoves ? "At most " + Moves.MaxMoves + " moves of your own" : "A blank move on " + mbSel.Label + " to build step by step");

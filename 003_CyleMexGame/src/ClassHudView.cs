@@ -132,7 +132,7 @@ namespace CyleMex.Game
                     w.Image.fillMethod = Image.FillMethod.Horizontal;
                     break;
                 case "button":
-                    w.Image = UIFactory.Image("Plate", w.Rect, Colour(def.color, UITheme.Raised), string.IsNullOrEmpty(def.texture) ? assets.Whole("DEBUG/white") : null);
+                    w.Image = UIFactory.Image("Plate", w.Rect, Colour(def.color, UITheme.Raised), assets.Whole(string.IsNullOrEmpty(def.texture) ? "DEBUG/white" : def.texture));
                     UIFactory.Stretch(w.Image.rectTransform, 0f);
                     var button = w.Image.gameObject.AddComponent<Button>();
                     button.targetGraphic = w.Image;

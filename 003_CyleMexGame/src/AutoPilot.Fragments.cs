@@ -1,0 +1,159 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using GameCommons.CustomContent;
+using CyleMex.Model;
+using CyleMex.Scripting;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace CyleMex.Game
+{
+    /// The parts the decompiled state machines (AutoPilot.12, .16, .Bomb, .Creator) refer to but
+    /// nobody declared. Nothing creates these machines: the tests run as the plain iterators in
+    /// AutoPilot.Tests.cs, and these declarations only let the old machines compile.
+    public sealed partial class AutoPilot
+    {
+        /// The row, score and hill lookups of the Bomb and King of the Hill machines.
+        private struct FormAndMatch
+        {
+            public CreateGamePanel create;
+            public Match match;
+        }
+
+        private static RectTransform lh(string name, ref FormAndMatch scope) => scope.create.transform.Find("Body/" + name) as RectTransform;
+        private static int li(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
+        private static Actor lk(ref bk scope) => Hill(scope.match);
+        internal static string lj(Button button) => ButtonLabel(button);
+        internal static double ln() => Now();
+
+        private struct bk
+        {
+            public Match match;
+        }
+
+        /// The Hit Pause machine's shared state (cf).
+        private sealed class be
+        {
+            public CreateGamePanel create;
+            public string[] rows;
+            public MatchSession session;
+            public int start;
+            public RectTransform aec(string name) => create.transform.Find("Body/" + name) as RectTransform;
+            public void aed(string when) => CheckRows(create, rows, when);
+            public InputFrame aee(Fighter f) => BatSwing(f, session.Sim.Tick - start);
+        }
+
+        /// The LAN host machine's shared state (ci): the same waits as HostFlow.
+        private sealed class ad
+        {
+            private readonly HostFlow flow = new HostFlow();
+            public MasterRoomController lobby { get => flow.lobby; set => flow.lobby = value; }
+            public LobbyModel model { get => flow.model; set => flow.model = value; }
+            public OnlineRoom room { get => flow.room; set => flow.room = value; }
+            public bool aax() => flow.IsSeated();
+            public bool aay() => flow.IsConnectedAndSeated();
+            public bool aaz() => flow.IsRendezvousBound();
+            public bool aba() => flow.HasTwoHumans();
+            public bool abb() => flow.CanStart();
+            public bool abc() => flow.InMatch();
+            public bool abd() => flow.BackInRoom();
+            public bool abe() => flow.LeftRoom();
+            public bool abf() => flow.IsOnline();
+        }
+
+        /// The room types machine's shared state (cr).
+        private sealed class bc
+        {
+            public LobbyModel model;
+            public string location;
+            public bool adx(string line) => model.Game.Lines.Any(l => l.Text == line);
+            public string ady() => LastLines(model);
+            public bool adz(GameTypeEntry e) => e.Location == location;
+            public bool aea(GameTypeEntry e) => e.Location == location;
+        }
+
+        private sealed class ae { }
+        private sealed class ag { }
+        private sealed class ay { }
+
+        private sealed partial class bl
+        {
+            private int aer;
+            private object aes;
+            private FormAndMatch aet;
+            public AutoPilot aeu;
+            private MasterRoomController aev;
+            private MasterRoomView aew;
+            private OfflineRoom aex;
+            private int aey;
+            private Fighter aez;
+            private Actor afa;
+            private Actor afb;
+            private int afc;
+            private List<Fighter> afd;
+            private Actor afe;
+            private int aff;
+            private int afg;
+            private int afh;
+            public GameRoot root;
+            void IDisposable.Dispose() { }
+        }
+
+        private sealed partial class cr
+        {
+            private int asm;
+            private object asn;
+            private bc aso;
+            public AutoPilot asp;
+            private MasterRoomController asq;
+            private MasterRoomView asr;
+            private GameTypeWorkspace ass;
+            private OfflineRoom ast;
+            private Button asu;
+            private Hash32 asv;
+            private int asw;
+            public GameRoot root;
+            void IDisposable.Dispose() { }
+        }
+
+        private sealed partial class ce
+        {
+            private int anl;
+            private object anm;
+            private InputSettings.BackgroundBehavior ano;
+            private List<Gamepad> anp;
+            private List<InputDevice> anq;
+            private Gamepad anr;
+            public GameRoot root;
+            bool IEnumerator.MoveNext() => false;
+            void IDisposable.Dispose() { }
+        }
+
+        private sealed partial class cj
+        {
+            object IEnumerator<object>.Current => apm;
+            object IEnumerator.Current => apm;
+            bool IEnumerator.MoveNext() => false;
+            void IEnumerator.Reset() => throw new NotSupportedException();
+        }
+
+        private sealed partial class cs
+        {
+            object IEnumerator<object>.Current => asy;
+            object IEnumerator.Current => asy;
+            bool IEnumerator.MoveNext() => false;
+            void IEnumerator.Reset() => throw new NotSupportedException();
+        }
+
+        private sealed partial class bm
+        {
+            object IEnumerator<object>.Current => afj;
+            object IEnumerator.Current => afj;
+            bool IEnumerator.MoveNext() => false;
+            void IEnumerator.Reset() => throw new NotSupportedException();
+        }
+    }
+}
