@@ -5,7 +5,8 @@ namespace CyleMex.Client
 {
     /// <summary>
     /// -nq-lan-address ADDRESS: where this run's LAN discovery probes go instead of the broadcast
-    /// address (tests and CI pass 127.0.0.1, so nothing leaves the machine).
+    /// address, and where a host's LAN endpoints are punched (tests and CI pass 127.0.0.1, so
+    /// nothing leaves the machine).
     /// </summary>
     public static class LanAddress
     {
@@ -13,6 +14,9 @@ namespace CyleMex.Client
 
         /// <summary>The run's address, or null when the flag is absent or not an IPv4 address.</summary>
         public static IPAddress Override { get; } = Read(Environment.GetCommandLineArgs());
+
+        /// <summary>A LAN endpoint as this run reaches it: the override's address on the same port.</summary>
+        public static IPEndPoint Point(IPEndPoint lan) => Override == null || lan == null ? lan : new IPEndPoint(Override, lan.Port);
 
         public static IPAddress Read(string[] args)
         {

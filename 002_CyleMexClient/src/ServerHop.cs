@@ -85,7 +85,7 @@ namespace CyleMex.Client
             var endpoints = new System.Collections.Generic.List<IPEndPoint> { hostIntro.Host.ToEndPoint() };
             if (hostIntro.LanEndPoints != null)
             {
-                foreach (WireEndPoint extra in hostIntro.LanEndPoints) { endpoints.Add(extra.ToEndPoint()); }
+                foreach (WireEndPoint extra in hostIntro.LanEndPoints) { endpoints.Add(LanAddress.Point(extra.ToEndPoint())); }
             }
             // The host's public endpoint is tried first and its LAN endpoints after it; the
             // attempt starts counting from now.

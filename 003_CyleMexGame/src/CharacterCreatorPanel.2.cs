@@ -320,6 +320,8 @@ namespace CyleMex.Game
             im.raycastTarget = fill != null;
             return im.rectTransform;
         }
+        private static Text Words(RectTransform parent, string name, string text, float x, float y, float w, float h, int size = 18) =>
+            Words(parent, name, text, x, y, w, h, size, Color.white);
         private static Text Words(RectTransform parent, string name, string text, float x, float y, float w, float h,
                                   int size, Color color, TextAnchor align = TextAnchor.MiddleLeft)
         {

@@ -68,7 +68,7 @@ namespace CyleMex.Game
         private void LayoutSlider(RectTransform parent, string name, string label, Knob knob, float y,
             Func<double> value, Action<double> set)
         {
-            Words(parent, name + "Label", label, 250, y, 130, 34, 18, Color.white);
+            Words(parent, name + "Label", label, 250, y, 130, 34);
             // The slider works in step indexes. The knob maps between an index and the real value
             // in both directions.
             var slider = LobbyStyle.Slider(name, parent, 0, knob.Steps, knob.IndexOf(value()),
@@ -108,12 +108,12 @@ namespace CyleMex.Game
             foreach (var option in pose.Options)
             {
                 var block = Block("Pose_" + option.Id, 42, StepFill);
-                Words(block, "Label", option.Name, 16, 4, 160, 34, 17, Color.white);
+                Words(block, "Label", option.Name, 16, 4, 160, 34);
                 // Index 0 of both sliders means Auto or All. Indexes 1 and up are real row and
                 // frame counts.
-                var rowKnob = new Knob("row", "Row", 0, rows, 1, 0, "", 1, true, 0, null, "");
+                var rowKnob = new Knob("row", "Row", 0, rows, 1);
                 // Frames are capped at 16 even on wider sheets.
-                var framesKnob = new Knob("frames", "Frames", 0, Math.Min(16, columns), 1, 0, "", 1, true, 0, null, "");
+                var framesKnob = new Knob("frames", "Frames", 0, Math.Min(16, columns), 1);
                 Words(block, "RowLabel", "Row", 180, 4, 40, 34, 15, Soft);
                 // Each slider re-reads the other half of the pose through PoseOf when it fires.
                 // Without that, moving Row would write back a stale Frames value captured when the
@@ -143,7 +143,7 @@ namespace CyleMex.Game
                 + "(Blender: File > Export > Wavefront OBJ; parts named Head, HandL and HandR move "
                 + "on their own), or a model .json as the game's own.");
             var mode = Block("ModelMode", 46);
-            Words(mode, "Label", "Drawn by", 0, 6, 140, 34, 19, Color.white);
+            Words(mode, "Label", "Drawn by", 0, 6, 140, 34, 19);
             // Indexes match the order of the option labels below: 0 is "auto", 1 is "file".
             string[] modes = { "auto", "file" };
             UIFactory.Place(
@@ -165,7 +165,7 @@ namespace CyleMex.Game
             // Browse is disabled while a picker is already open, so only one dialog can run at a
             // time.
             refreshers.Add(() => browse.interactable = FilePicker.Available && !FilePicker.IsOpen);
-            var current = Words(tools, "Current", "", 162, 2, 330, 36, 16, Soft);
+            var current = Words(tools, "Current", "", 162, 2, 330, 36);
             var turn = Small(tools, "TurnModel", "Turn 90°", 500, 2, 120,
                 () => Creator.TurnModel(),
                 () => "It faces the wrong way: turn it a quarter (seen from above)");
@@ -244,7 +244,7 @@ namespace CyleMex.Game
             // single-picture settings.
             var sheetMode = Recipe.Art == "sheet";
             var status = Block("ArtCurrent", 64);
-            var current = Words(status, "Current", "", 0, 2, 760, 24, 18, Soft);
+            var current = Words(status, "Current", "", 0, 2, 760, 24, 18);
             var notice = Words(status, "Notice", "", 0, 28, 760, 34, 15, LobbyStyle.Value, TextAnchor.UpperLeft);
             refreshers.Add(() =>
             {
@@ -346,15 +346,15 @@ namespace CyleMex.Game
                 () => "Which way your fighter looks in the picture. The game turns it so it faces where you aim.");
 
             var size = Block("ArtSize", 42);
-            Words(size, "Label", "Size", 0, 4, 140, 34, 19, Color.white);
+            Words(size, "Label", "Size", 0, 4, 140, 34, 19);
             // Size runs from 60% to 140% in steps of 5, starting at 100%: 17 steps in all.
-            var knob = new Knob("art_size", "Size", 60, 140, 5, 100, "%", 1, true, 0, null, "");
+            var knob = new Knob("art_size", "Size", 60, 140, 5, 100, "%");
             UIFactory.Place(LobbyStyle.Slider("ArtSizeSlider", size, 0, knob.Steps, knob.IndexOf(Recipe.ArtSize),
                 i => Creator.SetArtSize(knob.At(i)), i => knob.Format(knob.At(i))).transform,
                 new Vector2(0, 1), new Vector2(0, 1), new Vector2(140, -5), new Vector2(300, 32));
 
             var bg = Block("ArtBackground", 44);
-            Words(bg, "Label", "Background", 0, 4, 140, 34, 19, Color.white);
+            Words(bg, "Label", "Background", 0, 4, 140, 34, 19);
             var keep = LobbyStyle.Options("ArtBackgroundOptions", bg, new[] { "Take it away", "Keep it" },
                 Recipe.ArtKeepBackground ? 1 : 0, i => Creator.SetKeepBackground(i == 1), 150);
             UIFactory.Place(keep.transform, new Vector2(0, 1), new Vector2(0, 0.5f), new Vector2(140, -21),
@@ -389,7 +389,7 @@ namespace CyleMex.Game
             Action prev, Action next, Func<string> tip = null)
         {
             var block = Block(name, 44);
-            Words(block, "Label", label, 0, 4, 140, 36, 19, Color.white);
+            Words(block, "Label", label, 0, 4, 140, 36, 19);
             Small(block, name + "_Prev", "◄", 140, 3, 44, prev, null, 36);
             // The semi-transparent dark box behind the current value.
             var box = LobbyStyle.Panel(name + "_Value", block, LobbyStyle.Hex("00000059"), true);
@@ -410,7 +410,7 @@ namespace CyleMex.Game
         private void SwatchRow(ColorSlot slot, string label = null)
         {
             var block = Block("Swatches_" + slot.Channel, 36);
-            Words(block, "Label", label ?? slot.Label, 0, 2, 140, 32, 17, Color.white);
+            Words(block, "Label", label ?? slot.Label, 0, 2, 140, 32, 17);
             var shades = Catalog.SwatchesFor(slot.Channel);
             var x = 140f;
             foreach (var swatch in shades)

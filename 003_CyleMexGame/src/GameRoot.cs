@@ -199,7 +199,12 @@ namespace CyleMex.Game
         {
             if (lobbySettled || !PlayContentReady) return;
             var model = MasterRoom.Model;
-            if (model.Connection == ServerStatus.Connecting) return;
+            if (model.Connection == ServerStatus.Connecting)
+            {
+                string stage = "Connecting to " + model.ServerAddress + "...";
+                if (Loading.StageText != stage) Loading.Stage(stage, Loading.Shown, 1, 5);
+                return;
+            }
             lobbySettled = true;
             Loading.Finish("Ready");
             StartupClock.Finish("lobby " + model.Connection);
@@ -351,14 +356,14 @@ namespace CyleMex.Game
 
         private string lastBotClass;
 
-        /// <summary>Adds a bot against the local fighter; a null skill gives a dummy with no brain.</summary>
+        /// <summary>Adds a bot against the local fighter; a null skill gives a dummy that stands idle.</summary>
         private void AddBot(string classId, BotSkill skill)
         {
             if (Session == null || classId == null) return;
             var local = Session.LocalFighter;
             lastBotClass = classId;
             Session.AddBot(classId, local != null && local.Team == Team.Red ? Team.Blue : Team.Red,
-                skill == null ? null : Session.Content.Bots.Create(skill, Session.World.Tick + Session.Match.Players.Count));
+                skill == null ? new BotBrain() : Session.Content.Bots.Create(skill, Session.World.Tick + Session.Match.Players.Count));
         }
 
         /// <summary>The playable class after this one, in the order the content lists them.</summary>

@@ -4,6 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using CyleMex.Client;
+using CyleMex.Model;
+using CyleMex.Scripting;
+using GameCommons.CustomContent;
+using GameCommons.Lua;
+using UnityEngine;
 using CyleMex.Net;
 using CyleMex.Server;
 using MatchType = CyleMex.Model.MatchType;
@@ -51,6 +56,26 @@ namespace CyleMex.Tests
             }
         }
 
+        private static readonly RoomSettings Duel = new RoomSettings
+        {
+            Name = "Duel", ArenaId = "arena", MatchType = (int)MatchType.Deathmatch, ScoreToWin = 10, Lives = 3,
+            RespawnSeconds = 3, MaxPlayers = 8, TeamCount = 2, AllowSpectators = true,
+        };
+
+        /// <summary>Runs `test` against the online server as its start runs it, on 127.0.0.1 and a free port.</summary>
+        private static void OnOnlineServer(Action<OnlineServer> test)
+        {
+            var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-client-" + Guid.NewGuid().ToString("N"));
+            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }, NullServerLog.Instance);
+            try { test(server); }
+            finally
+            {
+                server.Runner.Dispose();
+                server.Host.Dispose();
+                Directory.Delete(gameTypes, true);
+            }
+        }
+
         /// <summary>Pumps the lobbies on the wall clock until `done` holds (10 s at most).</summary>
         private static void Until(Func<bool> done, params OnlineLobby[] lobbies)
         {
@@ -66,13 +91,11 @@ namespace CyleMex.Tests
         [Fact]
         public void TwoPlayersMeetOnTheOnlineServerOneCreatesAGameTheOtherFindsAndJoinsIt()
         {
-            var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-client-" + Guid.NewGuid().ToString("N"));
-            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }, NullServerLog.Instance);
-            try
+            OnOnlineServer(server =>
             {
                 var config = new ClientConfig { BaseHash = server.Host.Config.BaseHash };
-                using var host = new OnlineLobby(new ClientSession(config));
-                using var guest = new OnlineLobby(new ClientSession(config));
+                using ClientSession hostSession = new ClientSession(config), guestSession = new ClientSession(config);
+                using OnlineLobby host = new OnlineLobby(hostSession), guest = new OnlineLobby(guestSession);
                 host.Session.Connect("127.0.0.1", server.Host.Port, "Ann", Secret);
                 guest.Session.Connect("127.0.0.1", server.Host.Port, "Bob", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 });
                 Until(() => host.Session.IsOnline && guest.Session.IsOnline, host, guest);
@@ -80,11 +103,7 @@ namespace CyleMex.Tests
 
                 RoomModel entered = null;
                 host.RoomEntered += room => entered = room;
-                var create = host.CreateGame(new RoomSettings
-                {
-                    Name = "Duel", ArenaId = "arena", MatchType = (int)MatchType.Deathmatch, ScoreToWin = 10, Lives = 3,
-                    RespawnSeconds = 3, MaxPlayers = 8, TeamCount = 2, AllowSpectators = true,
-                }, "");
+                var create = host.CreateGame(Duel, "");
                 Until(() => create.IsDone, host, guest);
                 Assert.True(create.Result.Succeeded, create.Result.Message);
                 Assert.Same(entered, host.Room);
@@ -98,13 +117,69 @@ namespace CyleMex.Tests
                 Assert.True(join.Result.Succeeded, join.Result.Message);
                 Assert.Equal(RoomPresence.InRoom, guest.Session.Presence);
                 Assert.Equal(row.RoomId, guest.Room.RoomId);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void AHopJoinsTheGameThisPcHostsOverLoopback()
+        {
+            var source = ContentSources.LoadBase(ScriptingTests.DataRoot());
+            var content = StandardContent.Load(source);
+            using var listen = ListenHost.Start(new ListenOptions
             {
-                server.Runner.Dispose();
-                server.Host.Dispose();
-                Directory.Delete(gameTypes, true);
-            }
+                Mode = ListenMode.Listen, Content = content, BaseSource = source, HostName = "Ann",
+                HostSecret = Secret, Settings = Duel, PreferredPort = 0, FallbackPorts = null,
+            }, out string error);
+            Assert.True(listen != null, error);
+            using var session = new ClientSession(new ClientConfig { BaseHash = content.BaseHash });
+            using var lobby = new OnlineLobby(session);
+            using var hop = new ServerHop(session);
+            var states = new List<HopState>();
+            hop.Changed += states.Add;
+            hop.JoinOwnHost(listen.Port, "Ann", Secret, session.Now);
+            Until(() => hop.State == HopState.InRoom, lobby);
+            Assert.Equal(new[] { HopState.Connecting, HopState.Joining, HopState.InRoom }, states);
+            Assert.Equal(HopKind.OwnHost, hop.Kind);
+            Assert.True(lobby.Room.IsHost);
+        }
+
+        /// <summary>What a scene does for an online match: nothing drawn, the own fighter always walks right.</summary>
+        private sealed class WalkRight : IOnlineMatchView
+        {
+            public Action<World> BeforeTick => null;
+            public bool InputBlocked => false;
+            public void Route(List<SimEvent> events, Fighter local) { }
+            public InputFrame ReadInput(Fighter own, World world) => new InputFrame { MoveX = 1, Aim = own.Position + Vector2.right };
+        }
+
+        [Fact]
+        public void AStartedMatchRunsOnTheClientWithItsOwnFighterAndSendsInput()
+        {
+            OnOnlineServer(server =>
+            {
+                var source = ContentSources.LoadBase(ScriptingTests.DataRoot());
+                var content = ContentDatabase.Load(new ContentLoadOptions { Source = source, Mode = ContentLoadMode.Full, Log = new CollectingLuaLog() });
+                using var session = new ClientSession(new ClientConfig { BaseHash = server.Host.Config.BaseHash });
+                using var lobby = new OnlineLobby(session);
+                using var driver = new OnlineMatchDriver(session);
+                driver.SetContent(content, default);
+                lobby.Session.Connect("127.0.0.1", server.Host.Port, "Ann", Secret);
+                Until(() => lobby.Session.IsOnline, lobby);
+                lobby.CreateGame(Duel, "");
+                Until(() => lobby.Room != null, lobby);
+                lobby.Room.JoinSlot(RoomSlot.ForTeam(Team.Blue));
+                lobby.Room.SetClass("wizard");
+                lobby.Room.AddBot(RoomSlot.ForTeam(Team.Red), "bully");
+                Until(() => lobby.Pending.Count == 0, lobby);
+                var start = lobby.Room.StartMatch();
+                Until(() => start.IsDone, lobby);
+                Assert.True(start.Result.Succeeded, start.Result.Message);
+
+                var view = new WalkRight();
+                Until(() => { driver.Frame(1 / 60f, view); return driver.Match?.LocalFighter != null && driver.InputsSent > 30; }, lobby);
+                Assert.True(driver.Match.World.Tick > 0);
+                Assert.Equal(0, driver.InvalidPackets);
+            });
         }
 
         [Fact]

@@ -241,8 +241,8 @@ namespace CyleMex.Scripting.Creator
         public readonly bool StrongerUp;
         public readonly IReadOnlyList<string> Words;
 
-        public Knob(string key, string label, double min, double max, double step, double @default,
-                    string unit, double scale, bool strongerUp, double weight, IReadOnlyList<string> words, string help)
+        public Knob(string key, string label, double min, double max, double step, double @default = 0,
+                    string unit = "", double scale = 1, bool strongerUp = true, double weight = 0, IReadOnlyList<string> words = null, string help = "")
         {
             Key = key; Label = label;
             // Swapping a reversed min and max keeps Clamp and Steps working when the JSON lists

@@ -36,7 +36,7 @@ namespace UnityEngine
             string text = message?.ToString() ?? "Null";
             stackTrace ??= type == LogType.Log ? "" : Environment.StackTrace;
             if (type == LogType.Log) Console.Out.WriteLine(text);
-            else Console.Error.WriteLine(type + ": " + text);
+            else Console.Error.WriteLine(type + ": " + text + (type == LogType.Exception && stackTrace != null ? "\n" + stackTrace : ""));
             Application.RaiseLog(text, stackTrace, type);
         }
     }
