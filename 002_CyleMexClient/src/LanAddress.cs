@@ -10,7 +10,7 @@ namespace CyleMex.Client
     /// </summary>
     public static class LanAddress
     {
-        public const string Flag = "-nq-lan-address";
+        const string Flag = "-nq-lan-address";
 
         /// <summary>The run's address, or null when the flag is absent or not an IPv4 address.</summary>
         public static IPAddress Override { get; } = Read(Environment.GetCommandLineArgs());
@@ -18,7 +18,7 @@ namespace CyleMex.Client
         /// <summary>A LAN endpoint as this run reaches it: the override's address on the same port.</summary>
         public static IPEndPoint Point(IPEndPoint lan) => Override == null || lan == null ? lan : new IPEndPoint(Override, lan.Port);
 
-        public static IPAddress Read(string[] args)
+        static IPAddress Read(string[] args)
         {
             int at = Array.IndexOf(args, Flag);
             return at >= 0 && at + 1 < args.Length && IPAddress.TryParse(args[at + 1], out var address)

@@ -340,12 +340,14 @@ namespace CyleMex.Game
         {
             // Before the Play database is in, practice waits behind the loading screen.
             if (!PlayContentReady) { queuedTest = classId; Loading.Stage("Loading the fighters...", Loading.Shown, 1, 3); return; }
+            EndSession();
             StartSession(new MatchSession(SessionKind.Test, play, DefaultArena(play), new MatchRules()), classId);
             SpawnSparringBot(false);
         }
 
         public void StartTypeTest(ContentDatabase typeContent, string typeName, string classId)
         {
+            EndSession();
             StartSession(new MatchSession(SessionKind.Test, typeContent, DefaultArena(typeContent), new MatchRules()), classId);
         }
 
@@ -376,6 +378,7 @@ namespace CyleMex.Game
 
         public void StartCustomMatch(OfflineRoom room)
         {
+            EndSession();
             customRoom = room;
             var content = room.Content ?? play;
             var arena = content.Arenas.Get(room.Settings.ArenaId) ?? DefaultArena(content);
@@ -499,9 +502,9 @@ namespace CyleMex.Game
         // Sessions
         // ==============================================================================================
 
+        /// <summary>Takes up a new session; the one before must have ended, as its content runs one simulation at a time.</summary>
         private void StartSession(MatchSession session, string localClass)
         {
-            EndSession();
             Menus.Close();
             Session = session;
             if (localClass != null) session.AddLocal(MasterRoom.Model.PlayerName, localClass, Team.Red);

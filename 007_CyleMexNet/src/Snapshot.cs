@@ -487,8 +487,7 @@ namespace CyleMex.Net
         {
             foreach (StatLine line in Lines)
             {
-                PlayerStats s = stats.Of(line.PlayerId);
-                if (s == null) continue;
+                PlayerStats s = stats.Get(line.PlayerId);
                 s.Kills = line.Kills;
                 s.Deaths = line.Deaths;
                 s.Damage = line.Damage;

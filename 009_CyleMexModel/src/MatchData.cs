@@ -97,7 +97,8 @@ namespace CyleMex.Model
             Version++;
         }
 
-        private PlayerStats Get(int playerId)
+        /// <summary>The player's line, made on first use (a replica fills them from the server's).</summary>
+        public PlayerStats Get(int playerId)
         {
             if (!byPlayer.TryGetValue(playerId, out var s)) byPlayer[playerId] = s = new PlayerStats { PlayerId = playerId };
             return s;
