@@ -389,6 +389,8 @@ namespace CyleMex.Game
                 if (m.IsBot) session.AddBot(m.ClassId, m.Team, content.Bots.Create(SkillOf(m.Skill), seed++), m.Name);
                 else session.AddLocal(m.Name, m.ClassId, m.Team);
             }
+            // A competitive match waits in its lobby until the host begins the rounds, as the server's runner does.
+            session.Match.BeginRounds();
             StartSession(session, null);
         }
 

@@ -28,8 +28,8 @@ namespace CyleMex.Model
         TeamElimination = Stock,
         Stocks = Stock,
         FreeForAll = Deathmatch,
-        FirstTo = Deathmatch,
-        Battle = Deathmatch,
+        FirstTo = Rounds,
+        Battle = Rounds,
         Melee = Deathmatch,
         Practice = Free,
         CustomType = Custom
