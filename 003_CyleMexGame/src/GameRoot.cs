@@ -153,10 +153,12 @@ namespace CyleMex.Game
             viewParent.SetParent(transform, false);
             Hud = new GameObject("Hud").AddComponent<HudView>();
             Hud.transform.SetParent(transform, false);
-            Hud.Init(Assets, presentation, UIFactory.CreateCanvas("HudCanvas", 10));
+            var hudCanvas = UIFactory.CreateCanvas("HudCanvas", 10);
+            hudCanvas.transform.SetParent(Hud.transform, false);
+            Hud.Init(Assets, presentation, hudCanvas);
             Scoreboard = new GameObject("Scoreboard").AddComponent<ScoreboardView>();
             Scoreboard.transform.SetParent(transform, false);
-            Scoreboard.Init(Assets, transform);
+            Scoreboard.Init(Assets, Scoreboard.transform);
             var screens = UIFactory.CreateCanvas("ModeScreens", 20);
             screens.transform.SetParent(transform, false);
             ModeScreens = new ModeScreensView(Assets, (RectTransform)screens.transform);
@@ -251,12 +253,15 @@ namespace CyleMex.Game
             foreach (var e in s.Events) View.Handle(e);
 
             var local = s.LocalFighter;
+            // A spectator, or a dead player waiting, may watch someone else: the camera and the cursor follow them.
+            var watched = local != null && local.ViewTargetId != 0 ? s.World.Find(local.ViewTargetId) as Fighter : null;
             Frame.World = s.World;
             Frame.Match = s.Match;
             Frame.Interpolation = s.Interpolation;
             Frame.Local = local;
-            Frame.Watched = local;
-            Frame.CameraTarget = local;
+            Frame.Watched = watched ?? local;
+            Frame.ShowsWatchedCursor = watched != null;
+            Frame.CameraTarget = watched ?? local;
             Frame.Cursor = View.ScreenToSim(Input.mousePosition);
             Frame.FrameTicks = Time.deltaTime * 60f;
             Frame.ClockTicks = s.World.Tick;
@@ -265,6 +270,7 @@ namespace CyleMex.Game
             View.Present(Frame);
 
             Hud.Camera = View;
+            Hud.Watching = watched;
             Hud.Render(local, s.Match, s.Kind, s.World.Tick, Frame.FrameTicks, LocalInput.AttackHeld);
             Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), s.Match, s.Content, s.LocalPlayerId);
             if (s.Match.State == MatchState.Win && Menus.OpenId != "win_menu" && s.Kind == SessionKind.Competitive)
@@ -407,9 +413,10 @@ namespace CyleMex.Game
             MasterRoom.ReturnedFromMatch(null);
         }
 
+        /// <summary>A custom match goes back to its room, where the host starts the next; practice starts afresh.</summary>
         public void PlayAgain()
         {
-            if (customRoom != null) { Menus.Close(); StartCustomMatch(customRoom); }
+            if (customRoom != null) BackToRoom();
             else if (Session != null) StartTest(Session.LocalFighter?.Def.Id);
         }
 
