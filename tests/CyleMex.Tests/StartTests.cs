@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using CyleMex.Game;
 using Xunit;
@@ -46,6 +47,27 @@ namespace CyleMex.Tests
             var screen = new StringWriter();
             UnityPlayer.TextScreen.Print(screen);
             Assert.Contains("NameInputField", screen.ToString());
+        }
+
+        /// <summary>The game's own autopilot, started as the player starts it, walks the front end: name, chat filter,
+        /// practice with every shipped fighter, the debug menu, a room with bots, the match, scoreboard, victory and spectating.</summary>
+        [Fact]
+        public void AutopilotDefaultRunWalksTheFrontEndWithoutErrors()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cylemex-autotest-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            // The player's own build, beside which only the game's assemblies lie.
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "CyleMex.Tests"), Path.Combine("stubs", "UnityPlayer")), "UnityPlayer.dll"));
+            start.ArgumentList.Add("-nq-autotest");
+            start.ArgumentList.Add(dir);
+            start.Environment["UNITY_PERSISTENT_DATA"] = Path.Combine(dir, "data");
+            using var player = Process.Start(start);
+            player.StandardInput.Close();
+            var output = player.StandardOutput.ReadToEndAsync();
+            var errors = player.StandardError.ReadToEndAsync();
+            Assert.True(player.WaitForExit(300000), "the autopilot did not finish in five minutes");
+            Assert.True(player.ExitCode == 0, errors.Result);
+            Assert.EndsWith("DONE errors=0", File.ReadAllText(Path.Combine(dir, "autotest.log")).Trim());
         }
     }
 }
