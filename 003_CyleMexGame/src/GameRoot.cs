@@ -5,6 +5,7 @@ using CyleMex.Client;
 using CyleMex.Model;
 using CyleMex.Presentation;
 using CyleMex.Scripting;
+using GameCommons.CustomContent;
 using MoonSharp.Interpreter;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -173,7 +174,9 @@ namespace CyleMex.Game
                 source, GameTypeFolders.Root(outDir));
             MasterRoomView = MasterRoomView.Create(transform, MasterRoom, presentation, Assets);
             online = new OnlineMatchDriver(MasterRoom.Session);
-            online.SetContent(presentation, presentation.BaseHash);
+            // A room's match runs on the room's content, whose key the server's match start carries.
+            online.SetContent(presentation, ContentHash.KeyOf(presentation.BaseHash, Hash32.Zero));
+            MasterRoom.RoomContentChanged += db => { if (db != null) online.SetContent(db, ContentHash.KeyOf(db.BaseHash, MasterRoom.Session.Content.RoomHash)); };
             online.Started += OnOnlineStarted;
             online.Ended += (match, end) => EndOnline();
             online.Failed += reason => { Debug.LogWarning("[Online] " + reason); EndOnline(); };
@@ -188,7 +191,6 @@ namespace CyleMex.Game
             play = Content = db;
             PlayContentReady = true;
             MasterRoom.SetContent(db, baseSource);
-            online.SetContent(db, db.BaseHash);
             MasterRoomView.SetContent(db);
             audio.Content = db;
             Hud.Content = db;
@@ -286,7 +288,7 @@ namespace CyleMex.Game
             View.Content = match.Content;
             View.ShowArena(match.Arena);
             Hud.Content = match.Content;
-            MasterRoomView.gameObject.SetActive(false);
+            MasterRoomView.Canvas.enabled = false;
         }
 
         private void RunOnline()
@@ -319,7 +321,7 @@ namespace CyleMex.Game
             View.ShowIdle(LobbyStyle.Backdrop);
             Hud.Render(null, null, SessionKind.Test, 0, 0, false);
             Scoreboard.Render(false, null, null, 0);
-            MasterRoomView.gameObject.SetActive(true);
+            MasterRoomView.Canvas.enabled = true;
             MasterRoom.ReturnedFromOnlineMatch();
         }
 
@@ -522,7 +524,7 @@ namespace CyleMex.Game
             View.Content = session.Content;
             View.ShowArena(session.Arena);
             Hud.Content = session.Content;
-            MasterRoomView.gameObject.SetActive(false);
+            MasterRoomView.Canvas.enabled = false;
         }
 
         private void EndSession()
@@ -536,7 +538,7 @@ namespace CyleMex.Game
             View.ShowIdle(LobbyStyle.Backdrop);
             Hud.Render(null, null, SessionKind.Test, 0, 0, false);
             Scoreboard.Render(false, null, null, 0);
-            MasterRoomView.gameObject.SetActive(true);
+            MasterRoomView.Canvas.enabled = true;
         }
 
         private static ArenaJson DefaultArena(ContentDatabase content) =>

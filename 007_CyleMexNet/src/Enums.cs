@@ -466,7 +466,7 @@ namespace CyleMex.Net
         CancelCountdown = 12,
         ReturnToLobby = 13,
         TransferHost = 14,
-        PlayAgain = 15,
+        PlayAgain = ReturnToLobby,
         ApplySettings = UpdateSettings,
         ChangeSettings = UpdateSettings,
         StartGame = StartMatch,

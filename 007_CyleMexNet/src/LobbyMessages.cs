@@ -522,7 +522,7 @@ namespace CyleMex.Net
         public void Write(BitWriter w)
         {
             w.WriteUShort(Seq);
-            Wire.WriteRange(w, (int)Kind, 0, (int)RoomCommandKind.PlayAgain);
+            Wire.WriteRange(w, (int)Kind, 0, (int)RoomCommandKind.TransferHost);
             Wire.WriteStr(w, ClassId, Limits.ContentIdBytes);
             Wire.WriteRange(w, Slot, 0, RoomSlot.Max);
             w.WriteBool(Ready);
@@ -541,7 +541,7 @@ namespace CyleMex.Net
         public void Read(BitReader r)
         {
             Seq = r.ReadUShort();
-            Kind = (RoomCommandKind)Wire.ReadRange(r, 0, (int)RoomCommandKind.PlayAgain);
+            Kind = (RoomCommandKind)Wire.ReadRange(r, 0, (int)RoomCommandKind.TransferHost);
             ClassId = Wire.ReadStr(r, Limits.ContentIdBytes);
             Slot = Wire.ReadRange(r, 0, RoomSlot.Max);
             Ready = r.ReadBool();

@@ -45,6 +45,7 @@ namespace UnityPlayer
         /// <summary>True when the object or an active child shows a text or a control.</summary>
         private static bool Shows(Transform t)
         {
+            if (Undrawn(t)) return false;
             if (Describe(t.gameObject).Length > 0) return true;
             for (int i = 0; i < t.childCount; i++)
             {
@@ -154,8 +155,12 @@ namespace UnityPlayer
             return null;
         }
 
+        /// <summary>A canvas switched off is not drawn, and nothing on it can be clicked.</summary>
+        private static bool Undrawn(Transform t) => t.GetComponent<Canvas>() is Canvas c && !c.enabled;
+
         private static GameObject Find(Transform t, Func<GameObject, bool> match)
         {
+            if (Undrawn(t)) return null;
             if (match(t.gameObject)) return t.gameObject;
             for (int i = 0; i < t.childCount; i++)
             {

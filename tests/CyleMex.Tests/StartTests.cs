@@ -52,7 +52,28 @@ namespace CyleMex.Tests
         /// <summary>The game's own autopilot, started as the player starts it, walks the front end: name, chat filter,
         /// practice with every shipped fighter, the debug menu, a room with bots, the match, scoreboard, victory and spectating.</summary>
         [Fact]
-        public void AutopilotDefaultRunWalksTheFrontEndWithoutErrors()
+        public void AutopilotDefaultRunWalksTheFrontEndWithoutErrors() => RunAutopilot();
+
+        /// <summary>With a server: the connection, the chat echo and filter, an online room with a bot, the remote
+        /// match with prediction, its scoreboard and Play again.</summary>
+        [Fact]
+        public void AutopilotOnlineRunPlaysARoomAndARemoteMatchOnTheServer()
+        {
+            var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-server-" + Guid.NewGuid().ToString("N"));
+            var server = CyleMex.Server.OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }, CyleMex.Server.NullServerLog.Instance);
+            try
+            {
+                RunAutopilot("-nq-server", "127.0.0.1:" + server.Host.Port, "-nq-lan-address", "127.0.0.1");
+            }
+            finally
+            {
+                server.Runner.Dispose();
+                server.Host.Dispose();
+                if (Directory.Exists(gameTypes)) Directory.Delete(gameTypes, true);
+            }
+        }
+
+        private static void RunAutopilot(params string[] flags)
         {
             string dir = Path.Combine(Path.GetTempPath(), "cylemex-autotest-" + Guid.NewGuid().ToString("N"));
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -60,6 +81,7 @@ namespace CyleMex.Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "CyleMex.Tests"), Path.Combine("stubs", "UnityPlayer")), "UnityPlayer.dll"));
             start.ArgumentList.Add("-nq-autotest");
             start.ArgumentList.Add(dir);
+            foreach (string flag in flags) start.ArgumentList.Add(flag);
             start.Environment["UNITY_PERSISTENT_DATA"] = Path.Combine(dir, "data");
             using var player = Process.Start(start);
             player.StandardInput.Close();
