@@ -62,7 +62,6 @@ namespace CyleMex.Game
         private string queuedTest;
         private bool lobbySettled;
         private float speed = 1;
-        private bool paused;
         private OfflineRoom customRoom;
         private OnlineMatchDriver online;
 
@@ -163,7 +162,11 @@ namespace CyleMex.Game
             var screens = UIFactory.CreateCanvas("ModeScreens", 20);
             screens.transform.SetParent(transform, false);
             ModeScreens = new ModeScreensView(Assets, (RectTransform)screens.transform);
-            ModeScreens.Command += (command, arg) => Session?.QueueModeCommand(command, arg);
+            ModeScreens.Command += (command, arg) =>
+            {
+                if (Session != null) Session.QueueModeCommand(command, arg);
+                else if (IsOnlineMatch) online.SendModeCommand(command, arg);
+            };
             var menuCanvas = UIFactory.CreateCanvas("Menus", 50);
             menuCanvas.transform.SetParent(transform, false);
             Menus = new MenuHost(menuCanvas);
@@ -222,7 +225,6 @@ namespace CyleMex.Game
             View = entry.Create();
             View.Init(new ViewServices { Assets = Assets, Sounds = audio }, viewParent);
             View.Content = Content;
-            ModelPreviews.Factory = null;
             if (Session != null) View.ShowArena(Session.Arena);
         }
 
@@ -255,24 +257,8 @@ namespace CyleMex.Game
             foreach (var e in s.Events) View.Handle(e);
 
             var local = s.LocalFighter;
-            // A spectator, or a dead player waiting, may watch someone else: the camera and the cursor follow them.
-            var watched = local != null && local.ViewTargetId != 0 ? s.World.Find(local.ViewTargetId) as Fighter : null;
-            Frame.World = s.World;
-            Frame.Match = s.Match;
-            Frame.Interpolation = s.Interpolation;
-            Frame.Local = local;
-            Frame.Watched = watched ?? local;
-            Frame.ShowsWatchedCursor = watched != null;
-            Frame.CameraTarget = watched ?? local;
-            Frame.Cursor = View.ScreenToSim(Input.mousePosition);
-            Frame.FrameTicks = Time.deltaTime * 60f;
-            Frame.ClockTicks = s.World.Tick;
-            Frame.Debug = Options.Layers;
-            Frame.Prepare();
-            View.Present(Frame);
-
-            Hud.Camera = View;
-            Hud.Watching = watched;
+            // A spectator, or a dead player waiting, may watch someone else.
+            Present(s.World, s.Match, s.Interpolation, local, local != null && local.ViewTargetId != 0 ? s.World.Find(local.ViewTargetId) as Fighter : null, null, s.World.Tick);
             Hud.Render(local, s.Match, s.Kind, s.World.Tick, Frame.FrameTicks, LocalInput.AttackHeld);
             Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), s.Match, s.Content, s.LocalPlayerId);
             if (s.Match.State == MatchState.Win && Menus.OpenId != "win_menu" && s.Kind == SessionKind.Competitive)
@@ -282,39 +268,38 @@ namespace CyleMex.Game
             }
         }
 
-        private void OnOnlineStarted(RemoteMatch match)
+        /// <summary>Builds this frame's view of the match and presents it: the camera and the cursor follow whom the local player watches.</summary>
+        private void Present(World world, Match match, RenderInterpolation drawn, Fighter local, Fighter watched, Fighter cameraTarget, int tick)
         {
-            Menus.Close();
-            View.Content = match.Content;
-            View.ShowArena(match.Arena);
-            Hud.Content = match.Content;
-            MasterRoomView.Canvas.enabled = false;
-        }
-
-        private void RunOnline()
-        {
-            var match = online.Match;
-            online.Frame(Time.deltaTime, this);
-            if (!online.Active || !match.Rendering) return;
-            var local = match.LocalFighter;
-            Frame.World = match.World;
-            Frame.Match = match.Match;
-            Frame.Interpolation = OnlineDrawn;
+            Frame.World = world;
+            Frame.Match = match;
+            Frame.Interpolation = drawn;
             Frame.Local = local;
-            Frame.Watched = match.WatchedFighter;
-            Frame.CameraTarget = online.CameraTarget ?? local;
+            Frame.Watched = watched ?? local;
+            Frame.ShowsWatchedCursor = watched != null;
+            Frame.CameraTarget = cameraTarget ?? watched ?? local;
             Frame.Cursor = View.ScreenToSim(Input.mousePosition);
             Frame.FrameTicks = Time.deltaTime * 60f;
-            Frame.ClockTicks = match.Tick;
+            Frame.ClockTicks = tick;
             Frame.Debug = Options.Layers;
             Frame.Prepare();
             View.Present(Frame);
             Hud.Camera = View;
-            Hud.Render(local, match.Match, SessionKind.Competitive, match.Tick, Frame.FrameTicks, LocalInput.AttackHeld, match.Hud, match.ModeHud);
-            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), match.Match, match.Content, match.LocalPlayerId);
+            Hud.Watching = watched;
         }
 
-        private void EndOnline()
+        /// <summary>The lobby steps back for a match on this content and arena.</summary>
+        private void ShowMatch(ContentDatabase content, ArenaJson arena)
+        {
+            Menus.Close();
+            View.Content = content;
+            View.ShowArena(arena);
+            Hud.Content = content;
+            MasterRoomView.Canvas.enabled = false;
+        }
+
+        /// <summary>The match is gone: the view idles and the lobby comes back.</summary>
+        private void ShowLobby()
         {
             Menus.Close();
             View.ClearPersistentEffects();
@@ -322,6 +307,25 @@ namespace CyleMex.Game
             Hud.Render(null, null, SessionKind.Test, 0, 0, false);
             Scoreboard.Render(false, null, null, 0);
             MasterRoomView.Canvas.enabled = true;
+        }
+
+        private void OnOnlineStarted(RemoteMatch match) => ShowMatch(match.Content, match.Arena);
+
+        private void RunOnline()
+        {
+            var match = online.Match;
+            online.Frame(Time.deltaTime, this);
+            if (!online.Active || !match.Rendering) return;
+            var local = match.LocalFighter;
+            var watched = match.WatchedFighter;
+            Present(match.World, match.Match, OnlineDrawn, local, watched != local ? watched : null, online.CameraTarget, match.Tick);
+            Hud.Render(local, match.Match, SessionKind.Competitive, match.Tick, Frame.FrameTicks, LocalInput.AttackHeld, match.Hud, match.ModeHud);
+            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), match.Match, match.Content, match.LocalPlayerId);
+        }
+
+        private void EndOnline()
+        {
+            ShowLobby();
             MasterRoom.ReturnedFromOnlineMatch();
         }
 
@@ -516,15 +520,11 @@ namespace CyleMex.Game
         /// <summary>Takes up a new session; the one before must have ended, as its content runs one simulation at a time.</summary>
         private void StartSession(MatchSession session, string localClass)
         {
-            Menus.Close();
             Session = session;
             if (localClass != null) session.AddLocal(MasterRoom.Model.PlayerName, localClass, Team.Red);
             session.Speed = speed;
             Content = session.Content;
-            View.Content = session.Content;
-            View.ShowArena(session.Arena);
-            Hud.Content = session.Content;
-            MasterRoomView.Canvas.enabled = false;
+            ShowMatch(session.Content, session.Arena);
         }
 
         private void EndSession()
@@ -533,12 +533,7 @@ namespace CyleMex.Game
             Session.End();
             Session = null;
             Content = play;
-            Menus.Close();
-            View.ClearPersistentEffects();
-            View.ShowIdle(LobbyStyle.Backdrop);
-            Hud.Render(null, null, SessionKind.Test, 0, 0, false);
-            Scoreboard.Render(false, null, null, 0);
-            MasterRoomView.Canvas.enabled = true;
+            ShowLobby();
         }
 
         private static ArenaJson DefaultArena(ContentDatabase content) =>
