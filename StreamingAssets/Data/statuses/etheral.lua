@@ -1,16 +1,9 @@
--- Spawn protection: the fighter cannot be hurt and shows faded while it lasts.
+-- Spawn protection: the fighter cannot be hurt while it lasts.
 local etheral = {}
 
 function etheral.onTick(s)
   local f = s.target
-  if f == nil then return end
-  f:invulnerableThisTick()
-  f.visualAlpha = 0.5
-end
-
-function etheral.onExpire(s)
-  local f = s.target
-  if f ~= nil then f.visualAlpha = 1 end
+  if f ~= nil then f:invulnerableThisTick() end
 end
 
 return etheral
