@@ -458,7 +458,8 @@ namespace CyleMex.Game
         }
 
         public void OnlinePlayAgain() { Menus.Close(); online.PlayAgain(); }
-        public void LeaveOnlineMatch() { online.Leave(); EndOnline(); }
+        /// <summary>Leaves the game; the driver ends the match, and its Ended brings the lobby back.</summary>
+        public void LeaveOnlineMatch() => online.Leave();
 
         /// <summary>Back to the menu a screen was opened from, or closed when it was opened on its own.</summary>
         private void Back(string from)
