@@ -234,8 +234,8 @@ namespace CyleMex.Game
         // that no row overlaps another row or a button, and that every row sits inside the card.
         IEnumerator DescribeCards(CreateGamePanel create, string when, string shot)
         {
-            // Looks up direct children of the panel by name; a missing one gives null.
-            RectTransform Part(string name) => create.transform.Find(name) as RectTransform;
+            // Looks up the parts of the panel's body by name; a missing one gives null.
+            RectTransform Part(string name) => create.transform.Find("Body/" + name) as RectTransform;
 
             RectTransform card = Part("SettingsCard");
             Expect(card != null && Part("SettingsTabs") != null, "no settings card or tabs " + when);

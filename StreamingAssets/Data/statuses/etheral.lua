@@ -1,9 +1,12 @@
--- Spawn protection: the fighter cannot be hurt while it lasts.
+-- Spawn protection: the fighter cannot be hurt while it lasts, and no longer.
 local etheral = {}
 
-function etheral.onTick(s)
-  local f = s.target
-  if f ~= nil then f:invulnerableThisTick() end
+function etheral.onApply(s)
+  if s.target ~= nil then s.target.invulnerable = true end
+end
+
+function etheral.onExpire(s)
+  if s.target ~= nil then s.target.invulnerable = false end
 end
 
 return etheral
