@@ -5,8 +5,7 @@ namespace CyleMex.Client
 {
     /// <summary>
     /// -nq-lan-address ADDRESS: where this run's LAN discovery probes go instead of the broadcast
-    /// address, and where a host's LAN endpoints are punched (tests and CI pass 127.0.0.1, so
-    /// nothing leaves the machine).
+    /// address, and where a host's LAN endpoints are punched.
     /// </summary>
     public static class LanAddress
     {

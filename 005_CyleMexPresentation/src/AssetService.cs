@@ -130,8 +130,7 @@ namespace CyleMex.Presentation
             return Sprite.Create(t, new Rect(x0, y0, x1 - x0 + 1, y1 - y0 + 1), new Vector2(0.5f, 0.5f), 1f);
         }
 
-        /// <summary>A sound file's clip. Nothing is played in this build, so every clip is silent; an
-        /// empty name has none.</summary>
+        /// <summary>A sound file's clip, made once per file and kept; an empty name has none.</summary>
         public AudioClip Sound(string file)
         {
             if (string.IsNullOrEmpty(file)) return null;

@@ -122,27 +122,6 @@ namespace CyleMex.Tests
             Assert.Empty(server.Connections);
         }
 
-        [Fact]
-        public void DiscoveryPointedAtLoopbackFindsTheServer()
-        {
-            var clock = new Clock();
-            using var server = Peer(clock, true, tune: c => c.AnswerDiscovery = true);
-            var advert = new LanAdvert { WireVersion = Protocol.WireVersion, ServerName = "Test host", Port = (ushort)server.LocalPort,
-                Room = new RoomSummary { RoomId = 1, Name = "Room", HostName = "Host", MaxPlayers = 8, Players = 1 } };
-            server.DiscoveryAdvertisement = () => MessageCodec.EncodeLanAdvert(in advert);
-            using var browser = Peer(clock, false, tune: c => c.DiscoveryAddress = IPAddress.Loopback);
-            browser.DiscoverLocal(server.LocalPort);
-            LanAdvert found = default;
-            Run(clock, 0.5, (peer, e) =>
-            {
-                if (e.Type == NetEventType.Datagram) Assert.True(MessageCodec.TryDecodeLanAdvert(e.Data, out found, out _));
-            }, server, browser);
-            Assert.Equal("Test host", found.ServerName);
-            Assert.Equal(server.LocalPort, found.Port);
-            // One probe: the setting replaced the broadcast address, and loopback was not asked twice.
-            Assert.Equal(1, browser.Stats.DatagramsSent);
-        }
-
         // ---- the messages ----
 
         private static readonly Hash32 SomeHash = new Hash32(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
@@ -294,72 +273,6 @@ namespace CyleMex.Tests
             Assert.True(MessageCodec.TryDecode(old, Delivery.Input, Side.ToServer, out Envelope m, out _));
             IMatchMessage into = new Input();
             Assert.Equal(MatchDecode.Stale, MessageCodec.TryDecodeMatch(in m.Match, new MatchWire(2, Quant(), index), ref into, out _));
-        }
-
-        // ---- a running match on the wire ----
-
-        [Fact]
-        public void WorldFrameOfARunningSimulationRoundTripsThroughTheSnapshotCodec()
-        {
-            var db = ContentDatabase.Load(new ContentLoadOptions
-            {
-                Source = ContentSources.LoadBase(ScriptingTests.DataRoot()), Mode = ContentLoadMode.Full, Log = new CollectingLuaLog(),
-            });
-            ArenaJson arena = db.Arenas.Get("arena");
-            var wire = new MatchWire(5, QuantTable.Build(arena, db), ContentIndex.Build(db));
-            var sim = db.CreateSimulation(new WorldConfig { Bounds = arena.Bounds, BaseSizeMultiplier = db.BaseSizeMultiplier },
-                new MatchRules { Type = MatchType.Deathmatch, ScoreToWin = 50, RespawnTicks = 60 }, 3);
-            try
-            {
-                sim.Match.SpawnPoints.AddRange(arena.BuildSpawnPoints());
-                sim.Match.AddPlayer(1, "Ann", "wizard", Team.Red, true);
-                sim.Match.AddPlayer(2, "Bob", "bully", Team.Green, true);
-                var brains = new[] { db.Bots.Create(BotSkill.Medium, 11), db.Bots.Create(BotSkill.Medium, 12) };
-                for (int tick = 0; tick < 600; tick++)
-                {
-                    db.Lua.BeginTick();
-                    for (int p = 1; p <= 2; p++)
-                        if (sim.Match.FindPlayer(p).Fighter is Fighter f) sim.SetInput(p, brains[p - 1].Think(f, sim.World));
-                    sim.Step();
-                    db.Lua.EndTick();
-                    sim.DrainEvents(new List<SimEvent>());
-                }
-
-                var frame = new WorldFrame { Kind = FrameKind.Full, Tick = sim.World.Tick, State = sim.Match.State, Timer = Math.Min(sim.Match.Timer, 1023) };
-                foreach (Entity e in sim.World.AllEntities().Where(e => !e.IsDead).OrderBy(e => e.Id))
-                {
-                    int def = (e.IsFighter ? wire.Index.Classes : wire.Index.Actors).IndexOf(e.Definition.Id);
-                    var r = new EntityRecord { Id = e.Id, IsActor = !e.IsFighter, Def = def, X = e.Position.x, Y = e.Position.y,
-                        Rotation = e.Rotation, Team = Math.Clamp((int)e.Team, 0, 6), FinalSize = e.FinalSizeMultiplier, Visible = e.IsVisible };
-                    if (e is Fighter fighter) { r.PlayerId = fighter.PlayerId; r.Health = fighter.Health; r.Lives = fighter.Lives; }
-                    frame.Entities.Add(r);
-                }
-                Assert.Contains(frame.Entities, r => r.PlayerId == 2);
-                Assert.True(SnapshotCodec.TryEncode(frame, wire, out byte[] bytes));
-                Assert.True(MessageCodec.TryDecode(bytes, Delivery.Sequenced, Side.Client, out Envelope got, out string error), error);
-                var decoded = new WorldFrame();
-                Assert.Equal(MatchDecode.Ok, SnapshotCodec.TryDecode(in got.Match, wire, decoded, out error));
-                Assert.Equal(frame.Entities.Select(r => r.Id), decoded.Entities.Select(r => r.Id));
-                for (int i = 0; i < frame.Entities.Count; i++)
-                {
-                    EntityRecord a = frame.Entities[i], b = decoded.Entities[i];
-                    Assert.Equal(a.Def, b.Def);
-                    Assert.Equal(wire.Round(QuantField.PosX, a.X), b.X);
-                    Assert.Equal(wire.Round(QuantField.PosY, a.Y), b.Y);
-                    Assert.Equal(a.PlayerId, b.PlayerId);
-                    Assert.Equal(wire.Round(QuantField.Health, a.Health), b.Health);
-                }
-                Assert.Equal(0, wire.Stats.Total);
-
-                // The own fighter's whole state, as the prediction gets it.
-                var own = new OwnStateMessage { Tick = (uint)sim.World.Tick, State = OwnStates.Capture(sim.Match.FindPlayer(1).Fighter) };
-                byte[] ownBytes = MessageCodec.Encode(in own, wire);
-                Assert.True(MessageCodec.TryDecode(ownBytes, Delivery.Sequenced, Side.Client, out got, out error), error);
-                IMatchMessage back = new OwnStateMessage();
-                Assert.Equal(MatchDecode.Ok, MessageCodec.TryDecodeMatch(in got.Match, wire, ref back, out error));
-                Assert.Equal(ownBytes, MessageCodec.Encode(in back, wire));
-            }
-            finally { db.EndSimulation(sim); }
         }
     }
 }

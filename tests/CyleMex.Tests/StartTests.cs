@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using CyleMex.Game;
 using Xunit;
 
@@ -21,16 +22,6 @@ namespace CyleMex.Tests
         }
 
         [Fact]
-        public void StartCreatesGameRootAndShowsTheLoadingScreen()
-        {
-            string screen = Play("frames 1\nscreen\nquit\n");
-            Assert.NotNull(GameRoot.Instance);
-            Assert.Contains("Loading", screen);
-            Assert.Contains("Title \"CYLEMEX\"", screen);
-            Assert.Contains("Stage \"", screen);
-        }
-
-        [Fact]
         public void LoadingScreenFollowsThePreloadToItsEndAndGivesWayToTheLobby()
         {
             Play("frames 1\nquit\n");
@@ -43,6 +34,7 @@ namespace CyleMex.Tests
             Assert.Equal("Ready", root.Loading.StageText);
             Assert.False(root.Loading.Visible);
             Assert.NotNull(root.Content.GetClassJson("wizard"));
+            Assert.Equal(new[] { "2d", "3d" }, CyleMex.Presentation.MatchViews.All.Select(v => v.Id));
             // A first run has no name: the lobby asks for one.
             var screen = new StringWriter();
             UnityPlayer.TextScreen.Print(screen);

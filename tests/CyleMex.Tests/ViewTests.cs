@@ -174,12 +174,5 @@ namespace CyleMex.Tests
             Assert.True(assets.ShownArt.IsZero);
             Assert.Equal(4, assets.Texture("Hero/Idle").width);
         }
-
-        [Fact]
-        public void PlayerStartRegistersBothViews()
-        {
-            Assert.Equal(0, UnityPlayer.Player.Run(new string[0], new StringReader("quit\n"), new StringWriter(), false));
-            Assert.Equal(new[] { "2d", "3d" }, MatchViews.All.Select(v => v.Id));
-        }
     }
 }
