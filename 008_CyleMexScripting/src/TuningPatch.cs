@@ -65,8 +65,8 @@ namespace CyleMex.Scripting
     /// </summary>
     public static class TuningPatch
     {
-        /// <summary>The base with the patch's numbers over it. A number the base lacks, or that is not a finite number
-        /// within the limits, is a problem and left out.</summary>
+        /// <summary>The base with the patch's numbers over it. A number the base lacks (outside a section of its own), or that is not a finite
+        /// number within the limits, is a problem and left out.</summary>
         public static JObject Apply(JObject baseTuning, JObject patch, TuningLimits limits, List<string> problems, List<string> warnings)
         {
             var merged = (JObject)baseTuning.DeepClone();
@@ -80,10 +80,11 @@ namespace CyleMex.Scripting
                 }
                 double value = token.Value<double>();
                 double? old = GetLeaf(baseTuning, key);
-                if (old == null) { problems?.Add("tuning patch: '" + key + "' is not a number of the base tuning"); return; }
+                // A section the base lacks is a made fighter's own (the Fighter Editor writes it whole).
+                if (old == null && baseTuning[key.Split('.')[0]] != null) { problems?.Add("tuning patch: '" + key + "' is not a number of the base tuning"); return; }
                 string problem = NumberProblem(key, value, limits);
                 if (problem != null) { problems?.Add("tuning patch: '" + key + "' " + problem); return; }
-                if (old.Value == value) warnings?.Add("tuning patch: '" + key + "' is the base's own number");
+                if (old == value) warnings?.Add("tuning patch: '" + key + "' is the base's own number");
                 SetLeaf(merged, key, value);
             });
             return merged;
