@@ -1539,7 +1539,7 @@ namespace CyleMex.Game
             else { Online.Games.StopPolling(); lan.Stop(); }
         }
 
-        public void Exit() => flow.ExitGame();
+        public void Exit() { Profile.Save(); flow.ExitGame(); }
 
         private void Popup(PopupRequest p)
         {

@@ -1,7 +1,8 @@
 // Stand-in for the Unity player: loads the game's assemblies, runs their [RuntimeInitializeOnLoadMethod] methods in
 // Unity's order of phases, then runs frames until Application.Quit (its code is the exit code) or a frame limit.
 // The screen is text: commands on standard input, one a line, run between frames:
-//   frames N | screen | click NAME | type NAME TEXT | key KEY | quit
+//   frames N | screen | point X Y | point NAME | click NAME | drag NAME ONTO | type NAME TEXT | set NAME VALUE
+//   | key KEY | hold KEY N | quit
 // With input redirected, frames run only by "frames N" and, after the end of the input, until quit or the limit;
 // from a terminal, frames keep running at 60 per second while commands are typed.
 using System;
@@ -28,14 +29,15 @@ namespace UnityPlayer
             RuntimeInitializeLoadType.AfterSceneLoad,
         };
 
-        private static int frames;
+        private static int frames, pacedFrames;
         private static Stopwatch clock;
         private static bool pacing;
 
         public static int Run(string[] args, TextReader input, TextWriter output, bool paced)
         {
             EngineHost.Reset();
-            frames = 0;
+            TextScreen.Reset();
+            frames = pacedFrames = 0;
             pacing = paced;
             clock = Stopwatch.StartNew();
             RunInitializers();
@@ -81,12 +83,18 @@ namespace UnityPlayer
         {
             if (pacing)
             {
-                double due = frames * FrameSeconds, now = clock.Elapsed.TotalSeconds;
+                double due = pacedFrames * FrameSeconds, now = clock.Elapsed.TotalSeconds;
                 if (due > now) Thread.Sleep(TimeSpan.FromSeconds(due - now));
-                else if (now - due > 0.25) clock = Stopwatch.StartNew();
+                else if (now - due > 0.25)
+                {
+                    clock = Stopwatch.StartNew();
+                    pacedFrames = 0;
+                }
             }
+            TextScreen.BeforeFrame();
             EngineHost.Frame();
             frames++;
+            pacedFrames++;
         }
 
         private static void RunFrames(int n)
@@ -140,14 +148,31 @@ namespace UnityPlayer
                     int sp2 = rest.IndexOf(' ');
                     error = sp2 < 0 ? TextScreen.Type(rest, "") : TextScreen.Type(rest.Substring(0, sp2), rest.Substring(sp2 + 1));
                     break;
+                case "point":
+                    error = TextScreen.Point(rest);
+                    break;
+                case "drag":
+                    int sp3 = rest.IndexOf(' ');
+                    error = sp3 < 0 ? "drag takes two objects: drag NAME ONTO" : TextScreen.Drag(rest.Substring(0, sp3), rest.Substring(sp3 + 1).Trim());
+                    break;
+                case "set":
+                    int sp4 = rest.LastIndexOf(' ');
+                    error = sp4 < 0 ? "set takes a slider and a value: set NAME VALUE" : TextScreen.Set(rest.Substring(0, sp4).Trim(), rest.Substring(sp4 + 1));
+                    break;
                 case "key":
-                    error = TextScreen.Key(rest);
+                    error = TextScreen.Hold(rest, 1);
+                    break;
+                case "hold":
+                    int sp5 = rest.LastIndexOf(' ');
+                    error = sp5 < 0 || !int.TryParse(rest.Substring(sp5 + 1), out int held) || held < 1
+                        ? "hold takes a key and a count: hold KEY N" : TextScreen.Hold(rest.Substring(0, sp5).Trim(), held);
                     break;
                 case "quit":
                     Application.Quit(0);
                     break;
                 default:
-                    error = "unknown command '" + cmd + "' (frames N, screen, click NAME, type NAME TEXT, key KEY, quit)";
+                    error = "unknown command '" + cmd + "' (frames N, screen, point X Y, point NAME, click NAME, drag NAME ONTO, "
+                        + "type NAME TEXT, set NAME VALUE, key KEY, hold KEY N, quit)";
                     break;
             }
             if (error != null) output.WriteLine("error: " + error);

@@ -1,7 +1,8 @@
 // The player's screen as text (stand-in for looking at the window and using mouse and keyboard):
-// prints the active UI as a tree and clicks, types and presses keys as a player would, through
-// the engine stand-in's public API.
+// prints the active UI as a tree and points, clicks, drags, types, sets sliders and presses keys and
+// mouse buttons as a player would, through the engine stand-in's public API.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -15,8 +16,51 @@ namespace UnityPlayer
 {
     public static class TextScreen
     {
-        // The object the pointer was last moved onto by a click; the next click elsewhere leaves it.
-        private static GameObject hovered;
+        // The object the pointer is on and its parents, as uGUI keeps them: entered from the object up.
+        private static readonly List<GameObject> hovered = new List<GameObject>();
+        private static Vector2 pointer, sentPointer, sentDelta;
+        private static ushort sentButtons;
+        // The keys and mouse buttons held down, with the frames they stay down.
+        private static readonly Dictionary<Key, int> heldKeys = new Dictionary<Key, int>();
+        private static readonly Dictionary<MouseButton, int> heldButtons = new Dictionary<MouseButton, int>();
+        private static Key[] sentKeys = new Key[0];
+
+        /// <summary>A fresh start: nothing hovered or held, the pointer at the corner.</summary>
+        public static void Reset()
+        {
+            hovered.Clear();
+            heldKeys.Clear();
+            heldButtons.Clear();
+            sentKeys = new Key[0];
+            pointer = sentPointer = sentDelta = Vector2.zero;
+            sentButtons = 0;
+        }
+
+        /// <summary>Before each frame: the pointer leaves an object that is no longer drawn, and the
+        /// keyboard and mouse take what is held (a change only), held for one frame less after it.</summary>
+        public static void BeforeFrame()
+        {
+            if (hovered.Count > 0 && !Drawn(hovered[0])) Hover(null);
+            var down = heldKeys.Keys.OrderBy(k => k).ToArray();
+            var keyboard = Keyboard.current ?? InputSystem.devices.OfType<Keyboard>().FirstOrDefault();
+            if (keyboard != null && !down.SequenceEqual(sentKeys))
+            {
+                InputSystem.QueueStateEvent(keyboard, new KeyboardState(down));
+                sentKeys = down;
+            }
+            var state = new MouseState { position = pointer, delta = pointer - sentPointer };
+            foreach (var button in heldButtons.Keys) state = state.WithButton(button);
+            var mouse = Mouse.current;
+            if (mouse != null && (state.buttons != sentButtons || state.delta != Vector2.zero || sentDelta != Vector2.zero))
+            {
+                InputSystem.QueueStateEvent(mouse, state);
+                sentButtons = state.buttons;
+                sentPointer = pointer;
+                sentDelta = state.delta;
+            }
+            foreach (var key in heldKeys.Keys.ToArray()) if (--heldKeys[key] <= 0) heldKeys.Remove(key);
+            foreach (var button in heldButtons.Keys.ToArray()) if (--heldButtons[button] <= 0) heldButtons.Remove(button);
+        }
 
         /// <summary>Every active root holding UI, one line per active object that shows
         /// something or has something shown below it.</summary>
@@ -60,17 +104,20 @@ namespace UnityPlayer
             string s = "";
             var text = go.GetComponent<Text>();
             if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text)) s += " " + Quote(text.text);
+            var image = go.GetComponent<Image>();
+            if (image != null && image.enabled && image.type == Image.Type.Filled)
+                s += " [fill " + image.fillAmount.ToString("0.##", CultureInfo.InvariantCulture) + "]";
             var field = go.GetComponent<InputField>();
             var toggle = go.GetComponent<Toggle>();
             var slider = go.GetComponent<Slider>();
-            if (field != null && field.enabled) s += " [input: " + Quote(field.text) + "]";
-            else if (toggle != null && toggle.enabled) s += " [toggle " + (toggle.isOn ? "on" : "off") + "]";
-            else if (slider != null && slider.enabled) s += " [slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + "]";
-            else if (Clickable(go)) s += " [button]";
-            else return s;
+            string control = field != null && field.enabled ? " [input: " + Quote(field.text) + "]"
+                : toggle != null && toggle.enabled ? " [toggle " + (toggle.isOn ? "on" : "off") + "]"
+                : slider != null && slider.enabled ? " [slider " + slider.value.ToString("0.##", CultureInfo.InvariantCulture) + "]"
+                : Clickable(go) ? " [button]" : "";
             var selectable = go.GetComponent<Selectable>();
-            if (selectable != null && !selectable.IsInteractable()) s += " (disabled)";
-            return s;
+            if (control.Length > 0 && selectable != null && !selectable.IsInteractable()) control += " (disabled)";
+            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == go) control += " (selected)";
+            return s + control;
         }
 
         private static string Quote(string text) => "\"" + text.Replace("\r", "").Replace("\n", "\\n") + "\"";
@@ -80,7 +127,7 @@ namespace UnityPlayer
                 && (!(c is Behaviour b) || b.isActiveAndEnabled));
 
         /// <summary>Clicks the first active clickable object of that name, or else whose text
-        /// reads that: the pointer enters it, presses and releases, and it gets the click.</summary>
+        /// reads that: the pointer moves onto it, presses and releases, and it gets the click.</summary>
         public static string Click(string name)
         {
             var target = Find(go => Clickable(go) && Named(go, name)) ?? Find(go => Clickable(go) && Reads(go, name));
@@ -88,22 +135,110 @@ namespace UnityPlayer
             var selectable = target.GetComponent<Selectable>();
             if (selectable != null && !selectable.IsInteractable()) return "button is disabled: " + name;
 
-            var system = EventSystem.current;
-            var pointer = new PointerEventData(system)
-            {
-                button = PointerEventData.InputButton.Left, clickCount = 1, pointerEnter = target, pointerPress = target
-            };
-            if (hovered != target)
-            {
-                if (hovered) ExecuteEvents.Execute(hovered, new PointerEventData(system), ExecuteEvents.pointerExitHandler);
-                hovered = target;
-                ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerEnterHandler);
-            }
+            var pointer = MoveOnto(target);
+            pointer.pointerPress = target;
             ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerUpHandler);
             // The press and release may have hidden or destroyed it (a closing popup).
             if (target && target.activeInHierarchy) ExecuteEvents.Execute(target, pointer, ExecuteEvents.pointerClickHandler);
             return null;
+        }
+
+        /// <summary>Moves the pointer to screen pixels "X Y" (off any UI object), or onto the object
+        /// of that name (or the control whose text, or the world object whose label, reads that).</summary>
+        public static string Point(string where)
+        {
+            string[] xy = where.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+            {
+                pointer = new Vector2(x, y);
+                Hover(null);
+                return null;
+            }
+            var target = Find(go => Named(go, where))
+                ?? Find(go => (Clickable(go) || go.GetComponent<IPointerEnterHandler>() != null) && Reads(go, where))
+                ?? Find(go => go.GetComponent<Canvas>() == null && Labelled(go, where));
+            if (target == null) return "no such object: " + where;
+            MoveOnto(target);
+            return null;
+        }
+
+        /// <summary>Drags the object of that name (or whose text reads that) onto another, as uGUI
+        /// does: press, begin drag, drag, and on release the drop and the end of the drag.</summary>
+        public static string Drag(string from, string onto)
+        {
+            var source = Find(go => Named(go, from)) ?? Find(go => ExecuteEvents.GetEventHandler<IDragHandler>(go) != null && Reads(go, from));
+            GameObject dragged = source == null ? null : ExecuteEvents.GetEventHandler<IDragHandler>(source);
+            if (dragged == null) return "nothing to drag: " + from;
+            var target = Find(go => Named(go, onto)) ?? Find(go => ExecuteEvents.GetEventHandler<IDropHandler>(go) != null && Reads(go, onto));
+            if (target == null) return "no such object: " + onto;
+
+            var pointer = MoveOnto(source);
+            GameObject pressed = ExecuteEvents.GetEventHandler<IPointerDownHandler>(source);
+            pointer.pointerPress = pressed;
+            ExecuteEvents.Execute(pressed, pointer, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.dragHandler);
+            var over = MoveOnto(target);
+            pointer.position = over.position;
+            ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.dragHandler);
+            ExecuteEvents.Execute(pressed, pointer, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(ExecuteEvents.GetEventHandler<IDropHandler>(target), pointer, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(dragged, pointer, ExecuteEvents.endDragHandler);
+            return null;
+        }
+
+        /// <summary>Sets the slider of that name to the value, as dragging its handle would.</summary>
+        public static string Set(string name, string value)
+        {
+            var target = Find(go => go.GetComponent<Slider>() != null && Named(go, name));
+            if (target == null) return "no such slider: " + name;
+            var slider = target.GetComponent<Slider>();
+            if (!slider.IsInteractable()) return "slider is disabled: " + name;
+            if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) return "not a number: " + value;
+            slider.value = v;
+            return null;
+        }
+
+        /// <summary>The pointer moves onto the object (a UI object's middle, or where the camera shows
+        /// a world object): uGUI's exit and enter go to what it leaves and what it enters.</summary>
+        private static PointerEventData MoveOnto(GameObject target)
+        {
+            var rt = target.transform as RectTransform;
+            if (target.GetComponentInParent<Canvas>() != null && rt != null) pointer = rt.TransformPoint(rt.rect.center);
+            else if (ViewCamera() is Camera cam) pointer = cam.WorldToScreenPoint(target.transform.position);
+            Hover(target.GetComponentInParent<Canvas>() != null ? target : null);
+            return new PointerEventData(EventSystem.current)
+            {
+                button = PointerEventData.InputButton.Left, clickCount = 1, position = pointer, pointerEnter = target
+            };
+        }
+
+        /// <summary>The camera drawn last: the one a world object is seen through.</summary>
+        private static Camera ViewCamera() =>
+            Camera.main ?? UnityEngine.Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).LastOrDefault();
+
+        /// <summary>As uGUI: the exit to the hovered objects the pointer leaves, from the old object up,
+        /// then the enter to those it comes onto, from the new object up.</summary>
+        private static void Hover(GameObject target)
+        {
+            if (hovered.Count > 0 && ReferenceEquals(hovered[0], target)) return;
+            var now = new List<GameObject>();
+            for (Transform t = target ? target.transform : null; t != null; t = t.parent) now.Add(t.gameObject);
+            var data = new PointerEventData(EventSystem.current) { position = pointer, pointerEnter = target };
+            foreach (var left in hovered.Where(h => !now.Contains(h)).ToArray()) ExecuteEvents.Execute(left, data, ExecuteEvents.pointerExitHandler);
+            foreach (var entered in now.Where(n => !hovered.Contains(n)).ToArray()) ExecuteEvents.Execute(entered, data, ExecuteEvents.pointerEnterHandler);
+            hovered.Clear();
+            hovered.AddRange(now);
+        }
+
+        /// <summary>True while the object is active and no canvas above it is switched off.</summary>
+        private static bool Drawn(GameObject go)
+        {
+            if (!go || !go.activeInHierarchy) return false;
+            for (Transform t = go.transform; t != null; t = t.parent) if (Undrawn(t)) return false;
+            return true;
         }
 
         /// <summary>Types the text into the input field of that name (or whose placeholder
@@ -124,15 +259,21 @@ namespace UnityPlayer
             return null;
         }
 
-        /// <summary>Presses the key (a name of InputSystem.Key) on the keyboard for one frame.</summary>
-        public static string Key(string name)
+        /// <summary>Holds the key (a name of InputSystem.Key) or mouse button (leftButton,
+        /// rightButton, middleButton) down through the next frames.</summary>
+        public static string Hold(string name, int frames)
         {
+            MouseButton? button = name.ToLowerInvariant() switch
+            {
+                "leftbutton" => MouseButton.Left,
+                "rightbutton" => MouseButton.Right,
+                "middlebutton" => MouseButton.Middle,
+                _ => null,
+            };
+            if (button != null) { heldButtons[button.Value] = frames; return null; }
             if (!Enum.TryParse(name, true, out Key key) || key == UnityEngine.InputSystem.Key.None || !Enum.IsDefined(typeof(Key), key) || int.TryParse(name, out _))
                 return "no such key: " + name;
-            var keyboard = Keyboard.current ?? InputSystem.devices.OfType<Keyboard>().FirstOrDefault();
-            if (keyboard == null) return "no keyboard";
-            InputSystem.QueueStateEvent(keyboard, new KeyboardState(key));
-            InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+            heldKeys[key] = frames;
             return null;
         }
 
@@ -143,6 +284,14 @@ namespace UnityPlayer
 
         private static bool Reads(GameObject go, string name) =>
             go.GetComponentsInChildren<Text>().Any(t => t.enabled && Same(t.text, name));
+
+        /// <summary>A world object labelled so by a text among its own children (a fighter's name).</summary>
+        private static bool Labelled(GameObject go, string name)
+        {
+            for (int i = 0; i < go.transform.childCount; i++)
+                if (go.transform.GetChild(i).GetComponent<TextMesh>() is TextMesh label && Same(label.text, name)) return true;
+            return false;
+        }
 
         private static GameObject Find(Func<GameObject, bool> match)
         {

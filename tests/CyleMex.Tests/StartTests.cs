@@ -14,31 +14,49 @@ namespace CyleMex.Tests
         public StartTests() =>
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", Path.Combine(Path.GetTempPath(), "cylemex-tests-" + Guid.NewGuid().ToString("N")));
 
-        private static string Play(string commands)
+        /// <summary>Runs the commands through the player start; beforeQuit runs while the game is still up.</summary>
+        private static string Play(string commands, Action beforeQuit = null)
         {
             var output = new StringWriter();
-            Assert.Equal(0, UnityPlayer.Player.Run(new string[0], new StringReader(commands), output, false));
+            Assert.Equal(0, UnityPlayer.Player.Run(new string[0], new Commands(commands, beforeQuit), output, false));
             return output.ToString();
+        }
+
+        private sealed class Commands : StringReader
+        {
+            private readonly Action beforeQuit;
+            public Commands(string commands, Action beforeQuit) : base(commands) { this.beforeQuit = beforeQuit; }
+
+            public override string ReadLine()
+            {
+                string line = base.ReadLine();
+                if (line == "quit") beforeQuit?.Invoke();
+                return line;
+            }
         }
 
         [Fact]
         public void LoadingScreenFollowsThePreloadToItsEndAndGivesWayToTheLobby()
         {
-            Play("frames 1\nquit\n");
-            var root = GameRoot.Instance;
-            // The preload reads on its own thread and the bar fades on real time, which unpaced frames hardly spend.
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (root.Loading.Visible && clock.ElapsedMilliseconds < 20000) UnityEngine.EngineHost.Frame();
-            Assert.True(root.PlayContentReady);
-            Assert.True(root.Booted);
-            Assert.Equal("Ready", root.Loading.StageText);
-            Assert.False(root.Loading.Visible);
-            Assert.NotNull(root.Content.GetClassJson("wizard"));
-            Assert.Equal(new[] { "2d", "3d" }, CyleMex.Presentation.MatchViews.All.Select(v => v.Id));
-            // A first run has no name: the lobby asks for one.
-            var screen = new StringWriter();
-            UnityPlayer.TextScreen.Print(screen);
-            Assert.Contains("NameInputField", screen.ToString());
+            Play("frames 1\nquit\n", () =>
+            {
+                var root = GameRoot.Instance;
+                // The preload reads on its own thread and the bar fades on real time, which unpaced frames hardly spend.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (root.Loading.Visible && clock.ElapsedMilliseconds < 20000) UnityEngine.EngineHost.Frame();
+                Assert.True(root.PlayContentReady);
+                Assert.True(root.Booted);
+                Assert.Equal("Ready", root.Loading.StageText);
+                Assert.False(root.Loading.Visible);
+                Assert.NotNull(root.Content.GetClassJson("wizard"));
+                Assert.Equal(new[] { "2d", "3d" }, CyleMex.Presentation.MatchViews.All.Select(v => v.Id));
+                // A first run has no name: the lobby asks for one.
+                var screen = new StringWriter();
+                UnityPlayer.TextScreen.Print(screen);
+                Assert.Contains("NameInputField", screen.ToString());
+            });
+            // Quitting destroys the scene as Unity does, so GameRoot's OnDestroy ran.
+            Assert.Null(GameRoot.Instance);
         }
 
         /// <summary>The game's own autopilot, started as the player starts it, walks the front end: name, chat filter,

@@ -37,13 +37,14 @@ namespace UnityEngine
         public static bool QuitRequested => Application.quitRequested;
         public static int ExitCode => Application.exitCode;
 
-        /// <summary>Quits like the player: OnApplicationQuit to every behaviour, Application.quitting, PlayerPrefs saved.
-        /// The objects stay until Reset, so a host can still look at them.</summary>
+        /// <summary>Quits like the player: OnApplicationQuit to every behaviour, Application.quitting, then the scene's
+        /// objects are destroyed (OnDisable, OnDestroy) and PlayerPrefs saved.</summary>
         public static void Quit()
         {
             Application.quitRequested = true;
             Lifecycle.SendToAwoken("OnApplicationQuit");
             Application.RaiseQuitting();
+            foreach (GameObject go in Lifecycle.Roots()) Lifecycle.DestroyNow(go);
             PlayerPrefs.Save();
         }
 
