@@ -30,7 +30,6 @@ namespace UnityEngine
         internal static int exitCode;
 
         public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
 
         public static string persistentDataPath
         {
@@ -44,14 +43,9 @@ namespace UnityEngine
             }
         }
 
-        public static string temporaryCachePath => Path.GetTempPath();
         public static string version => "1.0";
-        public static string productName => "CyleMex";
-        public static string companyName => "CyleMex";
-        public static string unityVersion => "6000.0.0f1";
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode => false;
         public static bool isFocused { get; private set; } = true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;

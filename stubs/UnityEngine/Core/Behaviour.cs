@@ -26,8 +26,6 @@ namespace UnityEngine
     {
         internal bool awoken, enabledCalled, started, destroyCalled;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -41,7 +39,6 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine, null);
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, null, routine);
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
 
         public static void print(object message) => Debug.Log(message);
     }
@@ -108,7 +105,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed
         {

@@ -59,14 +59,11 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Button(key)?.isPressed ?? false;
         public static bool GetKeyDown(KeyCode key) => Button(key)?.wasPressedThisFrame ?? false;
-        public static bool GetKeyUp(KeyCode key) => Button(key)?.wasReleasedThisFrame ?? false;
         public static bool GetMouseButton(int button) => MouseButton(button)?.isPressed ?? false;
         public static bool GetMouseButtonDown(int button) => MouseButton(button)?.wasPressedThisFrame ?? false;
         public static bool GetMouseButtonUp(int button) => MouseButton(button)?.wasReleasedThisFrame ?? false;
 
         public static bool anyKey => (Keyboard.current?.anyKey.isPressed ?? false) || GetMouseButton(0) || GetMouseButton(1) || GetMouseButton(2);
-        public static bool anyKeyDown =>
-            (Keyboard.current?.anyKey.wasPressedThisFrame ?? false) || GetMouseButtonDown(0) || GetMouseButtonDown(1) || GetMouseButtonDown(2);
 
         public static Vector3 mousePosition
         {
@@ -78,6 +75,5 @@ namespace UnityEngine
         }
 
         public static Vector2 mouseScrollDelta => Mouse.current?.scroll.ReadValue() ?? Vector2.zero;
-        public static bool mousePresent => Mouse.current != null;
     }
 }

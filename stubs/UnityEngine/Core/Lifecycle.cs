@@ -18,7 +18,6 @@ namespace UnityEngine
         internal static void Register(GameObject go) => gameObjects.Add(go);
         internal static IEnumerable<GameObject> AllGameObjects() => gameObjects.ToArray();
         internal static IEnumerable<GameObject> Roots() => gameObjects.Where(g => g.transform.parent is null).ToArray();
-        internal static int RootIndex(GameObject go) => Roots().ToList().IndexOf(go);
 
         internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
         {

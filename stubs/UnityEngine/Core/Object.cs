@@ -16,8 +16,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
 
-        public int GetInstanceID() => id;
-
         public static bool operator ==(Object x, Object y)
         {
             bool xNull = x is null || x.destroyed, yNull = y is null || y.destroyed;
@@ -46,8 +44,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindAnyObjectByType<T>() where T : Object => Lifecycle.FindObjects(typeof(T), false).OfType<T>().FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => Lifecycle.FindObjects(typeof(T), false).OfType<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Lifecycle.FindObjects(typeof(T), includeInactive).OfType<T>().ToArray();
@@ -104,7 +100,6 @@ namespace UnityEngine
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && (m_Transform.parent is null || m_Transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public bool CompareTag(string t) => m_Tag == t;
 
@@ -232,8 +227,5 @@ namespace UnityEngine
             }
             return Lifecycle.AllGameObjects().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Lifecycle.AllGameObjects().Where(g => g.m_Tag == tag && g.activeInHierarchy).ToArray();
     }
 }

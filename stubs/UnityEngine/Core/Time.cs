@@ -15,11 +15,8 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => s_Unscaled;
         public static float deltaTime { get; private set; } = FrameStep;
         public static float unscaledDeltaTime { get; private set; } = FrameStep;
-        public static float smoothDeltaTime => deltaTime;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;

@@ -64,14 +64,6 @@ namespace UnityEngine
             this.position = position;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             Quaternion q = Quaternion.Euler(eulers);
@@ -107,16 +99,6 @@ namespace UnityEngine
         }
 
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            Vector3 s = lossyScale;
-            Vector3 r = Quaternion.Inverse(rotation) * v;
-            return new Vector3(s.x == 0f ? 0f : r.x / s.x, s.y == 0f ? 0f : r.y / s.y, s.z == 0f ? 0f : r.z / s.z);
-        }
 
         private Vector3 InverseScale(Vector3 v) => new Vector3(
             m_LocalScale.x == 0f ? 0f : v.x / m_LocalScale.x,
@@ -183,8 +165,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => m_Parent is null ? Lifecycle.RootIndex(gameObject) : m_Parent.m_Children.IndexOf(this);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetSiblingIndex(int index)
@@ -195,19 +175,11 @@ namespace UnityEngine
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
-
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
         private Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
         private float m_Z;
@@ -215,11 +187,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_Z);
-            set { m_AnchoredPosition = value; m_Z = value.z; }
-        }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
 
@@ -302,26 +269,5 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - ParentRect().size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 amin = m_AnchorMin, amax = m_AnchorMax, ap = m_AnchoredPosition, sd = m_SizeDelta;
-            amin[axis] = amax[axis] = end ? 1f : 0f;
-            sd[axis] = size;
-            ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchorMin = amin; m_AnchorMax = amax; m_AnchoredPosition = ap; m_SizeDelta = sd;
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

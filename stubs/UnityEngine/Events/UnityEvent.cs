@@ -12,19 +12,15 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> Calls = new List<Delegate>();
 
-        public void RemoveAllListeners() => Calls.Clear();
-
         internal void AddCall(Delegate call) { if (call != null) Calls.Add(call); }
-        internal void RemoveCall(Delegate call) => Calls.Remove(call);
 
-        // A listener added or removed during Invoke takes effect from the next Invoke.
+        // A listener added during Invoke takes effect from the next Invoke.
         internal Delegate[] Snapshot() => Calls.ToArray();
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => AddCall(call);
-        public void RemoveListener(UnityAction call) => RemoveCall(call);
 
         public void Invoke()
         {
@@ -35,7 +31,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
 
         public void Invoke(T0 arg0)
         {

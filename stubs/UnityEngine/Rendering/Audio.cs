@@ -28,19 +28,6 @@ namespace UnityEngine
         }
 
         // Interleaved samples from offsetSamples on; returns false if they do not fit.
-        public bool SetData(float[] values, int offsetSamples)
-        {
-            if (values == null || offsetSamples < 0 || offsetSamples * channels + values.Length > data.Length) return false;
-            Array.Copy(values, 0, data, offsetSamples * channels, values.Length);
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            if (values == null || offsetSamples < 0 || offsetSamples * channels + values.Length > data.Length) return false;
-            Array.Copy(data, offsetSamples * channels, values, 0, values.Length);
-            return true;
-        }
     }
 
     public class AudioBehaviour : Behaviour { }
@@ -66,7 +53,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
 
         public bool isPlaying { get { Advance(); return started && !paused; } }
 
@@ -88,8 +74,6 @@ namespace UnityEngine
         public void Stop() { started = false; paused = false; position = 0f; }
 
         public void Pause() { Advance(); if (started) paused = true; }
-
-        public void UnPause() { Advance(); paused = false; }
 
         // Moves the play position on by the time passed, ending the clip or wrapping it when looping.
         void Advance()

@@ -118,12 +118,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= submeshes.Count) throw new IndexOutOfRangeException("submesh " + submesh);
-            return Read(submeshes[submesh]);
-        }
-
         // keepVertexLayout only matters to the GPU side, which is not modelled.
         public void Clear(bool keepVertexLayout = true)
         {

@@ -63,7 +63,6 @@ namespace UnityEngine
 
         // A new system plays on its own unless told otherwise.
         public bool isPlaying { get; private set; } = true;
-        public int particleCount => count;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -103,14 +102,6 @@ namespace UnityEngine
             int n = Math.Min(size < 0 ? particles.Length : Math.Min(size, particles.Length), maxParticles);
             count = 0;
             for (int i = 0; i < n; i++) Append(particles[i]);
-        }
-
-        public int GetParticles(Particle[] particles)
-        {
-            if (particles == null) throw new ArgumentNullException(nameof(particles));
-            int n = Math.Min(count, particles.Length);
-            Array.Copy(live, particles, n);
-            return n;
         }
 
         void Append(Particle p)

@@ -57,9 +57,6 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetBlock(-1, properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetBlock(materialIndex, properties);
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => GetBlock(-1, dest);
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetBlock(materialIndex, dest);
-        public bool HasPropertyBlock() => blocks.Count > 0;
 
         void SetBlock(int index, MaterialPropertyBlock properties)
         {
@@ -67,13 +64,6 @@ namespace UnityEngine
             var sheet = new PropertySheet();
             sheet.CopyFrom(properties.properties);
             blocks[index] = sheet;
-        }
-
-        void GetBlock(int index, MaterialPropertyBlock dest)
-        {
-            if (dest == null) throw new ArgumentNullException(nameof(dest));
-            if (blocks.TryGetValue(index, out PropertySheet sheet)) dest.properties.CopyFrom(sheet);
-            else dest.Clear();
         }
 
         // The world-space box around what this renderer would draw.
@@ -154,13 +144,6 @@ namespace UnityEngine
                 return;
             }
             points[index] = position;
-        }
-
-        public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < points.Length; i++) points[i] = positions[i];
         }
 
         // The line's points, widened by half its widest stroke.
