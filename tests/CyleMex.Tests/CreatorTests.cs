@@ -20,7 +20,11 @@ namespace CyleMex.Tests
             File.WriteAllText(Path.Combine(data, "profile.json"), "{ \"profileVersion\": 2, \"name\": \"Tester\" }");
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", data);
             Assert.Equal(0, UnityPlayer.Player.Run(new[] { "-nq-server", "127.0.0.1:18700", "-nq-lan-address", "127.0.0.1" },
-                new StringReader("frames 1\nquit\n"), new StringWriter(), false));
+                new StartTests.Commands("frames 1\nquit\n", MakeSaveAndPlay), new StringWriter(), false));
+        }
+
+        private static void MakeSaveAndPlay()
+        {
             var root = GameRoot.Instance;
             Frames(() => root.PlayContentReady && root.MasterRoom?.Creator != null, int.MaxValue);
             var lobby = root.MasterRoom;

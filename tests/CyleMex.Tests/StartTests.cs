@@ -22,7 +22,7 @@ namespace CyleMex.Tests
             return output.ToString();
         }
 
-        private sealed class Commands : StringReader
+        internal sealed class Commands : StringReader
         {
             private readonly Action beforeQuit;
             public Commands(string commands, Action beforeQuit) : base(commands) { this.beforeQuit = beforeQuit; }
