@@ -376,7 +376,7 @@ namespace CyleMex.Client
 
         public int SendInput(float dt, Func<InputSample> sample, Action<byte[]> send)
         {
-            if (Prediction == null) return Input.Advance(dt, sample, send, null);
+            if (Prediction == null) return Input.Advance(dt, sample, send);
             int ran = Input.Advance(dt, () => Predicting(sample()), send, Predict);
             if (Full != null && Full.LiveEvents.Count > 0)
             {
