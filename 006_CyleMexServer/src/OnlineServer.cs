@@ -24,8 +24,10 @@ namespace CyleMex.Server
         public ServerRunner Runner { get; }
 
         /// <summary>
-        /// Arguments: PORT BIND-ADDRESS [DATA-FOLDER [GAME-TYPE-FOLDER]]. Port 0 takes a free port; the data
-        /// folder defaults to StreamingAssets/Data beside the program, game types to GameTypes/ beside it.
+        /// Arguments: PORT BIND-ADDRESS [DATA-FOLDER [GAME-TYPE-FOLDER [GAME-TYPE-POLICY]]]. Port 0 takes a free
+        /// port; the data folder defaults to StreamingAssets/Data beside the program, game types to GameTypes/
+        /// beside it; the policy (Open, Curated or Off) defaults to ServerConfig's. The chat, names and room
+        /// names are filtered by the data folder's System/badWords.xml, as the game filters them.
         /// </summary>
         public static OnlineServer Start(string[] args, IServerLog log)
         {
@@ -38,6 +40,10 @@ namespace CyleMex.Server
             var baseSource = ContentSources.LoadBase(data);
             var content = StandardContent.Load(baseSource, new DebugLuaLog());
             var config = new ServerConfig { Kind = ServerKind.Online, Port = port, BindAddress = bind, BaseHash = content.BaseHash };
+            if (args.Length > 4) config.GameTypePolicy = Enum.Parse<GameTypePolicy>(args[4], ignoreCase: true);
+            var badWords = Path.Combine(data, "System", "badWords.xml");
+            try { config.BadWords = File.Exists(badWords) ? BadWords.Load(badWords) : BadWords.None; }
+            catch (Exception e) { log.Warn("word list " + badWords + ": " + e.Message); }
             var store = new DiskGameTypeStore(gameTypes, config.GameTypePolicy, null, content.BaseHash, config.ServerVersion, log);
             var runners = new MatchRunnerFactory(_ => new MatchRunner(baseSource, new MatchRunnerOptions { AllowPrediction = true, Log = log }));
             var services = new ServerServices(clock, log, content, runners, store, new InProcessValidationService(baseSource), baseSource);
