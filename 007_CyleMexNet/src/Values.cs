@@ -92,7 +92,8 @@ namespace CyleMex.Net
         public override string ToString() => ToEndPoint().ToString();
     }
 
-    /// <summary>Player names as the server accepts them: trimmed, single spaces, 3 to 16 characters.</summary>
+    /// <summary>Player names as the server accepts them: trimmed, single spaces, 3 to 16 letters, digits, spaces or
+    /// _ - . '</summary>
     public static class PlayerNames
     {
         public static bool TryNormalize(string raw, out string name, out string error)
@@ -108,12 +109,14 @@ namespace CyleMex.Net
                 sb.Append(c);
             }
             string text = sb.ToString();
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < text.Length; i += char.IsSurrogatePair(text, i) ? 2 : 1)
             {
+                // Letters are the categories up to OtherLetter (Lu, Ll, Lt, Lm, Lo).
                 var category = CharUnicodeInfo.GetUnicodeCategory(text, i);
-                if (!WireText.IsAllowed(category) || category == UnicodeCategory.OtherNotAssigned)
+                if (category > UnicodeCategory.OtherLetter && category != UnicodeCategory.DecimalDigitNumber
+                    && " _-.'".IndexOf(text[i]) < 0)
                 {
-                    error = "Names can't contain that character.";
+                    error = "Names can only have letters, digits, spaces or _ - . '";
                     return false;
                 }
             }
