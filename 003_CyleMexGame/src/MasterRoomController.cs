@@ -603,7 +603,7 @@ namespace CyleMex.Game
         private void OnOnlineChanged(OnlineChange change)
         {
             var changes = LobbyChange.None;
-            if ((change & (OnlineChange.Games | OnlineChange.Closed)) != 0)
+            if ((change & (OnlineChange.Games | OnlineChange.GameTypes | OnlineChange.Closed)) != 0)
                 changes |= LobbyChange.Directory;
             // A room or membership change repaints the online room and retries the one-time seat
             // setup. Both apply only while this client is in an online room.
