@@ -441,6 +441,8 @@ namespace CyleMex.Game
             check.text = SafeText.Clean(Ws.StatusLine(e)) + (history != null ? "\n\n" + Clip(history, 1400) : "");
 
             bool idle = Ws.Busy == null;
+            // The actions are shown first: a label under an inactive button isn't found.
+            ShowActions(true, own);
             editNumbers.interactable = editable && idle;
             customize.interactable = editable && idle;
             openFolder.interactable = !standard;
@@ -457,7 +459,6 @@ namespace CyleMex.Game
             // For Standard, Duplicate starts a new type from the built-in game, so its label
             // changes to match.
             LobbyStyle.SetLabel(duplicate, standard ? "New from it" : "Duplicate");
-            ShowActions(true, own);
             publish.interactable = own && idle && Browser?.WhyNotPublish(e) == null;
             // The picker opens only for an editable entry. If the selection moves to one that
             // cannot be edited, the picker hides but picking stays set.

@@ -332,19 +332,20 @@ namespace CyleMex.Game
 
             homePanel.Hide(); createPanel.Hide(); joinPanel.Hide(); roomPanel.Hide();
             typesPanel.Hide(); tuningPanel.Hide(); creatorPanel.Hide();
+            // Each panel is shown before it is filled: a label under an inactive object isn't found.
             switch (model.Screen)
             {
                 case ContentScreen.CharacterCreator:
-                    creatorForm.Open();
                     creatorPanel.Show();
+                    creatorForm.Open();
                     break;
                 case ContentScreen.GameTypes:
-                    typesForm.Open();
                     typesPanel.Show();
+                    typesForm.Open();
                     break;
                 case ContentScreen.TuningEditor:
-                    tuningForm.Open();
                     tuningPanel.Show();
+                    tuningForm.Open();
                     break;
                 case ContentScreen.CreateCustom:
                 case ContentScreen.EditSettings:
@@ -352,22 +353,22 @@ namespace CyleMex.Game
                     // Editing reads the current room's settings, which is null outside a room; a
                     // new game starts from the controller's form settings. The form is read-only
                     // only in edit mode and when the controller says so.
-                    createForm.Open(edit ? model.Room?.Settings : controller.FormSettings(), edit, edit && controller.SettingsReadOnly);
                     createPanel.Show();
+                    createForm.Open(edit ? model.Room?.Settings : controller.FormSettings(), edit, edit && controller.SettingsReadOnly);
                     break;
                 case ContentScreen.JoinCustom:
-                    joinForm.Open();
                     joinPanel.Show();
+                    joinForm.Open();
                     break;
                 case ContentScreen.Room:
-                    room.Refresh();
                     roomPanel.Show();
+                    room.Refresh();
                     // Back from the room's settings: show the room at full size at once.
                     if (old == ContentScreen.EditSettings) roomPanel.transform.localScale = Vector3.one * roomPanel.Target;
                     break;
                 default:
-                    HomePanel.Refresh((RectTransform)homePanel.transform, model);
                     homePanel.Show();
+                    HomePanel.Refresh((RectTransform)homePanel.transform, model);
                     break;
             }
         }
@@ -386,6 +387,19 @@ namespace CyleMex.Game
 
             // Enter submits the popups.
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) popups.Submit();
+
+            // An arrow, Tab or the pad's stick with nothing focused gives the focus to the screen's default
+            // control; once something is focused the event system moves it itself. An open menu keeps its own.
+            var events = UnityEngine.EventSystems.EventSystem.current;
+            if (events != null && !menuOpen
+                && (events.currentSelectedGameObject == null || !events.currentSelectedGameObject.activeInHierarchy)
+                && (Input.GetKeyDown(KeyCode.UpArrow) || Input.GetKeyDown(KeyCode.DownArrow)
+                    || Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.RightArrow)
+                    || Input.GetKeyDown(KeyCode.Tab) || GamepadInput.NavigatePressed))
+            {
+                Selectable first = DefaultSelectable();
+                if (first != null) events.SetSelectedGameObject(first.gameObject);
+            }
         }
     }
 }
