@@ -11,7 +11,7 @@ namespace CyleMex.Scripting
         Lua = Load,
         Simulation = Smoke,
         Client = Static,
-        ScriptsImages = Static,
+        ScriptsImages = Smoke,
         Self = Smoke,
         Instanced = Smoke,
     }
