@@ -211,7 +211,7 @@ namespace CyleMex.Game
             drag.MemberId = m.Id;
             drag.Label = m.Name;
 
-            string name = (m.IsHost ? "★ " : "") + m.Name + (m.IsBot ? " (" + m.Skill + ")" : "");
+            string name = (m.IsHost ? "★ " : "") + m.Name + (m.IsBot && m.Skill != null ? " (" + m.Skill + ")" : "");
             var label = LobbyStyle.Text("Name", row, name, 16, me ? RowText : Color.white);
             label.rectTransform.Place(new Vector2(0, 0.5f), new Vector2(0, 0.5f), new Vector2(6, 0), new Vector2(120, RowH));
             if (!string.IsNullOrEmpty(m.ContentNote)) HoverTip.Add(label, () => m.ContentNote);
