@@ -364,7 +364,7 @@ public sealed partial class RoomModel
     /// </summary>
     public static readonly Team[] TeamOrder =
     {
-        Team.Blue, Team.Red, Team.Orange, Team.Brown, Team.Green, Team.Violet, Team.Pink
+        Team.Red, Team.Blue, Team.Orange, Team.Brown, Team.Green, Team.Violet, Team.Pink
     };
 
     /// <summary>Which of the seven teams are playing.</summary>

@@ -113,7 +113,7 @@ namespace CyleMex.Server
     {
         public static readonly IReadOnlyList<Team> Teams = new[]
         {
-            Team.Blue, Team.Red, Team.Orange, Team.Brown, Team.Green, Team.Violet, Team.Pink
+            Team.Red, Team.Blue, Team.Orange, Team.Brown, Team.Green, Team.Violet, Team.Pink
         };
 
         public static int Bit(Team team) => 1 << (int)team;
