@@ -219,12 +219,14 @@ namespace CyleMex.Game
 
         private void MountView(string id)
         {
+            bool centred = CenteredCamera;
             View?.Dispose();
             var entry = MatchViews.Find(id) ?? MatchViews.Find(MatchViews.DefaultId);
             viewId = entry.Id;
             View = entry.Create();
             View.Init(new ViewServices { Assets = Assets, Sounds = audio }, viewParent);
             View.Content = Content;
+            View.CenteredCamera = centred;
             if (Session != null) View.ShowArena(Session.Arena);
         }
 
@@ -240,7 +242,8 @@ namespace CyleMex.Game
             if (esc)
             {
                 if (Menus.IsOpen) Menus.Cancel();
-                else if (Session != null) OpenMenu("esc_menu");
+                else if (ModeScreens.IsOpen) ModeScreens.Close();
+                else if (Session != null || IsOnlineMatch) OpenMenu("esc_menu");
                 else MasterRoom.Escape();
             }
             foreach (var command in DebugCommands.All)
@@ -260,12 +263,20 @@ namespace CyleMex.Game
             // A spectator, or a dead player waiting, may watch someone else.
             Present(s.World, s.Match, s.Interpolation, local, local != null && local.ViewTargetId != 0 ? s.World.Find(local.ViewTargetId) as Fighter : null, null, s.World.Tick);
             Hud.Render(local, s.Match, s.Kind, s.World.Tick, Frame.FrameTicks, LocalInput.AttackHeld);
-            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), s.Match, s.Content, s.LocalPlayerId);
-            if (s.Match.State == MatchState.Win && Menus.OpenId != "win_menu" && s.Kind == SessionKind.Competitive)
-            {
-                var def = Shell.Menus.Get("win_menu");
-                if (def != null) Menus.Show(VictoryScreen.For(def, s.Match, s.Content, Assets, s.LocalPlayerId));
-            }
+            RunModeScreens(s.Match, s.Content);
+            Scoreboard.Render(ShowScoreboard || ScoreboardHeld, s.Match, s.Content, s.LocalPlayerId);
+            if (s.Kind == SessionKind.Competitive) ShowResult(s.Match, s.Content, s.LocalPlayerId);
+        }
+
+        /// <summary>The "scoreboard" binding is held, on the keyboard or the pad.</summary>
+        private bool ScoreboardHeld => Bindings.Held("scoreboard", false) || Bindings.Held("scoreboard", true);
+
+        /// <summary>A won match opens its result screen.</summary>
+        private void ShowResult(Match match, ContentDatabase content, int localPlayerId)
+        {
+            if (match.State != MatchState.Win || Menus.OpenId == "win_menu") return;
+            var def = Shell.Menus.Get("win_menu");
+            if (def != null) Menus.Show(VictoryScreen.For(def, match, content, Assets, localPlayerId));
         }
 
         /// <summary>Builds this frame's view of the match and presents it: the camera and the cursor follow whom the local player watches.</summary>
@@ -282,10 +293,59 @@ namespace CyleMex.Game
             Frame.FrameTicks = Time.deltaTime * 60f;
             Frame.ClockTicks = tick;
             Frame.Debug = Options.Layers;
+            Frame.ShakeScale = MasterRoom.Profile.screenShake ? 1 : 0;
             Frame.Prepare();
             View.Present(Frame);
             Hud.Camera = View;
             Hud.Watching = watched;
+            DressHud(world, local);
+        }
+
+        private static readonly (DebugCommand command, string label)[] PracticeKeyLabels =
+        {
+            (DebugCommand.OpenMenu, "Debug menu"), (DebugCommand.NextClass, "Next class"), (DebugCommand.NextTeam, "Next team"),
+            (DebugCommand.AddEnergy, "+50 energy"), (DebugCommand.TakeOverNext, "Take over next"), (DebugCommand.AddDummy, "Add dummy"),
+            (DebugCommand.RemoveBot, "Remove bot"), (DebugCommand.AddEasyBot, "Easy bot"), (DebugCommand.AddMediumBot, "Medium bot"),
+            (DebugCommand.AddHardBot, "Hard bot"),
+        };
+        private string practiceKeys;
+        private int practiceKeysOf = -1;
+
+        /// <summary>What the HUD shows beside the fight: whose eyes, the mode's overlay, the ping, a halted match, the practice keys
+        /// and clock, the frame rate and the debug stats.</summary>
+        private void DressHud(World world, Fighter local)
+        {
+            Hud.Viewer = local;
+            Hud.ModeUi = Session != null ? Session.Ui : online.ModeUi;
+            Hud.PingMs = IsOnlineMatch ? MasterRoom.Session.PingMs : (float?)null;
+            Hud.Notice = Session != null && Session.Faulted ? "The game type's scripts stopped: the match is halted" : null;
+            Hud.PracticeHint = Practice ? PracticeKeys() : "";
+            Hud.ClockNote = !Practice ? "" : Session.Paused ? "Paused" : speed < 1 ? Mathf.RoundToInt(speed * 100) + "% speed" : "";
+            Hud.ShowFps = MasterRoom.Profile.showFps;
+            var net = online.Match;
+            Hud.RenderStats(Options.Has(DebugLayers.Stats), world, Options.Has(DebugLayers.Network) && net != null
+                ? $"ping {MasterRoom.Session.PingMs} ms   {net.KBytesPerSecond:0.0} KB/s   {net.InvalidPackets} bad packets" : null);
+        }
+
+        /// <summary>The practice keys that no control is bound to, each as "KEY  what it does".</summary>
+        private string PracticeKeys()
+        {
+            if (practiceKeysOf == Bindings.Version) return practiceKeys;
+            practiceKeysOf = Bindings.Version;
+            return practiceKeys = string.Join("   ", PracticeKeyLabels
+                .Select(p => (key: DebugCommands.KeyName(DebugCommands.Keys(p.command)[0]), p.label))
+                .Where(p => !Bindings.Taken("<Keyboard>/" + p.key.ToLowerInvariant()))
+                .Select(p => p.key + "  " + p.label));
+        }
+
+        /// <summary>The mode's own screens: bound to the match's mode, opened by their keys or by the mode's values.</summary>
+        private void RunModeScreens(Match match, ContentDatabase content)
+        {
+            var mode = match != null && match.Rules.Type == Model.MatchType.Custom ? match.Rules.Custom : null;
+            ModeScreens.Bind(mode != null && content.ModeScreens.TryGetValue(mode.Id, out var defs) ? defs : null);
+            if (mode == null) return;
+            ModeScreens.HandleKeys(key => Bindings.Taken("<Keyboard>/" + Keyboard.current[key].name), Hud.ModeValues, !Menus.IsOpen);
+            ModeScreens.Render(Hud.ModeValues, Hud.ModeContext);
         }
 
         /// <summary>The lobby steps back for a match on this content and arena.</summary>
@@ -304,12 +364,22 @@ namespace CyleMex.Game
             Menus.Close();
             View.ClearPersistentEffects();
             View.ShowIdle(LobbyStyle.Backdrop);
+            DressHud(null, null);
+            RunModeScreens(null, null);
             Hud.Render(null, null, SessionKind.Test, 0, 0, false);
             Scoreboard.Render(false, null, null, 0);
             MasterRoomView.Canvas.enabled = true;
         }
 
-        private void OnOnlineStarted(RemoteMatch match) => ShowMatch(match.Content, match.Arena);
+        private void OnOnlineStarted(RemoteMatch match)
+        {
+            // Options -> Prediction, as the profile keeps it.
+            var policy = MasterRoom.Profile.Policy;
+            online.PredictShots = policy.PredictMyShots;
+            online.PredictAbilities = policy.PredictMyAbilities;
+            online.PredictOwnFighter = policy.PredictMyActions;
+            ShowMatch(match.Content, match.Arena);
+        }
 
         private void RunOnline()
         {
@@ -320,7 +390,9 @@ namespace CyleMex.Game
             var watched = match.WatchedFighter;
             Present(match.World, match.Match, OnlineDrawn, local, watched != local ? watched : null, online.CameraTarget, match.Tick);
             Hud.Render(local, match.Match, SessionKind.Competitive, match.Tick, Frame.FrameTicks, LocalInput.AttackHeld, match.Hud, match.ModeHud);
-            Scoreboard.Render(ShowScoreboard || Input.GetKey(KeyCode.Tab), match.Match, match.Content, match.LocalPlayerId);
+            RunModeScreens(match.Match, match.Content);
+            Scoreboard.Render(ShowScoreboard || ScoreboardHeld, match.Match, match.Content, match.LocalPlayerId);
+            ShowResult(match.Match, match.Content, match.LocalPlayerId);
         }
 
         private void EndOnline()
@@ -353,14 +425,14 @@ namespace CyleMex.Game
             // Before the Play database is in, practice waits behind the loading screen.
             if (!PlayContentReady) { queuedTest = classId; Loading.Stage("Loading the fighters...", Loading.Shown, 1, 3); return; }
             EndSession();
-            StartSession(new MatchSession(SessionKind.Test, play, DefaultArena(play), new MatchRules()), classId);
+            StartSession(new MatchSession(SessionKind.Test, play, DefaultArena(play), new MatchRules { Type = Model.MatchType.Practice }), classId);
             SpawnSparringBot(false);
         }
 
         public void StartTypeTest(ContentDatabase typeContent, string typeName, string classId)
         {
             EndSession();
-            StartSession(new MatchSession(SessionKind.Test, typeContent, DefaultArena(typeContent), new MatchRules()), classId);
+            StartSession(new MatchSession(SessionKind.Test, typeContent, DefaultArena(typeContent), new MatchRules { Type = Model.MatchType.Practice }), classId);
         }
 
         /// <summary>A bot of the local fighter's class on the other team: a standing dummy, or one that fights.</summary>
@@ -497,7 +569,7 @@ namespace CyleMex.Game
                 case DebugCommand.Step: if (Session.Paused) Session.StepOnce(f => LocalInput.Read(View, f, Session.World)); break;
                 case DebugCommand.NextClass: if (local != null) Session.Match.ChangeLoadout(Session.LocalPlayerId, NextClass(local.Def.Id), local.Team); break;
                 case DebugCommand.NextTeam: if (local != null) Session.Match.ChangeLoadout(Session.LocalPlayerId, local.Def.Id, local.Team == Team.Red ? Team.Blue : Team.Red); break;
-                case DebugCommand.AddEnergy: if (local != null) local.Energy = local.MaxEnergy; break;
+                case DebugCommand.AddEnergy: if (local != null) local.Energy = Mathf.Min(local.Energy + 50, local.MaxEnergy); break;
                 case DebugCommand.TakeOverNext: Session.PossessNext(); break;
                 case DebugCommand.AddDummy: AddBot(local?.Def.Id, null); break;
                 case DebugCommand.AddEasyBot: AddBot(NextClass(local?.Def.Id), BotSkill.Easy); break;

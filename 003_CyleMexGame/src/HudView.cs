@@ -438,7 +438,8 @@ namespace CyleMex.Game
             ClassHudJson model = null;
             if (mode != null) content.ModeHuds.TryGetValue(mode.Id, out model);
             modeHud.Bind(model);
-            if (model == null) { modeHud.Hide(); return; }
+            ModeValues = null;
+            if (mode == null) { modeHud.Hide(); return; }
             // -1 tells the mode script there is no playing viewer, whether that is no fighter or a
             // non-combatant.
             int viewerTeam = f == null || f.Def.NonCombatant ? -1 : (int)f.Team;
@@ -450,8 +451,14 @@ namespace CyleMex.Game
             modeContext.Match = match;
             modeContext.Camera = Camera;
             modeContext.Viewer = Viewer;
-            modeHud.Render(ModeUi == null ? values : modeUiValues.Of(ModeUi, values), 0, Vector2.zero, modeContext);
+            ModeValues = ModeUi == null ? values : modeUiValues.Of(ModeUi, values);
+            if (model == null) { modeHud.Hide(); return; }
+            modeHud.Render(ModeValues, 0, Vector2.zero, modeContext);
         }
+
+        /// <summary>The mode's values this frame, which its screens read too; null outside a custom mode.</summary>
+        public IHudValues ModeValues { get; private set; }
+        public HudContext ModeContext => modeContext;
 
         public static string ModeHudKey(string modeId) { return RemoteHud.ModeKey(modeId); }
 

@@ -883,7 +883,8 @@ namespace CyleMex.Model
         {
             foreach (var player in Players)
             {
-                if (!player.Eliminated || player.IsSpectator(World.Content)) continue;
+                // The class decides: an eliminated human holds the watcher's fighter until now.
+                if (!player.Eliminated || World.Content.GetFighter(player.ClassId)?.NonCombatant == true) continue;
                 if (player.Fighter != null) World.RemoveFighter(player.Fighter);
                 SpawnFighter(player, SpawnPointFor(player.Team));
             }
