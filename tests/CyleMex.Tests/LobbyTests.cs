@@ -154,14 +154,18 @@ namespace CyleMex.Tests
             Directory.CreateDirectory(data);
             File.WriteAllText(Path.Combine(data, "profile.json"), "{\"profileVersion\":2,\"name\":\"Ann\"}");
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", data);
-            UnityPlayer.Player.Run(new string[0], new StringReader("frames 1\nquit\n"), new StringWriter(), false);
+            Assert.Equal(0, UnityPlayer.Player.Run(new string[0], new StartTests.Commands("frames 1\nquit\n", FocusAndLabels), new StringWriter(), false));
+        }
+
+        private static void FocusAndLabels()
+        {
             var root = GameRoot.Instance;
             var clock = Stopwatch.StartNew();
             while (!root.Booted && clock.ElapsedMilliseconds < 20000) EngineHost.Frame();
             for (int i = 0; i < 5; i++) EngineHost.Frame();
             Assert.Null(EventSystem.current.currentSelectedGameObject);
 
-            Assert.Null(UnityPlayer.TextScreen.Key("DownArrow"));
+            StartTests.Press(UnityEngine.InputSystem.Key.DownArrow);
             for (int i = 0; i < 3; i++) EngineHost.Frame();
             Assert.Same(root.MasterRoomView.PracticeButton.gameObject, EventSystem.current.currentSelectedGameObject);
 

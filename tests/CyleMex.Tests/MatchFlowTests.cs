@@ -18,13 +18,14 @@ namespace CyleMex.Tests
 
         public MatchFlowTests() => Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", data);
 
-        private static GameRoot Boot()
-        {
-            UnityPlayer.Player.Run(new string[0], new StringReader("frames 1\nquit\n"), TextWriter.Null, false);
-            var root = GameRoot.Instance;
-            Until(() => root.PlayContentReady, 20000);
-            return root;
-        }
+        /// <summary>Starts the game as the player does and runs the test while it is up.</summary>
+        private static void Play(Action<GameRoot> test) =>
+            Assert.Equal(0, UnityPlayer.Player.Run(new string[0], new StartTests.Commands("frames 1\nquit\n", () =>
+            {
+                var root = GameRoot.Instance;
+                Until(() => root.PlayContentReady, 20000);
+                test(root);
+            }), TextWriter.Null, false));
 
         /// <summary>Runs frames, paced lightly so a server's real-time clock keeps up, until the condition holds or time runs out.</summary>
         private static bool Until(Func<bool> done, int ms)
@@ -37,18 +38,20 @@ namespace CyleMex.Tests
         [Fact]
         public void PracticeOutlastsTenKills()
         {
-            var root = Boot();
-            root.StartTest("wizard");
-            var session = root.Session;
-            var me = session.LocalFighter;
-            session.Match.Scores[me.Team] = 10;
-            var dummy = session.Match.Players.Select(p => p.Fighter).First(f => f != null && f != me);
-            dummy.TakeDamage(dummy.Health + 1, me.Team, Vector2.zero, me.Id);
-            for (int i = 0; i < 180; i++) EngineHost.Frame();
-            Assert.Equal(11, session.Match.Scores[me.Team]);
-            Assert.Equal(MatchState.Fighting, session.Match.State);
-            Assert.Same(session, root.Session);
-            Assert.Null(root.OpenMenuId);
+            Play(root =>
+            {
+                root.StartTest("wizard");
+                var session = root.Session;
+                var me = session.LocalFighter;
+                session.Match.Scores[me.Team] = 10;
+                var dummy = session.Match.Players.Select(p => p.Fighter).First(f => f != null && f != me);
+                dummy.TakeDamage(dummy.Health + 1, me.Team, Vector2.zero, me.Id);
+                for (int i = 0; i < 180; i++) EngineHost.Frame();
+                Assert.Equal(11, session.Match.Scores[me.Team]);
+                Assert.Equal(MatchState.Fighting, session.Match.State);
+                Assert.Same(session, root.Session);
+                Assert.Null(root.OpenMenuId);
+            });
         }
 
         [Fact]
@@ -60,29 +63,31 @@ namespace CyleMex.Tests
             {
                 Directory.CreateDirectory(data);
                 File.WriteAllText(Path.Combine(data, "profile.json"), "{\"name\":\"Tester\",\"server\":\"127.0.0.1:" + server.Host.Port + "\"}");
-                var root = Boot();
-                var lobby = root.MasterRoom;
-                Assert.True(Until(() => lobby.Model.Online, 20000), "the lobby did not connect");
-                var settings = lobby.DefaultSettings();
-                settings.Type = MatchType.Stock;
-                settings.Lives = 1;
-                // Sudden death at once: the closing ring decides the match within seconds.
-                settings.Mode.RingAfterSeconds = 1;
-                settings.Mode.RingCloseSeconds = 5;
-                settings.Mode.RingDamagePerSecond = 500;
-                lobby.CreateGame(settings);
-                Assert.True(Until(() => lobby.OnlineRoom != null, 10000), "the online room did not open");
-                lobby.AddBot(Team.Red);
-                Assert.True(Until(() => lobby.Model.Room.WhyNotStart() == null, 10000), lobby.Model.Room.WhyNotStart());
-                lobby.StartMatch();
-                Assert.True(Until(() => root.OnlineMatch != null && root.OnlineMatch.Rendering, 20000), "the online match did not start");
+                Play(root =>
+                {
+                    var lobby = root.MasterRoom;
+                    Assert.True(Until(() => lobby.Model.Online, 20000), "the lobby did not connect");
+                    var settings = lobby.DefaultSettings();
+                    settings.Type = MatchType.Stock;
+                    settings.Lives = 1;
+                    // Sudden death at once: the closing ring decides the match within seconds.
+                    settings.Mode.RingAfterSeconds = 1;
+                    settings.Mode.RingCloseSeconds = 5;
+                    settings.Mode.RingDamagePerSecond = 500;
+                    lobby.CreateGame(settings);
+                    Assert.True(Until(() => lobby.OnlineRoom != null, 10000), "the online room did not open");
+                    lobby.AddBot(Team.Blue);
+                    Assert.True(Until(() => lobby.Model.Room.WhyNotStart() == null, 10000), lobby.Model.Room.WhyNotStart());
+                    lobby.StartMatch();
+                    Assert.True(Until(() => root.OnlineMatch != null && root.OnlineMatch.Rendering, 20000), "the online match did not start");
 
-                UnityPlayer.TextScreen.Key("Escape");
-                Until(() => root.OpenMenuId != null, 1000);
-                Assert.Equal("esc_menu", root.OpenMenuId);
-                root.CloseMenu();
+                    StartTests.Press(UnityEngine.InputSystem.Key.Escape);
+                    Until(() => root.OpenMenuId != null, 1000);
+                    Assert.Equal("esc_menu", root.OpenMenuId);
+                    root.CloseMenu();
 
-                Assert.True(Until(() => root.OpenMenuId == "win_menu", 20000), "the result did not show: " + root.OnlineMatch?.Match.State);
+                    Assert.True(Until(() => root.OpenMenuId == "win_menu", 20000), "the result did not show: " + root.OnlineMatch?.Match.State);
+                });
             }
             finally
             {

@@ -22,6 +22,13 @@ namespace CyleMex.Tests
             return output.ToString();
         }
 
+        /// <summary>Presses a key and lets it go, both seen by the next frame.</summary>
+        internal static void Press(UnityEngine.InputSystem.Key key)
+        {
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(key));
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState());
+        }
+
         internal sealed class Commands : StringReader
         {
             private readonly Action beforeQuit;
