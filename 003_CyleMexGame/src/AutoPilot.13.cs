@@ -316,7 +316,7 @@ namespace CyleMex.Game
                 // The wait ends when a Blue tower is found with y above 3400, or after 1500 ticks;
                 // the tower check itself does not fail the run.
                 while (root.Session.Sim.Tick < walkedAt + 1500 && !match.World.AllEntities().Any(e =>
-                           e.Team == Team.Blue && e.Definition.Id == "ruin_tower" && e.Position.y > 3400))
+                           e.Team == Team.Blue && e.Def.Id == "ruin_tower" && e.Position.y > 3400))
                     yield return null;
                 yield return Frames(4);
                 yield return Shot("moba_10_tower");

@@ -92,18 +92,19 @@ namespace CyleMex.Game
                 // Inside one unit of the cart the stick is released, so the fighter does not
                 // jitter across it; otherwise it pushes at full stick, 127.
                 push = push.sqrMagnitude > 1f ? push.normalized * 127f : default;
-                int buttons = ActionCodes.None;
+                FighterButtons buttons = 0;
                 // The subtraction form compares tick distances, so it stays correct if the tick
                 // counter wraps. Mobility is pressed from 180 ticks after start, or from 9 ticks
                 // when the rule lets Mobility also interact.
                 if (startTick + 180 - root.Session.Sim.Tick < 0
-                    || false /* no payload rule in this model lets Mobility interact */ && startTick + 9 - root.Session.Sim.Tick < 0)
+                    || false /* the payload rule's InteractOnMobility, which no rule sets */ && startTick + 9 - root.Session.Sim.Tick < 0)
                 {
-                    buttons = ActionCodes.Mobility;
+                    buttons |= FighterButtons.Mobility;
                     ridingTicks++;
                 }
-                // The stick pushes toward the cart, as a fraction of full stick.
-                return new InputFrame { MoveX = push.x / 127f, MoveY = push.y / 127f, Action = buttons, Aim = onCart.Position, Facing = fighter.Rotation };
+                // The frame is stamped 6 ticks ahead of the current tick, so it is always
+                // scheduled in the future rather than for a tick already simulated.
+                return new InputFrame(fighter.Index, root.Session.Sim.Tick + 6, push, default, buttons);
             };
             // ridingTicks only counts ticks with Mobility held, so this waits for 50 presses or
             // 1200 frames, whichever comes first.

@@ -11,9 +11,9 @@ using UnityEngine.UI;
 
 namespace CyleMex.Game
 {
-    /// The parts the decompiled state machines (AutoPilot.12, .16, .Bomb, .Creator) refer to but
-    /// nobody declared. Nothing creates these machines: the tests run as the plain iterators in
-    /// AutoPilot.Tests.cs, and these declarations only let the old machines compile.
+    /// The shared state and lookups of the test state machines (cf, cg, ci in AutoPilot.12, cr in
+    /// .16, bl in .Bomb), and the fields of the machines whose steps sit in those files. ce, cj,
+    /// cs and bm have no steps: they end at their first MoveNext.
     public sealed partial class AutoPilot
     {
         /// The row, score and hill lookups of the Bomb and King of the Hill machines.

@@ -131,7 +131,7 @@ namespace CyleMex.Game
         {
             var def = content?.GetFighter(id)?.Sprite;
             if (def == null) return null;
-            return assets?.Trimmed(def, 0, 0);
+            return assets?.Trimmed(def);
         }
 
         Sprite PortraitOf(CharacterRecipe r, List<Texture2D> owner = null)

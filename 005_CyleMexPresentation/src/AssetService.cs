@@ -111,7 +111,7 @@ namespace CyleMex.Presentation
         }
 
         /// <summary>A sheet frame cut down to its visible pixels, for portraits.</summary>
-        public Sprite Trimmed(SpriteSheetDef sheet, int col, int row)
+        public Sprite Trimmed(SpriteSheetDef sheet, int col = 0, int row = 0)
         {
             Sprite frame = Frame(sheet, col, row);
             Texture2D t = frame?.texture;

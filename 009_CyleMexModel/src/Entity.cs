@@ -12,6 +12,8 @@ namespace CyleMex.Model
         public int Id;
         public World World;
         public EntityDef Definition;
+        /// <summary>The definition; a fighter and an actor give theirs as their own def type.</summary>
+        public EntityDef Def => Definition;
         public EntityRole Role;
         public Team Team;
         /// <summary>The team it spawned on; changing Team never changes this.</summary>

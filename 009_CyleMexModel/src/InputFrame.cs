@@ -13,6 +13,25 @@ namespace CyleMex.Model
         public int Action;
         public Vector2 Aim;
         public float Facing;
+        /// <summary>The fighter (its index) and the tick a stamped frame is for; 0 on a frame built
+        /// from its fields.</summary>
+        public int Index;
+        public int Tick;
+
+        /// <summary>
+        /// A frame stamped for a fighter and a tick: the stick in full-stick units (127 is all the
+        /// way), the aim point and the buttons held. The fighter keeps its facing.
+        /// </summary>
+        public InputFrame(int index, int tick, Vector2 stick, Vector2 aim, FighterButtons buttons)
+        {
+            Index = index;
+            Tick = tick;
+            MoveX = Mathf.Clamp(stick.x / 127f, -1f, 1f);
+            MoveY = Mathf.Clamp(stick.y / 127f, -1f, 1f);
+            Action = (buttons & FighterButtons.Mobility) != 0 ? ActionCodes.Mobility : ActionCodes.None;
+            Aim = aim;
+            Facing = float.NaN;
+        }
 
         /// <summary>No move and no action, aiming at a point with a facing.</summary>
         public static InputFrame Idle(Vector2 aim, float facing) =>
@@ -41,5 +60,12 @@ namespace CyleMex.Model
                 frame.Facing = frame.Aim != fighter.Position ? SimMath.Angle(frame.Aim - fighter.Position) : fighter.Rotation;
             return frame;
         }
+    }
+
+    /// <summary>The buttons a stamped <see cref="InputFrame"/> holds.</summary>
+    [System.Flags]
+    public enum FighterButtons
+    {
+        Mobility = 1,
     }
 }
