@@ -13,7 +13,7 @@ using MatchType = CyleMex.Model.MatchType;
 
 namespace CyleMex.Game
 {
-    /// The tests Run() names, over the iterators that hold them.
+    /// The tests Run() names, over the iterators and state machines that hold them.
     public sealed partial class AutoPilot
     {
         private IEnumerator MobaTest(GameRoot root) => RunMoba(root);
