@@ -163,7 +163,7 @@ namespace CyleMex.Game
             Expect(form.Form.CustomMode == "siege" && form.Form.ArenaId == "ruin_rift",
                    $"the type's locks did not pick its mode and map ({form.Form.CustomMode} on {form.Form.ArenaId})");
             Expect(!form.Form.Mode.FogOfWar, "the type's lock did not turn the Fog of War off");
-            var fogButton = form.transform.Find("Body/FogOfWar")?.GetComponentInChildren<Selectable>();
+            var fogButton = form.transform.Find("Body/FogOfWar")?.GetComponentInChildren<Selectable>(true);
             Expect(fogButton != null && !fogButton.interactable, "the Fog of War switch is not locked");
             var modes = form.transform.Find("Body/MatchType")?.GetComponentsInChildren<Selectable>();
             Expect(modes != null && modes.Length > 0 && modes.All(m => !m.interactable), "the mode buttons are not locked");

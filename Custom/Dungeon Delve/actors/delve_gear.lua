@@ -6,8 +6,7 @@ function gear.onOverlap(a, other, contact)
   local bag = other.vars.bag or {}
   bag[#bag + 1] = { name = "Crypt Mail" }
   other.vars.bag = bag
-  local mode = world.mode
-  if mode ~= nil then mode.vars.gearText = "1: Crypt Mail (+100 health, +25% damage)" end
+  if world.mode ~= nil then world.mode:setUi(other, "gear", "1: Crypt Mail (+100 health, +25% damage)") end
   a:kill()
 end
 

@@ -81,10 +81,7 @@ function delve.onCommand(mode, f, command, arg)
   f.maxHealth = f.maxHealth + 100
   f:heal(100)
   f.damageMultiplier = f.damageMultiplier * 1.25
-end
-
-function delve.hud(mode, team)
-  return { gear = mode.vars.gearText or "Nothing carried" }
+  mode:setUi(f, "gear", "1: " .. item.name .. " (worn)")
 end
 
 return delve
