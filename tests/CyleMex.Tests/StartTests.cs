@@ -90,7 +90,7 @@ namespace CyleMex.Tests
             }
         }
 
-        private static void RunAutopilot(params string[] flags)
+        internal static void RunAutopilot(params string[] flags)
         {
             string dir = Path.Combine(Path.GetTempPath(), "cylemex-autotest-" + Guid.NewGuid().ToString("N"));
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
