@@ -122,7 +122,7 @@ function siege.onDeath(mode, victim, killer)
     mode:win(victim.team == RED and BLUE or RED)
   end
   local reward = bounty[victim.classId]
-  if reward == nil or killer == nil or killer.npc or not killer.isFighter then return end
+  if reward == nil or killer == nil or killer.npc or not killer.isFighter or killer.team == victim.team then return end
   local h = hero(mode, killer)
   h.gold = h.gold + reward[1]
   h.xp = h.xp + reward[2]
