@@ -883,8 +883,7 @@ namespace CyleMex.Model
         {
             foreach (var player in Players)
             {
-                // The class decides: an eliminated human holds the watcher's fighter until now.
-                if (!player.Eliminated || World.Content.GetFighter(player.ClassId)?.NonCombatant == true) continue;
+                if (!player.Eliminated || player.IsSpectator(World.Content)) continue;
                 if (player.Fighter != null) World.RemoveFighter(player.Fighter);
                 SpawnFighter(player, SpawnPointFor(player.Team));
             }

@@ -47,7 +47,8 @@ namespace CyleMex.Model
 
         public bool IsSpectator(IContent content)
         {
-            var def = Fighter?.Def ?? content?.GetFighter(ClassId);
+            // The player's own class decides: an eliminated human holds the watcher's fighter.
+            var def = content?.GetFighter(ClassId) ?? Fighter?.Def;
             return def != null && def.NonCombatant;
         }
     }
