@@ -97,7 +97,7 @@ namespace CyleMex.Game
                 // counter wraps. Mobility is pressed from 180 ticks after start, or from 9 ticks
                 // when the rule lets Mobility also interact.
                 if (startTick + 180 - root.Session.Sim.Tick < 0
-                    || false /* the payload rule's InteractOnMobility, which no rule sets */ && startTick + 9 - root.Session.Sim.Tick < 0)
+                    || root.Session.Sim.Cache<PayloadState>().Rule.InteractOnMobility && startTick + 9 - root.Session.Sim.Tick < 0)
                 {
                     buttons |= FighterButtons.Mobility;
                     ridingTicks++;

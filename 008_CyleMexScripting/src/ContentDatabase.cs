@@ -277,6 +277,8 @@ namespace CyleMex.Scripting
             // The match world's tuning defaults and the mode's offsets onto the config.
             ApplyWorldTuning(config, rules?.Mode ?? default);
             var sim = new Simulation(this, config, rules, seed);
+            sim.Cache<PayloadState>().Rule.InteractOnMobility =
+                rules is { Type: MatchType.Custom } && Modes.GetJson(rules.Custom?.Id)?.interactOnMobility == true;
             var spectator = GetFighter(SpectatorClassId);
             // A spectator class is only used when it is non-combatant; otherwise the match has
             // none.

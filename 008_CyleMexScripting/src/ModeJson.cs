@@ -1,5 +1,6 @@
 using System.Globalization;
 using Newtonsoft.Json.Linq;
+using CyleMex.Model;
 
 namespace CyleMex.Scripting
 {
@@ -50,6 +51,8 @@ namespace CyleMex.Scripting
         /// </summary>
         public bool mounts = true;
         public bool bots = true;
+        /// <summary>Mobility mounts as the mount key does (<see cref="PayloadRule.InteractOnMobility"/>).</summary>
+        public bool interactOnMobility;
 
         // Scoring.
         public int score = 1;

@@ -16,6 +16,14 @@ namespace CyleMex.Model {
 
         public int Tick => World.Tick;
 
+        private readonly Dictionary<System.Type, object> cache = new Dictionary<System.Type, object>();
+
+        /// <summary>This simulation's one state object of a kind, made on first use.</summary>
+        public T Cache<T>() where T : class, new() {
+            if (!cache.TryGetValue(typeof(T), out var state)) cache[typeof(T)] = state = new T();
+            return (T)state;
+        }
+
         public void SetInput(int playerId, InputFrame input) {
             var fighter = Match.FindPlayer(playerId)?.Fighter;
             // Input is dropped for unknown players and for fighters flagged IsControlled.

@@ -1,0 +1,2 @@
+-- On a bombsite with work there: the mount key plants or defuses instead of mounting.
+return {}

@@ -1,0 +1,2 @@
+-- Carrying the bomb: the Bomb Defusal mode moves the bomb with its carrier.
+return {}

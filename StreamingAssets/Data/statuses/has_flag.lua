@@ -1,0 +1,2 @@
+-- Carrying the foes' flag: the Capture the Flag mode moves the flag with its carrier.
+return {}
