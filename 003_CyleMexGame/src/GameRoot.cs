@@ -257,7 +257,17 @@ namespace CyleMex.Game
             s.Events.Clear();
             s.Advance(Time.deltaTime, f => blocked ? new InputFrame()
                 : BoundInputs.Apply(s.LocalPlayerId, pilot?.ScriptedInput?.Invoke(f) ?? pilot?.LocalBrain?.Think(f, s.World) ?? LocalInput.Read(View, f, s.World)));
-            foreach (var e in s.Events) View.Handle(e);
+            foreach (var e in s.Events)
+            {
+                View.Handle(e);
+                // A clean sweep is called on the HUD, and the camera shows the sweeper off for the sweep's round over.
+                if (e.Type == SimEventType.CleanSweep)
+                {
+                    Hud.CleanSweep(e.Team, e.A);
+                    Frame.Showcase = s.World.Find(e.EntityId) as Fighter;
+                }
+            }
+            if (!s.Match.Sweeping) Frame.Showcase = null;
 
             var local = s.LocalFighter;
             // A spectator, or a dead player waiting, may watch someone else.
@@ -289,7 +299,9 @@ namespace CyleMex.Game
             Frame.Watched = watched ?? local;
             Frame.ShowsWatchedCursor = watched != null;
             Frame.CameraTarget = cameraTarget ?? watched ?? local;
-            Frame.Cursor = View.ScreenToSim(Input.mousePosition);
+            // The pointer is the mouse, or the aim of the fighter the autopilot drives.
+            Frame.Cursor = local != null && (pilot?.ScriptedInput != null || pilot?.LocalBrain != null)
+                ? local.Cursor : View.ScreenToSim(Input.mousePosition);
             Frame.FrameTicks = Time.deltaTime * 60f;
             Frame.ClockTicks = tick;
             Frame.Debug = Options.Layers;

@@ -16,6 +16,8 @@ namespace CyleMex.Presentation
         const float MaxLead = 400f;
         const float SpinPerTick = 0.02f;
         const float ShakeReach = 14f;
+        /// <summary>How close a showcase brings the camera, over the arena's zoom.</summary>
+        const float ShowcaseZoom = 2f;
 
         Vector2 lead;
         float shake;
@@ -60,7 +62,7 @@ namespace CyleMex.Presentation
 
             if (scrollY != 0f && !intent.Showcase)
                 userZoom = Mathf.Clamp(userZoom * Mathf.Pow(1.1f, scrollY), 0.25f, 4f);
-            float zoom = Mathf.Max(intent.MinZoom, Zoom * (intent.Showcase ? 1f : userZoom));
+            float zoom = Mathf.Max(intent.MinZoom, Zoom * (intent.Showcase ? ShowcaseZoom : userZoom));
             SmoothZoom = FollowDirectly ? zoom : Mathf.Lerp(SmoothZoom, zoom, blend);
 
             // The lead: towards the aim stick's point, else the pointer; held while the target asks.

@@ -99,10 +99,11 @@ namespace CyleMex.Presentation
         /// <summary>Settle everything this frame shows: showcase, ghost state, cast clocks, fog, cursors, screen effects and camera.</summary>
         public void Prepare()
         {
-            // Showcase only counts while the match is underway or just finished; in any other
-            // state the camera follows the target as normal.
+            // Showcase only counts while the match is underway, in a clean sweep's round over or
+            // just finished; in any other state the camera follows the target as normal.
             Showcasing = Showcase != null && Match != null
-                && (Match.State == M.MatchState.Playing || Match.State == M.MatchState.Finished);
+                && (Match.State == M.MatchState.Playing || Match.State == M.MatchState.Finished
+                    || Match.State == M.MatchState.RoundOver && Match.Sweeping);
             // Slows the view clock to a third, so cast bars fill at the showcase pace; 6 ticks
             // become 2.
             if (Showcasing && Match.State == M.MatchState.Playing) ClockTicks /= 3f;

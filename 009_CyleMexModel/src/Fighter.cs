@@ -113,11 +113,12 @@ namespace CyleMex.Model
             Cursor = input.Aim;
         }
 
-        /// <summary>Takes damage from a team's source (an entity id, 0 for none); ghosts,
-        /// non-combatants and the invulnerable take none.</summary>
+        /// <summary>Takes damage from a team's source (an entity id, 0 for none); ghosts and
+        /// non-combatants take none. Invulnerability keeps hits off (the World's contacts), not
+        /// damage dealt directly.</summary>
         public void TakeDamage(float amount, Team fromTeam, Vector2 direction, int sourceId)
         {
-            if (!(amount > 0f) || IsGhost || Def.NonCombatant || IsInvulnerable) return;
+            if (!(amount > 0f) || IsGhost || Def.NonCombatant) return;
             LastHitBy = fromTeam;
             if (sourceId != 0)
             {

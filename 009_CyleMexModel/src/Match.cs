@@ -959,7 +959,9 @@ namespace CyleMex.Model
 
             if (standing.Count == 1 && Scores.ContainsKey(standing[0]))
             {
-                if (Rules.Type != MatchType.Free || Rules.ScoresRoundWins)
+                // Where kills score, the kills were the round's points; only a mode that wins
+                // rounds by standing last scores the round itself.
+                if (Rules.Type == MatchType.Custom || Rules.ScoresRoundWins)
                 {
                     Scores[standing[0]]++;
                     World.Events.Push(new SimEvent { Type = SimEventType.Scored, Team = standing[0] });

@@ -144,5 +144,46 @@ namespace CyleMex.Tests
             Assert.Equal(4, control.FrameCol);
             Assert.Equal(1, game.Score(Team.Red));
         }
+        [Fact]
+        public void CleanSweepDoublesTheKillsOfTheOnlyTeamThatKilled()
+        {
+            var db = ContentDatabase.Load(new ContentLoadOptions
+            {
+                Source = ContentSources.LoadBase(ScriptingTests.DataRoot()), Log = new CollectingLuaLog(),
+            });
+            ArenaJson arena = db.Arenas.Get("arena");
+            var sim = db.CreateSimulation(new WorldConfig { Bounds = arena.Bounds, BaseSizeMultiplier = db.BaseSizeMultiplier },
+                new MatchRules { Type = MatchType.Rounds, ScoreToWin = 50, Lives = 1, Mode = new ModeTuning { CleanSweep = 1 }, Competitive = true }, 5);
+            try
+            {
+                sim.Match.SpawnPoints.AddRange(arena.BuildSpawnPoints());
+                var sweeper = sim.Match.AddPlayer(1, "red", "wizard", Team.Red).Fighter;
+                Team[] foes = { Team.Blue, Team.Blue, Team.Green };
+                for (int i = 0; i < foes.Length; i++) sim.Match.AddPlayer(i + 2, "foe", "wizard", foes[i]);
+                void Step() { db.Lua.BeginTick(); sim.Step(); db.Lua.EndTick(); sim.DrainEvents(new List<SimEvent>()); }
+                sim.Match.BeginRounds();
+                for (int i = 0; i < 400 && sim.Match.State != MatchState.Fighting; i++) Step();
+                // Play starts with spawn protection, which keeps hits off but not damage dealt directly.
+                foreach (var p in sim.Match.Players.Where(p => p.Team != Team.Red))
+                    p.Fighter.TakeDamage(100000f, Team.Red, Vector2.up, sweeper.Id);
+                for (int i = 0; i < 120 && sim.Match.State == MatchState.Fighting; i++) Step();
+                Assert.Equal(MatchState.RoundOver, sim.Match.State);
+                Assert.True(sim.Match.Sweeping);
+                Assert.Equal(6, sim.Match.Scores[Team.Red]);
+            }
+            finally { db.EndSimulation(sim); }
+        }
+
+        [Fact]
+        public void TuningLimitsRefuseANumberOutOfBounds()
+        {
+            var db = ContentDatabase.Load(new ContentLoadOptions
+            {
+                Source = ContentSources.LoadBase(ScriptingTests.DataRoot()), Log = new CollectingLuaLog(),
+            });
+            Assert.NotNull(TuningPatch.NumberProblem("wizard.basic.max_health", -500, db.TuningLimits));
+            Assert.Null(TuningPatch.NumberProblem("wizard.basic.max_health", 400, db.TuningLimits));
+            Assert.Empty(db.TuningLimits.Violations(db.BaseTuning));
+        }
     }
 }
