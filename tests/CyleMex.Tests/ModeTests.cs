@@ -158,6 +158,7 @@ namespace CyleMex.Tests
             {
                 sim.Match.SpawnPoints.AddRange(arena.BuildSpawnPoints());
                 var sweeper = sim.Match.AddPlayer(1, "red", "wizard", Team.Red).Fighter;
+                sim.Match.AddPlayer(5, "mate", "wizard", Team.Red);
                 Team[] foes = { Team.Blue, Team.Blue, Team.Green };
                 for (int i = 0; i < foes.Length; i++) sim.Match.AddPlayer(i + 2, "foe", "wizard", foes[i]);
                 void Step() { db.Lua.BeginTick(); sim.Step(); db.Lua.EndTick(); sim.DrainEvents(new List<SimEvent>()); }
