@@ -30,7 +30,7 @@ namespace CyleMex.Tests
                 ArenaJson arena = Db.Arenas.Get(arenaId);
                 Assert.Contains(modeId, arena.CustomModes());
                 Sim = Db.CreateSimulation(new WorldConfig { Bounds = arena.Bounds, BaseSizeMultiplier = Db.BaseSizeMultiplier },
-                    new MatchRules { Type = MatchType.Custom, Custom = Db.GetMode(modeId), ScoreToWin = 3, RespawnTicks = 60 }, 5);
+                    new MatchRules { Type = MatchType.Custom, Custom = Db.GetMode(modeId), ScoreToWin = 100, RespawnTicks = 60 }, 5);
                 Sim.Match.SpawnPoints.AddRange(arena.BuildSpawnPoints());
                 ArenaObjects.Spawn(Sim.World, arena, Db.Lua);
                 Red = Sim.Match.AddPlayer(1, "red", "wizard", Team.Red).Fighter;
