@@ -1,7 +1,10 @@
--- The bully: Primary throws a punch in front of it.
+-- The bully: Primary throws a punch in front of it. Holding Secondary winds up the baseball,
+-- and letting go hits it where it aims, the harder the longer it charged. Cooldowns count
+-- down in ms, the charge in ticks.
 local bully = {}
 
 local function cooldown(f) return f.vars.cooldown or 0 end
+local function ballCooldown(f) return f.vars.ballCooldown or 0 end
 
 bully.actions = {
   punch = {
@@ -20,14 +23,39 @@ bully.actions = {
   },
 }
 
+-- The baseball leaves at half its speed and damage uncharged, and at all of them fully charged.
+local function hitBall(f, v)
+  local power = 0.5 + 0.5 * math.min(1, v.ballCharge / tuning.bully.baseball.charge_time)
+  v.ballCharge = nil
+  v.ballCooldown = tuning.bully.baseball.cooldown
+  local angle = f:angleToPoint(f.aimX, f.aimY)
+  local reach = f.width * 0.5 + 10
+  local ball = f:spawn("baseball", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
+  ball.speed = ball.speed * power
+  ball.damage = ball.damage * power
+end
+
 function bully.onAct(f)
-  if cooldown(f) > 0 then f.vars.cooldown = cooldown(f) - 1 end
-  if f.busy or not f.canAct then return end
-  if f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("punch") end
+  local v = f.vars
+  if cooldown(f) > 0 then v.cooldown = math.max(0, cooldown(f) - TICK_MS) end
+  if ballCooldown(f) > 0 then v.ballCooldown = math.max(0, ballCooldown(f) - TICK_MS) end
+  if f.busy or not f.canAct then v.ballCharge = nil return end
+  if v.ballCharge then
+    if not f:isHeld(Action.SECONDARY) then hitBall(f, v)
+    elseif v.ballCharge < tuning.bully.baseball.charge_time then
+      v.ballCharge = v.ballCharge + (f.ult and 1.5 or 1)
+    end
+  elseif f:isHeld(Action.SECONDARY) and ballCooldown(f) <= 0 then v.ballCharge = 0
+  elseif f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("punch") end
 end
 
 function bully.hud(f)
-  return { ready = 1 - cooldown(f) / tuning.bully.punch.cooldown }
+  local v = f.vars
+  return {
+    ready = 1 - cooldown(f) / tuning.bully.punch.cooldown,
+    ball = v.ballCharge and math.min(1, v.ballCharge / tuning.bully.baseball.charge_time)
+      or 1 - ballCooldown(f) / tuning.bully.baseball.cooldown,
+  }
 end
 
 return bully

@@ -1,4 +1,4 @@
--- The wizard: Primary throws a fireball where it aims.
+-- The wizard: Primary throws a fireball where it aims. Its cooldown counts down in ms.
 local wizard = {}
 
 local function cooldown(f) return f.vars.cooldown or 0 end
@@ -21,7 +21,7 @@ wizard.actions = {
 }
 
 function wizard.onAct(f)
-  if cooldown(f) > 0 then f.vars.cooldown = cooldown(f) - 1 end
+  if cooldown(f) > 0 then f.vars.cooldown = math.max(0, cooldown(f) - TICK_MS) end
   if f.busy or not f.canAct then return end
   if f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("fireball") end
 end
