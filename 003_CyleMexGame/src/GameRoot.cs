@@ -248,6 +248,8 @@ namespace CyleMex.Game
             }
             foreach (var command in DebugCommands.All)
                 if (DebugCommands.Keys(command).Any(Input.GetKeyDown)) Run(command);
+            // B backs out of a menu, and stays out of play until it is let go.
+            if (!esc && Menus.IsOpen && GamepadInput.BackPressed) { Menus.Cancel(); LocalInput.HoldPadForMenu(); }
         }
 
         private void RunSession()

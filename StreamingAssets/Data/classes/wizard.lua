@@ -1,7 +1,16 @@
--- The wizard: Primary throws a fireball where it aims. Its cooldown counts down in ms.
+-- The wizard: Primary throws a fireball where it aims; Secondary blinks it a short way towards
+-- its aim. Cooldowns count down in ms.
 local wizard = {}
 
 local function cooldown(f) return f.vars.cooldown or 0 end
+local function blinkCooldown(f) return f.vars.blinkCooldown or 0 end
+
+local function blink(f)
+  f.vars.blinkCooldown = tuning.wizard.blink.cooldown
+  local angle = f:angleToPoint(f.aimX, f.aimY)
+  local d = math.min(tuning.wizard.blink.distance, f:distanceToPoint(f.aimX, f.aimY))
+  f:setPosition(f.x + math.cos(angle) * d, f.y + math.sin(angle) * d)
+end
 
 wizard.actions = {
   fireball = {
@@ -22,12 +31,17 @@ wizard.actions = {
 
 function wizard.onAct(f)
   if cooldown(f) > 0 then f.vars.cooldown = math.max(0, cooldown(f) - TICK_MS) end
+  if blinkCooldown(f) > 0 then f.vars.blinkCooldown = math.max(0, blinkCooldown(f) - TICK_MS) end
   if f.busy or not f.canAct then return end
-  if f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("fireball") end
+  if f:isPress(Action.SECONDARY) and blinkCooldown(f) <= 0 then blink(f)
+  elseif f:isHeld(Action.PRIMARY) and cooldown(f) <= 0 then f:perform("fireball") end
 end
 
 function wizard.hud(f)
-  return { ready = 1 - cooldown(f) / tuning.wizard.fireball.cooldown }
+  return {
+    ready = 1 - cooldown(f) / tuning.wizard.fireball.cooldown,
+    blink = 1 - blinkCooldown(f) / tuning.wizard.blink.cooldown,
+  }
 end
 
 return wizard
