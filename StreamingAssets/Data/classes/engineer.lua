@@ -62,6 +62,7 @@ function engineer.hud(f)
     rocket = 1 - left(f, "rocket") / t.rocket.cooldown,
     fan = 1 - left(f, "fan") / t.fan.cooldown,
     mine = 1 - left(f, "mine") / t.mine.cooldown,
+    mines = "Mines " .. #f:actors("mine") .. "/" .. t.mine.max,
   }
 end
 
