@@ -291,6 +291,10 @@ namespace CyleMex.Game
             if (def != null) Menus.Show(VictoryScreen.For(def, match, content, Assets, localPlayerId));
         }
 
+        /// <summary>The world and tick the last frame showed, so each frame counts the ticks simulated since.</summary>
+        private World presentedWorld;
+        private int presentedTick;
+
         /// <summary>Builds this frame's view of the match and presents it: the camera and the cursor follow whom the local player watches.</summary>
         private void Present(World world, Match match, RenderInterpolation drawn, Fighter local, Fighter watched, Fighter cameraTarget, int tick)
         {
@@ -305,7 +309,9 @@ namespace CyleMex.Game
             Frame.Cursor = local != null && (pilot?.ScriptedInput != null || pilot?.LocalBrain != null)
                 ? local.Cursor : View.ScreenToSim(Input.mousePosition);
             Frame.FrameTicks = Time.deltaTime * 60f;
-            Frame.ClockTicks = tick;
+            Frame.ClockTicks = world == presentedWorld ? tick - presentedTick : 0;
+            presentedWorld = world;
+            presentedTick = tick;
             Frame.Debug = Options.Layers;
             Frame.ShakeScale = MasterRoom.Profile.screenShake ? 1 : 0;
             Frame.Prepare();

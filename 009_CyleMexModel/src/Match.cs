@@ -959,9 +959,9 @@ namespace CyleMex.Model
 
             if (standing.Count == 1 && Scores.ContainsKey(standing[0]))
             {
-                // Where kills score, the kills were the round's points; only a mode that wins
-                // rounds by standing last scores the round itself.
-                if (Rules.Type == MatchType.Custom || Rules.ScoresRoundWins)
+                // Rounds where kills score take no point for standing last; the kills were the
+                // round's points.
+                if (Rules.Type != MatchType.Rounds || Rules.ScoresRoundWins)
                 {
                     Scores[standing[0]]++;
                     World.Events.Push(new SimEvent { Type = SimEventType.Scored, Team = standing[0] });
