@@ -343,7 +343,8 @@ namespace CyleMex.Game
         {
             // The row's image stays white and its tint comes from the button colours;
             // RefreshSelection recolours both for the selected row.
-            var bg = LobbyStyle.ListRow("Game_" + key, rows, RowH, Color.white);
+            // A server game's row is named by its room id ("Join_Room_12"), a LAN game's by its key.
+            var bg = LobbyStyle.ListRow(lan ? "Game_" + key : "Join_Room_" + key.Substring(2), rows, RowH, Color.white);
             var row = bg.gameObject.AddComponent<Button>();
             row.targetGraphic = bg;
             var colors = row.colors;

@@ -1763,8 +1763,13 @@ namespace CyleMex.Game
         };
 
         /// <summary>What the Create/Edit screen's form starts from: the last settings made at the
-        /// form in this lobby session, or the defaults.</summary>
-        public RoomSettings FormSettings() => (lastSettings ?? DefaultSettings()).Clone();
+        /// form in this lobby session, or the defaults; where it is hosted is the default's.</summary>
+        public RoomSettings FormSettings()
+        {
+            var form = (lastSettings ?? DefaultSettings()).Clone();
+            form.HostOnline = WhyNotCreateOnline() == null;
+            return form;
+        }
 
         public void CreateGame(RoomSettings settings)
         {

@@ -557,7 +557,8 @@ public sealed partial class ServerHost : IDisposable
         }
 
         // Resource limit (§2 design principle 12): per-player burst budgets, broken by sustained sending.
-        var verdict = session.Limits.Admit(clock.Now, delivery);
+        // An upload's chunks are held to the credit its transfer grants (ContentNeeder), not to these budgets.
+        var verdict = data.Length > 0 && data[0] == (byte)MsgType.ContentChunk ? Admission.Ok : session.Limits.Admit(clock.Now, delivery);
         if (verdict == Admission.Flood)
         {
             Stats.Floods++;

@@ -22,7 +22,8 @@ namespace GameCommons.CustomContent
         {
             if (bytes == null || bytes.Length - offset < 32) throw new ArgumentException("a Hash32 needs 32 bytes");
             a = Read(bytes, offset); b = Read(bytes, offset + 8); c = Read(bytes, offset + 16); d = Read(bytes, offset + 24);
-            prefixOnly = false;
+            // A prefix-only value is written as its prefix and 24 zero bytes, and reads back as one.
+            prefixOnly = a != 0 && b == 0 && c == 0 && d == 0;
         }
 
         private Hash32(ulong prefix) { a = prefix; b = c = d = 0; prefixOnly = true; }
