@@ -14,7 +14,8 @@ namespace CyleMex.Tests
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", Path.Combine(Path.GetTempPath(), "cylemex-tests-" + Guid.NewGuid().ToString("N")));
 
         /// <summary>Practice as the wizard: with the pointer on the sparring dummy, the default binding's left mouse
-        /// button throws fireballs that hurt it, as the scoreboard shows.</summary>
+        /// button throws fireballs that hurt it, as the scoreboard shows. The camera leads towards the pointer, so
+        /// the pointer is brought back onto the dummy until the view stops sliding.</summary>
         [Fact]
         public void LeftMouseButtonWithThePointerOnTheDummyHurtsIt()
         {
@@ -22,7 +23,7 @@ namespace CyleMex.Tests
             var commands = new Commands(
                 "wait NameInputField", "type NameInputField Tester", "click Save", "wait Practice [button]" + Environment.NewLine,
                 "click Practice", "frames 2", "click Card_wizard", "frames 60",
-                "point wizard#2", "hold leftButton 120", "frames 180", "key Tab", "frames 1", "screen", "quit");
+                "point wizard#2", "frames 30", "point wizard#2", "frames 30", "point wizard#2", "hold leftButton 120", "frames 180", "key Tab", "frames 1", "screen", "quit");
             Assert.Equal(0, UnityPlayer.Player.Run(new string[0], commands, output, false));
             Assert.DoesNotContain("error:", output.ToString());
             // The standing dummy deals nothing, so damage on the scoreboard is the fireballs'.
