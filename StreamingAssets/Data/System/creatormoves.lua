@@ -34,7 +34,7 @@ local function begin(f, step)
   local damage, force = hitsOf(step)
   if step.kind == "melee" then
     local reach = step.shape == "around" and 0 or f.width * 0.5 + step.reach * 0.5
-    local a = f:spawn("punch", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
+    local a = f:spawn("bat", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
     shaped(a, step, damage, force)
     if step.shape == "around" then
       a.sizeMultiplier = a.sizeMultiplier * (f.width + step.reach * 2) / math.max(1, a.width)

@@ -1,4 +1,4 @@
--- The bully runs at its target and punches when it is close.
+-- The bully runs at its target and swings its bat when it is close.
 local bot = {}
 
 bot.style = { range = 40, minRange = 0, maxRange = 80, strafe = 0.1, reach = 45, melee = true }
