@@ -10,6 +10,9 @@ local BUTTONS = {
   mobility = Action.MOBILITY, ultimate = Action.ULTIMATE,
 }
 
+-- The actor a projectile's look flies as.
+local LOOKS = { ball = "baseball", hook = "hookshot" }
+
 local function hitsOf(step)
   local damage, force = 0, 0
   for _, h in ipairs(step.hits or {}) do
@@ -47,7 +50,7 @@ local function begin(f, step)
     local n = math.max(1, step.count or 1)
     for i = 1, n do
       local turn = angle + (i - (n + 1) * 0.5) * 0.2
-      local a = f:spawn(step.look, f.x + math.cos(turn) * (f.width * 0.5 + 10), f.y + math.sin(turn) * (f.width * 0.5 + 10), turn)
+      local a = f:spawn(LOOKS[step.look] or step.look, f.x + math.cos(turn) * (f.width * 0.5 + 10), f.y + math.sin(turn) * (f.width * 0.5 + 10), turn)
       shaped(a, step, damage, force)
       a.speed = step.speed
       a.time = math.max(1, math.floor(step.range / math.max(1, step.speed)))
