@@ -143,8 +143,8 @@ namespace CyleMex.Tests
                 Vector3 at = Space3D.ToWorld(e.Position);
                 Assert.Equal(at.x, stand.position.x, 3);
                 Assert.Equal(at.z, stand.position.z, 3);
-                // No model files ship, so a fighter stands as the cylinder and nose.
-                if (e is Fighter) Assert.NotNull(stand.Find("Body").GetComponent<MeshFilter>().sharedMesh);
+                // A fighter stands as its model, or as the cylinder and nose where none ships.
+                if (e is Fighter) Assert.Contains(stand.GetComponentsInChildren<MeshFilter>(), m => m.sharedMesh != null);
             }
             view.Dispose();
             Db.EndSimulation(sim);
