@@ -145,9 +145,14 @@ namespace CyleMex.Game
             // The damage number takes the pointer: hovering it opens where it came from.
             damage.raycastTarget = true;
             var hover = damage.gameObject.AddComponent<CellHover>();
-            hover.Enter = () => OpenBreakdown(p, team, damage.rectTransform);
-            hover.Exit = CloseBreakdown;
+            hover.Enter = () => { hovered = p.PlayerId; OpenBreakdown(p, team, damage.rectTransform); };
+            hover.Exit = () => { hovered = -1; CloseBreakdown(); };
+            // A rebuild keeps the breakdown the pointer had open, on the new number.
+            if (p.PlayerId == hovered) OpenBreakdown(p, team, damage.rectTransform);
         }
+
+        /// <summary>The player whose damage number the pointer is on, or -1.</summary>
+        int hovered = -1;
 
         Text Cell(RectTransform parent, string name, string text, int column, int size, Color color)
         {
