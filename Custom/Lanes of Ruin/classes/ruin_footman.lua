@@ -24,7 +24,7 @@ footman.actions = {
       if ticks < WIND_UP then return end
       local angle = f:angleToPoint(f.aimX, f.aimY)
       local reach = f.width * 0.5 + 12
-      f:spawn("punch", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
+      f:spawn("bat", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
       return DONE
     end,
   },
