@@ -316,7 +316,7 @@ namespace CyleMex.Game
             // Wait up to 210 more ticks for the next round to begin, and stop as soon as the
             // round-over state ends.
             for (int i = 0; i < 210 && match.State == MatchState.RoundOver; i++) yield return Ticks(1);
-            Check(match.State == MatchState.Started || match.State == MatchState.Playing,
+            Check(match.State == MatchState.RoundStart || match.State == MatchState.Playing,
                 "no next round after the sweep (" + match.State + ")");
             yield return Frames(2);
             Check(!root.Frame.Showcasing, "the showcase outlasted the round over");
