@@ -12,12 +12,11 @@ namespace CyleMex.Model
 
         public WorldNavigation(World world) => this.world = world;
 
-        /// <summary>The grid a body of radius r walks; null when nothing in the arena blocks.</summary>
+        /// <summary>The grid a body of radius r walks; all open when nothing in the arena blocks.</summary>
         public NavGrid Grid(float radius)
         {
             int now = Signature();
             if (now != signature) { grids.Clear(); signature = now; }
-            if (now == 0) return null;
             int key = Mathf.CeilToInt(radius);
             if (!grids.TryGetValue(key, out var grid)) grids[key] = grid = new NavGrid(world, key);
             return grid;

@@ -1,25 +1,26 @@
 -- The wizard: Primary throws a fireball where it aims; Secondary blinks it a short way towards
 -- its aim. Cooldowns count down in ms.
 local wizard = {}
+local T = tuning.wizard
 
 local function cooldown(f) return f.vars.cooldown or 0 end
 local function blinkCooldown(f) return f.vars.blinkCooldown or 0 end
 
 local function blink(f)
-  f.vars.blinkCooldown = tuning.wizard.blink.cooldown
+  f.vars.blinkCooldown = T.blink.cooldown
   local angle = f:angleToPoint(f.aimX, f.aimY)
-  local d = math.min(tuning.wizard.blink.distance, f:distanceToPoint(f.aimX, f.aimY))
+  local d = math.min(T.blink.distance, f:distanceToPoint(f.aimX, f.aimY))
   f:setPosition(f.x + math.cos(angle) * d, f.y + math.sin(angle) * d)
 end
 
 wizard.actions = {
   fireball = {
     start = function(f, s)
-      f.vars.cooldown = tuning.wizard.fireball.cooldown
+      f.vars.cooldown = T.fireball.cooldown
       return "cast"
     end,
     cast = function(f, s, ticks)
-      if ticks < tuning.wizard.fireball.cast_time then return end
+      if ticks < T.fireball.cast_time then return end
       local angle = f:angleToPoint(f.aimX, f.aimY)
       local reach = f.width * 0.5 + 10
       f:spawn("fireball", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
@@ -39,8 +40,8 @@ end
 
 function wizard.hud(f)
   return {
-    ready = 1 - cooldown(f) / tuning.wizard.fireball.cooldown,
-    blink = 1 - blinkCooldown(f) / tuning.wizard.blink.cooldown,
+    ready = 1 - cooldown(f) / T.fireball.cooldown,
+    blink = 1 - blinkCooldown(f) / T.blink.cooldown,
   }
 end
 

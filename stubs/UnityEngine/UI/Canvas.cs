@@ -9,7 +9,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public float scaleFactor { get; set; } = 1f;
 
-        public static void ForceUpdateCanvases() { }
+        public static void ForceUpdateCanvases() => UI.ContentSizeFitter.FitAll();
     }
 
     public sealed class CanvasGroup : Behaviour

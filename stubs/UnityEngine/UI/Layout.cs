@@ -1,5 +1,6 @@
 // Stand-in for uGUI's layout and effect components (UnityEngine.UI): their settings are data.
-// There is no layout pass: RectTransforms keep the sizes and positions code gives them.
+// The one layout pass: Canvas.ForceUpdateCanvases sizes a vertical size fitter's height to its
+// layout group's rows; otherwise RectTransforms keep the sizes and positions code gives them.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -52,6 +53,36 @@ namespace UnityEngine.UI
 
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
+
+        /// <summary>Sets the height of every active vertical fitter to its rows' height.</summary>
+        internal static void FitAll()
+        {
+            foreach (var fit in FindObjectsOfType<ContentSizeFitter>())
+                if (fit.verticalFit != FitMode.Unconstrained && fit.GetComponent<HorizontalOrVerticalLayoutGroup>() != null)
+                {
+                    var rt = (RectTransform)fit.transform;
+                    rt.sizeDelta = new Vector2(rt.sizeDelta.x, Height(rt));
+                }
+        }
+
+        // A row's height: its LayoutElement's, a nested group's rows', or its own rect's.
+        static float Height(RectTransform rt)
+        {
+            var element = rt.GetComponent<LayoutElement>();
+            if (element != null && (element.minHeight >= 0f || element.preferredHeight >= 0f))
+                return Mathf.Max(element.minHeight, element.preferredHeight);
+            var group = rt.GetComponent<HorizontalOrVerticalLayoutGroup>();
+            if (group == null) return rt.rect.height;
+            float sum = 0f, max = 0f;
+            int rows = 0;
+            for (int i = 0; i < rt.childCount; i++)
+                if (rt.GetChild(i) is RectTransform child && child.gameObject.activeSelf)
+                {
+                    float h = Height(child);
+                    sum += h; max = Mathf.Max(max, h); rows++;
+                }
+            return group.padding.vertical + (group is VerticalLayoutGroup ? sum + group.spacing * Mathf.Max(0, rows - 1) : max);
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
