@@ -3,18 +3,8 @@
 -- second every base scores for the team holding it. A base's frame row shows its holder (the
 -- team's number plus one), 0 while nobody holds it.
 local mount = require("modes/mount")
+local zone = require("modes/zone")
 local domination = {}
-
-local function alone(base, players)
-  local team = nil
-  for _, f in ipairs(players) do
-    if f:distanceTo(base) < base.width / 2 then
-      if team ~= nil and team ~= f.team then return nil end
-      team = f.team
-    end
-  end
-  return team
-end
 
 function domination.onStart(mode)
   mode.vars.taking = {}
@@ -26,7 +16,7 @@ function domination.onTick(mode)
   local need = tuning.domination.capture_time * TICKS_PER_SECOND
   local second = world.tick % TICKS_PER_SECOND == 0
   for _, base in ipairs(world:actors("dom_base")) do
-    local team = alone(base, players)
+    local team = zone.alone(base, players)
     local taking = mode.vars.taking[base.id]
     if team == nil or team + 1 == base.frameRow then
       -- Nobody, a crowd or the holders themselves: a capture under way holds where it is.

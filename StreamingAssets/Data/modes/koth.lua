@@ -1,24 +1,14 @@
 -- King of the Hill: a team standing on the hill with no foe on it scores every second. The hill's
 -- frame row shows who holds it (the team's number plus one), 0 when nobody or a crowd does.
 local mount = require("modes/mount")
+local zone = require("modes/zone")
 local koth = {}
-
-local function holder(hill, players)
-  local team = nil
-  for _, f in ipairs(players) do
-    if f:distanceTo(hill) < hill.width / 2 then
-      if team ~= nil and team ~= f.team then return nil end
-      team = f.team
-    end
-  end
-  return team
-end
 
 function koth.onTick(mode)
   mount.tick(mode, false)
   local players = mode:players()
   for _, hill in ipairs(world:actors("koth_hill")) do
-    local team = holder(hill, players)
+    local team = zone.alone(hill, players)
     hill.frameRow = team ~= nil and team + 1 or 0
     if team ~= nil and world.tick % TICKS_PER_SECOND == 0 then
       mode:score(team, tuning.koth.hill_points)
