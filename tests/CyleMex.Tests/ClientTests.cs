@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using CyleMex.Client;
 using CyleMex.Model;
@@ -56,28 +57,30 @@ namespace CyleMex.Tests
             }
         }
 
-        private static readonly RoomSettings Duel = new RoomSettings
+        internal static readonly RoomSettings Duel = new RoomSettings
         {
             Name = "Duel", ArenaId = "arena", MatchType = (int)MatchType.Deathmatch, ScoreToWin = 10, Lives = 3,
             RespawnSeconds = 3, MaxPlayers = 8, TeamCount = 2, AllowSpectators = true,
         };
 
-        /// <summary>Runs `test` against the online server as its start runs it, on 127.0.0.1 and a free port.</summary>
-        private static void OnOnlineServer(Action<OnlineServer> test)
+        /// <summary>Runs `test` against the online server as its start runs it, on 127.0.0.1 and a free port, with
+        /// these arguments after PORT BIND-ADDRESS DATA-FOLDER GAME-TYPE-FOLDER.</summary>
+        internal static void OnOnlineServer(Action<OnlineServer> test, params string[] more)
         {
             var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-client-" + Guid.NewGuid().ToString("N"));
-            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }, NullServerLog.Instance);
+            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }.Concat(more).ToArray(),
+                NullServerLog.Instance);
             try { test(server); }
             finally
             {
                 server.Runner.Dispose();
                 server.Host.Dispose();
-                Directory.Delete(gameTypes, true);
+                if (Directory.Exists(gameTypes)) Directory.Delete(gameTypes, true);
             }
         }
 
         /// <summary>Pumps the lobbies on the wall clock until `done` holds (10 s at most).</summary>
-        private static void Until(Func<bool> done, params OnlineLobby[] lobbies)
+        internal static void Until(Func<bool> done, params OnlineLobby[] lobbies)
         {
             var watch = Stopwatch.StartNew();
             while (!done())

@@ -13,8 +13,6 @@ using CyleMex.Server;
 using GameCommons.Lua;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using MatchType = CyleMex.Model.MatchType;
-using RoomSettings = CyleMex.Net.RoomSettings;
 using Xunit;
 
 namespace CyleMex.Tests
@@ -22,38 +20,6 @@ namespace CyleMex.Tests
     /// <summary>The rules the lobby, its rooms and game types and the online server rest on.</summary>
     public class LobbyTests
     {
-        private static readonly RoomSettings Duel = new RoomSettings
-        {
-            Name = "Duel", ArenaId = "arena", MatchType = (int)MatchType.Deathmatch, ScoreToWin = 10, Lives = 3,
-            RespawnSeconds = 3, MaxPlayers = 8, TeamCount = 2, AllowSpectators = true,
-        };
-
-        /// <summary>The server start with these arguments after PORT BIND-ADDRESS DATA-FOLDER GAME-TYPE-FOLDER.</summary>
-        private static void OnServer(Action<OnlineServer> test, params string[] more)
-        {
-            var gameTypes = Path.Combine(Path.GetTempPath(), "cylemex-lobby-" + Guid.NewGuid().ToString("N"));
-            var server = OnlineServer.Start(new[] { "0", "127.0.0.1", ScriptingTests.DataRoot(), gameTypes }.Concat(more).ToArray(),
-                NullServerLog.Instance);
-            try { test(server); }
-            finally
-            {
-                server.Runner.Dispose();
-                server.Host.Dispose();
-                if (Directory.Exists(gameTypes)) Directory.Delete(gameTypes, true);
-            }
-        }
-
-        private static void Until(Func<bool> done, params OnlineLobby[] lobbies)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < 10, "timed out");
-                foreach (var lobby in lobbies) { lobby.Session.Update(); lobby.Update(); }
-                System.Threading.Thread.Sleep(5);
-            }
-        }
-
         [Fact]
         public void NamesAreThreeToSixteenLettersDigitsSpacesOrTheFourMarks()
         {
@@ -66,19 +32,19 @@ namespace CyleMex.Tests
         [Fact]
         public void ServerStartFiltersChatWithTheShippedWordListAndTakesTheGameTypePolicy()
         {
-            OnServer(server =>
+            ClientTests.OnOnlineServer(server =>
             {
                 var config = new ClientConfig { BaseHash = server.Host.Config.BaseHash };
                 using ClientSession ann = new ClientSession(config), bob = new ClientSession(config);
                 using OnlineLobby annLobby = new OnlineLobby(ann), bobLobby = new OnlineLobby(bob);
                 ann.Connect("127.0.0.1", server.Host.Port, "Ann", new byte[16]);
                 bob.Connect("127.0.0.1", server.Host.Port, "Bob", Enumerable.Repeat((byte)1, 16).ToArray());
-                Until(() => ann.IsOnline && bob.IsOnline, annLobby, bobLobby);
+                ClientTests.Until(() => ann.IsOnline && bob.IsOnline, annLobby, bobLobby);
                 Assert.Equal(GameTypePolicy.Open, ann.Welcome.GameTypePolicy);
                 var heard = new List<string>();
                 bob.ChatReceived += (channel, lines) => heard.AddRange(lines.Select(l => l.Text));
                 ann.SendChat(ChatChannel.General, "well damn, that was crap");
-                Until(() => heard.Any(t => t.Contains("well")), annLobby, bobLobby);
+                ClientTests.Until(() => heard.Any(t => t.Contains("well")), annLobby, bobLobby);
                 Assert.Contains("well darn, that was ****", heard);
             }, "Open");
         }
@@ -96,7 +62,7 @@ namespace CyleMex.Tests
         [Fact]
         public void HostSeatedOnTheFirstTeamPlaysRedWithoutPrediction()
         {
-            OnServer(server =>
+            ClientTests.OnOnlineServer(server =>
             {
                 var content = ContentDatabase.Load(new ContentLoadOptions
                 {
@@ -107,19 +73,19 @@ namespace CyleMex.Tests
                 using var driver = new OnlineMatchDriver(session) { PredictOwnFighter = false };
                 driver.SetContent(content, default);
                 session.Connect("127.0.0.1", server.Host.Port, "Ann", new byte[16]);
-                Until(() => session.IsOnline, host);
-                host.CreateGame(Duel, "");
-                Until(() => host.Room != null && host.Room.HasState, host);
+                ClientTests.Until(() => session.IsOnline, host);
+                host.CreateGame(ClientTests.Duel, "");
+                ClientTests.Until(() => host.Room != null && host.Room.HasState, host);
                 host.Room.JoinSlot(RoomSlot.ForTeam(host.Room.ActiveTeams()[0]));
                 host.Room.SetClass("wizard");
                 host.Room.AddBot(RoomSlot.ForTeam(Team.Blue), "bully");
-                Until(() => host.Pending.Count == 0, host);
+                ClientTests.Until(() => host.Pending.Count == 0, host);
                 var start = host.Room.StartMatch();
-                Until(() => start.IsDone, host);
+                ClientTests.Until(() => start.IsDone, host);
                 Assert.True(start.Result.Succeeded, start.Result.Message);
 
                 var view = new Idle();
-                Until(() => { driver.Frame(1 / 60f, view); return driver.Match?.LocalFighter != null && driver.InputsSent > 30; }, host);
+                ClientTests.Until(() => { driver.Frame(1 / 60f, view); return driver.Match?.LocalFighter != null && driver.InputsSent > 30; }, host);
                 Assert.Null(driver.Match.Prediction);
                 Assert.Equal(Team.Red, driver.Match.LocalFighter.Team);
             });
