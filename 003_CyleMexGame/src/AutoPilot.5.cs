@@ -143,6 +143,7 @@ namespace CyleMex.Game
             // degrees in turn, and falls back to +x when none is found.
             var toward = new[] { 0f, 180f, 90f, 270f }.Select(d => SimMath.Direction(d * Mathf.Deg2Rad)).FirstOrDefault(v => grid.Blocked(me.Position, me.Position + v * 80f));
             if (toward == Vector2.zero) toward = new Vector2(1, 0);
+            Place(bot, me.Position + toward * 60f);
             // The camera's centring is remembered so it can be put back the way it was at the end.
             var centredBefore = ((IDebugMenu)root).CenteredCamera;
             if (!centredBefore) root.Run(DebugCommand.CenterCamera);
@@ -205,6 +206,8 @@ namespace CyleMex.Game
                 if (root.Session.Sim.Tick == start + 40) yield return Shot("cc_38_rebuilt_shield");
                 yield return null;
             }
+            ScriptedInput = f => InputFrame.Idle(f.Position, 0f);
+            BoundInputs.HoldCommand(P1, BoundInputs.Secondary, false);
             // Gives the stun and the bar time to recover before the next move.
             yield return Wait(150);
             Expect(broken, "holding the shield until its bar ran dry did not stun him");

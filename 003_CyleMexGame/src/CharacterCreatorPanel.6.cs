@@ -271,10 +271,10 @@ namespace CyleMex.Game
                 float? sized = null;
                 // Each line of text adds 23.5 to the box's height, plus 40. So 3 lines give 40 + 3
                 // × 23.5 = 110.5, and the box is set to 122.5. The box only ever grows: deleting
-                // lines never shrinks it, because that would make the page jump while typing. Only
-                // the last part raises its holder's layout height; the other holders keep their
-                // 52.
-                void Resize(string t) { float h = 40 + (t.Count(c => c == '\n') + 1) * 23.5f; if (sized == null || h > sized) { sized = h; Stretch(fieldRect, 6, 6, h + 12); if (last) holderLayout.minHeight = h + 12; } }
+                // lines never shrinks it, because that would make the page jump while typing. Every
+                // part raises its holder's layout height, so no part's text runs over the next; the
+                // last holder keeps at least the height asked for.
+                void Resize(string t) { float h = 40 + (t.Count(c => c == '\n') + 1) * 23.5f; if (sized == null || h > sized) { sized = h; Stretch(fieldRect, 6, 6, h + 12); holderLayout.minHeight = h + 12; } }
                 Resize(parts[k_]);
                 // A change in any part sends the whole script onward, joined back from every part
                 // in order. The split into parts is only for display.

@@ -23,6 +23,92 @@ namespace CyleMex.Tests
                 new StartTests.Commands("frames 1\nquit\n", MakeSaveAndPlay), new StringWriter(), false));
         }
 
+        [Fact]
+        public void TheBullyBuiltInTheEditorChargesRunsItsBarDryPicksUpItsBallAndGrows()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "cylemex-creator-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "profile.json"), "{ \"profileVersion\": 2, \"name\": \"Tester\" }");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", data);
+            Assert.Equal(0, UnityPlayer.Player.Run(new[] { "-nq-server", "127.0.0.1:18701", "-nq-lan-address", "127.0.0.1" },
+                new StartTests.Commands("frames 1\nquit\n", PlayTheSampleBully), new StringWriter(), false));
+        }
+
+        private static void PlayTheSampleBully()
+        {
+            var root = GameRoot.Instance;
+            Frames(() => root.PlayContentReady && root.MasterRoom?.Creator != null, int.MaxValue);
+            var lobby = root.MasterRoom;
+            var creator = lobby.Creator;
+            var workspace = lobby.Workspace;
+            var type = workspace.CreateNew("Creator Test Bullies", null);
+            creator.SetTarget(workspace.Library.Mine.First(e => e.Folder == type.Folder));
+            try
+            {
+                lobby.OpenCreator();
+                creator.StartNew(null);
+                creator.SetName("Sample Bully");
+                var bully = CyleMex.Scripting.Creator.CreatorSamples.BullyFromScratch(creator.Catalog);
+                creator.Recipe.Moves.Clear();
+                creator.Recipe.Moves.AddRange(bully.Moves.Select(m => m.Clone()));
+                creator.Recipe.Bars.AddRange(bully.Bars.Select(b => b.Clone()));
+                creator.Touch();
+                lobby.SaveCharacter(true);
+                Frames(() => root.Session?.LocalFighter != null, int.MaxValue);
+                Fighter me = root.Session.LocalFighter;
+                Fighter dummy = root.Session.Match.Players.Select(p => p.Fighter).First(f => f != null && f != me);
+                dummy.Locks |= LockFlags.Move | LockFlags.Turn | LockFlags.Dash;
+                dummy.Position = dummy.LastPosition = me.Position + new Vector2(60f, 0f);
+                Vector2 from = me.Position;
+                int Tick() => root.Session.Sim.Tick;
+                void Hold(int action, int ticks) { BoundInputs.HoldCommand(1, action, true); int end = Tick() + ticks; Frames(() => Tick() >= end, int.MaxValue); BoundInputs.HoldCommand(1, action, false); }
+                void Wait(int ticks) { int end = Tick() + ticks; Frames(() => Tick() >= end, int.MaxValue); }
+
+                // A tap swings the bat where he stands; held past the finisher's charge, it lunges.
+                Hold(1, 6); Wait(30);
+                Assert.True(Vector2.Distance(from, me.Position) < 10f, "a tap of the bat moved him");
+                Hold(1, 95); Wait(40);
+                Assert.True(Vector2.Distance(from, me.Position) > 80f, "the charged finisher did not lunge");
+
+                // The shield spends its bar; run dry, it stuns him.
+                bool stunned = false;
+                BoundInputs.HoldCommand(1, 2, true);
+                for (int end = Tick() + 240; Tick() < end && !stunned; EngineHost.Frame()) stunned = me.HasStatus("stun");
+                BoundInputs.HoldCommand(1, 2, false);
+                Assert.True(stunned, "the shield's bar ran dry without a stun");
+                Wait(150);
+
+                // The baseball is thrown once, then not again until he walks over where it lies.
+                bool Throws() { Hold(3, 10); for (int end = Tick() + 10; Tick() < end; EngineHost.Frame()) if (me.OwnedActors.Any(a => !a.IsDead && a.Def.Id == "baseball")) return true; return false; }
+                Assert.True(Throws(), "the baseball was not thrown");
+                Vector2 lies = me.Position;
+                for (int end = Tick() + 120; Tick() < end; EngineHost.Frame())
+                    lies = me.OwnedActors.FirstOrDefault(a => !a.IsDead && a.Def.Id == "baseball")?.Position ?? lies;
+                Assert.False(Throws(), "the baseball was thrown again before he picked it up");
+                me.Position = me.LastPosition = lies;
+                Wait(2);
+                me.Position = me.LastPosition = from;
+                Assert.True(Throws(), "walking over the baseball did not pick it up");
+
+                // BIG! waits for a full ultimate, then grows him.
+                float width = me.Width;
+                me.Energy = 0f;
+                Hold(7, 6); Wait(10);
+                Assert.Equal(width, me.Width);
+                me.Energy = me.MaxEnergy;
+                Hold(7, 6); Wait(10);
+                Assert.True(me.Width > width * 2f, "BIG! did not grow him");
+
+                root.GoToLobby();
+                Frames(() => root.Session == null, int.MaxValue);
+            }
+            finally
+            {
+                workspace.Delete(workspace.Library.Mine.FirstOrDefault(e => e.Folder == type.Folder) ?? type);
+                creator.SetTarget(null);
+            }
+        }
+
         private static void MakeSaveAndPlay()
         {
             var root = GameRoot.Instance;

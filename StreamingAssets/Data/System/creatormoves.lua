@@ -3,6 +3,9 @@
 -- times in ticks, sizes and walk speeds as fractions, distances in pixels).
 --   class(id, spec)        a fighter of its own
 --   extend(id, base, spec) a fighter on a game fighter's module: its moves take their buttons, spec.remove turns some off
+-- A move with a finisher (or a charge trigger) charges while its button is held and goes off when it is let go;
+-- spec.bars are the meters moves spend (an empty one stuns for empty_stun ticks); a thrown "pickup" look must be
+-- walked over before the move throws again; a buff step grows and strengthens the fighter for its time.
 local kit = {}
 
 local BUTTONS = {
@@ -17,33 +20,71 @@ local function hitsOf(step)
   local damage, force = 0, 0
   for _, h in ipairs(step.hits or {}) do
     if h.kind == "damage" then damage = damage + (h.amount or 0) end
-    if h.kind == "knockback" then force = force + (h.strength or 0) end
+    if h.kind == "knockback" and not h.toward then force = force + (h.strength or 0) end
   end
   return damage, force
 end
 
-local function shaped(a, step, damage, force)
-  a.damage = damage
-  a.force = force
+local function shaped(f, s, a, step, damage, force)
+  a.damage = damage * (s.power or 1)
+  a.force = force * (s.power or 1) * (f.vars.buff_force or 1)
   if step.size and step.size > 0 then
     a.sizeMultiplier = a.sizeMultiplier * step.size
     a:refreshHitBox()
   end
 end
 
+local function unbuff(f)
+  local v = f.vars
+  f.sizeMultiplier = f.sizeMultiplier / (v.buff_grow or 1)
+  f.damageMultiplier = f.damageMultiplier / (v.buff_damage or 1)
+  f.visualScale = 1
+  f:refreshHitBox()
+  f.ult = false
+  v.buff_time, v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 0, nil, nil, nil, nil
+end
+
+local function buff(f, step, move)
+  local v = f.vars
+  if (v.buff_time or 0) > 0 then unbuff(f) end
+  v.buff_time, v.buff_total, v.buff_drain = step.time, step.time, step.ult_drain
+  v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 1 + step.size, step.damage, step.force, 1 + step.speed
+  f.sizeMultiplier = f.sizeMultiplier * v.buff_grow
+  f.damageMultiplier = f.damageMultiplier * v.buff_damage
+  f.visualScale = v.buff_grow
+  f:refreshHitBox()
+  f.ult = move.button == "ultimate"
+  if f.ult and not step.ult_drain then f.energy = 0 end
+end
+
+-- Spends from the move's bar; false when that ran it dry (which stuns when the bar says so).
+local function spend(f, bars, move, amount)
+  local b = bars[move.bar]
+  if b == nil or amount <= 0 then return true end
+  local left = (f.vars["bar_" .. b.id] or 0) - amount
+  f.vars["bar_" .. b.id] = math.max(0, left)
+  f.vars["barwait_" .. b.id] = math.max(1, b.delay)
+  if left > 0 then return true end
+  if b.empty_stun > 0 then f:applyStatus("stun", b.empty_stun) end
+  return false
+end
+
 -- A step starts: what it puts in the world, and how many ticks it lasts.
-local function begin(f, step)
+local function begin(f, s, step)
   local angle = f:angleToPoint(f.aimX, f.aimY)
+  s.angle = angle
+  s.lunge = 0
   local damage, force = hitsOf(step)
   if step.kind == "melee" then
     local reach = step.shape == "around" and 0 or f.width * 0.5 + step.reach * 0.5
     local a = f:spawn("bat", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
-    shaped(a, step, damage, force)
+    shaped(f, s, a, step, damage, force)
     if step.shape == "around" then
       a.sizeMultiplier = a.sizeMultiplier * (f.width + step.reach * 2) / math.max(1, a.width)
       a:refreshHitBox()
     end
     a.time = math.max(1, step.time)
+    s.lunge = (step.lunge or 0) / math.max(1, step.time)
     f:sound("punch")
     return step.time
   elseif step.kind == "projectile" then
@@ -51,21 +92,33 @@ local function begin(f, step)
     for i = 1, n do
       local turn = angle + (i - (n + 1) * 0.5) * 0.2
       local a = f:spawn(LOOKS[step.look] or step.look, f.x + math.cos(turn) * (f.width * 0.5 + 10), f.y + math.sin(turn) * (f.width * 0.5 + 10), turn)
-      shaped(a, step, damage, force)
+      shaped(f, s, a, step, damage, force)
       a.speed = step.speed
       a.time = math.max(1, math.floor(step.range / math.max(1, step.speed)))
+      if step.after == "pickup" and i == 1 then
+        f.vars["out_" .. s.move.id], f.vars["lieX_" .. s.move.id], f.vars["lieY_" .. s.move.id] = true, a.x, a.y
+      end
     end
     f:sound(step.look)
     return 1
+  elseif step.kind == "buff" then
+    buff(f, step, s.move)
+    return 1
+  elseif step.kind == "repeat" then
+    return math.max(1, step.gap)
   end
   return step.time or 1
 end
 
 -- One tick of a running step; true while it goes on.
-local function during(f, step, ticks, length, button)
+local function during(f, s, step, ticks, length)
   if step.kind == "block" then
-    if step.hold and not f:isHeld(BUTTONS[button]) then return false end
+    if step.hold and not f:isHeld(BUTTONS[s.move.button]) then return false end
     f:invulnerableThisTick()
+  elseif s.lunge > 0 then
+    local dx, dy = math.cos(s.angle) * s.lunge, math.sin(s.angle) * s.lunge
+    f:move(dx, dy)
+    for _, a in ipairs(f:actors("bat")) do a:move(dx, dy) end
   end
   return ticks < length
 end
@@ -82,13 +135,34 @@ local function newModule(id, spec)
   for _, m in ipairs(moves) do taken[BUTTONS[m.button] or -1] = true end
   for _, b in ipairs(spec.remove or {}) do taken[BUTTONS[b] or -1] = true end
 
+  local bars = {}
+  for _, b in ipairs(spec.bars or {}) do bars[b.id] = b end
+  for _, m in ipairs(moves) do
+    for _, step in ipairs(m.steps or {}) do
+      if step.kind == "projectile" and step.after == "pickup" then m.pickup = LOOKS[step.look] or step.look end
+    end
+  end
+
   local action = {
     start = function(f, s, args)
       s.move = moves[args.move]
       s.part = partOf(s.move, args.part)
       s.at = 1
       f.vars["cd_" .. s.move.id] = s.move.cooldown
+      if not spend(f, bars, s.move, s.move.bar_cost or 0) then return DONE end
+      if s.move.finisher or s.move.trigger == "charge" then return "charge" end
       return "windup"
+    end,
+    -- Held: the finisher once held long enough, else the swing; a charge trigger's power grows with the hold.
+    charge = function(f, s, ticks)
+      local fin = s.move.finisher
+      f:scaleSpeed(fin and fin.charge_walk or s.move.walk or 1)
+      if f:isHeld(BUTTONS[s.move.button]) then return end
+      if fin and ticks >= fin.charge then s.part = fin
+      elseif s.move.trigger == "charge" then
+        s.power = 1 + (s.move.charge_power - 1) * math.min(1, ticks / math.max(1, s.move.charge_max))
+      end
+      return "windup", NOW
     end,
     windup = function(f, s, ticks)
       f:scaleSpeed(s.part.walk or 1)
@@ -99,8 +173,13 @@ local function newModule(id, spec)
       f:scaleSpeed(s.part.walk or 1)
       local step = s.part.steps[s.at]
       if step == nil then return "recovery" end
-      if ticks == 0 then s.length = begin(f, step) end
-      if during(f, step, ticks + 1, s.length, s.move.button) then return end
+      if ticks == 0 then s.length = begin(f, s, step) end
+      if not spend(f, bars, s.move, (s.move.bar_drain or 0) / 60) then return "recovery" end
+      if during(f, s, step, ticks + 1, s.length) then return end
+      if step.kind == "repeat" then
+        s["rep" .. s.at] = (s["rep" .. s.at] or 0) + 1
+        if s["rep" .. s.at] <= step.count then s.at = 1 return "step" end
+      end
       s.at = s.at + 1
       return "step"
     end,
@@ -126,11 +205,30 @@ local function newModule(id, spec)
         f.vars["window_" .. m.id] = window - 1
         if window == 1 then f.vars["combo_" .. m.id] = 0 end
       end
+      if m.pickup and f.vars["out_" .. m.id] then
+        local thrown = f:actors(m.pickup)[1]
+        if thrown ~= nil then f.vars["lieX_" .. m.id], f.vars["lieY_" .. m.id] = thrown.x, thrown.y
+        elseif f:distanceToPoint(f.vars["lieX_" .. m.id], f.vars["lieY_" .. m.id]) < f.width then f.vars["out_" .. m.id] = nil end
+      end
+    end
+    for _, b in ipairs(spec.bars or {}) do
+      local key, wait = "bar_" .. b.id, f.vars["barwait_" .. b.id] or 0
+      if f.vars[key] == nil then f.vars[key] = b.start == "empty" and 0 or b.max end
+      if wait > 0 then f.vars["barwait_" .. b.id] = wait - 1
+      else f.vars[key] = math.min(b.max, f.vars[key] + b.regen / 60) end
+    end
+    local v = f.vars
+    if (v.buff_time or 0) > 0 then
+      v.buff_time = v.buff_time - 1
+      f:scaleSpeed(v.buff_speed)
+      if v.buff_drain then f.energy = f.maxEnergy * v.buff_time / v.buff_total end
+      if v.buff_time <= 0 then unbuff(f) end
     end
     if f.busy or not f.canAct then return false end
     for i, m in ipairs(moves) do
       local combo = f.vars["combo_" .. m.id] or 0
-      local ready = (f.vars["cd_" .. m.id] or 0) <= 0 or combo > 0
+      local ready = ((f.vars["cd_" .. m.id] or 0) <= 0 or combo > 0) and not f.vars["out_" .. m.id]
+        and (bars[m.bar] == nil or f.vars["bar_" .. m.bar] > 0)
       if f:isHeld(BUTTONS[m.button]) and ready and (m.button ~= "ultimate" or f.ultReady) then
         f:perform("creatormove", { move = i, part = combo })
         return true
@@ -143,8 +241,9 @@ local function newModule(id, spec)
     local values = {}
     for _, m in ipairs(moves) do
       local cd = f.vars["cd_" .. m.id] or 0
-      values[m.id] = m.cooldown > 0 and 1 - cd / m.cooldown or 1
+      values[m.id] = f.vars["out_" .. m.id] and 0 or m.cooldown > 0 and 1 - cd / m.cooldown or 1
     end
+    for _, b in ipairs(spec.bars or {}) do values["bar_" .. b.id] = (f.vars["bar_" .. b.id] or 0) / b.max end
     return values
   end
 
