@@ -24,7 +24,7 @@ namespace CyleMex.Tests
         }
 
         [Fact]
-        public void TheBullyBuiltInTheEditorChargesRunsItsBarDryPicksUpItsBallAndGrows()
+        public void TheBullyBuiltInTheEditorChargesRunsItsBarDryPicksUpItsBallHooksAndGrows()
         {
             string data = Path.Combine(Path.GetTempPath(), "cylemex-creator-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
@@ -89,6 +89,26 @@ namespace CyleMex.Tests
                 Wait(2);
                 me.Position = me.LastPosition = from;
                 Assert.True(Throws(), "walking over the baseball did not pick it up");
+
+                // The hookshot's hits stun and slow the one it catches.
+                Wait(60);
+                dummy.Position = dummy.LastPosition = me.Position + (me.Cursor - me.Position).normalized * 120f;
+                bool stunnedFoe = false, slowedFoe = false;
+                BoundInputs.HoldCommand(1, 6, true);
+                for (int end = Tick() + 30; Tick() < end; EngineHost.Frame())
+                {
+                    if (Tick() == end - 24) BoundInputs.HoldCommand(1, 6, false);
+                    stunnedFoe |= dummy.HasStatus("stun");
+                    slowedFoe |= dummy.HasStatus("slow");
+                }
+                Assert.True(stunnedFoe && slowedFoe, "the hookshot's catch was not stunned and slowed");
+
+                // The hookshot that meets no one pulls him to the wall it hits.
+                Wait(240);
+                dummy.Position = dummy.LastPosition = new Vector2(1500f, 100f);
+                me.Position = me.LastPosition = new Vector2(150f, 1050f);
+                Hold(6, 6); Wait(30);
+                Assert.True(Vector2.Distance(me.Position, new Vector2(150f, 1050f)) > 80f, "the hookshot did not pull him to the wall");
 
                 // BIG! waits for a full ultimate, then grows him.
                 float width = me.Width;

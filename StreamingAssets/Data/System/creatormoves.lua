@@ -5,7 +5,8 @@
 --   extend(id, base, spec) a fighter on a game fighter's module: its moves take their buttons, spec.remove turns some off
 -- A move with a finisher (or a charge trigger) charges while its button is held and goes off when it is let go;
 -- spec.bars are the meters moves spend (an empty one stuns for empty_stun ticks); a thrown "pickup" look must be
--- walked over before the move throws again; a buff step grows and strengthens the fighter for its time.
+-- walked over before the move throws again; one that pulls at a wall (or is waited for) holds the move while it
+-- flies, and one that hits the arena's edge pulls him there; a buff step grows and strengthens him for its time.
 local kit = {}
 
 local BUTTONS = {
@@ -16,18 +17,23 @@ local BUTTONS = {
 -- The actor a projectile's look flies as.
 local LOOKS = { ball = "baseball", hook = "hookshot" }
 
+-- Damage and knockback go to the actor's own numbers; the rest ride in its vars for System/creatorhits.lua.
 local function hitsOf(step)
-  local damage, force = 0, 0
+  local damage, force, rest = 0, 0, {}
   for _, h in ipairs(step.hits or {}) do
     if h.kind == "damage" then damage = damage + (h.amount or 0) end
     if h.kind == "knockback" and not h.toward then force = force + (h.strength or 0) end
+    if h.kind == "stun" then rest.stun = h.time end
+    if h.kind == "slow" then rest.slow, rest.slowTime = h.amount, h.time end
+    if h.kind == "burn" then rest.burn, rest.burnTime = h.amount, h.time end
   end
-  return damage, force
+  return damage, force, rest
 end
 
-local function shaped(f, s, a, step, damage, force)
+local function shaped(f, s, a, step, damage, force, rest)
   a.damage = damage * (s.power or 1)
   a.force = force * (s.power or 1) * (f.vars.buff_force or 1)
+  for k, v in pairs(rest) do a.vars[k] = v end
   if step.size and step.size > 0 then
     a.sizeMultiplier = a.sizeMultiplier * step.size
     a:refreshHitBox()
@@ -48,7 +54,7 @@ local function buff(f, step, move)
   local v = f.vars
   if (v.buff_time or 0) > 0 then unbuff(f) end
   v.buff_time, v.buff_total, v.buff_drain = step.time, step.time, step.ult_drain
-  v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 1 + step.size, step.damage, step.force, 1 + step.speed
+  v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 1 + step.size, 1 + step.damage, 1 + step.force, 1 + step.speed
   f.sizeMultiplier = f.sizeMultiplier * v.buff_grow
   f.damageMultiplier = f.damageMultiplier * v.buff_damage
   f.visualScale = v.buff_grow
@@ -74,11 +80,11 @@ local function begin(f, s, step)
   local angle = f:angleToPoint(f.aimX, f.aimY)
   s.angle = angle
   s.lunge = 0
-  local damage, force = hitsOf(step)
+  local damage, force, rest = hitsOf(step)
   if step.kind == "melee" then
     local reach = step.shape == "around" and 0 or f.width * 0.5 + step.reach * 0.5
     local a = f:spawn("bat", f.x + math.cos(angle) * reach, f.y + math.sin(angle) * reach, angle)
-    shaped(f, s, a, step, damage, force)
+    shaped(f, s, a, step, damage, force, rest)
     if step.shape == "around" then
       a.sizeMultiplier = a.sizeMultiplier * (f.width + step.reach * 2) / math.max(1, a.width)
       a:refreshHitBox()
@@ -92,9 +98,10 @@ local function begin(f, s, step)
     for i = 1, n do
       local turn = angle + (i - (n + 1) * 0.5) * 0.2
       local a = f:spawn(LOOKS[step.look] or step.look, f.x + math.cos(turn) * (f.width * 0.5 + 10), f.y + math.sin(turn) * (f.width * 0.5 + 10), turn)
-      shaped(f, s, a, step, damage, force)
+      shaped(f, s, a, step, damage, force, rest)
       a.speed = step.speed
       a.time = math.max(1, math.floor(step.range / math.max(1, step.speed)))
+      if i == 1 then s.shot = a end
       if step.after == "pickup" and i == 1 then
         f.vars["out_" .. s.move.id], f.vars["lieX_" .. s.move.id], f.vars["lieY_" .. s.move.id] = true, a.x, a.y
       end
@@ -119,6 +126,13 @@ local function during(f, s, step, ticks, length)
     local dx, dy = math.cos(s.angle) * s.lunge, math.sin(s.angle) * s.lunge
     f:move(dx, dy)
     for _, a in ipairs(f:actors("bat")) do a:move(dx, dy) end
+  elseif step.kind == "projectile" and s.shot ~= nil then
+    -- Waited for, or pulling him to the wall it hits: the step lasts while it flies.
+    if (step.wait or step.on_wall == "pull") and not s.shot.dead then return true end
+    if step.on_wall == "pull" and s.shot.vars.wall then
+      f:setPosition(s.shot.x - math.cos(s.angle) * f.width * 0.5, s.shot.y - math.sin(s.angle) * f.width * 0.5)
+    end
+    s.shot = nil
   end
   return ticks < length
 end

@@ -1,12 +1,14 @@
 -- The bully's hookshot flies straight on; the first foe it catches is dragged in to stand in
 -- front of the bully, and it stops there or at the arena's edge.
 local hookshot = {}
+local hits = require("creatorhits")
 
 function hookshot.onSpawn(a, args)
   a:setDirection(math.cos(a.rotation), math.sin(a.rotation))
 end
 
 function hookshot.onHit(a, other, contact)
+  hits(a, other)
   local owner = a.owner
   if owner ~= nil and other.isFighter then
     local dx, dy = other.x - owner.x, other.y - owner.y
@@ -18,6 +20,7 @@ function hookshot.onHit(a, other, contact)
 end
 
 function hookshot.onBounds(a, hitX, hitY)
+  a.vars.wall = true
   a:kill()
 end
 
