@@ -137,6 +137,12 @@ local function during(f, s, step, ticks, length)
   return ticks < length
 end
 
+-- A sheet fighter shows the part's row, playing its frames across the move (4 ticks a frame).
+local function pose(f, s, row, frames)
+  s.shown = (s.shown or 0) + 1
+  f:setFrame(math.floor(s.shown / 4) % math.max(1, frames or 1), row or 0)
+end
+
 local function partOf(move, k)
   if k == nil or k == 0 then return move end
   return move.combo[k]
@@ -171,6 +177,7 @@ local function newModule(id, spec)
     charge = function(f, s, ticks)
       local fin = s.move.finisher
       f:scaleSpeed(fin and fin.charge_walk or s.move.walk or 1)
+      if fin then pose(f, s, fin.charge_row, fin.charge_frames) else pose(f, s, s.move.row, s.move.frames) end
       if f:isHeld(BUTTONS[s.move.button]) then return end
       if fin and ticks >= fin.charge then s.part = fin
       elseif s.move.trigger == "charge" then
@@ -180,11 +187,13 @@ local function newModule(id, spec)
     end,
     windup = function(f, s, ticks)
       f:scaleSpeed(s.part.walk or 1)
+      pose(f, s, s.part.row, s.part.frames)
       if ticks < (s.part.windup or 0) then return end
       return "step"
     end,
     step = function(f, s, ticks)
       f:scaleSpeed(s.part.walk or 1)
+      pose(f, s, s.part.row, s.part.frames)
       local step = s.part.steps[s.at]
       if step == nil then return "recovery" end
       if ticks == 0 then s.length = begin(f, s, step) end
@@ -199,6 +208,7 @@ local function newModule(id, spec)
     end,
     recovery = function(f, s, ticks)
       f:scaleSpeed(s.part.walk or 1)
+      pose(f, s, s.part.row, s.part.frames)
       if ticks < (s.part.recovery or 0) then return end
       local combo = s.move.combo or {}
       local next = (f.vars["combo_" .. s.move.id] or 0) + 1
@@ -238,6 +248,7 @@ local function newModule(id, spec)
       if v.buff_drain then f.energy = f.maxEnergy * v.buff_time / v.buff_total end
       if v.buff_time <= 0 then unbuff(f) end
     end
+    if not f.busy then f:setFrame(0, f:hasStatus("stun") and f.stunRow or 0) end
     if f.busy or not f.canAct then return false end
     for i, m in ipairs(moves) do
       local combo = f.vars["combo_" .. m.id] or 0
