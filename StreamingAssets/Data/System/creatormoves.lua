@@ -3,7 +3,8 @@
 -- times in ticks, sizes and walk speeds as fractions, distances in pixels).
 --   class(id, spec)        a fighter of its own
 --   extend(id, base, spec) a fighter on a game fighter's module: its moves take their buttons, spec.remove turns some off
--- A move with a finisher (or a charge trigger) charges while its button is held and goes off when it is let go;
+-- A move swings on the press; held on after it, its finisher charges and goes off when let go (a charge trigger
+-- instead waits for the let-go, stronger the longer it was held);
 -- spec.bars are the meters moves spend (an empty one stuns for empty_stun ticks); a thrown "pickup" look must be
 -- walked over before the move throws again; one that pulls at a wall (or is waited for) holds the move while it
 -- flies, and one that hits the arena's edge pulls him there; a buff step grows and strengthens him for its time.
@@ -143,6 +144,12 @@ local function pose(f, s, row, frames)
   f:setFrame(math.floor(s.shown / 4) % math.max(1, frames or 1), row or 0)
 end
 
+-- Whether the move's button has stayed down since the press: a finisher charges on that.
+local function holding(f, s)
+  if s.from ~= nil and not f:isHeld(BUTTONS[s.move.button]) then s.from = nil end
+  return s.from ~= nil
+end
+
 local function partOf(move, k)
   if k == nil or k == 0 then return move end
   return move.combo[k]
@@ -169,29 +176,34 @@ local function newModule(id, spec)
       s.part = partOf(s.move, args.part)
       s.at = 1
       f.vars["cd_" .. s.move.id] = s.move.cooldown
+      s.from = world.tick
       if not spend(f, bars, s.move, s.move.bar_cost or 0) then return DONE end
-      if s.move.finisher or s.move.trigger == "charge" then return "charge" end
+      if s.move.trigger == "charge" then return "charge" end
       return "windup"
     end,
-    -- Held: the finisher once held long enough, else the swing; a charge trigger's power grows with the hold.
+    -- Held on: a charge trigger's power grows with the hold; after a swing, the finisher goes off once held long enough.
     charge = function(f, s, ticks)
-      local fin = s.move.finisher
+      local fin = s.swung and s.move.finisher
       f:scaleSpeed(fin and fin.charge_walk or s.move.walk or 1)
       if fin then pose(f, s, fin.charge_row, fin.charge_frames) else pose(f, s, s.move.row, s.move.frames) end
       if f:isHeld(BUTTONS[s.move.button]) then return end
-      if fin and ticks >= fin.charge then s.part = fin
-      elseif s.move.trigger == "charge" then
+      if fin then
+        if world.tick - s.from < fin.charge then return DONE end
+        s.part, s.at, s.from, s.swung = fin, 1, nil, nil
+      else
         s.power = 1 + (s.move.charge_power - 1) * math.min(1, ticks / math.max(1, s.move.charge_max))
       end
       return "windup", NOW
     end,
     windup = function(f, s, ticks)
+      holding(f, s)
       f:scaleSpeed(s.part.walk or 1)
       pose(f, s, s.part.row, s.part.frames)
       if ticks < (s.part.windup or 0) then return end
       return "step"
     end,
     step = function(f, s, ticks)
+      holding(f, s)
       f:scaleSpeed(s.part.walk or 1)
       pose(f, s, s.part.row, s.part.frames)
       local step = s.part.steps[s.at]
@@ -209,12 +221,14 @@ local function newModule(id, spec)
     recovery = function(f, s, ticks)
       f:scaleSpeed(s.part.walk or 1)
       pose(f, s, s.part.row, s.part.frames)
+      local held = holding(f, s) and s.move.finisher ~= nil
       if ticks < (s.part.recovery or 0) then return end
       local combo = s.move.combo or {}
       local next = (f.vars["combo_" .. s.move.id] or 0) + 1
-      if next > #combo then next = 0 end
+      if next > #combo or s.part == s.move.finisher then next = 0 end
       f.vars["combo_" .. s.move.id] = next
       f.vars["window_" .. s.move.id] = next > 0 and (s.move.combo_window or 0) or 0
+      if held and s.part ~= s.move.finisher then s.swung = true return "charge" end
       return DONE
     end,
   }
