@@ -24,7 +24,7 @@ namespace CyleMex.Tests
         }
 
         [Fact]
-        public void TheBullyBuiltInTheEditorChargesRunsItsBarDryPicksUpItsBallHooksAndGrows()
+        public void TheBullyBuiltInTheEditorChargesShieldsRunsItsBarDryPicksUpItsBallHooksAndGrows()
         {
             string data = Path.Combine(Path.GetTempPath(), "cylemex-creator-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
@@ -69,6 +69,21 @@ namespace CyleMex.Tests
                 Assert.True(Vector2.Distance(from, me.Position) < 10f, "a tap of the bat moved him");
                 Hold(1, 95); Wait(40);
                 Assert.True(Vector2.Distance(from, me.Position) > 80f, "the charged finisher did not lunge");
+
+                // The shield, raised where he aims, sends a foe's ball at its front back as his; one from behind lands.
+                Vector2 facing = (me.Cursor - me.Position).normalized;
+                Actor Ball(Vector2 at) => root.Session.World.Spawn(root.Session.Content.GetActor("baseball"), dummy, at, SimMath.Angle(me.Position - at), null);
+                BoundInputs.HoldCommand(1, 2, true);
+                Wait(10);
+                float health = me.Health;
+                Actor front = Ball(me.Position + facing * 80f);
+                Wait(12);
+                Assert.True(front.Owner == me && me.Health == health, "the shield did not send back a ball at its front");
+                Ball(me.Position - facing * 80f);
+                Wait(12);
+                BoundInputs.HoldCommand(1, 2, false);
+                Assert.True(me.Health < health, "a ball from behind did not get past the shield");
+                Wait(30);
 
                 // The shield spends its bar; run dry, it stuns him.
                 bool stunned = false;

@@ -7,7 +7,9 @@
 -- instead waits for the let-go, stronger the longer it was held);
 -- spec.bars are the meters moves spend (an empty one stuns for empty_stun ticks); a thrown "pickup" look must be
 -- walked over before the move throws again; one that pulls at a wall (or is waited for) holds the move while it
--- flies, and one that hits the arena's edge pulls him there; a buff step grows and strengthens him for its time.
+-- flies, and one that hits the arena's edge pulls him there; a block refuses hits (a front block only those from
+-- the front) and sends shots back in its first ticks, as a deflecting swing does; a buff step grows and strengthens
+-- him for its time.
 local kit = {}
 
 local BUTTONS = {
@@ -76,6 +78,16 @@ local function spend(f, bars, move, amount)
   return false
 end
 
+-- A foe's shot that can be sent back flies back the way it came, as his.
+local function sendBack(f, shot)
+  if not shot.isActor or not shot.reflectable or shot.reflected or not f:isFoe(shot) then return end
+  shot:setDirection(-shot.dirX, -shot.dirY)
+  shot:setRotation(shot.rotation + math.pi)
+  shot:setOwner(f)
+  shot:setTeam(f.team)
+  shot.reflected = true
+end
+
 -- A step starts: what it puts in the world, and how many ticks it lasts.
 local function begin(f, s, step)
   local angle = f:angleToPoint(f.aimX, f.aimY)
@@ -91,6 +103,7 @@ local function begin(f, s, step)
       a:refreshHitBox()
     end
     a.time = math.max(1, step.time)
+    s.bat = a
     s.lunge = (step.lunge or 0) / math.max(1, step.time)
     f:sound("punch")
     return step.time
@@ -122,11 +135,16 @@ end
 local function during(f, s, step, ticks, length)
   if step.kind == "block" then
     if step.hold and not f:isHeld(BUTTONS[s.move.button]) then return false end
-    f:invulnerableThisTick()
-  elseif s.lunge > 0 then
-    local dx, dy = math.cos(s.angle) * s.lunge, math.sin(s.angle) * s.lunge
-    f:move(dx, dy)
-    for _, a in ipairs(f:actors("bat")) do a:move(dx, dy) end
+    f.vars.block_at, f.vars.block_angle, f.vars.block_reflect = world.tick, step.front and s.angle or nil, ticks <= step.reflect
+  elseif step.kind == "melee" then
+    if step.deflect then
+      for _, e in ipairs(world:entitiesInRadius(s.bat.x, s.bat.y, s.bat.width * 0.5 + 10)) do sendBack(f, e) end
+    end
+    if s.lunge > 0 then
+      local dx, dy = math.cos(s.angle) * s.lunge, math.sin(s.angle) * s.lunge
+      f:move(dx, dy)
+      for _, a in ipairs(f:actors("bat")) do a:move(dx, dy) end
+    end
   elseif step.kind == "projectile" and s.shot ~= nil then
     -- Waited for, or pulling him to the wall it hits: the step lasts while it flies.
     if (step.wait or step.on_wall == "pull") and not s.shot.dead then return true end
@@ -148,6 +166,16 @@ end
 local function holding(f, s)
   if s.from ~= nil and not f:isHeld(BUTTONS[s.move.button]) then s.from = nil end
   return s.from ~= nil
+end
+
+-- While he blocks (this tick or the last), hits are refused: only those from the front for a front block; in its
+-- first ticks a block sends shots back.
+local function allowHit(f, other)
+  local v = f.vars
+  if (v.block_at or -2) < world.tick - 1 then return true end
+  if v.block_angle and math.cos(f:angleTo(other) - v.block_angle) < 0 then return true end
+  if v.block_reflect then sendBack(f, other) end
+  return false
 end
 
 local function partOf(move, k)
@@ -288,6 +316,7 @@ local function newModule(id, spec)
 
   module.actions = { creatormove = action }
   module.onAct = act
+  module.allowHit = allowHit
   module.hud = hud
   return module, taken
 end
@@ -304,6 +333,11 @@ function kit.extend(id, base, spec)
   for k, v in pairs(base.actions or {}) do actions[k] = v end
   actions.creatormove = own.actions.creatormove
   module.actions = actions
+  module.allowHit = function(f, other, contact)
+    if not allowHit(f, other) then return false end
+    if base.allowHit then return base.allowHit(f, other, contact) end
+    return true
+  end
   module.onAct = function(f)
     if own.onAct(f) then return end
     if base.onAct and not taken[f.action] then base.onAct(f) end
