@@ -133,6 +133,10 @@ namespace CyleMex.Tests
                 me.Energy = me.MaxEnergy;
                 Hold(7, 6); Wait(10);
                 Assert.True(me.Width > width * 2f, "BIG! did not grow him");
+                me.Health = 100f;
+                dummy.Position = dummy.LastPosition = me.Position + (me.Cursor - me.Position).normalized * 60f;
+                Hold(1, 6); Wait(20);
+                Assert.True(me.Health > 100f, "BIG!'s life steal did not heal him from his bat's hit");
 
                 root.GoToLobby();
                 Frames(() => root.Session == null, int.MaxValue);

@@ -6,4 +6,5 @@ return function(a, other)
   if v.stun then other:applyStatus("stun", v.stun, 0, a.owner) end
   if v.slow then other:applyStatus("slow", v.slowTime, v.slow, a.owner) end
   if v.burn then other:applyStatus("burn", v.burnTime, v.burn, a.owner) end
+  if v.lifesteal and a.owner ~= nil then a.owner:heal(a.damage * a.owner.damageMultiplier * v.lifesteal) end
 end

@@ -9,7 +9,7 @@
 -- walked over before the move throws again; one that pulls at a wall (or is waited for) holds the move while it
 -- flies, and one that hits the arena's edge pulls him there; a block refuses hits (a front block only those from
 -- the front) and sends shots back in its first ticks, as a deflecting swing does; a buff step grows and strengthens
--- him for its time.
+-- him for its time (armour gives back a share of what he loses, life steal heals a share of what he deals).
 local kit = {}
 
 local BUTTONS = {
@@ -37,6 +37,7 @@ local function shaped(f, s, a, step, damage, force, rest)
   a.damage = damage * (s.power or 1)
   a.force = force * (s.power or 1) * (f.vars.buff_force or 1)
   for k, v in pairs(rest) do a.vars[k] = v end
+  if (f.vars.buff_lifesteal or 0) > 0 then a.vars.lifesteal = f.vars.buff_lifesteal end
   if step.size and step.size > 0 then
     a.sizeMultiplier = a.sizeMultiplier * step.size
     a:refreshHitBox()
@@ -50,7 +51,7 @@ local function unbuff(f)
   f.visualScale = 1
   f:refreshHitBox()
   f.ult = false
-  v.buff_time, v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 0, nil, nil, nil, nil
+  v.buff_time, v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed, v.buff_armor, v.buff_lifesteal = 0
 end
 
 local function buff(f, step, move)
@@ -58,6 +59,7 @@ local function buff(f, step, move)
   if (v.buff_time or 0) > 0 then unbuff(f) end
   v.buff_time, v.buff_total, v.buff_drain = step.time, step.time, step.ult_drain
   v.buff_grow, v.buff_damage, v.buff_force, v.buff_speed = 1 + step.size, 1 + step.damage, 1 + step.force, 1 + step.speed
+  v.buff_armor, v.buff_lifesteal = step.armor, step.lifesteal
   f.sizeMultiplier = f.sizeMultiplier * v.buff_grow
   f.damageMultiplier = f.damageMultiplier * v.buff_damage
   f.visualScale = v.buff_grow
@@ -287,9 +289,12 @@ local function newModule(id, spec)
     if (v.buff_time or 0) > 0 then
       v.buff_time = v.buff_time - 1
       f:scaleSpeed(v.buff_speed)
+      -- Armour gives back its share of what he lost since the last tick.
+      if f.health < (v.hp_was or f.health) then f:heal((v.hp_was - f.health) * v.buff_armor) end
       if v.buff_drain then f.energy = f.maxEnergy * v.buff_time / v.buff_total end
       if v.buff_time <= 0 then unbuff(f) end
     end
+    v.hp_was = f.health
     if not f.busy then f:setFrame(0, f:hasStatus("stun") and f.stunRow or 0) end
     if f.busy or not f.canAct then return false end
     for i, m in ipairs(moves) do
