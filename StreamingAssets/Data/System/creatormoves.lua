@@ -117,9 +117,12 @@ local function begin(f, s, step)
       shaped(f, s, a, step, damage, force, rest)
       a.speed = step.speed
       a.time = math.max(1, math.floor(step.range / math.max(1, step.speed)))
-      if i == 1 then s.shot = a end
-      if step.after == "pickup" and i == 1 then
-        f.vars["out_" .. s.move.id], f.vars["lieX_" .. s.move.id], f.vars["lieY_" .. s.move.id] = true, a.x, a.y
+      if i == 1 then
+        s.shot = a
+        -- What must be picked up again: the look it flew as, and where it was last seen.
+        if step.after == "pickup" then
+          f.vars["out_" .. s.move.id], f.vars["lieX_" .. s.move.id], f.vars["lieY_" .. s.move.id] = a.defId, a.x, a.y
+        end
       end
     end
     f:sound(step.look)
@@ -194,11 +197,6 @@ local function newModule(id, spec)
 
   local bars = {}
   for _, b in ipairs(spec.bars or {}) do bars[b.id] = b end
-  for _, m in ipairs(moves) do
-    for _, step in ipairs(m.steps or {}) do
-      if step.kind == "projectile" and step.after == "pickup" then m.pickup = LOOKS[step.look] or step.look end
-    end
-  end
 
   local action = {
     start = function(f, s, args)
@@ -239,7 +237,7 @@ local function newModule(id, spec)
       local step = s.part.steps[s.at]
       if step == nil then return "recovery" end
       if ticks == 0 then s.length = begin(f, s, step) end
-      if not spend(f, bars, s.move, (s.move.bar_drain or 0) / 60) then return "recovery" end
+      if not spend(f, bars, s.move, (s.move.bar_drain or 0) / TICKS_PER_SECOND) then return "recovery" end
       if during(f, s, step, ticks + 1, s.length) then return end
       if step.kind == "repeat" then
         s["rep" .. s.at] = (s["rep" .. s.at] or 0) + 1
@@ -273,8 +271,8 @@ local function newModule(id, spec)
         f.vars["window_" .. m.id] = window - 1
         if window == 1 then f.vars["combo_" .. m.id] = 0 end
       end
-      if m.pickup and f.vars["out_" .. m.id] then
-        local thrown = f:actors(m.pickup)[1]
+      if f.vars["out_" .. m.id] then
+        local thrown = f:actors(f.vars["out_" .. m.id])[1]
         if thrown ~= nil then f.vars["lieX_" .. m.id], f.vars["lieY_" .. m.id] = thrown.x, thrown.y
         elseif f:distanceToPoint(f.vars["lieX_" .. m.id], f.vars["lieY_" .. m.id]) < f.width then f.vars["out_" .. m.id] = nil end
       end
@@ -283,7 +281,7 @@ local function newModule(id, spec)
       local key, wait = "bar_" .. b.id, f.vars["barwait_" .. b.id] or 0
       if f.vars[key] == nil then f.vars[key] = b.start == "empty" and 0 or b.max end
       if wait > 0 then f.vars["barwait_" .. b.id] = wait - 1
-      else f.vars[key] = math.min(b.max, f.vars[key] + b.regen / 60) end
+      else f.vars[key] = math.min(b.max, f.vars[key] + b.regen / TICKS_PER_SECOND) end
     end
     local v = f.vars
     if (v.buff_time or 0) > 0 then
