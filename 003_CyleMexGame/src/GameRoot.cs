@@ -488,10 +488,11 @@ namespace CyleMex.Game
             var arena = content.Arenas.Get(room.Settings.ArenaId) ?? DefaultArena(content);
             var session = new MatchSession(SessionKind.Competitive, content, arena, room.Settings.ToRules(content));
             int seed = 1;
-            foreach (var m in room.Members.Where(m => m.OnTeam))
+            // A spectating local member watches with the spectator class, as the server seats spectators.
+            foreach (var m in room.Members.Where(m => m.OnTeam || m == room.Local && m.Slot == RoomSlots.Spectators))
             {
                 if (m.IsBot) session.AddBot(m.ClassId, m.Team, content.Bots.Create(SkillOf(m.Skill), seed++), m.Name);
-                else session.AddLocal(m.Name, m.ClassId, m.Team);
+                else session.AddLocal(m.Name, m.OnTeam ? m.ClassId : content.SpectatorClassId, m.OnTeam ? m.Team : default(Team));
             }
             // A competitive match waits in its lobby until the host begins the rounds, as the server's runner does.
             session.Match.BeginRounds();
@@ -500,16 +501,22 @@ namespace CyleMex.Game
 
         public void GoToLobby()
         {
+            string result = MatchResult();
             EndSession();
             if (customRoom != null) { customRoom = null; MasterRoom.CloseRoom(); }
-            MasterRoom.ReturnedFromMatch(null);
+            MasterRoom.ReturnedFromMatch(result);
         }
 
         public void BackToRoom()
         {
+            string result = MatchResult();
             EndSession();
-            MasterRoom.ReturnedFromMatch(null);
+            MasterRoom.ReturnedFromMatch(result);
         }
+
+        /// <summary>The ended match's banner line for its room; none while it is still on.</summary>
+        private string MatchResult() =>
+            Session?.Match.State >= MatchState.MatchOver ? ModeTexts.Result(Session.Match, Session.Content) : null;
 
         /// <summary>A custom match goes back to its room, where the host starts the next; practice starts afresh.</summary>
         public void PlayAgain()
