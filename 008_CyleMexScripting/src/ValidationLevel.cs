@@ -12,7 +12,7 @@ namespace CyleMex.Scripting
         Simulation = Smoke,
         Client = Static,
         ScriptsImages = Smoke,
-        Self = Smoke,
+        Self = Static,
         Instanced = Smoke,
     }
 }

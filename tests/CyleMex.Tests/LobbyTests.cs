@@ -106,6 +106,9 @@ namespace CyleMex.Tests
                 new ValidationOptions { Limits = PackageLimits.Protocol, ParseLua = true, DecodeImages = true, Log = new CollectingLuaLog() });
             Assert.False(report.Accepted);
             Assert.Contains(report.Errors, e => e.Contains("broken on load"));
+            // The server's first check on an upload is the static one: it loads no scripts.
+            Assert.True(GameTypeValidator.Validate(package, ContentSources.LoadBase(ScriptingTests.DataRoot()), ValidationLevel.Self,
+                new ValidationOptions { Limits = PackageLimits.Protocol, ParseLua = false, DecodeImages = true }).Accepted);
         }
     }
 
