@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CyleMex.Game;
 using CyleMex.Model;
+using CyleMex.Scripting;
 using UnityEngine;
 using Xunit;
 
@@ -156,6 +158,11 @@ namespace CyleMex.Tests
             Assert.Null(creator.WhyNotSave());
 
             lobby.SaveCharacter(true);
+            // The saved type passes the server's first check on the Lua API the base content declares.
+            var saved = lobby.Workspace.Library.Snapshot(lobby.Workspace.Library.Mine.First(e => e.Name == "Creator Test Fighters"), new List<string>());
+            var check = GameTypeValidator.Validate(saved, ContentSources.LoadBase(ScriptingTests.DataRoot()), ValidationLevel.Self,
+                new ValidationOptions { Limits = PackageLimits.Protocol });
+            Assert.True(check.Accepted, check.ToShortText(2000));
             Frames(() => root.Session?.LocalFighter != null, int.MaxValue);
             Frames(() => false, 30);
             Fighter me = root.Session.LocalFighter;
