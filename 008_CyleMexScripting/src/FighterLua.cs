@@ -117,7 +117,10 @@ namespace CyleMex.Scripting
             // Non-combatant classes ignore script damage entirely; the team is cast straight to
             // Team with no range check.
             if (fighter.Def.NonCombatant) return; // class API gates
+            float before = fighter.Health;
             fighter.TakeDamage(amount, (Team) fromTeam, new Vector2(dirX, dirY), sourceId);
+            // Damage with a source counts on the scoreboard, as a hit does.
+            if (sourceId != 0) fighter.World?.Stats?.Damage(fighter, fighter.LastHitByPlayer, before - fighter.Health);
         }
 
         public void addBlood(float dirX, float dirY, float power)
