@@ -2,7 +2,8 @@
 local menu = {}
 
 function menu.visible(self, id)
-  if id == "room" then return game:isHost() end
+  -- Back to room acts offline only.
+  if id == "room" then return game:sessionKind() ~= "Online" end
   return true
 end
 
