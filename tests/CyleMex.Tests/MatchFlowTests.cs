@@ -45,6 +45,10 @@ namespace CyleMex.Tests
                 var me = session.LocalFighter;
                 session.Match.Scores[me.Team] = 10;
                 var dummy = session.Match.Players.Select(p => p.Fighter).First(f => f != null && f != me);
+                // A burn he put on deals its damage through the status's script, and the scoreboard counts it.
+                dummy.AddStatus(session.Content.GetStatus("burn"), me, 70, 5f);
+                for (int i = 0; i < 70; i++) EngineHost.Frame();
+                Assert.Equal(5f, session.Match.Stats.Of(me.PlayerId).Damage);
                 dummy.TakeDamage(dummy.Health + 1, me.Team, Vector2.zero, me.Id);
                 for (int i = 0; i < 180; i++) EngineHost.Frame();
                 Assert.Equal(11, session.Match.Scores[me.Team]);
@@ -84,6 +88,8 @@ namespace CyleMex.Tests
                     StartTests.Press(UnityEngine.InputSystem.Key.Escape);
                     Until(() => root.OpenMenuId != null, 1000);
                     Assert.Equal("esc_menu", root.OpenMenuId);
+                    // Back to room acts offline only, so the online host isn't offered it.
+                    Assert.DoesNotContain("room [button]", Screen());
                     root.CloseMenu();
 
                     Assert.True(Until(() => root.OpenMenuId == "win_menu", 20000), "the result did not show: " + root.OnlineMatch?.Match.State);
@@ -94,6 +100,43 @@ namespace CyleMex.Tests
                 server.Runner.Dispose();
                 server.Host.Dispose();
             }
+        }
+
+        /// <summary>An offline room with the player among the spectators: he watches the bots' match, the result
+        /// screen names the winner, and Play again takes him back to the room, which notes the result.</summary>
+        [Fact]
+        public void OfflineSpectatorWatchesAndTheRoomNotesTheResult()
+        {
+            Play(root =>
+            {
+                var lobby = root.MasterRoom;
+                var settings = lobby.DefaultSettings();
+                settings.Host = HostMode.Offline;
+                settings.Type = MatchType.Stock;
+                settings.Lives = 1;
+                lobby.CreateGame(settings);
+                lobby.AddBot(Team.Red);
+                lobby.AddBot(Team.Blue);
+                lobby.JoinSlot(RoomSlots.Spectators);
+                lobby.StartMatch();
+                Assert.True(Until(() => root.Session?.LocalFighter != null, 10000), "the offline match did not start");
+                Assert.True(root.Session.LocalFighter.Def.NonCombatant, "the spectator has no spectator's body");
+                Until(() => root.Session.Match.State == MatchState.Fighting, 10000);
+                var blue = root.Session.Match.Players.Select(p => p.Fighter).First(f => f != null && f.Team == Team.Blue);
+                blue.TakeDamage(blue.Health + 1, Team.Red, Vector2.zero, 0);
+                Assert.True(Until(() => root.OpenMenuId == "win_menu", 20000), "the result did not show");
+                Assert.Contains("Title \"RED TEAM WINS!\"", Screen());
+                Assert.Null(UnityPlayer.TextScreen.Click("again"));
+                Until(() => root.Session == null, 1000);
+                Assert.Contains("• Red wins!", Screen());
+            });
+        }
+
+        private static string Screen()
+        {
+            var screen = new StringWriter();
+            UnityPlayer.TextScreen.Print(screen);
+            return screen.ToString();
         }
     }
 }
