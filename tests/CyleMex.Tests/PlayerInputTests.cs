@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace CyleMex.Tests
@@ -14,18 +15,21 @@ namespace CyleMex.Tests
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA", Path.Combine(Path.GetTempPath(), "cylemex-tests-" + Guid.NewGuid().ToString("N")));
 
         /// <summary>Practice as the wizard: with the pointer on the sparring dummy, the default binding's left mouse
-        /// button throws fireballs that hurt it, as the scoreboard shows. The camera leads towards the pointer, so
-        /// the pointer is brought back onto the dummy until the view stops sliding.</summary>
+        /// button throws fireballs that hurt it, as the scoreboard shows; on the HUD's fireball icon, a UI object, it
+        /// throws nothing. The camera leads towards the pointer, so the pointer is brought back onto the dummy until
+        /// the view stops sliding. The loading screen, which fades in real time, covers the arena till it is gone.</summary>
         [Fact]
         public void LeftMouseButtonWithThePointerOnTheDummyHurtsIt()
         {
             var output = new StringWriter();
             var commands = new Commands(
                 "wait NameInputField", "type NameInputField Tester", "click Save", "wait Practice [button]" + Environment.NewLine,
-                "click Practice", "frames 2", "click Card_wizard", "frames 60",
+                "click Practice", "frames 2", "click Card_wizard", "wait CyleMex" + Environment.NewLine + "  Hud", "frames 60",
+                "point fireball", "hold leftButton 10", "frames 10", "screen",
                 "point wizard#2", "frames 30", "point wizard#2", "frames 30", "point wizard#2", "hold leftButton 120", "frames 180", "key Tab", "frames 1", "screen", "quit");
             Assert.Equal(0, UnityPlayer.Player.Run(new string[0], commands, output, false));
             Assert.DoesNotContain("error:", output.ToString());
+            Assert.Equal("1", Regex.Match(output.ToString(), @"fireball\s+Fill \[fill ([\d.]+)").Groups[1].Value);
             // The standing dummy deals nothing, so damage on the scoreboard is the fireballs'.
             Assert.Matches("Damage \"[1-9]", output.ToString());
         }

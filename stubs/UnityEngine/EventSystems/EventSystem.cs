@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine.EventSystems (uGUI's event system): the selection and the handler
-// dispatch are real; there is no raycasting, so nothing is ever under the pointer.
+// Stand-in for UnityEngine.EventSystems (uGUI's event system): the selection, the handler dispatch
+// and the graphic raycast that finds the UI object under the pointer are real.
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
@@ -50,7 +53,35 @@ namespace UnityEngine.EventSystems
             finally { selecting = false; }
         }
 
-        public bool IsPointerOverGameObject() => false;
+        public bool IsPointerOverGameObject() => Mouse.current != null && Raycast(Mouse.current.position.ReadValue()) != null;
+
+        /// <summary>The UI object at the screen point, as uGUI's graphic raycast finds it: the topmost enabled graphic
+        /// that is a raycast target and holds the point, on a drawn canvas with a raycaster, in no canvas group that
+        /// lets raycasts through; a higher sorting order is on top, and in one order what is drawn later.</summary>
+        internal static GameObject Raycast(Vector2 point)
+        {
+            GameObject top = null;
+            int topOrder = int.MinValue;
+            foreach (GameObject root in Lifecycle.Roots()) Raycast(root.transform, point, null, ref top, ref topOrder);
+            return top;
+        }
+
+        private static void Raycast(Transform t, Vector2 point, int? order, ref GameObject top, ref int topOrder)
+        {
+            if (!t.gameObject.activeSelf) return;
+            if (t.GetComponent<Canvas>() is Canvas canvas)
+            {
+                if (!canvas.enabled) return;
+                order = t.GetComponent<GraphicRaycaster>() is GraphicRaycaster r && r && r.enabled ? canvas.sortingOrder : null;
+            }
+            if (order >= topOrder && t.GetComponent<Graphic>() is Graphic g && g.enabled && g.raycastTarget
+                && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, point) && CanvasGroup.Allows(t.gameObject, c => c.blocksRaycasts))
+            {
+                top = t.gameObject;
+                topOrder = order.Value;
+            }
+            for (int i = 0; i < t.childCount; i++) Raycast(t.GetChild(i), point, order, ref top, ref topOrder);
+        }
 
         protected virtual void Update()
         {

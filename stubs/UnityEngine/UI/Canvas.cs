@@ -1,4 +1,6 @@
 // Stand-in for Unity's Canvas and CanvasGroup: settings kept as data, nothing is drawn.
+using System;
+
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -19,16 +21,16 @@ namespace UnityEngine
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
 
-        /// <summary>False when this object or a parent sits in an enabled group that is not
-        /// interactable, stopping at a group that ignores its parents.</summary>
-        internal static bool AllowsInteraction(GameObject go)
+        /// <summary>False when this object or a parent sits in an enabled group that does not allow it
+        /// (is not interactable, or lets raycasts through), stopping at a group that ignores its parents.</summary>
+        internal static bool Allows(GameObject go, Func<CanvasGroup, bool> allows)
         {
             for (Transform t = go.transform; t != null; t = t.parent)
             {
                 foreach (var group in t.GetComponents<CanvasGroup>())
                 {
                     if (!group.enabled) continue;
-                    if (!group.interactable) return false;
+                    if (!allows(group)) return false;
                     if (group.ignoreParentGroups) return true;
                 }
             }

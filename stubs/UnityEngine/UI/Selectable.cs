@@ -61,7 +61,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool IsInteractable() => m_Interactable && CanvasGroup.AllowsInteraction(gameObject);
+        public virtual bool IsInteractable() => m_Interactable && CanvasGroup.Allows(gameObject, g => g.interactable);
 
         protected SelectionState currentSelectionState
         {
