@@ -36,11 +36,11 @@ namespace UnityPlayer
             sentButtons = 0;
         }
 
-        /// <summary>Before each frame: the pointer leaves an object that is no longer drawn, and the
-        /// keyboard and mouse take what is held (a change only), held for one frame less after it.</summary>
+        /// <summary>Before each frame: the UI object under the pointer is found again (a screen opened over it
+        /// takes it), and the keyboard and mouse take what is held (a change only), held for one frame less after it.</summary>
         public static void BeforeFrame()
         {
-            if (hovered.Count > 0 && !Drawn(hovered[0])) Hover(null);
+            Hover();
             var down = heldKeys.Keys.OrderBy(k => k).ToArray();
             var keyboard = Keyboard.current ?? InputSystem.devices.OfType<Keyboard>().FirstOrDefault();
             if (keyboard != null && !down.SequenceEqual(sentKeys))
@@ -153,7 +153,7 @@ namespace UnityPlayer
                 && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
             {
                 pointer = new Vector2(x, y);
-                Hover(null);
+                Hover();
                 return null;
             }
             var target = Find(go => Named(go, where))
@@ -208,7 +208,7 @@ namespace UnityPlayer
             var rt = target.transform as RectTransform;
             if (target.GetComponentInParent<Canvas>() != null && rt != null) pointer = rt.TransformPoint(rt.rect.center);
             else if (ViewCamera() is Camera cam) pointer = cam.WorldToScreenPoint(target.transform.position);
-            Hover(target.GetComponentInParent<Canvas>() != null ? target : null);
+            Hover();
             return new PointerEventData(EventSystem.current)
             {
                 button = PointerEventData.InputButton.Left, clickCount = 1, position = pointer, pointerEnter = target
@@ -219,10 +219,11 @@ namespace UnityPlayer
         private static Camera ViewCamera() =>
             Camera.main ?? UnityEngine.Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth).LastOrDefault();
 
-        /// <summary>As uGUI: the exit to the hovered objects the pointer leaves, from the old object up,
-        /// then the enter to those it comes onto, from the new object up.</summary>
-        private static void Hover(GameObject target)
+        /// <summary>As uGUI: the UI object under the pointer is found by its raycast, then the exit goes to the hovered
+        /// objects the pointer leaves, from the old object up, and the enter to those it comes onto, from the new one up.</summary>
+        private static void Hover()
         {
+            var target = EngineHost.UIObjectAt(pointer);
             if (hovered.Count > 0 && ReferenceEquals(hovered[0], target)) return;
             var now = new List<GameObject>();
             for (Transform t = target ? target.transform : null; t != null; t = t.parent) now.Add(t.gameObject);
@@ -231,14 +232,6 @@ namespace UnityPlayer
             foreach (var entered in now.Where(n => !hovered.Contains(n)).ToArray()) ExecuteEvents.Execute(entered, data, ExecuteEvents.pointerEnterHandler);
             hovered.Clear();
             hovered.AddRange(now);
-        }
-
-        /// <summary>True while the object is active and no canvas above it is switched off.</summary>
-        private static bool Drawn(GameObject go)
-        {
-            if (!go || !go.activeInHierarchy) return false;
-            for (Transform t = go.transform; t != null; t = t.parent) if (Undrawn(t)) return false;
-            return true;
         }
 
         /// <summary>Types the text into the input field of that name (or whose placeholder

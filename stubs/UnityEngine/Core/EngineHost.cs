@@ -1,5 +1,6 @@
 // The stand-in's host interface: what the player (stubs/UnityPlayer) and the tests call to run the engine
-// (a frame of the player loop, quit and focus, a fresh start, the live scene's roots). Not part of Unity's API.
+// (a frame of the player loop, quit and focus, a fresh start, the live scene's roots, the UI object at a point).
+// Not part of Unity's API.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -57,5 +58,8 @@ namespace UnityEngine
 
         /// <summary>The live root GameObjects, in creation order.</summary>
         public static IEnumerable<GameObject> RootGameObjects => Lifecycle.Roots();
+
+        /// <summary>The UI object at the screen point, as uGUI's raycast finds it (null when there is none).</summary>
+        public static GameObject UIObjectAt(Vector2 screenPoint) => EventSystems.EventSystem.Raycast(screenPoint);
     }
 }
