@@ -152,8 +152,8 @@ namespace UnityPlayer
                     error = TextScreen.Point(rest);
                     break;
                 case "drag":
-                    int sp3 = rest.IndexOf(' ');
-                    error = sp3 < 0 ? "drag takes two objects: drag NAME ONTO" : TextScreen.Drag(rest.Substring(0, sp3), rest.Substring(sp3 + 1).Trim());
+                    int sp3 = rest.LastIndexOf(' ');
+                    error = sp3 < 0 ? "drag takes two objects: drag NAME ONTO" : TextScreen.Drag(rest.Substring(0, sp3).Trim(), rest.Substring(sp3 + 1));
                     break;
                 case "set":
                     int sp4 = rest.LastIndexOf(' ');
