@@ -501,22 +501,18 @@ namespace CyleMex.Game
 
         public void GoToLobby()
         {
-            string result = MatchResult();
             EndSession();
             if (customRoom != null) { customRoom = null; MasterRoom.CloseRoom(); }
-            MasterRoom.ReturnedFromMatch(result);
+            MasterRoom.ReturnedFromMatch(null);
         }
 
         public void BackToRoom()
         {
-            string result = MatchResult();
+            // An ended match's banner line is noted in its room; a match left before its end notes none.
+            string result = Session?.Match.State >= MatchState.MatchOver ? ModeTexts.Result(Session.Match, Session.Content) : null;
             EndSession();
             MasterRoom.ReturnedFromMatch(result);
         }
-
-        /// <summary>The ended match's banner line for its room; none while it is still on.</summary>
-        private string MatchResult() =>
-            Session?.Match.State >= MatchState.MatchOver ? ModeTexts.Result(Session.Match, Session.Content) : null;
 
         /// <summary>A custom match goes back to its room, where the host starts the next; practice starts afresh.</summary>
         public void PlayAgain()
