@@ -47,9 +47,10 @@ namespace CyleMex.Model
 
         public bool IsSpectator(IContent content)
         {
-            // The player's own class decides: an eliminated human holds the watcher's fighter.
+            // The player's own class decides: an eliminated human holds the watcher's fighter. A
+            // mirror's roster gives a watcher no class id (and other players see no fighter of his).
             var def = content?.GetFighter(ClassId) ?? Fighter?.Def;
-            return def != null && def.NonCombatant;
+            return def != null ? def.NonCombatant : string.IsNullOrEmpty(ClassId);
         }
     }
 

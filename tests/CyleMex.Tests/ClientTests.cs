@@ -173,15 +173,22 @@ namespace CyleMex.Tests
                 lobby.Room.JoinSlot(RoomSlot.ForTeam(Team.Blue));
                 lobby.Room.SetClass("wizard");
                 lobby.Room.AddBot(RoomSlot.ForTeam(Team.Red), "bully");
-                Until(() => lobby.Pending.Count == 0, lobby);
+                // Bob watches: Ann's mirror holds him with no class and no fighter, and he is no player of hers.
+                using var watcherSession = new ClientSession(new ClientConfig { BaseHash = server.Host.Config.BaseHash });
+                using var watcher = new OnlineLobby(watcherSession);
+                watcher.Session.Connect("127.0.0.1", server.Host.Port, "Bob", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 });
+                Until(() => watcher.Session.IsOnline, lobby, watcher);
+                var watch = watcher.JoinGame(lobby.Session.RoomId, "", true);
+                Until(() => watch.IsDone && lobby.Pending.Count == 0, lobby, watcher);
                 var start = lobby.Room.StartMatch();
-                Until(() => start.IsDone, lobby);
+                Until(() => start.IsDone, lobby, watcher);
                 Assert.True(start.Result.Succeeded, start.Result.Message);
 
                 var view = new WalkRight();
-                Until(() => { driver.Frame(1 / 60f, view); return driver.Match?.LocalFighter != null && driver.InputsSent > 30; }, lobby);
+                Until(() => { driver.Frame(1 / 60f, view); return driver.Match?.LocalFighter != null && driver.InputsSent > 30; }, lobby, watcher);
                 Assert.True(driver.Match.World.Tick > 0);
                 Assert.Equal(0, driver.InvalidPackets);
+                Assert.Equal(new[] { "Bob" }, driver.Match.Match.Players.Where(p => p.IsSpectator(content)).Select(p => p.Name));
             });
         }
 
