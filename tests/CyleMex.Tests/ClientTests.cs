@@ -23,6 +23,7 @@ namespace CyleMex.Tests
         private sealed class Clock { public double Now; }
 
         private static readonly byte[] Secret = new byte[16];
+        private static readonly byte[] BobSecret = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
 
         /// <summary>A server peer that welcomes "Ann", refuses anyone else with `deny`, and answers JoinGame for room 7.</summary>
         private static NetPeer Server(Clock clock, string deny)
@@ -100,7 +101,7 @@ namespace CyleMex.Tests
                 using ClientSession hostSession = new ClientSession(config), guestSession = new ClientSession(config);
                 using OnlineLobby host = new OnlineLobby(hostSession), guest = new OnlineLobby(guestSession);
                 host.Session.Connect("127.0.0.1", server.Host.Port, "Ann", Secret);
-                guest.Session.Connect("127.0.0.1", server.Host.Port, "Bob", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 });
+                guest.Session.Connect("127.0.0.1", server.Host.Port, "Bob", BobSecret);
                 Until(() => host.Session.IsOnline && guest.Session.IsOnline, host, guest);
                 Assert.True(host.CanQuickMatch(out _));
 
@@ -176,7 +177,7 @@ namespace CyleMex.Tests
                 // Bob watches: Ann's mirror holds him with no class and no fighter, and he is no player of hers.
                 using var watcherSession = new ClientSession(new ClientConfig { BaseHash = server.Host.Config.BaseHash });
                 using var watcher = new OnlineLobby(watcherSession);
-                watcher.Session.Connect("127.0.0.1", server.Host.Port, "Bob", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 });
+                watcher.Session.Connect("127.0.0.1", server.Host.Port, "Bob", BobSecret);
                 Until(() => watcher.Session.IsOnline, lobby, watcher);
                 var watch = watcher.JoinGame(lobby.Session.RoomId, "", true);
                 Until(() => watch.IsDone && lobby.Pending.Count == 0, lobby, watcher);
