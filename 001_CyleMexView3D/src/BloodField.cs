@@ -87,7 +87,7 @@ namespace CyleMex.View3D
             shape.enabled = false;
 
             var renderer = GetComponent<ParticleSystemRenderer>();
-            renderer.renderMode = flat ? ParticleSystemRenderMode.Mesh : ParticleSystemRenderMode.Billboard;
+            renderer.renderMode = flat ? ParticleSystemRenderMode.HorizontalBillboard : ParticleSystemRenderMode.Billboard;
             renderer.sharedMaterial = new Material(Shader.Find("Sprites/Default"))
             {
                 mainTexture = texture != null ? (Texture)texture : Texture2D.whiteTexture
