@@ -223,7 +223,7 @@ namespace CyleMex.View3D
                 mesh.font = assets.WorldFont;
                 mesh.fontSize = 64;
                 mesh.characterSize = 2.03125f;
-                mesh.anchor = TextAnchor.UpperCenter;
+                mesh.anchor = TextAnchor.LowerCenter;
                 mesh.alignment = TextAlignment.Center;
                 mesh.color = Color.white;
                 renderer = textObj.GetComponent<MeshRenderer>();
