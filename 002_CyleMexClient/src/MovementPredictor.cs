@@ -383,6 +383,8 @@ namespace CyleMex.Client
 		readonly SortedDictionary<int, SolidShape> byId = new SortedDictionary<int, SolidShape>();
 		readonly List<SolidShape> list = new List<SolidShape>();
 		readonly List<SolidShape> fighters = new List<SolidShape>();
+		readonly HashSet<int> seenSolids = new HashSet<int>();
+		readonly List<int> goneSolids = new List<int>();
 		bool dirty;
 
 		// Escape scratch (prediction.md §11): the same body's own shapes the end-of-tick escape resolves
@@ -414,11 +416,13 @@ namespace CyleMex.Client
 		/// spawn-time objects, which excludes weapon-spawned dynamic blockades and walls broken in play).</summary>
 		public void RefreshSolids(World replica)
 		{
+			seenSolids.Clear();
 			foreach (Actor actor in replica.ReplicaActors)
 			{
-				// Dead or non-solid objects are skipped, but an entry added earlier is not removed
-				// here.
+				// Dead or non-solid objects are skipped; an entry added earlier for them is removed
+				// after the loop.
 				if (!actor.IsLevelObject || !actor.Def.Solid || actor.IsDead) continue;
+				seenSolids.Add(actor.Id);
 				var shape = new SolidShape
 				{
 					Id = actor.Id, Box = actor.HitBox, Collision = actor.Collision, Team = actor.Team,
@@ -433,6 +437,10 @@ namespace CyleMex.Client
 					dirty = true;
 				}
 			}
+			goneSolids.Clear();
+			foreach (int id in byId.Keys) if (!seenSolids.Contains(id)) goneSolids.Add(id);
+			foreach (int id in goneSolids) byId.Remove(id);
+			if (goneSolids.Count > 0) dirty = true;
 		}
 
 		/// <summary>Rebuild the fighter bodies from the <b>frame</b> (its records are at the block's tick;
