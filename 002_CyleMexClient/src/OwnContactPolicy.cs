@@ -43,7 +43,7 @@ namespace CyleMex.Client
             {
                 // The two fighters meet fully only if the proxy is being pushed clear by something
                 // not owned here; otherwise the own fighter yields as a weak contact.
-                return KnockedClear(fighter, myFighter) ? PairMode.Full : PairMode.Weak;
+                return KnockedClear(myFighter, fighter) ? PairMode.Full : PairMode.Weak;
             }
             // The result is Full only when OwnShotsHit is off and the other actor is a shot with a
             // Proxy owner; in every other case it is WeakFull.
