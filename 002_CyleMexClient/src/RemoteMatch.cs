@@ -132,6 +132,7 @@ namespace CyleMex.Client
                 PredictedFighterId = 0;
                 Full?.Dispose();
                 Full = null;
+                ClearComposed(null);
                 Input.Mode = PredMode.Off;
                 return false;
             }
