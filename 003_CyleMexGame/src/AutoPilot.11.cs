@@ -35,6 +35,7 @@ namespace CyleMex.Game
             foreach (var g in gamepads) UnityEngine.InputSystem.InputSystem.DisableDevice(g);
             foreach (var d in others) UnityEngine.InputSystem.InputSystem.DisableDevice(d);
 
+            var padOnly = root.LocalInput.PadOnly;
             root.LocalInput.PadOnly = true;
             var pad = UnityEngine.InputSystem.InputSystem.AddDevice<Gamepad>("AutoPilotPad");
             // MakeCurrent makes Gamepad.current point at the virtual pad. Code that reads the
@@ -262,6 +263,7 @@ namespace CyleMex.Game
                 foreach (var g in gamepads) UnityEngine.InputSystem.InputSystem.EnableDevice(g);
                 foreach (var d in others) UnityEngine.InputSystem.InputSystem.EnableDevice(d);
                 UnityEngine.InputSystem.InputSystem.settings.backgroundBehavior = background;
+                root.LocalInput.PadOnly = padOnly;
             }
 
             // Going back to the lobby happens after the restore, so the lobby runs with the
