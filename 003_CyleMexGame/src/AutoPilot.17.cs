@@ -251,7 +251,10 @@ namespace CyleMex.Game
             Expect(gameRoom != null && m.Screen == ContentScreen.Room, "Create Game did not open the room");
             // Everything after this needs the room, so the run stops here without it.
             if (gameRoom == null)
+            {
+                Finish();
                 yield break;
+            }
             Expect(gameRoom.WhyNotStart() != null, "a room with only the host could start");
             for (int k = 0; k < 5; k++)
                 room.AddBot(null);
@@ -307,7 +310,10 @@ namespace CyleMex.Game
             room.StartMatch();
             Expect(controller.Session != null && controller.Session.Kind == SessionKind.Competitive, "Start Game did not start a match");
             if (controller.Session == null)
+            {
+                Finish();
                 yield break;
+            }
             // Only members passing Plays are compared with the roster, not every member.
             Expect(controller.Session.Match.Players.Count == gameRoom.Members.Count(Plays), "the match roster does not match the room");
             // A fixed seed of 99 keeps the local fighter's choices the same from run to run.
