@@ -354,6 +354,7 @@ namespace CyleMex.Game
             // The preview is redrawn into a 220 px texture, with the grid for the current frame
             // size over it.
             var grid = GridTexture(img, Recipe.SheetFrameWidth, Recipe.SheetFrameHeight, 220);
+            int drawnW = Recipe.SheetFrameWidth, drawnH = Recipe.SheetFrameHeight;
             var preview = UIFactory.Image("Sheet", view, Color.white,
                 Sprite.Create(grid, new Rect(0, 0, grid.width, grid.height), new Vector2(0.5f, 0.5f), 1f));
             preview.preserveAspect = true;
@@ -362,7 +363,16 @@ namespace CyleMex.Game
                 new Vector2(12f, -8f), new Vector2(220f, 220f));
             var info = Words(view, "Info", "", 250f, 8f, 510f, 50f, 18, Color.white, TextAnchor.UpperLeft);
             void Shown()
-            {   int t = Creator.SheetGridType(img, Recipe.SheetFrameWidth, Recipe.SheetFrameHeight);
+            {   if (drawnW != Recipe.SheetFrameWidth || drawnH != Recipe.SheetFrameHeight)
+                {   drawnW = Recipe.SheetFrameWidth;
+                    drawnH = Recipe.SheetFrameHeight;
+                    var old = preview.sprite;
+                    grid = GridTexture(img, drawnW, drawnH, 220);
+                    preview.sprite = Sprite.Create(grid, new Rect(0, 0, grid.width, grid.height),
+                        new Vector2(0.5f, 0.5f), 1f);
+                    if (old != null) Destroy(old);
+                }
+                int t = Creator.SheetGridType(img, Recipe.SheetFrameWidth, Recipe.SheetFrameHeight);
                 // Partial frames count as a whole one. For example, a 1000 px width with 64 px
                 // frames gives ⌈15.6⌉ = 16 across.
                 SafeText.Set(info, CharacterCreator.Explain((img.Width + Recipe.SheetFrameWidth - 1) / Recipe.SheetFrameWidth)
