@@ -292,7 +292,7 @@ namespace CyleMex.Game
     {
         /// <summary>2 added the master volume; an older file gets DefaultMasterVolume.</summary>
         public const int CurrentVersion = 2;
-        public const int DefaultMasterVolume = 1;
+        public const int DefaultMasterVolume = 10;
 
         public int profileVersion = 0;
         public string name;
