@@ -45,7 +45,7 @@ namespace CyleMex.Game
         public ContentDatabase BaseContent
         {
             get => baseContent;
-            set { baseContent = value; typeArenas.Clear(); }
+            set { baseContent = value; typeArenas.Clear(); typeModes.Clear(); }
         }
         private GameTypeWorkspace.Job job;
         private readonly Dictionary<Hash32, GameTypeSummary> summaries = new Dictionary<Hash32, GameTypeSummary>();
