@@ -19,7 +19,8 @@ namespace CyleMex.Game
         {
             // Reuses an existing tip on the object, so calling Add again only replaces the text
             // delegate.
-            var tip = target.gameObject.GetComponent<HoverTip>() ?? target.gameObject.AddComponent<HoverTip>();
+            var tip = target.gameObject.GetComponent<HoverTip>();
+            if (tip == null) tip = target.gameObject.AddComponent<HoverTip>();
             tip.Text = text;
             return tip;
         }
