@@ -35,6 +35,7 @@ namespace CyleMex.Game {
             } catch (System.Exception x) { Debug.LogError($"[Controls] Bad {path}: {x.Message}"); }
             // DeserializeObject returns null for JSON holding only null.
             s ??= new ControlSettings();
+            s.bindings ??= new List<BindingJson>();
 
             // Null entries and entries with no id are dropped, so the loop below can use b.id.
             s.bindings.RemoveAll(b => string.IsNullOrEmpty(b?.id));
