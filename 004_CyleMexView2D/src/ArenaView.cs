@@ -26,7 +26,7 @@ namespace CyleMex.View2D
             {
                 // Centred pivot so the filler can be placed at the arena centre and stretched well
                 // past its edges.
-                filler = Layer("Filler", assets.Whole(arena.filler, new Vector2(1f, 1f)), 0.95f);
+                filler = Layer("Filler", assets.Whole(arena.filler), 0.95f);
                 filler.transform.position = SimSpace.ToWorld(arena.Bounds.center, 0f);
                 // A large fixed stretch so the filler covers the view around the scaled background
                 // at any camera position.
