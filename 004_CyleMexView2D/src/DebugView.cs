@@ -236,7 +236,7 @@ namespace CyleMex.View2D
                 // A large font size scaled down by the character size gives sharper glyphs at
                 // world scale.
                 mesh.characterSize = 2.03125f;
-                mesh.anchor = TextAnchor.UpperCenter;
+                mesh.anchor = TextAnchor.LowerCenter;
                 mesh.alignment = TextAlignment.Center;
                 mesh.color = Color.white;
                 renderer = textObject.GetComponent<MeshRenderer>();
