@@ -461,8 +461,9 @@ namespace CyleMex.View2D
             // overlay carries no sprite spin.
             float screen = r == body ? bodyAngle : r.transform.localEulerAngles.z;
             // This inverts SpriteAngle: degrees back to radians, the sign undone, π/2 added back
-            // and the spin removed.
-            heading = SimMath.WrapAngle((float)(System.Math.PI / 2) - screen * Deg2Rad - (movementBound ? 0f : entity.SpriteSpin));
+            // and the spin removed. A whole shape body only had its sign flipped, so that alone is undone.
+            bool wholeShapeBody = r == body && !string.IsNullOrEmpty(look.ShapeSprite);
+            heading = SimMath.WrapAngle(wholeShapeBody ? -screen * Deg2Rad : (float)(System.Math.PI / 2) - screen * Deg2Rad - (movementBound ? 0f : entity.SpriteSpin));
             return true;
         }
 
