@@ -51,9 +51,9 @@ namespace CyleMex.Presentation
             if (lengths.TryGetValue(status, out float length))
                 return length;
 
-            // The strip's own length is the fallback when no tuning key is set, the content is
-            // absent, or the tuning gives no value.
-            length = status.CastBarTicks;
+            // The strip's own length, or the mount when it has none, is the fallback when no tuning
+            // key is set, the content is absent, or the tuning gives no value.
+            length = status.CastBarTicks != 0f ? status.CastBarTicks : Mount;
             if (!string.IsNullOrEmpty(status.CastBarTuning) && content != null)
             {
                 MatchRules rules = match?.Rules;
