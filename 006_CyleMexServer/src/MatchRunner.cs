@@ -153,7 +153,9 @@ namespace CyleMex.Server
             {
                 try
                 {
-                    Volatile.Write(ref loadedByThread, MatchLoader.Load(baseSource, setup, log));
+                    Interlocked.Exchange(ref loadedByThread, MatchLoader.Load(baseSource, setup, log));
+                    // A runner disposed during the load has its match ended here, unless Dispose took it first.
+                    if (Volatile.Read(ref disposed)) EndLoadedIfUnclaimed();
                 }
                 catch (LuaLoadFaultException fault)
                 {
@@ -194,12 +196,18 @@ namespace CyleMex.Server
             if (disposed)
             {
                 // The runner was disposed while loading: the match never ticked.
-                loaded.Content.EndSimulation(loaded.Sim);
+                EndLoadedIfUnclaimed();
                 return;
             }
             // Any other exception from Load ends as a fault rather than an unhandled throw on the
             // loader thread.
             TryBecomeReady(loaded);
+        }
+
+        private void EndLoadedIfUnclaimed()
+        {
+            LoadedMatch loaded = Interlocked.Exchange(ref loadedByThread, null);
+            if (loaded != null) loaded.Content.EndSimulation(loaded.Sim);
         }
 
         private void TryBecomeReady(LoadedMatch loaded)
@@ -632,8 +640,9 @@ namespace CyleMex.Server
             if (disposed) return;
             disposed = true;
             outputs.Clear();
-            // A match still loading when disposed is ended later, by CollectLoad.
+            // A match still loading when disposed is ended by whichever of Dispose and the loader finds it first.
             if (match != null) match.Content.EndSimulation(match.Sim);
+            else EndLoadedIfUnclaimed();
         }
 
         private void Fault(RunnerFault fault, string text)
