@@ -76,6 +76,11 @@ namespace CyleMex.Scripting
                 // so the shared table only holds names that exist.
                 if (!v.IsNil()) g[name] = v;
             }
+            // A string's metatable is the interpreter's own, so getmetatable hides it from bots.
+            DynValue getMeta = g.Get("getmetatable");
+            if (getMeta.Type == DataType.ClrFunction)
+                g["getmetatable"] = DynValue.NewCallback((ctx, args) =>
+                    args[0].Type == DataType.String ? DynValue.Nil : getMeta.Callback.Invoke(ctx, args.GetArray()));
             foreach (string name in Libraries)
             {
                 DynValue lib = src.Get(name);
@@ -129,6 +134,7 @@ namespace CyleMex.Scripting
             // straight through to the shared globals, and writes always land on the environment
             // because no __newindex is set.
             meta["__index"] = globals;
+            meta["__metatable"] = DynValue.False;                    // getmetatable(env) can't reach the shared globals
             env.MetaTable = meta;
             return env;
         }
