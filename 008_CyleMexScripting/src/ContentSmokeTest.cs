@@ -550,7 +550,7 @@ namespace CyleMex.Scripting
         /// <summary>
         /// Reads the player's HUD state every tick and checks it against the layout: every key
         /// the layout names must turn up in the table, as a number or true/false unless it is
-        /// text, and every crop must lie within 0..1.  Tooltips the layout names must exist.
+        /// text or a tint, and every crop must lie within 0..1.  Tooltips the layout names must exist.
         /// </summary>
         private sealed class HudProbe
         {
@@ -616,7 +616,7 @@ namespace CyleMex.Scripting
                     // A key passes if it was a number or true/false on at least one tick, even if
                     // it was other types on other ticks.
                     bool isNumber = types.Contains(DataType.Number) || types.Contains(DataType.Boolean);
-                    if (entry.Value != "text" && !isNumber)
+                    if (entry.Value != "text" && entry.Value != "tint" && !isNumber)
                         probe.Add($"{classId} hud(): '{entry.Key}' should be a number or true/false");
                 }
             }
