@@ -312,10 +312,10 @@ namespace CyleMex.Scripting.Creator
                 // Ids are positional, so the third bar is always "b3" after normalising, whatever
                 // it was called on load.
                 b.Id = "b" + (i + 1);
-                // The old id maps to the new one only when it changed; a null id keys as "" so
-                // moves with an empty bar choice can still be renumbered. Two bars sharing an old
+                // The old id maps to the new one only when it changed; a null or empty id is not
+                // mapped, since an empty bar choice means no bar. Two bars sharing an old
                 // id keep only the later mapping.
-                if (was != b.Id) newId[was ?? ""] = b.Id;
+                if (!string.IsNullOrEmpty(was) && was != b.Id) newId[was] = b.Id;
                 b.Name = CleanText(b.Name, 20);
                 if (b.Name.Length == 0) b.Name = "Bar " + (i + 1);
                 if (!mc.Icons.Contains(b.Icon)) b.Icon = mc.Icons.Contains("shield") ? "shield" : mc.Icons.FirstOrDefault() ?? "";
