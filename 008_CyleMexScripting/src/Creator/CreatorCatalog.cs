@@ -76,9 +76,11 @@ namespace CyleMex.Scripting.Creator
                 c.Columns = Int(sheet, "columns", c.Columns);
                 c.Rows = Int(sheet, "rows", c.Rows);
                 c.StunRow = Int(sheet, "stunRow", c.StunRow);
-                // A cast to int throws on a non-numeric entry. Nothing here catches that, unlike
-                // the other keys, which fall back.
-                c.RowFrames = sheet["rowFrames"] is JArray frames ? frames.Select(t => (int)t).ToList() : new List<int>();
+                // A whole-number entry is kept. Any other entry is reported and its row keeps the
+                // default of one frame, much as the other keys fall back.
+                c.RowFrames = sheet["rowFrames"] is JArray frames ? frames.Select(t => t.Type == JTokenType.Integer ? (int)t : 1).ToList() : new List<int>();
+                if (sheet["rowFrames"] is JArray rowFrames && rowFrames.Any(t => t.Type != JTokenType.Integer))
+                    problems?.Add("creator.json: sheet.rowFrames entries must be whole numbers");
             }
             c.Layers = Strings(creator["layers"]);
 
