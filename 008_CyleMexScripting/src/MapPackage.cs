@@ -264,13 +264,19 @@ namespace CyleMex.Scripting
             try { document = GameTypeManifest.ParseObject(CanonicalText.Decode(rawManifest, true), limits.MaxJsonDepth); }
             catch (Exception error) { problems.Add("map.json is not valid JSON: " + error.Message); return null; }
 
-            string name = Field(document, "name", "").Trim();
-            if (name.Length == 0) name = (fallbackName ?? "").Trim();
-            var check = new GameTypeManifest
+            string name;
+            GameTypeManifest check;
+            try
             {
-                Id = SyntheticId(name), Name = name, Author = Field(document, "author", ""),
-                Version = Field(document, "version", "1"), Description = Field(document, "description", ""),
-            };
+                name = Field(document, "name", "").Trim();
+                if (name.Length == 0) name = (fallbackName ?? "").Trim();
+                check = new GameTypeManifest
+                {
+                    Id = SyntheticId(name), Name = name, Author = Field(document, "author", ""),
+                    Version = Field(document, "version", "1"), Description = Field(document, "description", ""),
+                };
+            }
+            catch (InvalidDataException error) { problems.Add(error.Message); return null; }
             var manifestProblems = new List<string>();
             // The game type checks are reused for the map's fields. Their messages are reworded at
             // 281 so they name map.json and "map".
@@ -351,8 +357,8 @@ namespace CyleMex.Scripting
         {
             var token = document[key];
             if (token == null || token.Type == JTokenType.Null) return fallback;
-            // Field can throw from here. The calls at 271 sit outside the JSON try block, so this
-            // exception reaches Read's caller.
+            // Field can throw from here. Read catches this exception and reports it as a
+            // problem.
             if (token.Type != JTokenType.String) throw new InvalidDataException("map.json: '" + key + "' must be text");
             return token.Value<string>();
         }
