@@ -176,7 +176,13 @@ namespace CyleMex.Scripting
                     {
                         DynValue v = Convert(host, pair.Value);
                         // A JSON null is left out, as if the key were unset in Lua.
-                        if (!v.IsNil()) table.Set(pair.Key, v);
+                        if (v.IsNil()) continue;
+                        // A name written from a whole-number key turns back into that number key.
+                        long k;
+                        if (long.TryParse(pair.Key, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out k)
+                            && k.ToString(CultureInfo.InvariantCulture) == pair.Key)
+                            table.Set(DynValue.NewNumber(k), v);
+                        else table.Set(pair.Key, v);
                     }
                     return DynValue.NewTable(table);
                 case JTokenType.Array:
