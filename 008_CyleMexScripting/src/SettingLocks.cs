@@ -364,8 +364,8 @@ public sealed class SettingLocks
         if (RingCloseSeconds != null) o["ringCloses"] = RingCloseSeconds.Value;
         if (RingDamagePerSecond != null) o["ringDamage"] = RingDamagePerSecond.Value;
         // A tenths value of 0 is written as "any". Otherwise it is written as 10 / tenths rounded
-        // to two places, so 5 gives 2 and 3 gives 3.33.
-        if (ZoomLimitTenths != null) o["maxZoomOut"] = ZoomLimitTenths.Value == 0 ? (JToken)"any" : Math.Round(10.0 / ZoomLimitTenths.Value, 2);
+        // to two places and capped at 3.3, so 5 gives 2 and 3 gives 3.3.
+        if (ZoomLimitTenths != null) o["maxZoomOut"] = ZoomLimitTenths.Value == 0 ? (JToken)"any" : Math.Min(3.3, Math.Round(10.0 / ZoomLimitTenths.Value, 2));
         if (FogOfWar != null) o["fogOfWar"] = FogOfWar.Value;
         if (FogConeDegrees != null) o["fogConeAngle"] = FogConeDegrees.Value;
         if (FogConeLength != null) o["fogConeLength"] = FogConeLength.Value;
