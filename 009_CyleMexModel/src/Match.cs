@@ -806,6 +806,8 @@ namespace CyleMex.Model
             if (ringKills.Remove(f)) { SplitRingKill(f); return; }
 
             var killer = KillerOf(f);
+            // A fighter's own hit scores nothing.
+            if (f.LastHitByPlayer != 0 && f.LastHitByPlayer == f.PlayerId) return;
             // Friendly fire only docks the team's score and shows no plus-one effect.
             if (killer != null && killer.Team == f.Team)
             {
