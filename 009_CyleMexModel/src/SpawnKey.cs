@@ -78,10 +78,11 @@ namespace CyleMex.Model {
         public bool Equals(SpawnKey other) {
             if ((object)this == (object)other) return true;
             if (other == null) return false;
-            // InputOrdinal and depth are left out of equality; depth follows from Parent.
+            // Depth is left out of equality; it follows from Parent.
             return Kind == other.Kind &&
                    TrackName == other.TrackName &&
                    Seq == other.Seq &&
+                   InputOrdinal == other.InputOrdinal &&
                    Step == other.Step &&
                    Ordinal == other.Ordinal &&
                    object.Equals(Parent, other.Parent);
@@ -94,6 +95,7 @@ namespace CyleMex.Model {
                 int hash = (byte)Kind;
                 hash = hash * 397 ^ (TrackName?.GetHashCode() ?? 0);
                 hash = hash * 397 ^ (int)Seq;
+                hash = hash * 397 ^ (int)InputOrdinal;
                 hash = hash * 397 ^ Step;
                 hash = hash * 397 ^ Ordinal;
                 // Recursing into the parent keeps this consistent with Equals.
