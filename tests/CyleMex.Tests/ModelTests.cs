@@ -151,6 +151,23 @@ namespace CyleMex.Tests
             Assert.Equal(1, sim.Match.Stats.Of(1).Kills);
         }
 
+        [Fact]
+        public void AFightersOwnHitScoresNoPointForHisTeam()
+        {
+            var content = new Content();
+            content.Fighters["gunner"] = Class(new Gunner());
+            var sim = new Simulation(content, new WorldConfig { Bounds = new Rect(0, 0, 1000, 1000) },
+                new MatchRules { Type = MatchType.Deathmatch, ScoreToWin = 3 }, 1);
+            sim.Match.SpawnPoints.AddRange(new[] { new Vector2(100, 100), new Vector2(700, 500) });
+            var red = sim.Match.AddPlayer(1, "A", "gunner", Team.Red);
+            sim.Match.AddPlayer(2, "B", "gunner", Team.Blue);
+
+            red.Fighter.TakeDamage(1000f, Team.Red, Vector2.right, red.Fighter.Id);
+            sim.Step();
+            Assert.Equal(0, sim.Match.Scores[Team.Red]);
+            Assert.Equal(0, sim.Match.Scores[Team.Blue]);
+        }
+
         // ---- contacts and AllowHit ----
 
         [Fact]

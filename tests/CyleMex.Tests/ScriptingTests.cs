@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using GameCommons.Lua;
+using MoonSharp.Interpreter;
+using Newtonsoft.Json.Linq;
 using CyleMex.Model;
 using CyleMex.Scripting;
 using MatchType = CyleMex.Model.MatchType;
@@ -129,6 +131,34 @@ namespace CyleMex.Tests
             var unknown = GameTypeValidator.Validate(Package(("system/tuning.patch.json", "{\"wizard\":{\"basic\":{\"no_such\":1}}}")),
                 source, ValidationLevel.Static);
             Assert.False(unknown.Accepted);
+        }
+
+        // ---- what a game type and a save write and read back ----
+
+        [Fact]
+        public void AZoomLockReadsBackAsItIsWritten()
+        {
+            var errors = new List<string>();
+            var locks = SettingLocks.Parse(JObject.Parse("{\"maxZoomOut\":3.3}"), "gametype.json", errors);
+            var again = SettingLocks.Parse(locks.ToJson(), "gametype.json", errors);
+            Assert.Empty(errors);
+            Assert.Equal(locks.ZoomLimitTenths, again.ZoomLimitTenths);
+        }
+
+        [Fact]
+        public void ASavedTableWithAHoleKeepsItsNumberKeys()
+        {
+            var db = ContentDatabase.Load(new ContentLoadOptions
+            {
+                Source = MemorySource.FromText(new Dictionary<string, string> { ["system/tuning.json"] = "{}" }),
+                Log = new CollectingLuaLog(),
+            });
+            Table items = db.Lua.NewTable();
+            items.Set(1, DynValue.NewString("sword"));
+            items.Set(3, DynValue.NewString("bow"));
+            string json = SaveJson.FromLua(DynValue.NewTable(items), out string why);
+            Assert.Null(why);
+            Assert.Equal("bow", SaveJson.ToLua(db.Lua, json).Table.Get(3).String);
         }
 
         [Fact]
