@@ -7,15 +7,15 @@ using UnityEngine;
 namespace CyleMex.Client
 {
 	/// <summary>
-	/// The movement half of the client's prediction (doc/design/prediction.md §3, §4, §6): own position,
+	/// The movement half of the client's prediction: own position,
 	/// rotation and budgets advanced locally from the same <see cref="MovementModel"/> the authority
 	/// runs, plus the render smoother that turns a correction into an offset. Deliberately one object, not
-	/// three (prediction.md open question 3).
+	/// three.
 	///
 	/// ── Exact input alignment ─────────────────────────────────────────────────────────────────────────
 	/// The serializer takes a block only once its input exists, so every block's observations are at
 	/// inputs seq−ADVANCE_AHEAD … seq−1, and the server's "ack input s" step runs with the input it sent
-	/// as step N for that reception batch (doc/design/time.md). Our predicted step N is at input N+1
+	/// as step N for that reception batch. Our predicted step N is at input N+1
 	/// (the client sends inputs starting at 1 and step 0 never happens locally), so alignment after
 	/// seeding on block B is:
 	///
@@ -23,19 +23,19 @@ namespace CyleMex.Client
 	///	advance(seq): serverTick = seq + (B.Tick − B.AckInputSeq) while seeded
 	///
 	/// i.e. the tick offset is the server's lead over us (≈ 4), not 0/1 as in the original plan. A
-	/// correction compares OLD entity state against NEW inputs, so the seed must pair them that way round
-	/// (prediction.md §3, first part). Until the first block there is no own state at all, so nothing is
-	/// predicted (prediction.md §11, point 2: "the request itself is acked by a block").
+	/// correction compares OLD entity state against NEW inputs, so the seed must pair them that way round.
+	/// Until the first block there is no own state at all, so nothing is
+	/// predicted (the request itself is acked by a block).
 	///
 	/// History is kept from the instant B's own input; the block's own inputs (seq−ADVANCE_AHEAD …
 	/// seq−1) are kept as memory — their observations would have produced the same step from the same
-	/// seed (doc/design/time.md — the client knows them).
+	/// seed (the client knows them).
 	/// </summary>
 	public sealed class MovementPredictor
 	{
 		public const int HistorySize = 64;
 
-		/// <summary>The render smoother (prediction.md §6); exposed so hosts reset it on a new life.</summary>
+		/// <summary>The render smoother; exposed so hosts reset it on a new life.</summary>
 		public RenderSmoother Smoother { get; } = new RenderSmoother();
 
 		MovementRegime regime;
@@ -69,7 +69,7 @@ namespace CyleMex.Client
 		public float Rotation { get { return body.Rotation; } }
 		public MovementBody Body { get { return body; } }
 
-		// Telemetry (doc/improvements.md §4 / prediction.md §6): corrections, their magnitude, how many
+		// Telemetry: corrections, their magnitude, how many
 		// came from the world (weapon pushes, ring-outs) rather than a missed prediction.
 		public long Blocks { get; private set; }
 		public long StaleBlocks { get; private set; } // blocks whose ack is not ahead of the seed (delivery reordering)
@@ -107,7 +107,7 @@ namespace CyleMex.Client
 
 		/// <summary>One predicted step for input sequence <paramref name="seq"/>. Records history either
 		/// way (so the seeding block's own inputs replay correctly) but only simulates once seeded. The
-		/// caller must pass the same input value it serializes as step seq (prediction.md §3).</summary>
+		/// caller must pass the same input value it serializes as step seq.</summary>
 		public void Step(uint seq, in MoveInput input, MovementScene scene)
 		{
 			// Slot for seq is seq % 64, so a step 64 inputs later reuses this slot. Seq is stored
@@ -124,11 +124,11 @@ namespace CyleMex.Client
 		}
 
 		/// <summary>Per render frame (once per new logic tick), on all render clients — NOT gated on CMD:
-		/// a visible effect must fade for everyone (prediction.md §6). Held/paused frames pass 0.</summary>
+		/// a visible effect must fade for everyone. Held/paused frames pass 0.</summary>
 		public void AdvanceRender(float ticks) => Smoother.Advance(ticks);
 
-		/// <summary>The authoritative fold of a prediction block: seed, replay, measure, smooth
-		/// (prediction.md §5). Blocks with a stale ack (delivery reordering) never regress the seed.</summary>
+		/// <summary>The authoritative fold of a prediction block: seed, replay, measure, smooth.
+		/// Blocks with a stale ack (delivery reordering) never regress the seed.</summary>
 		public bool Reconcile(PredictionState block, in BlockContext context, MovementScene scene)
 		{
 			if (block == null) throw new ArgumentNullException("block");
@@ -177,12 +177,12 @@ namespace CyleMex.Client
 			// If the replay refuses, the body stays at the adopted authoritative state without the
 			// unconfirmed inputs.
 			bool replayed = Replay(ack, scene);
-			if (!replayed) Adopted++; // a deeper gap than the history covers (option (b), prediction.md §5)
+			if (!replayed) Adopted++; // a deeper gap than the history covers
 
 			ExtCause cause = (ExtCause)block.ExtCause;
 			// A new life, an unreplayable gap or a ring-out snaps at once instead of being
 			// smoothed.
-			bool pop = newLife || !replayed || (cause & ExtCause.RingOut) != 0; // instant snap (§6)
+			bool pop = newLife || !replayed || (cause & ExtCause.RingOut) != 0; // instant snap
 			// The correction is the jump of the current predicted position: the pose before the
 			// block against the pose after adopt plus replay.
 			if (hadPose) Smoother.Correct(body.Position - before, (cause & ExtCause.Solid) != 0, pop, Lead);
@@ -234,7 +234,7 @@ namespace CyleMex.Client
 		bool Replay(uint ack, MovementScene scene)
 		{
 			// Nothing predicted beyond the acked input (after a lag spike or a delivery gap at the tip) is
-			// a legitimate empty replay, not a refusal (doc/improvements.md §3); only missing pose frames
+			// a legitimate empty replay, not a refusal; only missing pose frames
 			// inside the window are.
 			if (lastSeq <= ack) return true;
 			// The replay needs every input from ack+1 to lastSeq in the ring. For example, ack 10
@@ -260,7 +260,7 @@ namespace CyleMex.Client
 		}
 
 		/// <summary>One predicted step, shaped by the clock rule. Scaled steps carry the factor paired
-		/// with their block (Tick-time's predicted last block: prediction.md §7).</summary>
+		/// with their block (Tick-time's predicted last block).</summary>
 		void Advance(uint seq, in MoveInput input, MovementScene scene)
 		{
 			long serverTick = (long)seq + tickOffset;
@@ -282,7 +282,7 @@ namespace CyleMex.Client
 					MovementModel.Clamp(body, scene.Bounds);
 					break;
 				// This rule does not clamp to bounds.
-				case FighterTick.OnceUnclamped: // Freeze: the edge snap cancels the step (§4)
+				case FighterTick.OnceUnclamped: // Freeze: the edge snap cancels the step
 					body.HitPauseTicks = 0;
 					MovementModel.Update(body, input, regime);
 					break;
@@ -292,8 +292,8 @@ namespace CyleMex.Client
 					break;
 			}
 			// Every once-rule prediction step closes the server's tick-time batch after its update: the
-			// per-tick window timers (ghost/invulnerable countdown) and the deferred actions
-			// (prediction.md §2, §3) — regimes and clocks still apply to the action's own tick later.
+			// per-tick window timers (ghost/invulnerable countdown) and the deferred actions —
+			// regimes and clocks still apply to the action's own tick later.
 			MovementModel.EndTick(body, regime, extForces, scene);
 		}
 
@@ -310,8 +310,8 @@ namespace CyleMex.Client
 		}
 	}
 
-	/// <summary>Everything about the clock and the local regime the prediction needs for one block
-	/// (prediction.md §4). Computed once per reconciliation by the host that reads the world snapshots.</summary>
+	/// <summary>Everything about the clock and the local regime the prediction needs for one block.
+	/// Computed once per reconciliation by the host that reads the world snapshots.</summary>
 	public struct BlockContext
 	{
 		public MatchClock Clock;
@@ -319,10 +319,10 @@ namespace CyleMex.Client
 		public bool Invulnerable;
 
 		/// <summary>Context for the fold handling this frame: the clock is the frame's own (every block
-		/// pairs with its tick's state—timer—time scale; SNAPSHOT.md §4.2); the window flags rebase what
+		/// pairs with its tick's state—timer—time scale); the window flags rebase what
 		/// the new frame says the block's tick was (so the replay window timers again, and Tick-time's
 		/// verbatim Tick reading is not folded twice). Not added for FULL — those start an own-state
-		/// epoch (prediction.md §10).</summary>
+		/// epoch.</summary>
 		public static BlockContext From(WorldFrame frame, int ownFighterId)
 		{
 			BlockContext context = default(BlockContext);
@@ -339,7 +339,7 @@ namespace CyleMex.Client
 		}
 	}
 
-	/// <summary>The parts of the server clock that affect movement (prediction.md §7).</summary>
+	/// <summary>The parts of the server clock that affect movement.</summary>
 	public struct MatchClock
 	{
 		public bool Known;
@@ -351,24 +351,24 @@ namespace CyleMex.Client
 			=> new MatchClock { Known = true, Tick = tick, State = state, Timer = timer };
 		public static MatchClock Fighting(long tick) => new MatchClock { Known = false, Tick = tick, State = MatchState.Fighting };
 
-		/// <summary>The movement rule this tick runs under (doc/design/match-states.md §4).</summary>
+		/// <summary>The movement rule this tick runs under.</summary>
 		public FighterTick RuleAt(long serverTick)
 		{
 			switch (State)
 			{
-				case MatchState.Countdown: return FighterTick.Once; // 3-edge rule (§1): impossible mid-turn
+				case MatchState.Countdown: return FighterTick.Once; // 3-edge rule: impossible mid-turn
 				case MatchState.Freeze:    return FighterTick.OnceUnclamped;
 				case MatchState.HoldSteps:
 					// Counts ticks since the clock's own Tick. For example, Timer 5 at Tick 100
 					// gives server tick 101 → 6 % 3 = 0 → Once, and 102 → 7 → PreTickOnly.
 					return ((long)Timer + (serverTick - Tick)) % MatchClock.HoldStep == 0 ? FighterTick.Once : FighterTick.PreTickOnly;
 				case MatchState.Win:
-				case MatchState.Draw:      return FighterTick.Once; // bounds clamp, no spin (§4)
+				case MatchState.Draw:      return FighterTick.Once; // bounds clamp, no spin
 				default:                   return FighterTick.Scaled;
 			}
 		}
 
-		const int HoldStep = 3; // rules.md: steps proceed every third tick, bounds apply
+		const int HoldStep = 3; // steps proceed every third tick, bounds apply
 	}
 
 	/// <summary>
@@ -387,7 +387,7 @@ namespace CyleMex.Client
 		readonly List<int> goneSolids = new List<int>();
 		bool dirty;
 
-		// Escape scratch (prediction.md §11): the same body's own shapes the end-of-tick escape resolves
+		// Escape scratch: the same body's own shapes the end-of-tick escape resolves
 		// (invisible — the render smoother and replay expectations see only the final position).
 		internal readonly SolidEscape Escape = new SolidEscape();
 		internal readonly List<HitShape> EscapeShapes = new List<HitShape>();
@@ -444,8 +444,8 @@ namespace CyleMex.Client
 		}
 
 		/// <summary>Rebuild the fighter bodies from the <b>frame</b> (its records are at the block's tick;
-		/// the replica's entity positions may already be carried forward past it, mostly under coast —
-		/// SNAPSHOT.md §4.2, prediction.md §11). Dead and replica-ghost fighters produce no body; the
+		/// the replica's entity positions may already be carried forward past it, mostly under coast).
+		/// Dead and replica-ghost fighters produce no body; the
 		/// frame is authoritative for them too (the replica pose-updates and carries forward its own copies).</summary>
 		public void PlaceFighters(World replica, int ownFighterId, WorldFrame frame)
 		{
@@ -476,7 +476,7 @@ namespace CyleMex.Client
 		}
 
 		/// <summary>Rebuild the fighter bodies from the replica at the render-settled poses (the pose
-		/// lists carry the CLIENT's replica, SNAPSHOT.md §6; ghosts produce no body — prediction.md §2).
+		/// lists carry the CLIENT's replica; ghosts produce no body).
 		/// Retained for the unit tests; the host uses <see cref="PlaceFighters"/>.</summary>
 		public void SetFighters(IEnumerable<Fighter> others, int ownFighterId)
 		{
