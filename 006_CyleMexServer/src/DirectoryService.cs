@@ -7,7 +7,7 @@ using CyleMex.Scripting;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// Lobby, rooms, and quick match. Spec §4.4, §4.5, §5.
+    /// Lobby, rooms, and quick match.
     /// </summary>
     public sealed class DirectoryService
     {
@@ -106,7 +106,7 @@ namespace CyleMex.Server
         /// </summary>
         public void ListGames(Session from, in ListGames request)
         {
-            if (from.State != SessionState.Browsing) return;     // §5.1: lobby only
+            if (from.State != SessionState.Browsing) return;     // lobby only
             // Closed rooms are dropped first so a freshly built page never lists them.
             DropClosedRooms();
             // BrowserRows is passed as a delegate, so rooms are summarised only when the page is
@@ -238,7 +238,7 @@ namespace CyleMex.Server
                 return;
             }
 
-            // §11.2: the store is consulted FIRST.
+            // The store is consulted FIRST.
             ErrorCode storeCode = s.GameTypes.CheckUsable(settings.GameType, out detail, out bool needsUpload);
             if (storeCode != ErrorCode.None) { Reply(from, request.Seq, storeCode, detail); return; }
             if (!needsUpload)
@@ -327,7 +327,7 @@ namespace CyleMex.Server
         private ErrorCode CheckCreate(Session from, ref RoomSettings settings, out string detail)
         {
             detail = null;
-            if (from.State != SessionState.Browsing) return ErrorCode.InMatch; // §5.4
+            if (from.State != SessionState.Browsing) return ErrorCode.InMatch;
             if (s.Draining) return ErrorCode.ServerBusy;
             // A rendezvous's session rides this service too; it creates no rooms.
             if (s.Content == null) { detail = "This server doesn't host games."; return ErrorCode.HostingDisabled; }
@@ -371,7 +371,7 @@ namespace CyleMex.Server
         public void JoinGame(Session from, in JoinGame request)
         {
             if (from.State != SessionState.Browsing)
-            { Reply(from, request.Seq, ErrorCode.InMatch); return; }           // §5.4
+            { Reply(from, request.Seq, ErrorCode.InMatch); return; }
             if (!ipLimits.TryJoin(from.Address, s.Now))
             { Reply(from, request.Seq, ErrorCode.RateLimited); return; }
             Room room = Find(request.RoomId);
@@ -435,7 +435,7 @@ namespace CyleMex.Server
             if (from.Room != null) return from.Room.Input(from, packet, out error);
             // Input arriving after the session left its room is counted and accepted, not treated
             // as an error.
-            s.Stats.StaleInputs++;          // §5.5: a race, not a violation
+            s.Stats.StaleInputs++;          // a race, not a violation
             return true;
         }
 
@@ -454,7 +454,7 @@ namespace CyleMex.Server
             // Without a store there is nothing to report against, so the report is acknowledged as
             // done.
             if (s.GameTypes == null) { Reply(from, report.Seq, ErrorCode.None); return; }
-            // Only what is actually running may be hidden by a relay (Spec 13.1).
+            // Only what is actually running may be hidden by a relay.
             var running = new List<Hash32>();
             foreach (Room room in rooms) if (!room.IsClosed) running.Add(room.Content.PackageHash);
             Reply(from, report.Seq, s.GameTypes.Report(from, report, running));
@@ -490,7 +490,7 @@ namespace CyleMex.Server
             }
         }
 
-        /// <summary>For Drain (§2). Lobby countdowns are cancelled (§2.7).</summary>
+        /// <summary>For Drain. Lobby countdowns are cancelled.</summary>
         public void BeginDrain()
         {
             foreach (Room room in rooms)

@@ -51,7 +51,7 @@ namespace CyleMex.Server
         private bool started;
         private bool disposed;
 
-        // GPP 3-2: in-level, non-dynamic static objects go to each client once (as MatchStatics right
+        // In-level, non-dynamic static objects go to each client once (as MatchStatics right
         // after MatchStart) and leave the per-tick snapshot; each one's motion state is checked
         // per tick and a mutation puts it back into the snapshots. At most three warnings per match.
         private int staticWarnings;
@@ -259,7 +259,7 @@ namespace CyleMex.Server
             status = RunnerStatus.Ready;
         }
 
-        /// <summary>GPP 3-2: the level's non-dynamic statics, encoded once for every joiner; those
+        /// <summary>The level's non-dynamic statics, encoded once for every joiner; those
         /// that do not fit the message stay in the snapshots.</summary>
         private byte[] EncodeStatics()
         {

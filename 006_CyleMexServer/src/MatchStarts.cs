@@ -60,7 +60,7 @@ namespace CyleMex.Server
                 // The dev switches the roster line carries, as the runner applies them.
                 PredictAllowed = runner.PredictionAllowed,
                 LagComp = runner.LagCompEnabled,
-                // GPP 2-2: the level-placed object ids each client pre-spawns by.
+                // The level-placed object ids each client pre-spawns by.
                 LevelObjects = runner.LevelObjects,
             };
         }

@@ -9,7 +9,7 @@ using CyleMex.Scripting;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// The whole worker process (ADR 0011): one MatchRunner over an
+    /// The whole worker process: one MatchRunner over an
     /// anonymous stdin/stdout pipe, driven by one thread. It opens no
     /// socket: the Setup frame starts the match, and Stop, a closed pipe
     /// or a fault ends it.
@@ -183,7 +183,7 @@ namespace CyleMex.Server
             /// </summary>
             private void Write(int level, string message)
             {
-                // The worker's own rate cap (ADR 0011 #6): twenty lines a
+                // The worker's own rate cap: twenty lines a
                 // second; a flood past that is dropped.
                 long now = (long)clock.Elapsed.TotalSeconds;
                 // The window is a whole elapsed second, not a sliding second, so up to forty lines

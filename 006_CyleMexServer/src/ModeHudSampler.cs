@@ -7,7 +7,7 @@ using CyleMex.Net;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// The sparse mode HUD (ADR 0018 section 5). A script's GetHudState
+    /// The sparse mode HUD. A script's GetHudState
     /// costs a Lua call, so it is sampled only every SampleTicks ticks,
     /// rounded up to a whole multiple of the snapshot cadence, and its
     /// result shared by every recipient of that team: one call per team and

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// The owner's prediction settings for its seat (ADR 0017): the mode,
+    /// The owner's prediction settings for its seat: the mode,
     /// the facing, the view lag and how many ticks the client leads.
     ///
     /// Pos is kept only when it is finite; otherwise HasPos is false and

@@ -8,8 +8,8 @@ using Force = CyleMex.Model.ForceState;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// Builds the prediction block of every snapshot (ADR 0017, "making the
-    /// block"): everything the owner's client needs to predict its own
+    /// Builds the prediction block of every snapshot:
+    /// everything the owner's client needs to predict its own
     /// fighter, sampled when the snapshot is made.
     /// </summary>
     public sealed class PredictionBlockBuilder

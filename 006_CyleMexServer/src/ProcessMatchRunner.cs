@@ -10,7 +10,7 @@ using CyleMex.Net;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// A match in its own process (ADR 0011): every scripted match is its
+    /// A match in its own process: every scripted match is its
     /// own Lua world, and a Lua world can exhaust its heap - a runaway the
     /// engine's limits miss, or a program whose live memory simply is that
     /// large - so the allocation happens where only the match pays (or
@@ -349,7 +349,7 @@ namespace CyleMex.Server
                 return;
             status = RunnerStatus.Faulted(fault, text);
 
-            // One line (ADR 0011 #6): the worker's stderr carries the
+            // One line: the worker's stderr carries the
             // detail, this carries the fact.
             log.Warn($"match worker {ProcessId}: {status}");
             try
@@ -404,7 +404,7 @@ namespace CyleMex.Server
             finally
             {
                 // A worker that dies without a Fault frame - killed, or
-                // crashed - must free its slot too (ADR 0011).
+                // crashed - must free its slot too.
                 if (disposed || pipeError != null)
                     ReportExit();
             }

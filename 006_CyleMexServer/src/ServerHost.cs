@@ -32,7 +32,7 @@ public sealed partial class ServerHost : IDisposable
     /// <summary>The game-type cache and the requests about game types. Null on a server without
     ///     content or without a base-content source; their requests are then ignored.</summary>
     private ContentService? gameTypes;
-    /// <summary>Hosted games, connect info and relays (§11). Null on a server whose kind doesn't list,
+    /// <summary>Hosted games, connect info and relays. Null on a server whose kind doesn't list,
     ///     or all of whose hosting capacity is switched off.</summary>
     private RendezvousService? rendezvous;
     /// <summary>The rendezvous connection of a server whose games run on players' own PCs (null otherwise).</summary>
@@ -52,7 +52,7 @@ public sealed partial class ServerHost : IDisposable
     /// </summary>
     private const double PruneSeconds = 60;
 
-    /// <summary>Drain: stop accepting, let matches finish, hard close at the end (§17 shutdown behaviour).</summary>
+    /// <summary>Drain: stop accepting, let matches finish, hard close at the end.</summary>
     private DrainPhase drain;
     private double drainDeadline;
     private double nextDrainNoticeAt;
@@ -174,7 +174,7 @@ public sealed partial class ServerHost : IDisposable
         }
 
         directory = new DirectoryService(roomServices, ipLimits);
-        // Only qualified servers with hosting capacity take hosted listings (§11).
+        // Only qualified servers with hosting capacity take hosted listings.
         if (Config.Kind == ServerKind.Qualified && Config.MaxHostedRooms > 0)
         {
             rendezvous = new RendezvousService(Config, peer, directory, clock, log, Stats, () => Draining);
@@ -184,7 +184,7 @@ public sealed partial class ServerHost : IDisposable
             directory.Hosted = rendezvous;
         }
 
-        // Games running on players' own PCs (§11).
+        // Games running on players' own PCs.
         if (Config.Rendezvous != null)
         {
             rendezvousLink = new RendezvousLink(Config.Rendezvous, peer, clock, log);
@@ -206,7 +206,7 @@ public sealed partial class ServerHost : IDisposable
         }
     }
 
-    /// <summary>One 60 Hz tick (§10.3): drain sockets, run the directory and its rooms, flush state.</summary>
+    /// <summary>One 60 Hz tick: drain sockets, run the directory and its rooms, flush state.</summary>
     public void Step()
     {
         if (peer == null)
@@ -300,7 +300,7 @@ public sealed partial class ServerHost : IDisposable
     // ======================================================================
 
     /// <summary>
-    ///     Validates a connecting client's hail before any internal state is created (§10.3, §17). A
+    ///     Validates a connecting client's hail before any internal state is created. A
     ///     null result is the accept; anything else is the reason the server declines, and the player
     ///     sees it verbatim. The status report counts the refusals.
     /// </summary>
@@ -372,7 +372,7 @@ public sealed partial class ServerHost : IDisposable
         // let in is up to the rendezvous.
         if (hello.Role == HelloRole.Host)
         {
-            // A game on a player's own PC calls this way in (§11); the rendezvous decides on it.
+            // A game on a player's own PC calls this way in; the rendezvous decides on it.
             return rendezvous == null
                 ? Reasons.Make("busy", IsListen ? "this game runs on a player's PC" : "this server doesn't list games on players' PCs")
                 : rendezvous.CheckHello(from, hello);
@@ -473,7 +473,7 @@ public sealed partial class ServerHost : IDisposable
         OpenSession(connection, hail);
     }
 
-    /// <summary>What the server sends once a connection is welcomed (§6.6).</summary>
+    /// <summary>What the server sends once a connection is welcomed.</summary>
     private ServerWelcome BuildWelcome(Session session) => new()
     {
         PlayerId = session.PlayerId,
@@ -507,7 +507,7 @@ public sealed partial class ServerHost : IDisposable
         EndListenServer();
     }
 
-    /// <summary>The LAN discovery answer (§6.7): the listen server's room, or nothing while there is none.</summary>
+    /// <summary>The LAN discovery answer: the listen server's room, or nothing while there is none.</summary>
     private byte[] LanAdvertBytes()
     {
         var room = ListenRoom;
@@ -556,7 +556,7 @@ public sealed partial class ServerHost : IDisposable
             return;
         }
 
-        // Resource limit (§2 design principle 12): per-player burst budgets, broken by sustained sending.
+        // Resource limit: per-player burst budgets, broken by sustained sending.
         // An upload's chunks are held to the credit its transfer grants (ContentNeeder), not to these budgets.
         var verdict = data.Length > 0 && data[0] == (byte)MsgType.ContentChunk ? Admission.Ok : session.Limits.Admit(clock.Now, delivery);
         if (verdict == Admission.Flood)
@@ -578,7 +578,7 @@ public sealed partial class ServerHost : IDisposable
         string? decodeError = null;
         if (!MessageCodec.TryDecode(data, delivery, Side.Server, out message, out decodeError))
         {
-            // Protocol violation: logged, metered, connection dropped (§16.2). No defined reply.
+            // Protocol violation: logged, metered, connection dropped. No defined reply.
             Stats.ProtocolErrors++;
             // A message that fails to decode ends the session even if the client was also over its
             // rate.
@@ -891,18 +891,18 @@ public sealed partial class ServerHost : IDisposable
                 }
                 else if (now >= disconnectAllAt - RoomsCloseLead)
                 {
-                    // The rooms close while their players still have time to read why (§17).
+                    // The rooms close while their players still have time to read why.
                     directory!.ShutDownAll();
                 }
                 break;
         }
     }
 
-    /// <summary>Matches still playing once the warning went out (§17.1).</summary>
+    /// <summary>Matches still playing once the warning went out.</summary>
     private bool AnyMatchRunning() => directory!.AnyMatchRunning;
 
     /// <summary>How long before the final disconnects the rooms close, so "the rooms are closing"
-    /// reaches its players (§17) with the kick a moment behind it.</summary>
+    /// reaches its players with the kick a moment behind it.</summary>
     private double RoomsCloseLead => System.Math.Min(1, Config.DrainFinalSeconds / 2);
 
     private void RepeatDrainNotice(double now)

@@ -5,11 +5,11 @@ using System.Threading;
 namespace CyleMex.Server;
 
 /// <summary>
-///     The fixed-timestep loop used by the background runner (§10.3, §2 design principle 8).
+///     The fixed-timestep loop used by the background runner.
 /// </summary>
 public static class ServerLoop
 {
-    /// <summary>Server sim and lockstep tick rate, both 60 Hz (§7.2).</summary>
+    /// <summary>Server sim and lockstep tick rate, both 60 Hz.</summary>
     public const int TickRate = 60;
 
     /// <summary>
@@ -93,8 +93,8 @@ public static class ServerLoop
 }
 
 /// <summary>
-///     A fixed schedule with back-to-back catch-up that gives up beyond a quarter second of lag
-///     (§10.3), plus the throttle on the "server behind" line. Pulled out so the behaviour is
+///     A fixed schedule with back-to-back catch-up that gives up beyond a quarter second of lag,
+///     plus the throttle on the "server behind" line. Pulled out so the behaviour is
 ///     unit-testable without owning a thread.
 /// </summary>
 public sealed class TickSchedule
@@ -189,7 +189,7 @@ public sealed class ServerRunner : IDisposable
 
     public bool IsRunning => thread.IsAlive;
 
-    /// <summary>Status panel button: draining countdown then a clean stop (§10.3).</summary>
+    /// <summary>Status panel button: draining countdown then a clean stop.</summary>
     public void RequestStop() => stop.Cancel();
 
     /// <summary>Hard stop used when the game is closing.</summary>

@@ -3,7 +3,7 @@ using System;
 namespace CyleMex.Server;
 
 /// <summary>
-///     Counters and the once-per-minute snapshot source (§16.4). Only the server thread touches this,
+///     Counters and the once-per-minute snapshot source. Only the server thread touches this,
 ///     so plain fields.
 /// </summary>
 public sealed class ServerStats
@@ -26,7 +26,7 @@ public sealed class ServerStats
     public long MatchesEnded;
     public long SavesRefused;
 
-    // The match-load pipeline (§3.5).
+    // The match-load pipeline.
     public long MatchLoadsStarted;
     public int MatchLoadsRunning;
     public int PeakMatchLoads;
@@ -40,7 +40,7 @@ public sealed class ServerStats
     public long ContentIgnored;
     public long ClientFaultsReported;
 
-    // Hosted games and relays (§11).
+    // Hosted games and relays.
     public int HostLinks;
     public int HostedRooms;
     public long HostLinksOpened;

@@ -6,7 +6,7 @@ using GameCommons.CustomContent;
 namespace CyleMex.Server
 {
     /// <summary>
-    /// The process-isolation factory (ADR 0011): a match with scripts is
+    /// The process-isolation factory: a match with scripts is
     /// played by its own worker process, up to a configured number at a
     /// time; CanStart tells the caller whether a slot is free. A match
     /// without scripts is played in-process.
