@@ -57,7 +57,7 @@ namespace CyleMex.Net
 
     /// <summary>
     /// The HUD override names of one class: the numbers its programmable readouts carry, in a fixed order both
-    /// sides derive from the same content (NetProtocol §8 step 8.4). Entry i of a class's HUD datum names
+    /// sides derive from the same content. Entry i of a class's HUD datum names
     /// variable i, so the innermost variable index names any number a readout can show, for a few bits, without
     /// putting its name on the wire - and an override naming a variable the class's HUD never shows cannot be
     /// expressed at all, which is the allow-list applied one layer down.
@@ -106,7 +106,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// Everything content-derived that the wire format names by index (NetProtocol §1.3): the class, actor, status,
+    /// Everything content-derived that the wire format names by index: the class, actor, status,
     /// effect, sound, arena and mode tables, each def's frame grid, the HUD schemas, and the fingerprint both sides
     /// compare at handshake, so a peer built against a different content cannot connect at all.
     /// </summary>
@@ -115,7 +115,7 @@ namespace CyleMex.Net
         public readonly IdTable Classes, Actors, Statuses, Effects, Sounds, Arenas, Modes;
 
         /// <summary>Per class (by Classes table index): the numbers its HUD programmes readouts against, for the
-        /// innermost variable index on EvHudOverride (step 8.4). Empty for a class with no HUD.</summary>
+        /// innermost variable index on EvHudOverride. Empty for a class with no HUD.</summary>
         public readonly HudSchema[] ClassHuds;
 
         /// <summary>Per Modes table entry: the numbers the mode's hud.lua programmes readouts against, the same
@@ -128,8 +128,8 @@ namespace CyleMex.Net
         public readonly FrameGrid[] ClassFrames, ActorFrames;
 
         /// <summary>The content-registry id of the variable-name table this index's numbers were defined against
-        /// (GameCommons.CustomContent.VarKeyList), or 0 when the match has none. It rides the schema hash
-        /// (NetProtocol Section 8 step 1), so a server's variable numbering and a client's always agree.</summary>
+        /// (GameCommons.CustomContent.VarKeyList), or 0 when the match has none. It rides the schema hash,
+        /// so a server's variable numbering and a client's always agree.</summary>
         public readonly ulong VarKeysDigest;
 
         /// <summary>The fingerprint of the lot: both sides compute it from their own content, and the handshake
@@ -265,13 +265,13 @@ namespace CyleMex.Net
             h.Add((byte)25);
             AddTable(h, "classes", Classes);
             // The frame grids ride the hash: the sprite snapshot's cell index is meaningful only against the
-            // builds' shared grids (NetProtocol Section 4.2), so a disagreement about a grid must stop the
+            // builds' shared grids, so a disagreement about a grid must stop the
             // handshake rather than garble every sprite that happens to use the class.
             for (int i = 0; i < Classes.Count; i++)
             {
                 h.Add(ClassFrames[i].Columns);
                 h.Add(ClassFrames[i].Rows);
-                // Section 8 step 8.4: the HUD schema rides the hash - the override's innermost variable index
+                // The HUD schema rides the hash - the override's innermost variable index
                 // names the numbers this exact list carries, so a hud.lua that gains or drops a variable has to
                 // change the handshake, not merely the rendering.
                 h.Add(ClassHuds[i].Count);
@@ -284,7 +284,7 @@ namespace CyleMex.Net
             AddTable(h, "sounds", Sounds);
             AddTable(h, "arenas", Arenas);
             AddTable(h, "modes", Modes);
-            // Step 8.4: a mode's HUD schema change is a renegotiation, and the rule says so.
+            // A mode's HUD schema change is a renegotiation.
             for (int i = 0; i < Modes.Count; i++)
             {
                 h.Add(ModeHuds[i].Count);
@@ -358,7 +358,7 @@ namespace CyleMex.Net
         public readonly QuantTable Quant;
         public readonly ContentIndex Index;
 
-        /// <summary>The match's variable numbering (NetProtocol Section 8 step 1): built on the host from its
+        /// <summary>The match's variable numbering: built on the host from its
         /// content registry and shipped at handshake, so a mod-added name keeps whatever number that registry
         /// gave it on every client. Empty when none is given.</summary>
         public readonly IVarKeys VarKeys;
@@ -366,7 +366,7 @@ namespace CyleMex.Net
         public readonly int EventWindow;
 
         /// <summary>This match's HUD number list for the custom mode it plays, in the mode's own hud.lua
-        /// numbering (NetProtocol Section 8 step 8.4); Empty when there is no custom mode or the mode has no
+        /// numbering; Empty when there is no custom mode or the mode has no
         /// hud.lua.</summary>
         public readonly HudSchema ModeHud;
 

@@ -4,7 +4,7 @@ using GameCommons.CustomContent;
 namespace CyleMex.Net
 {
     /// <summary>
-    /// The client's ask to receive custom content (NetProtocol Section 10.3), and only its ask: the server
+    /// The client's ask to receive custom content, and only its ask: the server
     /// answers with a <see cref="ContentOffer"/> when the blob is in the registry, or a <see cref="ContentDone"/>
     /// when it is not.
     /// </summary>
@@ -24,8 +24,8 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// The offer (NetProtocol 10.3): the content hash, the blob hash, the blob's size, the chunk size, and the
-    /// Lua API version the blob's scripts are written against (NetProtocol Section 6.1). The chunk count the
+    /// The offer: the content hash, the blob hash, the blob's size, the chunk size, and the
+    /// Lua API version the blob's scripts are written against. The chunk count the
     /// sizes imply is checked on write and on read.
     /// </summary>
     public struct ContentOffer : INetMessage
@@ -48,7 +48,7 @@ namespace CyleMex.Net
             + 16; // LuaApi
 
         /// <summary>The chunk count the offer implies - bounded: a count over 8192 is refused on read, so a
-        /// transfer never has more chunks than ContentRequest's range encoding can say (NetProtocol 10.5).</summary>
+        /// transfer never has more chunks than ContentRequest's range encoding can say.</summary>
         public int ChunkCount => ChunkSize > 0 ? (BlobSize + ChunkSize - 1) / ChunkSize : 0;
 
         /// <summary>
@@ -85,8 +85,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// One outstanding-request range: <see cref="Count"/> chunks starting at <see cref="First"/> (NetProtocol
-    /// Section 10.5).
+    /// One outstanding-request range: <see cref="Count"/> chunks starting at <see cref="First"/>.
     /// </summary>
     public struct ChunkRange
     {
@@ -95,7 +94,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// The client's ack (NetProtocol 10.5, 10.7): the chunk ranges it wants now, and its credit. The ranges are
+    /// The client's ack: the chunk ranges it wants now, and its credit. The ranges are
     /// checked sorted, non-overlapping, inside 8192 chunks, at most 16 of them; the credit is 1..64.
     /// </summary>
     public struct ContentRequest : INetMessage
@@ -169,7 +168,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// One chunk of the blob (NetProtocol 10.5): the transfer id, the chunk index, and the data - chunk
+    /// One chunk of the blob: the transfer id, the chunk index, and the data - chunk
     /// <c>Index</c> occupies bytes <c>[Index * ChunkSize, min((Index + 1) * ChunkSize, BlobSize))</c> of the
     /// ContentOffer, where ChunkSize and BlobSize are the offer's values. The index is 0..8191 and the data
     /// 1..1024 bytes.
@@ -211,7 +210,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// A credit grant (NetProtocol 10.4): <b>Credit</b> chunks, 1..64.
+    /// A credit grant: <b>Credit</b> chunks, 1..64.
     /// </summary>
     public struct ContentCredit : INetMessage
     {
@@ -229,7 +228,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// The server's verdict on a transfer - the last message of every transfer (NetProtocol 10.3-10.5): a
+    /// The server's verdict on a transfer - the last message of every transfer: a
     /// status, a machine code and a bounded human detail.
     /// </summary>
     public struct ContentDone : INetMessage
@@ -265,7 +264,7 @@ namespace CyleMex.Net
     }
 
     /// <summary>
-    /// The server's progress word across the queue window (NetProtocol 10.4.4): the validation state, the
+    /// The server's progress word across the queue window: the validation state, the
     /// queue position (0..63) and a bounded report.
     /// </summary>
     public struct ValidationStatus : INetMessage
