@@ -175,8 +175,7 @@ namespace CyleMex.Scripting
                 if (options.IncludeMenus) db.Menus.LoadAll();
                 if (!options.MenusOnly)
                 {
-                    // Defines and HUDs are data, not Lua: Presentation mode loads them too
-                    // (docs/MODES).
+                    // Defines and HUDs are data, not Lua: Presentation mode loads them too.
                     db.LoadEffects();
                     db.LoadHuds();
                     db.LoadSounds();
@@ -295,8 +294,7 @@ namespace CyleMex.Scripting
 
         /// <summary>
         /// Applies the mode's settings, always from the tuning's defaults (previous
-        /// values are cleared first): the mounts' values the natures read
-        /// (docs/MODES).
+        /// values are cleared first): the mounts' values the natures read.
         /// </summary>
         public void ApplyModeTuning(in ModeTuning mode, ModeDef custom = null)
         {
@@ -499,14 +497,14 @@ namespace CyleMex.Scripting
             }
             if (Source.Exists("system/tuning.json"))
             {
-                // The base tuning numbers (default_tuning.md, important_values.md): one tree,
+                // The base tuning numbers: one tree,
                 // every consumer reads it. Loaded for Presentation mode too.
                 var json = ReadJson("system/tuning.json");
                 if (json != null)
                 {
                     BaseTuning = json;
-                    // The package's tuning patch (system/tuning.patch.json; docs/DEPLOYMENT
-                    // impact classes): the JSON master tuning package changes through, and
+                    // The package's tuning patch (system/tuning.patch.json):
+                    // the JSON master tuning package changes through, and
                     // from which the Lua proxy re-reads every number. Its deploy gate already
                     // refused a broken patch, so a problem here only keeps the base.
                     Tuning = ApplyTuningPatch(json);
@@ -525,8 +523,8 @@ namespace CyleMex.Scripting
         }
 
         /// <summary>
-        /// The base tuning with the package's patch applied (system/tuning.patch.json;
-        /// docs/DEPLOYMENT impact classes): validated and bounds checked the same way a deploy
+        /// The base tuning with the package's patch applied (system/tuning.patch.json):
+        /// validated and bounds checked the same way a deploy
         /// gate does (<see cref="TuningPatch"/>). A broken patch keeps the base and is reported
         /// (the gate has already refused the package it rode in on).
         /// </summary>
@@ -578,7 +576,7 @@ namespace CyleMex.Scripting
         }
 
         /// <summary>
-        /// `huds/*.json`: the per class HUD (value assertions, cooldown bars, docs/UI_ASSETS.md §1).
+        /// `huds/*.json`: the per class HUD (value assertions, cooldown bars).
         /// Data, not Lua: Presentation mode loads them too.
         /// </summary>
         private void LoadHuds()
@@ -598,7 +596,7 @@ namespace CyleMex.Scripting
             }
         }
 
-        /// <summary>Placeholders replaced by their tuning bases at load: every client shows final numbers (docs/CLIENT_SERVER_PLAN §3.3).</summary>
+        /// <summary>Placeholders replaced by their tuning bases at load: every client shows final numbers.</summary>
         internal void ResolveTooltips(ClassHudJson hud, string path)
         {
             if (hud.tooltips == null) return;
@@ -657,7 +655,7 @@ namespace CyleMex.Scripting
         public ModeDef GetMode(string id) => Modes.Get(id);
 
         /// <summary>
-        /// The rules carrying the player's own mode (docs/MODES): a custom rules resolves its
+        /// The rules carrying the player's own mode: a custom rules resolves its
         /// mode here, where the ruleset lives; null where this content has no such mode.
         /// </summary>
         public MatchRules WithMode(MatchRules rules, string customMode)
@@ -674,7 +672,7 @@ namespace CyleMex.Scripting
         /// <summary>Lets Lua read another class's JSON so its class HUD can override Ninja's (ui/hud/player.lua).</summary>
         public ClassJson GetClassJson(string id) => Fighters.GetJson(id);
 
-        /// <summary>The engine player's id (docs/CLIENT_SERVER_PLAN §3).</summary>
+        /// <summary>The engine player's id.</summary>
         public string SpectatorClassId =>
             Fighters.AllJson.FirstOrDefault(c => c.playable && c.nonCombatant)?.id ?? "spectator";
 
@@ -768,7 +766,7 @@ namespace CyleMex.Scripting
                 def.Collision = BuildCollision(json.collision,
                     json.inheritBaseCollision && !json.nonCombatant ? db.fighterBaseCollision : null,
                     json.nonCombatant ? Array.Empty<string>() : new[] { "fighter", json.id });
-                // No script behaviour without Lua (Presentation mode, docs/MODES): the
+                // No script behaviour without Lua (Presentation mode): the
                 // class still loads whole for sprites, sizes, collision and its HUD; it simply
                 // never acts.
                 def.Behaviour = db.RunsLua ? new LuaFighterBehaviour(json.id, module, db.Lua) : null;
@@ -817,7 +815,7 @@ namespace CyleMex.Scripting
                 if (isProjectile) selfTags.Add("projectile");
                 def.Collision = BuildCollision(json.collision, null, selfTags);
                 // No script behaviour without Lua (Presentation mode): the visual rolls
-                // in place and its actor job never fires (docs/MODES).
+                // in place and its actor job never fires.
                 def.Behaviour = db.RunsLua ? new LuaActorBehaviour(json.id, module, db.Lua) : null;
                 return def;
             }
@@ -834,7 +832,7 @@ namespace CyleMex.Scripting
         }
 
         /// <summary>
-        /// `statuses/*.json`: the effects on characters (docs/BUFFS_STATUSES), each with its
+        /// `statuses/*.json`: the effects on characters, each with its
         /// Lua behaviour.
         /// </summary>
         public sealed class StatusLoader : LuaAssetLoader<StatusJson, StatusDef>
@@ -869,7 +867,7 @@ namespace CyleMex.Scripting
                 else
                     throw new InvalidDataException($"overlayAt '{json.overlayAt}' must be head or body");
 
-                // How the overlay's heading relates to the fighter (docs/UI_ASSETS.md §6):
+                // How the overlay's heading relates to the fighter:
                 // facing: the direction the fighter faces, the default for a drawn head;
                 // movement: the momentum the stoneform addon pointed its eyes along.
                 bool followsMovement;
@@ -926,7 +924,7 @@ namespace CyleMex.Scripting
 
         /// <summary>
         /// `modes/*.json`: game modes the content ships custom logic for. Validated at
-        /// load like the rest (docs/MODES).
+        /// load like the rest.
         /// </summary>
         public sealed class ModeLoader : LuaAssetLoader<ModeJson, ModeDef>
         {
@@ -951,7 +949,7 @@ namespace CyleMex.Scripting
                 // the syntax is checked.
                 var def = DefOf(json, Db);
                 // No script behaviour without Lua (Presentation mode): the mode still
-                // loads whole for its definition, menu settings and HUD (docs/MODES).
+                // loads whole for its definition, menu settings and HUD.
                 def.Behaviour = Db.RunsLua ? new LuaModeBehaviour(json.id, module, Db.Lua) : null;
                 if (json.hud != null)
                 {

@@ -278,8 +278,8 @@ namespace CyleMex.Scripting
             }
             catch (InvalidDataException error) { problems.Add(error.Message); return null; }
             var manifestProblems = new List<string>();
-            // The game type checks are reused for the map's fields. Their messages are reworded at
-            // 281 so they name map.json and "map".
+            // The game type checks are reused for the map's fields. Their messages are reworded
+            // below so they name map.json and "map".
             check.Check(int.MaxValue, manifestProblems, new List<string>());
             foreach (var problem in manifestProblems)
                 problems.Add(problem.Replace("gametype.json", ManifestPath).Replace("game type", "map"));
