@@ -309,7 +309,7 @@ namespace CyleMex.View3D
                 if (Mathf.Abs(spin - turn) < 0.5f) spin = 0;
             }
             scaler.localScale = Vector3.one * units;
-            // Offsets the model by the head centre, and Body adds it back at line 273, so the Body
+            // Offsets the model by the head centre, and Body adds it back below, so the Body
             // node's rotation and squash pivot about the head.
             scaler.localPosition = -headCentre * units;
 
