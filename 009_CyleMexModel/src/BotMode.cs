@@ -1,6 +1,6 @@
 namespace CyleMex.Model
 {
-    /// <summary>The driver a fighter runs under (DESIGN §5.12).</summary>
+    /// <summary>The driver a fighter runs under.</summary>
     public enum BotMode
     {
         /// <summary>The standard driver — clock-gated decisions, threat reads, the tactics engine.</summary>

@@ -1,6 +1,6 @@
 namespace CyleMex.Model
 {
-    /// <summary>How a bot moves (DESIGN §4e): hold a stance, a heading or a point, or stop.</summary>
+    /// <summary>How a bot moves: hold a stance, a heading or a point, or stop.</summary>
     public enum BotMoveMode
     {
         /// <summary>

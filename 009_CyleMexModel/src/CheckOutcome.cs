@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// What CheckContact decided about one axis flag — the value written to the local shadow (M1).
+    /// What CheckContact decided about one axis flag — the value written to the local shadow.
     /// </summary>
     public enum CheckOutcome : byte
     {

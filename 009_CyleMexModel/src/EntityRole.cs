@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The entity layer's locality (DESIGN §4a). A single discriminant — rather than a flags pair —
+    /// The entity layer's locality. A single discriminant — rather than a flags pair —
     /// because every locality difference this layer can express is mutually exclusive.
     /// </summary>
     public enum EntityRole

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// One track operation staged for replay (DESIGN §8c1).
+    /// One track operation staged for replay.
     /// </summary>
     public struct ForceOp
     {
@@ -12,7 +12,7 @@ namespace CyleMex.Model
         /// </summary>
         public ForceOpKind Kind;
 
-        /// <summary>The local frame this operation applied in (DESIGN §8c2).</summary>
+        /// <summary>The local frame this operation applied in.</summary>
         public int Update;
 
         /// <summary>The phase within that frame.</summary>
@@ -37,7 +37,7 @@ namespace CyleMex.Model
     }
 
     /// <summary>
-    /// The track operation kinds (DESIGN §8c1).
+    /// The track operation kinds.
     /// </summary>
     public enum ForceOpKind : byte
     {

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The contract a content-backed actor behaviour implements (DESIGN §3). Every hook takes the actor
+    /// The contract a content-backed actor behaviour implements. Every hook takes the actor
     /// explicitly.
     /// </summary>
     public interface IActorBehaviour
@@ -16,7 +16,7 @@ namespace CyleMex.Model
 
         void OnTick(Actor a);
 
-        /// <summary>Asked before announcing a contact (DESIGN §3e).</summary>
+        /// <summary>Asked before announcing a contact.</summary>
         bool AllowHit(Actor a, Entity other, Contact contact);
 
         /// <summary>The contact carries no damage and is not a hit.</summary>
@@ -30,7 +30,7 @@ namespace CyleMex.Model
 
         void OnHit(Actor a, Entity other, Contact contact);
 
-        /// <summary>The actor reached the bounds on either axis (DESIGN §3d).</summary>
+        /// <summary>The actor reached the bounds on either axis.</summary>
         void OnBounds(Actor a, bool hitX, bool hitY);
 
         /// <summary>

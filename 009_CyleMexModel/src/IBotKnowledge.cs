@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// What the driver pipeline and the threat query ask of the tactical knowledge layer (DESIGN §4j).
+    /// What the driver pipeline and the threat query ask of the tactical knowledge layer.
     /// </summary>
     public interface IBotKnowledge
     {

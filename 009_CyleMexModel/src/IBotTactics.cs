@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The tactics engine surface (DESIGN §4k): the driver pipeline's seams into a bot's tactics.
+    /// The tactics engine surface: the driver pipeline's seams into a bot's tactics.
     /// </summary>
     public interface IBotTactics
     {

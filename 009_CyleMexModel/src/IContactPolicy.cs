@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The pair-mode law (DESIGN §4c) behind a seam, because the pure Model must not reference
+    /// The pair-mode law behind a seam, because the pure Model must not reference
     /// the content registry.
     /// </summary>
     public interface IContactPolicy

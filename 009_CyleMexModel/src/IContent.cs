@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The read surface behaviours and drivers reach through ctx.Content (DESIGN §3a). Content definitions
+    /// The read surface behaviours and drivers reach through ctx.Content. Content definitions
     /// only — never mutable save or settings state.
     /// </summary>
     public interface IContent

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The fighter behaviour contract (DESIGN §3a). Every hook takes the fighter explicitly.
+    /// The fighter behaviour contract. Every hook takes the fighter explicitly.
     /// </summary>
     public interface IFighterBehaviour
     {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// A move's reactive hit shape (DESIGN §8e) behind a seam, for the same reason as IContactPolicy:
+    /// A move's reactive hit shape behind a seam, for the same reason as IContactPolicy:
     /// the pure Model must not reference the content registry.
     /// </summary>
     public interface IHitBoxSource

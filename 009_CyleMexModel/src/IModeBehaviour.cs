@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The game-mode contract (DESIGN §3b): a mode drives match flow through its own hooks and the
+    /// The game-mode contract: a mode drives match flow through its own hooks and the
     /// Match it is handed.
     /// </summary>
     public interface IModeBehaviour
@@ -18,7 +18,7 @@ namespace CyleMex.Model
         /// <summary>Called when a fighter dies.</summary>
         void OnDeath(Match match, Fighter victim, Fighter killer);
 
-        /// <summary>The mode half of the hud state the HUD view observes (DESIGN §3b).</summary>
+        /// <summary>The mode half of the hud state the HUD view observes.</summary>
         object GetHudState(Match match, int team);
 
         /// <summary>A chat command the mode recognises.</summary>

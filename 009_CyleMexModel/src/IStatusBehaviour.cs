@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The status contract (DESIGN §3a). Hooks see the status instance. ModifyInput is
+    /// The status contract. Hooks see the status instance. ModifyInput is
     /// a pure input transformer — it never touches state.
     /// </summary>
     public interface IStatusBehaviour

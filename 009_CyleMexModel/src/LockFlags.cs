@@ -3,7 +3,7 @@ using System;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The three lock facilities a writer may take (DESIGN §6g) — which of position integration, action
+    /// The three lock facilities a writer may take — which of position integration, action
     /// and facing can be refused while the write lands.
     /// </summary>
     [Flags]

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The installed look-writer ids (DESIGN §8c9), one per look property: tint, tint-red,
+    /// The installed look-writer ids, one per look property: tint, tint-red,
     /// visual scale and alpha, and the sprite spin rate.
     /// </summary>
     public struct LookWriters

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The endings a mode may request (DESIGN §5.9). None requests no ending.
+    /// The endings a mode may request. None requests no ending.
     /// </summary>
     public enum ModeEnding
     {

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// How a spawned actor moves: not at all, or as a projectile (DESIGN §3d).
+    /// How a spawned actor moves: not at all, or as a projectile.
     /// </summary>
     public enum MovementMode
     {

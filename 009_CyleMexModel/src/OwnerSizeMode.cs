@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// How a projection resolves the body size of a peer-owned proxy (DESIGN §5.3): from the known owner's
+    /// How a projection resolves the body size of a peer-owned proxy: from the known owner's
     /// current scale, from the owner's content spawn size, or none.
     /// </summary>
     public enum OwnerSizeMode

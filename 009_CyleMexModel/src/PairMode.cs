@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// How a proxy (other) relates to its owner (own) for split contact resolution and packetization (DESIGN §5.2).
+    /// How a proxy (other) relates to its owner (own) for split contact resolution and packetization.
     /// </summary>
     public enum PairMode
     {

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// How "others" is resolved for another actor (DESIGN §3d).
+    /// How "others" is resolved for another actor.
     /// </summary>
     public enum Relation
     {

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// Which hit-box footprint an actor uses for intersection and contact (DESIGN §3d).
+    /// Which hit-box footprint an actor uses for intersection and contact.
     /// </summary>
     public enum ShapeKind
     {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// What a simulation side reports for its presentation side to act on (DESIGN §3f). Id is the
+    /// What a simulation side reports for its presentation side to act on. Id is the
     /// sound or effect alias; A and B carry the event's numeric arguments. LocalOnly marks events
     /// meant only for the local sink.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// A mutable spawn-time builder for the spawn key (DESIGN §5.15), filled where the spawn starts.
+    /// A mutable spawn-time builder for the spawn key, filled where the spawn starts.
     /// </summary>
     public struct SpawnOrigin
     {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace CyleMex.Model
 {
     /// <summary>
-    /// Track motion for the current step (DESIGN §4d): the track and the world-space displacement
+    /// Track motion for the current step: the track and the world-space displacement
     /// it contributed.
     /// </summary>
     public struct TrackMotion

@@ -1,7 +1,7 @@
 namespace CyleMex.Model
 {
     /// <summary>
-    /// The ownership mode of a running world (DESIGN §8c9). A single discriminant — rather than a
+    /// The ownership mode of a running world. A single discriminant — rather than a
     /// flags pair — because the modes are mutually exclusive.
     /// </summary>
     public enum WorldMode
