@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace CyleMex.Presentation
 {
-#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.2.cs and IModelPreview.cs are the ones built
+#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.cs and IModelPreview.cs are the ones built
     /// <summary>
     /// How this world looks. Read-only on the world: a view observes ids, colours and feelings, and
     /// decides what to draw.
@@ -56,7 +56,7 @@ namespace CyleMex.Presentation
         public ISoundPlayer Sounds;
     }
 
-#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.2.cs and IModelPreview.cs are the ones built
+#if CYLEMEX_STRAY_VIEW_API // a stray copy: IMatchView.cs and IModelPreview.cs are the ones built
     /// <summary>
     /// Draws a 3D model for a world object from a content mod's <c>Models3D</c> files. The
     /// host supplies the component while the <c>voxel</c> view is mounted; without it a view
