@@ -210,17 +210,17 @@ namespace CyleMex.Scripting.Creator
                 // A step kind the catalog does not know is dropped from the sentence, not written
                 // as a blank.
                 if (k == null) continue;
-                // si reads numbers only: a value stored as anything but a double counts as 0, as
-                // does a missing key.
-                double si(string key) { object v; return s.Values.TryGetValue(key, out v) && v is double ? (double)v : 0; }
-                string sj(string key) { object v; return s.Values.TryGetValue(key, out v) ? v as string ?? "" : ""; }
-                bool sk(string key) { object v; return s.Values.TryGetValue(key, out v) && v is bool && (bool)v; }
-                // sn needs the field to exist in the catalog's step as well, so a buff that leaves
-                // a stat at 0 or lacks the field is left out of the list.
-                bool sn(string key) { return k.Field(key) != null && si(key) != 0; }
-                // sm formats through the catalog field's own formatter; a field the step kind
+                // Number reads numbers only: a value stored as anything but a double counts as 0,
+                // as does a missing key.
+                double Number(string key) { object v; return s.Values.TryGetValue(key, out v) && v is double ? (double)v : 0; }
+                string Choice(string key) { object v; return s.Values.TryGetValue(key, out v) ? v as string ?? "" : ""; }
+                bool Flag(string key) { object v; return s.Values.TryGetValue(key, out v) && v is bool && (bool)v; }
+                // IsSet needs the field to exist in the catalog's step as well, so a buff that
+                // leaves a stat at 0 or lacks the field is left out of the list.
+                bool IsSet(string key) { return k.Field(key) != null && Number(key) != 0; }
+                // formatted goes through the catalog field's own formatter; a field the step kind
                 // lacks gives "".
-                Func<string, string> sm = key => { object v; return k.Field(key)?.Format(s.Values.TryGetValue(key, out v) ? v : null) ?? ""; };
+                Func<string, string> formatted = key => { object v; return k.Field(key)?.Format(s.Values.TryGetValue(key, out v) ? v : null) ?? ""; };
                 string line;
                 switch (s.Kind)
                 {
@@ -228,56 +228,56 @@ namespace CyleMex.Scripting.Creator
                     {
                         // One projectile reads "a", more read the number and a plural "s" on the
                         // look.
-                        var n = (int)si("count");
-                        line = "Shoot " + (n == 1 ? "a" : n.ToString(CultureInfo.InvariantCulture)) + " " + sm("look").ToLowerInvariant() + (n == 1 ? "" : "s")
-                            + (si("explode") > 0 ? " that burst " + sm("explode") + " wide" : "")
-                            + (si("pierce") > 0 ? ", through " + sm("pierce") : "")
-                            + (si("homing") > 0 ? ", homing" : "")
-                            + (si("bounce") > 0 ? ", bouncing " + sm("bounce") : "")
-                            + (sj("on_wall") == "pull" ? ", pulling you to a wall it hits" : "")
-                            + (sj("after") == "back" ? ", coming back to you" : sj("after") == "pickup" ? ", to pick up again" : "");
+                        var n = (int)Number("count");
+                        line = "Shoot " + (n == 1 ? "a" : n.ToString(CultureInfo.InvariantCulture)) + " " + formatted("look").ToLowerInvariant() + (n == 1 ? "" : "s")
+                            + (Number("explode") > 0 ? " that burst " + formatted("explode") + " wide" : "")
+                            + (Number("pierce") > 0 ? ", through " + formatted("pierce") : "")
+                            + (Number("homing") > 0 ? ", homing" : "")
+                            + (Number("bounce") > 0 ? ", bouncing " + formatted("bounce") : "")
+                            + (Choice("on_wall") == "pull" ? ", pulling you to a wall it hits" : "")
+                            + (Choice("after") == "back" ? ", coming back to you" : Choice("after") == "pickup" ? ", to pick up again" : "");
                         break;
                     }
                     case "melee":
-                        line = sm("shape") + (si("lunge") > 0 ? ", carrying you " + sm("lunge") + " forward" : "") + (sk("deflect") ? ", sending shots back" : "");
+                        line = formatted("shape") + (Number("lunge") > 0 ? ", carrying you " + formatted("lunge") + " forward" : "") + (Flag("deflect") ? ", sending shots back" : "");
                         break;
                     case "blast":
-                        line = "A " + sm("radius") + " " + sm("look").ToLowerInvariant() + " " + sm("at").ToLowerInvariant() + (si("delay") > 0 ? " after " + sm("delay") : "");
+                        line = "A " + formatted("radius") + " " + formatted("look").ToLowerInvariant() + " " + formatted("at").ToLowerInvariant() + (Number("delay") > 0 ? " after " + formatted("delay") : "");
                         break;
                     case "zone":
-                        line = "A " + sm("radius") + " area " + sm("at").ToLowerInvariant() + " for " + sm("time") + ", every " + sm("every")
+                        line = "A " + formatted("radius") + " area " + formatted("at").ToLowerInvariant() + " for " + formatted("time") + ", every " + formatted("every")
                             + (s.Values.TryGetValue("affects", out var af) && (af as string) == "allies" ? " (your team)" : "");
                         break;
                     case "trap":
-                        line = "Drop a trap (up to " + sm("max") + " at once)";
+                        line = "Drop a trap (up to " + formatted("max") + " at once)";
                         break;
                     case "dash":
-                        line = "Dash " + sm("distance") + " " + sm("direction").ToLowerInvariant();
+                        line = "Dash " + formatted("distance") + " " + formatted("direction").ToLowerInvariant();
                         break;
                     case "teleport":
-                        line = "Teleport up to " + sm("distance");
+                        line = "Teleport up to " + formatted("distance");
                         break;
                     case "leap":
-                        line = "Jump " + sm("distance") + (si("land") > 0 ? ", landing with a " + sm("land") + " blast" : "");
+                        line = "Jump " + formatted("distance") + (Number("land") > 0 ? ", landing with a " + formatted("land") + " blast" : "");
                         break;
                     case "buff":
-                        line = "Boost " + (sk("ult_drain") ? "while the ultimate bar lasts" : "for " + sm("time")) + ": "
-                            + string.Join(", ", new[] { "speed", "damage", "size", "armor", "force", "lifesteal" }.Where(sn).Select(key => k.Field(key).Label.ToLowerInvariant() + " " + (si(key) > 0 ? "+" : "") + sm(key)))
-                            + (si("regen") > 0 ? ", heal " + sm("regen") : "");
+                        line = "Boost " + (Flag("ult_drain") ? "while the ultimate bar lasts" : "for " + formatted("time")) + ": "
+                            + string.Join(", ", new[] { "speed", "damage", "size", "armor", "force", "lifesteal" }.Where(IsSet).Select(key => k.Field(key).Label.ToLowerInvariant() + " " + (Number(key) > 0 ? "+" : "") + formatted(key)))
+                            + (Number("regen") > 0 ? ", heal " + formatted("regen") : "");
                         break;
                     case "heal":
-                        line = "Heal " + sm("amount") + (si("radius") > 0 ? ", and your team within " + sm("radius") : "");
+                        line = "Heal " + formatted("amount") + (Number("radius") > 0 ? ", and your team within " + formatted("radius") : "");
                         break;
                     case "block":
-                        line = (sk("hold") ? "Block while held, up to " : "Block for up to ") + sm("time") + (si("reflect") > 0 ? ", sending shots back for the first " + sm("reflect") : "");
+                        line = (Flag("hold") ? "Block while held, up to " : "Block for up to ") + formatted("time") + (Number("reflect") > 0 ? ", sending shots back for the first " + formatted("reflect") : "");
                         break;
                     case "wait":
-                        line = "Wait " + sm("time");
+                        line = "Wait " + formatted("time");
                         break;
                     case "repeat":
                         // The count is the repeats after the first run, so 1 reads "1 more time"
                         // and 2 reads "2 more times".
-                        line = "Do it " + sm("count") + " more time" + (si("count") == 1 ? "" : "s");
+                        line = "Do it " + formatted("count") + " more time" + (Number("count") == 1 ? "" : "s");
                         break;
                     default:
                         line = k.Name;
@@ -839,9 +839,9 @@ namespace CyleMex.Scripting.Creator
             {
                 double v;
                 var want = s.ToTuning(r.Stats.TryGetValue(s.Key, out v) ? v : s.Default);
-                var bv = b.Basic(s.Key);
+                var baseValue = b.Basic(s.Key);
                 // A stat the base lacks is always written; one within 1e-9 of the base's is not.
-                if (!bv.HasValue || Math.Abs(bv.Value - want) > 1e-9) edits[b.TuningSection + ".basic." + s.Key] = want;
+                if (!baseValue.HasValue || Math.Abs(baseValue.Value - want) > 1e-9) edits[b.TuningSection + ".basic." + s.Key] = want;
             }
             return edits;
         }
