@@ -351,9 +351,9 @@ namespace CyleMex.Scripting.Creator
                 if (!poses.Contains(stray)) Poses.Remove(stray);
                 else
                 {
-                    (int f, int hz) = Poses[stray];
-                    Poses[stray] = (Math.Max(0, Math.Min(32, f)),
-                                    Math.Max(0, Math.Min(16, hz)));
+                    (int row, int frames) = Poses[stray];
+                    Poses[stray] = (Math.Max(0, Math.Min(32, row)),
+                                    Math.Max(0, Math.Min(16, frames)));
                 }
 
             // A button holds one move, whatever the catalogue would admit.
