@@ -32,13 +32,13 @@ namespace CyleMex.Scripting
 				return null;
 			// Reuses the cached wrapper so one entity always maps to one Lua userdata and identity
 			// comparisons in scripts hold.
-			if (e.ScriptHandle is EntityLua w)
-				return w;
+			if (e.ScriptHandle is EntityLua cached)
+				return cached;
 			// Anything that is not a Fighter is assumed to be an Actor; another Entity subtype
 			// would throw an InvalidCastException here.
-			EntityLua w2 = e is Fighter f ? (EntityLua)new FighterLua(f) : new ActorLua((Actor)e);
-			e.ScriptHandle = w2;
-			return w2;
+			EntityLua wrapper = e is Fighter f ? (EntityLua)new FighterLua(f) : new ActorLua((Actor)e);
+			e.ScriptHandle = wrapper;
+			return wrapper;
 		}
 
 		[MoonSharpHidden]
