@@ -346,11 +346,11 @@ namespace CyleMex.Game
             return stepper;
         }
 
-        void Apply(int m, int mu, int e)
+        void Apply(int master, int music, int effects)
         {
             // Volume is applied live on every step. Saving happens only when the screen is
             // destroyed.
-            settings.SetVolume(m, mu, e);
+            settings.SetVolume(master, music, effects);
         }
 
         public override void Cancel()
