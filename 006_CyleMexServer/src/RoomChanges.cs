@@ -148,10 +148,10 @@ public static class RoomChanges
         if (b.Mode.HitPauseOn)
         {
             // A side whose hit pause was off is compared as a plain one-frame pause.
-            ModeTuning aa = a.Mode.HitPauseOn ? a.Mode : new ModeTuning { HitPause = 1 }, bb = b.Mode;
-            Text(items, "Ranged Pause", Frames(aa.RangedPause), Frames(bb.RangedPause));
-            Text(items, "Melee Pause", Frames(aa.MeleePause), Frames(bb.MeleePause));
-            Text(items, "Attacker Pause", Frames(aa.AttackerPause), Frames(bb.AttackerPause));
+            ModeTuning wasTuning = a.Mode.HitPauseOn ? a.Mode : new ModeTuning { HitPause = 1 }, nowTuning = b.Mode;
+            Text(items, "Ranged Pause", Frames(wasTuning.RangedPause), Frames(nowTuning.RangedPause));
+            Text(items, "Melee Pause", Frames(wasTuning.MeleePause), Frames(nowTuning.MeleePause));
+            Text(items, "Attacker Pause", Frames(wasTuning.AttackerPause), Frames(nowTuning.AttackerPause));
         }
 
         return items;
