@@ -110,10 +110,10 @@ namespace CyleMex.Scripting
             g["TICK_MS"] = src.Get("TICK_MS");
             g["TICKS_PER_SECOND"] = src.Get("TICKS_PER_SECOND");
             // A read-only tunables table for the bots, which can't change game state.
-            DynValue tun = src.Get("tuning");
+            DynValue tuning = src.Get("tuning");
             // The bot-side tuning view has no owner. Any engine entities nested inside it read as
             // nil rather than as views.
-            g["tuning"] = tun.Type == DataType.Table ? UserData.Create(new ReadOnlyTable(tun.Table, null)) : DynValue.Nil;
+            g["tuning"] = tuning.Type == DataType.Table ? UserData.Create(new ReadOnlyTable(tuning.Table, null)) : DynValue.Nil;
 
             GameCommons.Lua.ILuaLog log = lua.Log;
             g["log"] = (Action<string>)(msg => log.Info("[Bot] " + msg));

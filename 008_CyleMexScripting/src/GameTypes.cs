@@ -366,8 +366,8 @@ namespace CyleMex.Scripting {
                     switch (h.ColorType) {
                         case 0: {                                  // greyscale
                             int v = Sample(raw, at, x, h.BitDepth);
-                            int g1 = v * 255 / max;
-                            r = g = b = (byte)g1;
+                            int grey = v * 255 / max;
+                            r = g = b = (byte)grey;
                             if (key != null && v == key[0]) { a = 0; }
                             break;
                         }

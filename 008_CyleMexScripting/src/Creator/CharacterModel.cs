@@ -153,7 +153,7 @@ namespace CyleMex.Scripting.Creator
                                    ? (string)sm["material"] : "part";
                     // A channel material takes the palette colour over the fragment's own colour;
                     // any other material keeps its authored colour, or grey when none is a string.
-                    var colour = colours.TryGetValue(material, out var hx) ? hx
+                    var colour = colours.TryGetValue(material, out var paletteHex) ? paletteHex
                                  : sm["color"]?.Type == JTokenType.String
                                    ? ((string)sm["color"]).TrimStart('#') : "c0c0c0";
                     var tris = (sm["triangles"] as JArray)?.Where(t => t.Type == JTokenType.Integer)

@@ -197,9 +197,9 @@ namespace CyleMex.Scripting.Creator
             // built on it has a section named after its own id.
             string own = r.ReplacesBase ? b.TuningSection : r.Id;
             if (!string.IsNullOrEmpty(own)
-                && patch[own] is JObject own2)
+                && patch[own] is JObject ownSection)
             {
-                foreach (KeyValuePair<string, double> leaf in TuningPatch.Leaves(own2))
+                foreach (KeyValuePair<string, double> leaf in TuningPatch.Leaves(ownSection))
                 {
                     string path = b.TuningSection + "." + leaf.Key;
                     // Stat keys are skipped here; they are kept on the recipe by other means.
