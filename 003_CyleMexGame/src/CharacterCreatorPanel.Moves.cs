@@ -14,11 +14,11 @@ namespace CyleMex.Game
         /// fighter's own move back.</summary>
         private void BuildMoves()
         {
-            var mbSel = Moves.Button(Creator.Button);
+            var selectedButton = Moves.Button(Creator.Button);
             var scope = new ButtonScope
             {
-                panel = this, mbSel = mbSel,
-                orig = mbSel == null ? null : Creator.Base?.MoveOn(mbSel.Id),
+                panel = this, selectedButton = selectedButton,
+                orig = selectedButton == null ? null : Creator.Base?.MoveOn(selectedButton.Id),
                 baseName = Creator.Base?.Name,
             };
             Section("BUTTONS", "Pick a button to give it a move or change the one it has. " + Recipe.Moves.Count + " of " + Moves.MaxMoves + " moves of your own.");
@@ -35,7 +35,7 @@ namespace CyleMex.Game
                 pick.targetGraphic = cell.card;
                 pick.onClick.AddListener(cell.Select);
                 HoverTip.Add(cell.card, cell.Tip);
-                if (mbSel != null && b.Id == mbSel.Id) cell.card.gameObject.AddComponent<Outline>().effectColor = Picked;
+                if (selectedButton != null && b.Id == selectedButton.Id) cell.card.gameObject.AddComponent<Outline>().effectColor = Picked;
                 cell.icon = UIFactory.Image("Icon", cell.card.transform, None);
                 cell.icon.raycastTarget = false;
                 UIFactory.Place(cell.icon.rectTransform, new Vector2(0, 1), new Vector2(0, 1), new Vector2(4, -4), new Vector2(40, 40));
@@ -46,13 +46,13 @@ namespace CyleMex.Game
                 cell.Refresh();
                 refreshers.Add(cell.Refresh);
             }
-            if (mbSel == null) return;
+            if (selectedButton == null) return;
 
-            var slot = Creator.SlotOf(mbSel.Id);
+            var slot = Creator.SlotOf(selectedButton.Id);
             if (slot == CharacterCreator.Slot.New)
             {
                 // The editor carries the button's own actions: start over, remove (bringing the original back).
-                BuildMoveEditor(Recipe.MoveOn(mbSel.Id), mbSel, scope.orig);
+                BuildMoveEditor(Recipe.MoveOn(selectedButton.Id), selectedButton, scope.orig);
                 return;
             }
 
@@ -60,29 +60,29 @@ namespace CyleMex.Game
             switch (slot)
             {
                 case CharacterCreator.Slot.Original:
-                    Section(mbSel.Label.ToUpperInvariant() + ": THE " + (scope.baseName ?? "").ToUpperInvariant() + "'S " + scope.orig.Title.ToUpperInvariant(), scope.orig.Description);
+                    Section(selectedButton.Label.ToUpperInvariant() + ": THE " + (scope.baseName ?? "").ToUpperInvariant() + "'S " + scope.orig.Title.ToUpperInvariant(), scope.orig.Description);
                     actionsRow = Block("SlotActions", 46);
                     Small(actionsRow, "Replace", "Replace it", 0, 4, 160, scope.ReplaceWithPreset, scope.ReplaceTip);
-                    Small(actionsRow, "MakeOwn", "Make my own", 170, 4, 160, scope.AddMove, () => "A blank move on " + mbSel.Label + " to build step by step");
+                    Small(actionsRow, "MakeOwn", "Make my own", 170, 4, 160, scope.AddMove, () => "A blank move on " + selectedButton.Label + " to build step by step");
                     Small(actionsRow, "TurnOff", "Turn it off", 340, 4, 160, scope.TurnOff, scope.OffTip);
                     Small(actionsRow, "Numbers", "Its numbers", 510, 4, 160, scope.ShowNumbers, scope.NumbersTip);
                     break;
                 case CharacterCreator.Slot.Off:
-                    Section(mbSel.Label.ToUpperInvariant() + ": TURNED OFF", "It does nothing in a match.");
+                    Section(selectedButton.Label.ToUpperInvariant() + ": TURNED OFF", "It does nothing in a match.");
                     actionsRow = Block("SlotActions", 46);
                     Small(actionsRow, "TurnOn", "Turn it on", 0, 4, 160, scope.TurnOn, () => "The " + scope.baseName + "'s move comes back");
-                    Small(actionsRow, "Preset", "Ready-made move", 170, 4, 200, scope.PickPreset, () => "Put a ready-made move on " + mbSel.Label);
-                    Small(actionsRow, "MakeOwn", "Make my own", 380, 4, 160, scope.AddMove, () => "A blank move on " + mbSel.Label + " to build step by step");
+                    Small(actionsRow, "Preset", "Ready-made move", 170, 4, 200, scope.PickPreset, () => "Put a ready-made move on " + selectedButton.Label);
+                    Small(actionsRow, "MakeOwn", "Make my own", 380, 4, 160, scope.AddMove, () => "A blank move on " + selectedButton.Label + " to build step by step");
                     break;
                 default:
-                    Section(mbSel.Label.ToUpperInvariant() + ": NOTHING YET", "Give it a ready-made move, or build one of your own.");
+                    Section(selectedButton.Label.ToUpperInvariant() + ": NOTHING YET", "Give it a ready-made move, or build one of your own.");
                     actionsRow = Block("SlotActions", 46);
-                    Small(actionsRow, "Preset", "Ready-made move", 0, 4, 200, scope.ChoosePreset, () => "Put a ready-made move on " + mbSel.Label);
+                    Small(actionsRow, "Preset", "Ready-made move", 0, 4, 200, scope.ChoosePreset, () => "Put a ready-made move on " + selectedButton.Label);
                     Small(actionsRow, "MakeOwn", "Make my own", 210, 4, 160, scope.AddMove,
-                        () => Recipe.Moves.Count >= Moves.MaxMoves ? "At most " + Moves.MaxMoves + " moves of your own" : "A blank move on " + mbSel.Label + " to build step by step");
+                        () => Recipe.Moves.Count >= Moves.MaxMoves ? "At most " + Moves.MaxMoves + " moves of your own" : "A blank move on " + selectedButton.Label + " to build step by step");
                     break;
             }
-            if (chooser == "preset") PresetChooser(mbSel);
+            if (chooser == "preset") PresetChooser(selectedButton);
         }
 
         /// <summary>Moves a slider to a step without calling its listener; left alone while dragged.</summary>

@@ -273,26 +273,26 @@ namespace CyleMex.Game
         sealed class ButtonScope
         {
             public CharacterCreatorPanel panel;
-            public MoveButton mbSel;
+            public MoveButton selectedButton;
             public OriginalMove orig;
             public string baseName;
             public void ChoosePreset() => panel.OpenChooser("preset");
 
-            public void AddMove() => panel.Creator.AddMove(mbSel.Id);
+            public void AddMove() => panel.Creator.AddMove(selectedButton.Id);
 
             public void ReplaceWithPreset() => panel.OpenChooser("preset");
 
-            public string ReplaceTip() => string.Concat("A move of your own on ", mbSel.Label, " instead of the ", orig.Title, " (you can bring it back)");
+            public string ReplaceTip() => string.Concat("A move of your own on ", selectedButton.Label, " instead of the ", orig.Title, " (you can bring it back)");
 
-            public void TurnOff() => panel.Creator.TurnOff(mbSel.Id, true);
+            public void TurnOff() => panel.Creator.TurnOff(selectedButton.Id, true);
 
-            public string OffTip() => string.Concat(mbSel.Label, " does nothing (you can turn it back on)");
+            public string OffTip() => string.Concat(selectedButton.Label, " does nothing (you can turn it back on)");
 
             public void ShowNumbers() => panel.Creator.ShowPage("numbers");
 
             public string NumbersTip() => string.Concat("Cooldowns, damage and timings of the ", baseName, "'s moves are on All Numbers");
 
-            public void TurnOn() => panel.Creator.TurnOff(mbSel.Id, false);
+            public void TurnOn() => panel.Creator.TurnOff(selectedButton.Id, false);
 
             public void PickPreset() => panel.OpenChooser("preset");
         }
