@@ -18,7 +18,7 @@ namespace CyleMex.Game
     public sealed class GameTypesPanel : MonoBehaviour
     {
         private IGameTypesActions actions;
-        private GameTypeWorkspace Ws => actions.Workspace;
+        private GameTypeWorkspace Workspace => actions.Workspace;
         private GameTypeBrowser Browser => actions.Browser;
 
         private RectTransform list, detail, picker, pickerRows;
@@ -61,7 +61,7 @@ namespace CyleMex.Game
 
         /// <summary>The shown entry's own button (else New).</summary>
         public Selectable DefaultButton => ShowsOnline(out GameTypeRef type) && onlineButtons.TryGetValue(type.ContentHash, out Button onlineButton) ? onlineButton
-            : Ws != null && rowButtons.TryGetValue(Ws.Selected, out Button entryButton) ? (Selectable) entryButton : newButton;
+            : Workspace != null && rowButtons.TryGetValue(Workspace.Selected, out Button entryButton) ? (Selectable) entryButton : newButton;
 
         public void Open()
         {
@@ -71,15 +71,15 @@ namespace CyleMex.Game
             // entry's details and not on an online type left selected earlier.
             Browser?.ClearSelection();
             Browser?.Refresh();
-            if (Ws != null)
+            if (Workspace != null)
             {
                 // Removing each handler before adding it keeps a second Open from subscribing
                 // twice, which would run Refresh and OnValidated twice per event.
-                Ws.Changed -= Refresh;
-                Ws.Changed += Refresh;
-                Ws.Validated -= OnValidated;
-                Ws.Validated += OnValidated;
-                Ws.Refresh();
+                Workspace.Changed -= Refresh;
+                Workspace.Changed += Refresh;
+                Workspace.Validated -= OnValidated;
+                Workspace.Validated += OnValidated;
+                Workspace.Refresh();
             }
             else
             {
@@ -92,10 +92,10 @@ namespace CyleMex.Game
         /// </summary>
         private void OnDestroy()
         {
-            if (Ws != null)
+            if (Workspace != null)
             {
-                Ws.Changed -= Refresh;
-                Ws.Validated -= OnValidated;
+                Workspace.Changed -= Refresh;
+                Workspace.Validated -= OnValidated;
             }
         }
 
@@ -117,9 +117,9 @@ namespace CyleMex.Game
             // The status text must receive raycasts, or its hover tip naming the library folder
             // would never appear.
             status.raycastTarget = true;
-            HoverTip.Add(status, () => Ws == null ? null : "Your game types are in " + Ws.Library.Root + " (and downloads in its Download folder)");
+            HoverTip.Add(status, () => Workspace == null ? null : "Your game types are in " + Workspace.Library.Root + " (and downloads in its Download folder)");
 
-            newButton = LobbyStyle.Button("New", root, "New", () => Ws?.CreateNew("New Game Type", null), 19);
+            newButton = LobbyStyle.Button("New", root, "New", () => Workspace?.CreateNew("New Game Type", null), 19);
             newButton.transform.Place(new Vector2(1, 1), new Vector2(1, 1), new Vector2(-352, -28), new Vector2(110, 38));
             HoverTip.Add(newButton, () => "A new game type of your own, starting from Standard (Duplicate starts from the selected one)");
             importButton = LobbyStyle.Button("Import", root, "Import", actions.ImportTypes, 19);
@@ -129,7 +129,7 @@ namespace CyleMex.Game
             workshop.transform.Place(new Vector2(1, 1), new Vector2(1, 1), new Vector2(-474, -28), new Vector2(200, 38));
             HoverTip.Add(workshop, () => "The Fighter Editor: change the game's fighters or make new ones (moves, stats, look, numbers)," +
                 " saved into a game type of yours");
-            Button folder = LobbyStyle.Button("Library", root, "Open folder", () => Ws?.OpenFolder(), 19);
+            Button folder = LobbyStyle.Button("Library", root, "Open folder", () => Workspace?.OpenFolder(), 19);
             folder.transform.Place(new Vector2(1, 1), new Vector2(1, 1), new Vector2(-30, -28), new Vector2(190, 38));
             HoverTip.Add(folder, () => "Opens your Custom folder: your game types, the ones you downloaded, and your maps");
 
@@ -187,33 +187,33 @@ namespace CyleMex.Game
             check.rectTransform.offsetMin = new Vector2(16, 104);
             check.rectTransform.offsetMax = new Vector2(-16, -236);
 
-            editNumbers = Action(box, "EditNumbers", "Edit numbers", 0, 1, () => actions.OpenTuningEditor(Ws.Selected),
+            editNumbers = Action(box, "EditNumbers", "Edit numbers", 0, 1, () => actions.OpenTuningEditor(Workspace.Selected),
                 () => "Change this type's numbers (sizes, speeds, damage, cooldowns…)");
             customize = Action(box, "CustomizeScript", "Customize script", 1, 1, () =>
             { picking = true; Refresh(); }, () => "Copy one of the game's scripts into this type to change how something works");
-            openFolder = Action(box, "OpenFolder", "Open folder", 2, 1, () => Ws.OpenFolder(Ws.Selected),
-                () => Ws.Selected?.Folder == null ? "Opens the folder this type's .nqgt file is in" : "Opens this type's folder: its files are edited there");
-            validate = Action(box, "Validate", "Validate", 3, 1, () => Ws.StartValidate(Ws.Selected),
+            openFolder = Action(box, "OpenFolder", "Open folder", 2, 1, () => Workspace.OpenFolder(Workspace.Selected),
+                () => Workspace.Selected?.Folder == null ? "Opens the folder this type's .nqgt file is in" : "Opens this type's folder: its files are edited there");
+            validate = Action(box, "Validate", "Validate", 3, 1, () => Workspace.StartValidate(Workspace.Selected),
                 () => "Runs the server's whole check: files, numbers, scripts and a bot brawl on every arena");
             practice = Action(box, "Practice", "Practice", 0, 0, () =>
             {
                 // Inside a room, Practice instead brings the selected type to the room, passing
                 // false, and no practice match is started.
-                if (actions.InRoom) { actions.UseTypeInRoom(Ws.Selected, false); }
-                else { actions.PracticeType(Ws.Selected); }
-            }, () => actions.InRoom ? actions.WhyNotUseInRoom(Ws.Selected) ?? (actions.RoomTypeAction(Ws.Selected) == "Update Room"
+                if (actions.InRoom) { actions.UseTypeInRoom(Workspace.Selected, false); }
+                else { actions.PracticeType(Workspace.Selected); }
+            }, () => actions.InRoom ? actions.WhyNotUseInRoom(Workspace.Selected) ?? (actions.RoomTypeAction(Workspace.Selected) == "Update Room"
                     ? "The room plays an older version of this type: bring it these numbers and files (the room's chat says what changes)"
                     : "Switch the room to this game type, its settings kept (the room's chat says what changes)")
-                : Ws.WhyNotPractice(Ws.Selected) ?? "Try the type against sparring bots");
-            duplicate = Action(box, "Duplicate", "Duplicate", 1, 0, () => Ws.Duplicate(Ws.Selected),
+                : Workspace.WhyNotPractice(Workspace.Selected) ?? "Try the type against sparring bots");
+            duplicate = Action(box, "Duplicate", "Duplicate", 1, 0, () => Workspace.Duplicate(Workspace.Selected),
                 () => "Makes a copy of your own to change");
-            export = Action(box, "Export", "Export", 2, 0, () => actions.ExportType(Ws.Selected),
+            export = Action(box, "Export", "Export", 2, 0, () => actions.ExportType(Workspace.Selected),
                 () => "Saves the type as a .nqgt file to share");
-            delete = Action(box, "Delete", "Delete", 3, 0, () => actions.ConfirmDeleteType(Ws.Selected),
-                () => Ws.Selected?.Origin == GameTypeOrigin.Mine ? "Moves your type to the Trash folder"
+            delete = Action(box, "Delete", "Delete", 3, 0, () => actions.ConfirmDeleteType(Workspace.Selected),
+                () => Workspace.Selected?.Origin == GameTypeOrigin.Mine ? "Moves your type to the Trash folder"
                     : "Removes the download (it comes back with a room that uses it)");
-            publish = Action(box, "Publish", "Publish", 0, 2, () => actions.ConfirmPublishType(Ws.Selected),
-                () => Browser?.WhyNotPublish(Ws.Selected) ?? "Puts it on the server: everyone there can download it from Game Types");
+            publish = Action(box, "Publish", "Publish", 0, 2, () => actions.ConfirmPublishType(Workspace.Selected),
+                () => Browser?.WhyNotPublish(Workspace.Selected) ?? "Puts it on the server: everyone there can download it from Game Types");
             // Online actions:
             download = Action(box, "Download", "Download", 0, 0, DownloadShown,
                 () => ShowsOnline(out GameTypeRef shown) ? Browser.WhyNotDownload(shown.ContentHash) ?? "Keeps a copy in your game types (a room with it starts at once)" : null);
@@ -259,7 +259,7 @@ namespace CyleMex.Game
         {
             // Without a workspace, nothing else is built or updated; only the status line says
             // why.
-            if (Ws == null) { SafeText.Set(status, "Game types aren't available: the game's files weren't found."); return; }
+            if (Workspace == null) { SafeText.Set(status, "Game types aren't available: the game's files weren't found."); return; }
             Browser?.EnsureLoaded();
             List<GameTypeRef> online = OnlineRows();
             string key = ListKey(online);
@@ -269,13 +269,13 @@ namespace CyleMex.Game
             // The online details take precedence: they show only while ShowsOnline holds, and in
             // every other case the library selection is shown, including the null and Standard
             // cases.
-            if (ShowsOnline(out GameTypeRef shownOnline)) { ShowOnline(shownOnline); } else { ShowDetail(Ws.Selected); }
-            string line = $"{Ws.Library.Mine.Count} of your own · {Ws.Library.Downloaded.Count} downloaded"
+            if (ShowsOnline(out GameTypeRef shownOnline)) { ShowOnline(shownOnline); } else { ShowDetail(Workspace.Selected); }
+            string line = $"{Workspace.Library.Mine.Count} of your own · {Workspace.Library.Downloaded.Count} downloaded"
                 + (online != null ? $" · {online.Count} on the server" : "");
             // While the workspace is busy, its message replaces the counts, and New stays disabled
             // until it is idle again.
-            SafeText.Set(status, Ws.Busy ?? line);
-            newButton.interactable = Ws.Busy == null;
+            SafeText.Set(status, Workspace.Busy ?? line);
+            newButton.interactable = Workspace.Busy == null;
         }
 
         /// <summary>The online rows while the browser is about the current server, else none.</summary>
@@ -290,14 +290,14 @@ namespace CyleMex.Game
         private string ListKey(List<GameTypeRef> online)
         {
             StringBuilder builder = new StringBuilder();
-            foreach (GameTypeEntry entry in Ws.Entries)
+            foreach (GameTypeEntry entry in Workspace.Entries)
             {
                 builder.Append(entry.Location).Append('|').Append(entry.Hash.Short).Append('|')
-                    .Append(entry.Name).Append('|').Append(Ws.Mark(entry)).Append('\n');
+                    .Append(entry.Name).Append('|').Append(Workspace.Mark(entry)).Append('\n');
             }
             // The selection is part of the key because the selected row is built with a different
             // colour, and the colour only changes on a rebuild.
-            builder.Append("selected ").Append(Ws.Selected?.Location).Append(' ').Append(Browser?.Selected.Short).Append('\n');
+            builder.Append("selected ").Append(Workspace.Selected?.Location).Append(' ').Append(Browser?.Selected.Short).Append('\n');
             if (online != null)
             {
                 builder.Append("online ").Append(Browser.ServerName).Append(' ').Append(Browser.HasMore).Append(' '
@@ -322,13 +322,13 @@ namespace CyleMex.Game
             rowButtons.Clear();
             onlineButtons.Clear();
             Group("STANDARD");
-            Row(Ws.Library.Standard);
+            Row(Workspace.Library.Standard);
             Group("MINE");
-            if (Ws.Library.Mine.Count == 0) { Note("None yet: New or Duplicate makes one."); }
-            foreach (GameTypeEntry entry in Ws.Library.Mine) { Row(entry); }
+            if (Workspace.Library.Mine.Count == 0) { Note("None yet: New or Duplicate makes one."); }
+            foreach (GameTypeEntry entry in Workspace.Library.Mine) { Row(entry); }
             Group("DOWNLOADED");
-            if (Ws.Library.Downloaded.Count == 0) { Note("Types you played online or downloaded are kept here."); }
-            foreach (GameTypeEntry entry in Ws.Library.Downloaded) { Row(entry); }
+            if (Workspace.Library.Downloaded.Count == 0) { Note("Types you played online or downloaded are kept here."); }
+            foreach (GameTypeEntry entry in Workspace.Library.Downloaded) { Row(entry); }
             if (online == null) { return; }
             // The server name is cleaned before it is put in upper case, because it comes from the
             // server.
@@ -365,7 +365,7 @@ namespace CyleMex.Game
         {
             // The selection is compared by reference and not by value, so it depends on the
             // workspace handing out the same entry objects it lists.
-            bool selected = ReferenceEquals(entry, Ws.Selected);
+            bool selected = ReferenceEquals(entry, Workspace.Selected);
             Image row = LobbyStyle.ListRow("Type_" + (entry.Location ?? "standard"), list, RowH, selected ? LobbyStyle.Hex("00FF0C") : Color.white);
             Button button = row.gameObject.AddComponent<Button>();
             button.targetGraphic = row;
@@ -379,10 +379,10 @@ namespace CyleMex.Game
             // The library selection and the online selection exclude each other, so the online one
             // is cleared first. When the clicked entry is already selected, Refresh is called here
             // so the cleared picker and browser state show. Otherwise the refresh is left to
-            // Ws.Select.
-            button.onClick.AddListener(() => { picking = false; Browser?.ClearSelection(); bool same = ReferenceEquals(entry, Ws.Selected); Ws.Select(entry); if (same) { Refresh(); } });
+            // Workspace.Select.
+            button.onClick.AddListener(() => { picking = false; Browser?.ClearSelection(); bool same = ReferenceEquals(entry, Workspace.Selected); Workspace.Select(entry); if (same) { Refresh(); } });
 
-            string mark = Ws.Mark(entry);
+            string mark = Workspace.Mark(entry);
             string views = entry.Manifest?.ViewsLabel;
             // The "!" mark draws the name in the error colour. The same mark is part of the list
             // key, so a change of mark forces a rebuild.
@@ -392,7 +392,7 @@ namespace CyleMex.Game
             // Only the row's image receives raycasts, so a click on the label still reaches the
             // button.
             label.raycastTarget = false;
-            HoverTip.Add(button, () => Ws.StatusLine(entry));
+            HoverTip.Add(button, () => Workspace.StatusLine(entry));
             rowObjects.Add(row.gameObject);
             rowButtons[entry] = button;
         }
@@ -404,7 +404,7 @@ namespace CyleMex.Game
             // A null entry is treated as Standard, so every later use of e. below runs only when
             // standard is false.
             bool standard = e == null || e.IsStandard;
-            GameTypeManifest manifest = Ws.ManifestOf(e);
+            GameTypeManifest manifest = Workspace.ManifestOf(e);
 
             SafeText.Set(heading, standard ? "Standard" : e.Name);
             string kind = standard ? "Built in" : editable ? "Yours" : (own ? "Yours (.nqgt file)" : "Downloaded");
@@ -429,7 +429,7 @@ namespace CyleMex.Game
             descriptionField.interactable = editable;
             descriptionField.gameObject.SetActive(!standard);
 
-            GameTypeSummary summary = Ws.SummaryOf(e);
+            GameTypeSummary summary = Workspace.SummaryOf(e);
             SafeText.Set(changes, standard ? "" : (summary == null ? "" : "Changes: " + summary.ChangesLine() + " · " + PackageArchive.Kb(summary.ArchiveBytes)));
 
             string history = !standard && reports.TryGetValue(e.Hash, out string report) ? report : null;
@@ -438,9 +438,9 @@ namespace CyleMex.Game
             check.supportRichText = false;
             // The stored report is cut again here to 1400 characters plus "…", so it fits the
             // check box.
-            check.text = SafeText.Clean(Ws.StatusLine(e)) + (history != null ? "\n\n" + Clip(history, 1400) : "");
+            check.text = SafeText.Clean(Workspace.StatusLine(e)) + (history != null ? "\n\n" + Clip(history, 1400) : "");
 
-            bool idle = Ws.Busy == null;
+            bool idle = Workspace.Busy == null;
             // The actions are shown first: a label under an inactive button isn't found.
             ShowActions(true, own);
             editNumbers.interactable = editable && idle;
@@ -450,7 +450,7 @@ namespace CyleMex.Game
             LobbyStyle.SetLabel(practice, actions.InRoom ? actions.RoomTypeAction(e) : "Practice");
             // Inside a room, the button swaps the room's type, so its label and whether it can be
             // pressed come from the room, not from practice.
-            practice.interactable = actions.InRoom ? actions.WhyNotUseInRoom(e) == null : Ws.WhyNotPractice(e) == null;
+            practice.interactable = actions.InRoom ? actions.WhyNotUseInRoom(e) == null : Workspace.WhyNotPractice(e) == null;
             duplicate.interactable = idle;
             // Export needs a readable package: the entry must not be Standard, must have no
             // problems and must have a non-zero hash.
@@ -611,7 +611,7 @@ namespace CyleMex.Game
             string group = null;
             // A header is written whenever the area differs from the previous file's area. Files
             // of one area must therefore come in one run, or the area gets several headers.
-            foreach (string file in Ws.BaseScripts())
+            foreach (string file in Workspace.BaseScripts())
             {
                 int slash = file.IndexOf('/');
                 string area = slash > 0 ? file.Substring(0, slash) : file;
@@ -638,7 +638,7 @@ namespace CyleMex.Game
                 {
                     // The message is shown with whatever the call returned, so its text comes from
                     // CustomizeScript, whether the copy worked or failed.
-                    string error = Ws.CustomizeScript(own, captured);
+                    string error = Workspace.CustomizeScript(own, captured);
                     picking = false;
                     actions.ShowMessage("Customize script", error);
                     Refresh();
@@ -667,8 +667,8 @@ namespace CyleMex.Game
 
         private void SaveDetails()
         {
-            GameTypeEntry entry = Ws.Selected;
-            string error = Ws.SaveDetails(entry, nameField.text, versionField.text, descriptionField.text);
+            GameTypeEntry entry = Workspace.Selected;
+            string error = Workspace.SaveDetails(entry, nameField.text, versionField.text, descriptionField.text);
             if (error != null) { actions.ShowMessage("Game type", error); }
             // The fields are reloaded from the saved manifest even when saving fails, so text the
             // save refused is replaced.
