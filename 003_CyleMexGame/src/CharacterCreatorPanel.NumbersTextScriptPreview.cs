@@ -256,17 +256,17 @@ namespace CyleMex.Game
             // The script is cut into pieces of roughly the given sizes, and each piece gets its
             // own field. A piece becomes its own block, named with a _k suffix only when there is
             // more than one.
-            string[] parts = CodeField.Pieces(text(), 4000, 1800).ToArray();
+            string[] parts = CodeField.Pieces(text(), CodeField.MaxPieceChars, 1800).ToArray();
             CodeField[] fields = new CodeField[parts.Length];
             for (int k = 0; k < parts.Length; k++)
             {
                 // The loop index is copied so each part's listener and refresher keep their own
                 // part number.
-                int k_ = k;
-                bool last = k_ == parts.Length - 1;
-                RectTransform holder = Block(parts.Length == 1 ? name : name + "_" + k_, (last ? minHeight : 40) + 12, Hex("1E1E1EF0"));
+                int partIndex = k;
+                bool last = partIndex == parts.Length - 1;
+                RectTransform holder = Block(parts.Length == 1 ? name : name + "_" + partIndex, (last ? minHeight : 40) + 12, Hex("1E1E1EF0"));
                 LayoutElement holderLayout = holder.GetComponent<LayoutElement>();
-                CodeField field = fields[k_] = CodeField.Create(holder, parts[k_], readOnly);
+                CodeField field = fields[partIndex] = CodeField.Create(holder, parts[partIndex], readOnly);
                 RectTransform fieldRect = (RectTransform)field.transform;
                 float? sized = null;
                 // Each line of text adds 23.5 to the box's height, plus 40. So 3 lines give 40 + 3
@@ -275,7 +275,7 @@ namespace CyleMex.Game
                 // part raises its holder's layout height, so no part's text runs over the next; the
                 // last holder keeps at least the height asked for.
                 void Resize(string t) { float h = 40 + (t.Count(c => c == '\n') + 1) * 23.5f; if (sized == null || h > sized) { sized = h; Stretch(fieldRect, 6, 6, h + 12); holderLayout.minHeight = h + 12; } }
-                Resize(parts[k_]);
+                Resize(parts[partIndex]);
                 // A change in any part sends the whole script onward, joined back from every part
                 // in order. The split into parts is only for display.
                 field.onValueChanged.AddListener(t => { Resize(t); changed(string.Concat(fields.Select(f => f.text))); });
@@ -284,7 +284,7 @@ namespace CyleMex.Game
                     // A read-only part is put back to the piece it was built with, so it can't
                     // drift from the text this page was built from. Editable parts keep whatever
                     // the player typed.
-                    if (readOnly && field.text != parts[k_]) field.SetTextWithoutNotify(parts[k_]);
+                    if (readOnly && field.text != parts[partIndex]) field.SetTextWithoutNotify(parts[partIndex]);
                     Resize(field.text);
                 });
             }
