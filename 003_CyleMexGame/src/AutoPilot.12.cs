@@ -82,13 +82,13 @@ namespace CyleMex.Game
         /// then has the Bully hit a bot that cannot act. It then checks that both freeze for
         /// exactly the configured pauses and that both thaw afterwards.
         /// </summary>
-        private sealed class cf : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class HitPauseMachine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
             public GameRoot root;
-            private be shared;
-            public AutoPilot aog;
+            private HitPauseScope shared;
+            public AutoPilot pilot;
             private MasterRoomController lobby;
             private MasterRoomView lobbyView;
             private OfflineRoom room;
@@ -103,9 +103,9 @@ namespace CyleMex.Game
             private int ticksSinceHit;
             private int wait;
             [DebuggerHidden]
-            public cf(int a)
+            public HitPauseMachine(int startState)
             {
-                state = a;
+                state = startState;
             }
 
             [DebuggerHidden]
@@ -119,7 +119,7 @@ namespace CyleMex.Game
                 {
                     case 0:
                         state = -1;
-                        shared = new be();
+                        shared = new HitPauseScope();
                         lobby = root.MasterRoom;
                         lobbyView = root.MasterRoomView;
                         lobby.OpenCreate();
@@ -146,14 +146,14 @@ namespace CyleMex.Game
                         return true;
                     case 2:
                         state = -1;
-                        // These are the rows whose presence aec looks up in the later steps.
+                        // These are the rows whose presence FindRow looks up in the later steps.
                         shared.rows = new string[]
                         {
                             "HitPause", "RangedPause", "MeleePause", "AttackerPause"
                         };
-                        shared.aed("with Hit Pause on");
+                        shared.CheckFormRows("with Hit Pause on");
                         Expect(shared.create.ShowTabOf("HitPause"), "the Hit Pause switch is on no tab");
-                        current = aog.Shot("hitpause_01_create");
+                        current = pilot.Shot("hitpause_01_create");
                         state = 3;
                         return true;
                     case 3:
@@ -167,14 +167,14 @@ namespace CyleMex.Game
                         return true;
                     case 4:
                         state = -1;
-                        shared.aed("with the Fog of War on too");
+                        shared.CheckFormRows("with the Fog of War on too");
                         shared.create.ShowTabOf("HitPause");
-                        current = aog.Shot("hitpause_02_create_with_fog");
+                        current = pilot.Shot("hitpause_02_create_with_fog");
                         state = 5;
                         return true;
                     case 5:
                         state = -1;
-                        Toggle toggle = shared.aec("HitPause")?.GetComponent<Toggle>();
+                        Toggle toggle = shared.FindRow("HitPause")?.GetComponent<Toggle>();
                         Expect(toggle != null, "no Hit Pause switch on the form");
                         // Expect only records a failure. The return stops the run here so the
                         // toggle is never dereferenced while null.
@@ -193,19 +193,19 @@ namespace CyleMex.Game
                             "the switch did not turn Hit Pause off");
                         // With Hit Pause off, all three dependent pause rows must be gone from the
                         // form, not just disabled.
-                        Expect(shared.aec("RangedPause") == null
-                            && shared.aec("MeleePause") == null
-                            && shared.aec("AttackerPause") == null,
+                        Expect(shared.FindRow("RangedPause") == null
+                            && shared.FindRow("MeleePause") == null
+                            && shared.FindRow("AttackerPause") == null,
                             "the pause rows show with Hit Pause off");
                         // The switch is turned back on before submitting, so the match starts with
                         // Hit Pause.
-                        shared.aec("HitPause").GetComponent<Toggle>().isOn = true;
+                        shared.FindRow("HitPause").GetComponent<Toggle>().isOn = true;
                         current = Frames(3);
                         state = 7;
                         return true;
                     case 7:
                         state = -1;
-                        Expect(shared.create.Form.Mode.HitPauseOn && shared.aec("MeleePause") != null,
+                        Expect(shared.create.Form.Mode.HitPauseOn && shared.FindRow("MeleePause") != null,
                             "the switch did not turn Hit Pause back on");
                         shared.create.Form.Mode.Fog = 0;
                         shared.create.Form.Type = MatchType.Attackers;
@@ -272,11 +272,11 @@ namespace CyleMex.Game
                         gap = (bully.Width + bot.Width) * 0.5f + 6f;
                         Place(bully, center);
                         // The start tick is recorded before the scripted input takes over, so
-                        // shared.aee can count ticks from here.
+                        // shared.SwingInput can count ticks from here.
                         shared.start = shared.session.Sim.Tick;
-                        aog.ScriptedInput = shared.aee;
+                        pilot.ScriptedInput = shared.SwingInput;
                         Place(bot, center + new Vector2(gap, 0f));
-                        aog.log.WriteLine(string.Format("hit pause: the Bully at {0}, {1:0} px wide; the bot {2} at {3}, {4:0} px wide",
+                        pilot.log.WriteLine(string.Format("hit pause: the Bully at {0}, {1:0} px wide; the bot {2} at {3}, {4:0} px wide",
                             new object[]
                             {
                                 bully.Position,
@@ -324,7 +324,7 @@ namespace CyleMex.Game
                     case 13:
                         {
                             state = -1;
-                            IViewProbe viewProbe = aog.Probe(root);
+                            IViewProbe viewProbe = pilot.Probe(root);
                             // The squash check only runs when a view probe exists and a blow was
                             // seen. Otherwise it is skipped without a failure.
                             if (viewProbe != null && hitTick >= 0)
@@ -332,13 +332,13 @@ namespace CyleMex.Game
                                 float squash;
                                 float angle;
                                 bool drawn = viewProbe.TryGetDrawn(bot, "squash", out squash, out angle);
-                                aog.log.WriteLine(string.Format("blow: the bot squashed by {0:0.###} along {1:0.##} rad",
+                                pilot.log.WriteLine(string.Format("blow: the bot squashed by {0:0.###} along {1:0.##} rad",
                                     squash, angle));
-                                aog.Check(drawn && Mathf.Abs(squash) > 0.01f,
+                                pilot.Check(drawn && Mathf.Abs(squash) > 0.01f,
                                     string.Format("the bat's blow squashes the bot (squash {0:0.###})", squash));
                             }
 
-                            current = aog.Shot("hitpause_03_frozen");
+                            current = pilot.Shot("hitpause_03_frozen");
                             state = 14;
                             return true;
                         }
@@ -348,7 +348,7 @@ namespace CyleMex.Game
                         // before stopping, so later steps do not inherit it.
                         if (hitTick < 0)
                         {
-                            aog.ScriptedInput = null;
+                            pilot.ScriptedInput = null;
                             return false;
                         }
 
@@ -361,12 +361,12 @@ namespace CyleMex.Game
                         state = -1;
                         // The pause must have ended on both sides. The bot must also not be
                         // flagged as paused on the current tick.
-                        aog.Check(bot.HitPauseTicks == 0
+                        pilot.Check(bot.HitPauseTicks == 0
                             && !bot.HitPausedThisTick
                             && bully.HitPauseTicks == 0,
                             "the pause ran out for both");
                         // Scripted input is cleared so later steps see live input again.
-                        aog.ScriptedInput = null;
+                        pilot.ScriptedInput = null;
                         return false;
                     default:
                         return false;
@@ -426,7 +426,7 @@ namespace CyleMex.Game
                     return true;
                 }
 
-                aog.log.WriteLine(string.Format("hit pause: the bat hit at tick {0} ({1} ticks ago), the bot {2} -> {3} frozen {4}, the Bully frozen {5}",
+                pilot.log.WriteLine(string.Format("hit pause: the bat hit at tick {0} ({1} ticks ago), the bot {2} -> {3} frozen {4}, the Bully frozen {5}",
                     new object[]
                     {
                         hitTick,
@@ -436,12 +436,12 @@ namespace CyleMex.Game
                         botPause,
                         bullyPause
                     }));
-                aog.Check(hitTick >= 0 && bot.Health < healthBefore, "the Bully's bat hurt the bot");
+                pilot.Check(hitTick >= 0 && bot.Health < healthBefore, "the Bully's bat hurt the bot");
                 // The pauses must match the rules exactly, because botPause and bullyPause are the
                 // full lengths recovered above.
-                aog.Check(botPause == match.Rules.Mode.MeleePause,
+                pilot.Check(botPause == match.Rules.Mode.MeleePause,
                     string.Format("the bot froze for the melee pause ({0} of {1})", botPause, match.Rules.Mode.MeleePause));
-                aog.Check(bullyPause == match.Rules.Mode.AttackerPause,
+                pilot.Check(bullyPause == match.Rules.Mode.AttackerPause,
                     string.Format("and so did the Bully ({0} of {1})",
                         bullyPause, match.Rules.Mode.AttackerPause));
                 current = Frames(1);

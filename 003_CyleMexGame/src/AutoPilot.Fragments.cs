@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace CyleMex.Game
 {
-    /// The shared state and lookups of the test state machines (cf, cg, ci in AutoPilot.12, cr in
+    /// The shared state and lookups of the test state machines (HitPauseMachine, cg, ci in AutoPilot.12, cr in
     /// .16, bl in .Bomb), and the fields of the machines whose steps sit in those files. ce, cj,
     /// cs and bm have no steps: they end at their first MoveNext.
     public sealed partial class AutoPilot
@@ -34,16 +34,16 @@ namespace CyleMex.Game
             public Match match;
         }
 
-        /// The Hit Pause machine's shared state (cf).
-        private sealed class be
+        /// The Hit Pause machine's shared state (HitPauseMachine).
+        private sealed class HitPauseScope
         {
             public CreateGamePanel create;
             public string[] rows;
             public MatchSession session;
             public int start;
-            public RectTransform aec(string name) => create.transform.Find("Body/" + name) as RectTransform;
-            public void aed(string when) => CheckRows(create, rows, when);
-            public InputFrame aee(Fighter f) => BatSwing(f, session.Sim.Tick - start);
+            public RectTransform FindRow(string name) => create.transform.Find("Body/" + name) as RectTransform;
+            public void CheckFormRows(string when) => CheckRows(create, rows, when);
+            public InputFrame SwingInput(Fighter f) => BatSwing(f, session.Sim.Tick - start);
         }
 
         /// The LAN host machine's shared state (ci): the same waits as HostFlow.

@@ -31,7 +31,7 @@ namespace CyleMex.Game
         private IEnumerator GamepadTest(GameRoot root) => Pad(root);
         private IEnumerator RebindTest(GameRoot root, UnityEngine.InputSystem.Gamepad pad) => Bindings(root, pad);
         private IEnumerator BullyRebuildTest(GameRoot root) => RebuildEverythingInTheCreatorCoroutine(root);
-        private IEnumerator HitPauseTest(GameRoot root) => new cf(0) { root = root, aog = this };
+        private IEnumerator HitPauseTest(GameRoot root) => new HitPauseMachine(0) { root = root, pilot = this };
         private IEnumerator KothTest(GameRoot root) => new cg(0) { root = root, aow = this };
         private IEnumerator LanHostTest(GameRoot root) => new ci(0) { root = root, api = this };
         private IEnumerator RoomTypesTest(GameRoot root) => new cr { root = root, asp = this };
