@@ -479,13 +479,13 @@ namespace CyleMex.Game
         /// defaults, and fills three teams with five bots. A hard bot brain then plays the local
         /// fighter until the match ends or the time limit runs out.
         /// </summary>
-        private sealed class cg : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class KothMachine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
             public GameRoot root;
-            public AutoPilot aow;
-            private bk hillScope;
+            public AutoPilot pilot;
+            private HillScope hillScope;
             private MasterRoomController lobby;
             private MasterRoomView lobbyView;
             private CreateGamePanel panel;
@@ -494,9 +494,9 @@ namespace CyleMex.Game
             private int shotCount;
             private int wait;
             [DebuggerHidden]
-            public cg(int a)
+            public KothMachine(int startState)
             {
-                state = a;
+                state = startState;
             }
 
             [DebuggerHidden]
@@ -537,7 +537,7 @@ namespace CyleMex.Game
                         return StepToCrownHill();
                     case 4:
                         state = -1;
-                        current = aow.Shot("koth_01_create");
+                        current = pilot.Shot("koth_01_create");
                         state = 5;
                         return true;
                     case 5:
@@ -554,7 +554,7 @@ namespace CyleMex.Game
                         return WaitForRoom();
                     case 7:
                         state = -1;
-                        current = aow.Shot("koth_02_room");
+                        current = pilot.Shot("koth_02_room");
                         state = 8;
                         return true;
                     case 8:
@@ -577,21 +577,21 @@ namespace CyleMex.Game
                         return WaitForPlay();
                     case 10:
                         state = -1;
-                        current = aow.Shot("koth_03_start");
+                        current = pilot.Shot("koth_03_start");
                         state = 11;
                         return true;
                     case 11:
                         state = -1;
                         // The local fighter is handed to a hard bot brain with seed 81 for the
                         // rest of the match.
-                        aow.LocalBrain = root.Content.Bots.Create(BotSkill.Hard, 81);
+                        pilot.LocalBrain = root.Content.Bots.Create(BotSkill.Hard, 81);
                         stoodOnHill = false;
                         shotCount = 0;
                         wait = 0;
                         return PlayOn();
                     case 12:
                         state = -1;
-                        current = aow.Shot("koth_04_on_the_hill");
+                        current = pilot.Shot("koth_04_on_the_hill");
                         state = 13;
                         return true;
                     case 13:
@@ -606,12 +606,12 @@ namespace CyleMex.Game
                         return PlayOn();
                     case 16:
                         state = -1;
-                        current = aow.Shot("koth_06_victory");
+                        current = pilot.Shot("koth_06_victory");
                         state = 17;
                         return true;
                     case 17:
                         state = -1;
-                        aow.LocalBrain = null;
+                        pilot.LocalBrain = null;
                         return false;
                     default:
                         return false;
@@ -696,7 +696,7 @@ namespace CyleMex.Game
                 // minutes.
                 if (wait < 14400 && hillScope.match.State != MatchState.Finished)
                 {
-                    Actor hill = lk(ref hillScope);
+                    Actor hill = HillOf(ref hillScope);
                     Fighter fighter = root.Session.LocalFighter;
                     // Standing on the hill means being within the hill's radius minus 40 px, so
                     // edge contact does not count. The hill's frame row must also be above 0. The
@@ -716,7 +716,7 @@ namespace CyleMex.Game
 
                 Expect(hillScope.match.Scores.Values.Sum() > 0, "nobody scored on the hill in four minutes");
                 Expect(stoodOnHill, "the local player never stood on the hill");
-                aow.log.WriteLine(string.Format("koth: scores {0}, state {1}",
+                pilot.log.WriteLine(string.Format("koth: scores {0}, state {1}",
                     string.Join(", ",
                         from kv in hillScope.match.Scores
                         select kv.Key + "=" + kv.Value), hillScope.match.State));
@@ -724,7 +724,7 @@ namespace CyleMex.Game
                 // control of the fighter. The victory shot is then skipped.
                 if (hillScope.match.State != MatchState.Finished)
                 {
-                    aow.LocalBrain = null;
+                    pilot.LocalBrain = null;
                     return false;
                 }
 
@@ -739,7 +739,7 @@ namespace CyleMex.Game
                 // 1799. The numbering comes from shotCount.
                 if (wait % 1800 == 1799)
                 {
-                    current = aow.Shot(string.Format("koth_05_play_{0}", shotCount++));
+                    current = pilot.Shot(string.Format("koth_05_play_{0}", shotCount++));
                     state = 14;
                     return true;
                 }

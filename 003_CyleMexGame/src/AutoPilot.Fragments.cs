@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace CyleMex.Game
 {
-    /// The shared state and lookups of the test state machines (HitPauseMachine, cg, ci in AutoPilot.12, cr in
+    /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine, ci in AutoPilot.12, cr in
     /// .16, bl in .Bomb), and the fields of the machines whose steps sit in those files. ce, cj,
     /// cs and bm have no steps: they end at their first MoveNext.
     public sealed partial class AutoPilot
@@ -25,11 +25,11 @@ namespace CyleMex.Game
 
         private static RectTransform lh(string name, ref FormAndMatch scope) => scope.create.transform.Find("Body/" + name) as RectTransform;
         private static int li(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
-        private static Actor lk(ref bk scope) => Hill(scope.match);
+        private static Actor HillOf(ref HillScope scope) => Hill(scope.match);
         internal static string lj(Button button) => ButtonLabel(button);
         internal static double ln() => Now();
 
-        private struct bk
+        private struct HillScope
         {
             public Match match;
         }

@@ -32,7 +32,7 @@ namespace CyleMex.Game
         private IEnumerator RebindTest(GameRoot root, UnityEngine.InputSystem.Gamepad pad) => Bindings(root, pad);
         private IEnumerator BullyRebuildTest(GameRoot root) => RebuildEverythingInTheCreatorCoroutine(root);
         private IEnumerator HitPauseTest(GameRoot root) => new HitPauseMachine(0) { root = root, pilot = this };
-        private IEnumerator KothTest(GameRoot root) => new cg(0) { root = root, aow = this };
+        private IEnumerator KothTest(GameRoot root) => new KothMachine(0) { root = root, pilot = this };
         private IEnumerator LanHostTest(GameRoot root) => new ci(0) { root = root, api = this };
         private IEnumerator RoomTypesTest(GameRoot root) => new cr { root = root, asp = this };
         private IEnumerator BombTest(GameRoot root) => new bl { root = root, aeu = this };
