@@ -784,19 +784,19 @@ namespace CyleMex.Game
         /// second human to join, and plays one short match. It then checks Play again and leaving,
         /// and that the lobby reconnects.
         /// </summary>
-        private sealed class ci : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class LanHostMachine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
             public GameRoot root;
-            private ad scope;
-            public AutoPilot api;
+            private LanHostScope scope;
+            public AutoPilot pilot;
             private bool wasOnline;
             private RoomSettings settings;
             [DebuggerHidden]
-            public ci(int a)
+            public LanHostMachine(int startState)
             {
-                state = a;
+                state = startState;
             }
 
             [DebuggerHidden]
@@ -810,7 +810,7 @@ namespace CyleMex.Game
                 {
                     case 0:
                         state = -1;
-                        scope = new ad();
+                        scope = new LanHostScope();
                         scope.lobby = root.MasterRoom;
                         scope.model = scope.lobby.Model;
                         // The online state before hosting decides whether the game is listed
@@ -831,13 +831,13 @@ namespace CyleMex.Game
                         settings.ScoreToWin = 1;
                         settings.Lives = 1;
                         settings.RespawnSeconds = 3;
-                        current = api.Shot("10_lan_create");
+                        current = pilot.Shot("10_lan_create");
                         state = 2;
                         return true;
                     case 2:
                         state = -1;
                         scope.lobby.CreateGame(settings);
-                        current = WaitFor(scope.aay, 30f);
+                        current = WaitFor(scope.IsConnectedAndSeated, 30f);
                         state = 3;
                         return true;
                     case 3:
@@ -845,7 +845,7 @@ namespace CyleMex.Game
                             state = -1;
                             scope.room = scope.lobby.OnlineRoom;
                             Expect(scope.room != null && scope.model.Screen == ContentScreen.Room
-                                && scope.aax(),
+                                && scope.IsSeated(),
                                 "hosting on this PC did not open the room with its host seated");
                             if (scope.room == null)
                             {
@@ -858,7 +858,7 @@ namespace CyleMex.Game
                             // start.
                             if (wasOnline)
                             {
-                                current = WaitFor(scope.aaz, 15f);
+                                current = WaitFor(scope.IsRendezvousBound, 15f);
                                 state = 4;
                                 return true;
                             }
@@ -877,13 +877,13 @@ namespace CyleMex.Game
                             // The room header must name where the game is hosted.
                             Expect(scope.room.HostLine.StartsWith("Hosting on"),
                                 "the room header does not say where the game runs: " + scope.room.HostLine);
-                            current = api.Shot("10_lan_host_room");
+                            current = pilot.Shot("10_lan_host_room");
                             state = 6;
                             return true;
                         }
                     case 6:
                         state = -1;
-                        current = WaitFor(scope.aba, 120f);
+                        current = WaitFor(scope.HasTwoHumans, 120f);
                         state = 7;
                         return true;
                     case 7:
@@ -891,7 +891,7 @@ namespace CyleMex.Game
                         // At least two non-bot members means someone besides the host has joined.
                         Expect(scope.room.Members.Count((RoomMember m) => !m.IsBot) >= 2,
                             "nobody joined the game on this PC");
-                        current = WaitFor(scope.abb, 60f);
+                        current = WaitFor(scope.CanStart, 60f);
                         state = 8;
                         return true;
                     case 8:
@@ -906,7 +906,7 @@ namespace CyleMex.Game
                     case 9:
                         {
                             state = -1;
-                            current = api.Shot("10_lan_host_joined");
+                            current = pilot.Shot("10_lan_host_joined");
                             state = 10;
                             return true;
                         }
@@ -914,7 +914,7 @@ namespace CyleMex.Game
                         {
                             state = -1;
                             scope.lobby.StartMatch();
-                            current = WaitFor(scope.abc, 20f);
+                            current = WaitFor(scope.InMatch, 20f);
                             state = 11;
                             return true;
                         }
@@ -936,14 +936,14 @@ namespace CyleMex.Game
                     case 12:
                         {
                             state = -1;
-                            current = api.Shot("10_lan_host_match");
+                            current = pilot.Shot("10_lan_host_match");
                             state = 13;
                             return true;
                         }
                     case 13:
                         state = -1;
                         root.OnlinePlayAgain();
-                        current = WaitFor(scope.abd, 20f);
+                        current = WaitFor(scope.BackInRoom, 20f);
                         state = 14;
                         return true;
                     case 14:
@@ -974,7 +974,7 @@ namespace CyleMex.Game
                             scope.lobby.Answer(scope.model.TopPopup, true);
                         }
 
-                        current = WaitFor(scope.abe, 20f);
+                        current = WaitFor(scope.LeftRoom, 20f);
                         state = 17;
                         return true;
                     case 17:
@@ -989,7 +989,7 @@ namespace CyleMex.Game
                                 return ShotAfterLeaving();
                             }
 
-                            current = WaitFor(scope.abf, 20f);
+                            current = WaitFor(scope.IsOnline, 20f);
                             state = 18;
                             return true;
                         }
@@ -1024,7 +1024,7 @@ namespace CyleMex.Game
 
             private bool ShotAfterLeaving()
             {
-                current = api.Shot("10_lan_host_left");
+                current = pilot.Shot("10_lan_host_left");
                 state = 19;
                 return true;
             }

@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace CyleMex.Game
 {
-    /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine, ci in AutoPilot.12, cr in
+    /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine, LanHostMachine in AutoPilot.12, cr in
     /// .16, bl in .Bomb), and the fields of the machines whose steps sit in those files. ce, cj,
     /// cs and bm have no steps: they end at their first MoveNext.
     public sealed partial class AutoPilot
@@ -46,22 +46,22 @@ namespace CyleMex.Game
             public InputFrame SwingInput(Fighter f) => BatSwing(f, session.Sim.Tick - start);
         }
 
-        /// The LAN host machine's shared state (ci): the same waits as HostFlow.
-        private sealed class ad
+        /// The LAN host machine's shared state (LanHostMachine): the same waits as HostFlow.
+        private sealed class LanHostScope
         {
             private readonly HostFlow flow = new HostFlow();
             public MasterRoomController lobby { get => flow.lobby; set => flow.lobby = value; }
             public LobbyModel model { get => flow.model; set => flow.model = value; }
             public OnlineRoom room { get => flow.room; set => flow.room = value; }
-            public bool aax() => flow.IsSeated();
-            public bool aay() => flow.IsConnectedAndSeated();
-            public bool aaz() => flow.IsRendezvousBound();
-            public bool aba() => flow.HasTwoHumans();
-            public bool abb() => flow.CanStart();
-            public bool abc() => flow.InMatch();
-            public bool abd() => flow.BackInRoom();
-            public bool abe() => flow.LeftRoom();
-            public bool abf() => flow.IsOnline();
+            public bool IsSeated() => flow.IsSeated();
+            public bool IsConnectedAndSeated() => flow.IsConnectedAndSeated();
+            public bool IsRendezvousBound() => flow.IsRendezvousBound();
+            public bool HasTwoHumans() => flow.HasTwoHumans();
+            public bool CanStart() => flow.CanStart();
+            public bool InMatch() => flow.InMatch();
+            public bool BackInRoom() => flow.BackInRoom();
+            public bool LeftRoom() => flow.LeftRoom();
+            public bool IsOnline() => flow.IsOnline();
         }
 
         /// The room types machine's shared state (cr).

@@ -33,7 +33,7 @@ namespace CyleMex.Game
         private IEnumerator BullyRebuildTest(GameRoot root) => RebuildEverythingInTheCreatorCoroutine(root);
         private IEnumerator HitPauseTest(GameRoot root) => new HitPauseMachine(0) { root = root, pilot = this };
         private IEnumerator KothTest(GameRoot root) => new KothMachine(0) { root = root, pilot = this };
-        private IEnumerator LanHostTest(GameRoot root) => new ci(0) { root = root, api = this };
+        private IEnumerator LanHostTest(GameRoot root) => new LanHostMachine(0) { root = root, pilot = this };
         private IEnumerator RoomTypesTest(GameRoot root) => new cr { root = root, asp = this };
         private IEnumerator BombTest(GameRoot root) => new bl { root = root, aeu = this };
 
