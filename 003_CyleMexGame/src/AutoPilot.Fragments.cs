@@ -11,9 +11,10 @@ using UnityEngine.UI;
 
 namespace CyleMex.Game
 {
-    /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine, LanHostMachine in AutoPilot.12, cr in
-    /// .16, bl in .Bomb), and the fields of the machines whose steps sit in those files. ce, cj,
-    /// cs and bm have no steps: they end at their first MoveNext.
+    /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine,
+    /// LanHostMachine in AutoPilot.12, cr in .16, BombMachine in .Bomb), and the fields of the
+    /// machines whose steps sit in those files. ce, cj, cs and bm have no steps: they end at their
+    /// first MoveNext.
     public sealed partial class AutoPilot
     {
         /// The row, score and hill lookups of the Bomb and King of the Hill machines.
@@ -23,8 +24,8 @@ namespace CyleMex.Game
             public Match match;
         }
 
-        private static RectTransform lh(string name, ref FormAndMatch scope) => scope.create.transform.Find("Body/" + name) as RectTransform;
-        private static int li(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
+        private static RectTransform RowOf(string name, ref FormAndMatch scope) => scope.create.transform.Find("Body/" + name) as RectTransform;
+        private static int ScoreSum(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
         private static Actor HillOf(ref HillScope scope) => Hill(scope.match);
         internal static string lj(Button button) => ButtonLabel(button);
         internal static double ln() => Now();
@@ -79,25 +80,25 @@ namespace CyleMex.Game
         private sealed class ag { }
         private sealed class ay { }
 
-        private sealed partial class bl
+        private sealed partial class BombMachine
         {
-            private int aer;
-            private object aes;
-            private FormAndMatch aet;
-            public AutoPilot aeu;
-            private MasterRoomController aev;
-            private MasterRoomView aew;
-            private OfflineRoom aex;
-            private int aey;
-            private Fighter aez;
-            private Actor afa;
-            private Actor afb;
-            private int afc;
-            private List<Fighter> afd;
-            private Actor afe;
-            private int aff;
-            private int afg;
-            private int afh;
+            private int state;
+            private object current;
+            private FormAndMatch scope;
+            public AutoPilot pilot;
+            private MasterRoomController lobby;
+            private MasterRoomView lobbyView;
+            private OfflineRoom room;
+            private int playStartTick;
+            private Fighter carrier;
+            private Actor referee;
+            private Actor site;
+            private int graceStart;
+            private List<Fighter> bots;
+            private Actor bomb;
+            private int mountStart;
+            private int stepStart;
+            private int wait;
             public GameRoot root;
             void IDisposable.Dispose() { }
         }

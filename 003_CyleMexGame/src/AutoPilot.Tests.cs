@@ -35,7 +35,7 @@ namespace CyleMex.Game
         private IEnumerator KothTest(GameRoot root) => new KothMachine(0) { root = root, pilot = this };
         private IEnumerator LanHostTest(GameRoot root) => new LanHostMachine(0) { root = root, pilot = this };
         private IEnumerator RoomTypesTest(GameRoot root) => new cr { root = root, asp = this };
-        private IEnumerator BombTest(GameRoot root) => new bl { root = root, aeu = this };
+        private IEnumerator BombTest(GameRoot root) => new BombMachine { root = root, pilot = this };
 
         /// Saves the fighter in the editor with Save &amp; Try It, then in practice faces a held
         /// dummy `reach` px away and uses each (name, action, wait, hits) in turn: the dummy must
