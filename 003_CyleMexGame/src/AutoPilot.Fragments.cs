@@ -12,9 +12,9 @@ using UnityEngine.UI;
 namespace CyleMex.Game
 {
     /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine,
-    /// LanHostMachine in AutoPilot.12, cr in .16, BombMachine in .Bomb), and the fields of the
-    /// machines whose steps sit in those files. ce, cj, cs and bm have no steps: they end at their
-    /// first MoveNext.
+    /// LanHostMachine in AutoPilot.12, RoomTypesMachine in .16, BombMachine in .Bomb), and the
+    /// fields of the machines whose steps sit in those files. ce, cj, cs and bm have no steps: they
+    /// end at their first MoveNext.
     public sealed partial class AutoPilot
     {
         /// The row, score and hill lookups of the Bomb and King of the Hill machines.
@@ -27,7 +27,7 @@ namespace CyleMex.Game
         private static RectTransform RowOf(string name, ref FormAndMatch scope) => scope.create.transform.Find("Body/" + name) as RectTransform;
         private static int ScoreSum(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
         private static Actor HillOf(ref HillScope scope) => Hill(scope.match);
-        internal static string lj(Button button) => ButtonLabel(button);
+        internal static string LabelOf(Button button) => ButtonLabel(button);
         internal static double ln() => Now();
 
         private struct HillScope
@@ -65,15 +65,15 @@ namespace CyleMex.Game
             public bool IsOnline() => flow.IsOnline();
         }
 
-        /// The room types machine's shared state (cr).
-        private sealed class bc
+        /// The room types machine's shared state (RoomTypesMachine).
+        private sealed class RoomTypesScope
         {
             public LobbyModel model;
             public string location;
-            public bool adx(string line) => model.Game.Lines.Any(l => l.Text == line);
-            public string ady() => LastLines(model);
-            public bool adz(GameTypeEntry e) => e.Location == location;
-            public bool aea(GameTypeEntry e) => e.Location == location;
+            public bool GameChatHas(string line) => model.Game.Lines.Any(l => l.Text == line);
+            public string RecentLines() => LastLines(model);
+            public bool ToSelect(GameTypeEntry e) => e.Location == location;
+            public bool ToDelete(GameTypeEntry e) => e.Location == location;
         }
 
         private sealed class ae { }
@@ -103,19 +103,19 @@ namespace CyleMex.Game
             void IDisposable.Dispose() { }
         }
 
-        private sealed partial class cr
+        private sealed partial class RoomTypesMachine
         {
-            private int asm;
-            private object asn;
-            private bc aso;
-            public AutoPilot asp;
-            private MasterRoomController asq;
-            private MasterRoomView asr;
-            private GameTypeWorkspace ass;
-            private OfflineRoom ast;
-            private Button asu;
-            private Hash32 asv;
-            private int asw;
+            private int state;
+            private object current;
+            private RoomTypesScope scope;
+            public AutoPilot pilot;
+            private MasterRoomController lobby;
+            private MasterRoomView lobbyView;
+            private GameTypeWorkspace workspace;
+            private OfflineRoom room;
+            private Button useButton;
+            private Hash32 typeHash;
+            private int wait;
             public GameRoot root;
             void IDisposable.Dispose() { }
         }

@@ -34,7 +34,7 @@ namespace CyleMex.Game
         private IEnumerator HitPauseTest(GameRoot root) => new HitPauseMachine(0) { root = root, pilot = this };
         private IEnumerator KothTest(GameRoot root) => new KothMachine(0) { root = root, pilot = this };
         private IEnumerator LanHostTest(GameRoot root) => new LanHostMachine(0) { root = root, pilot = this };
-        private IEnumerator RoomTypesTest(GameRoot root) => new cr { root = root, asp = this };
+        private IEnumerator RoomTypesTest(GameRoot root) => new RoomTypesMachine { root = root, pilot = this };
         private IEnumerator BombTest(GameRoot root) => new BombMachine { root = root, pilot = this };
 
         /// Saves the fighter in the editor with Save &amp; Try It, then in practice faces a held
