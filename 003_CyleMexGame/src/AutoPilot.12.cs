@@ -20,35 +20,35 @@ namespace CyleMex.Game
 {
     public sealed partial class AutoPilot : MonoBehaviour
     {
-        private sealed partial class ce : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class PadMachine : IEnumerator<object>, IEnumerator, IDisposable
         {
             /// <summary>
-            /// Puts input back as it was: ends the run (anl = -1), removes anr if it was added,
-            /// re-enables the devices in anp and anq, clears PadOnly and restores the background
-            /// behaviour saved in ano.
+            /// Puts input back as it was: ends the run (state = -1), removes pad if it was added,
+            /// re-enables the devices in gamepads and others, clears PadOnly and restores the
+            /// background behaviour saved in background.
             /// </summary>
-            private void aoc()
+            private void RestoreInput()
             {
-                anl = -1;
-                // RemoveDevice is only called while anr is still added, so running this cleanup
+                state = -1;
+                // RemoveDevice is only called while pad is still added, so running this cleanup
                 // twice does nothing extra.
-                if (anr.added)
+                if (pad.added)
                 {
-                    InputSystem.RemoveDevice(anr);
+                    InputSystem.RemoveDevice(pad);
                 }
 
-                foreach (Gamepad gamepad in anp)
+                foreach (Gamepad gamepad in gamepads)
                 {
                     InputSystem.EnableDevice(gamepad);
                 }
 
-                foreach (InputDevice inputDevice in anq)
+                foreach (InputDevice inputDevice in others)
                 {
                     InputSystem.EnableDevice(inputDevice);
                 }
 
                 root.LocalInput.PadOnly = false;
-                InputSystem.settings.backgroundBehavior = ano;
+                InputSystem.settings.backgroundBehavior = background;
             }
 
             object IEnumerator<object>.Current
@@ -56,7 +56,7 @@ namespace CyleMex.Game
                 [DebuggerHidden]
                 get
                 {
-                    return anm;
+                    return current;
                 }
             }
 
@@ -72,7 +72,7 @@ namespace CyleMex.Game
                 [DebuggerHidden]
                 get
                 {
-                    return anm;
+                    return current;
                 }
             }
         }
@@ -1054,19 +1054,19 @@ namespace CyleMex.Game
             }
         }
 
-        private sealed partial class cj : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class LanJoinMachine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int apl;
-            private object apm;
+            private int state;
+            private object current;
             public bool viaServer;
             public GameRoot root;
-            private ae apn;
-            public AutoPilot apo;
-            private LobbyModel app;
+            private LanJoinScope scope;
+            public AutoPilot pilot;
+            private LobbyModel model;
             [DebuggerHidden]
-            public cj(int a)
+            public LanJoinMachine(int startState)
             {
-                apl = a;
+                state = startState;
             }
 
             [DebuggerHidden]

@@ -348,53 +348,53 @@ namespace CyleMex.Game
             }
         }
 
-        private sealed partial class cs : IEnumerator<object>
+        private sealed partial class RunMachine : IEnumerator<object>
         {
-            int asx;
-            object asy;
-            public AutoPilot asz;
+            int state;
+            object current;
+            public AutoPilot pilot;
 
-            ag ata;
+            RunScope scope;
 
-            GameRoot atb;
+            GameRoot root;
 
-            float atc;
-            double atd;
+            float start;
+            double startMs;
 
-            MasterRoomController ate;
+            MasterRoomController lobby;
 
-            string atf;
+            string role;
 
-            MasterRoomView atg;
+            MasterRoomView shell;
 
-            RoomMember ath;
+            RoomMember bot;
 
-            int ati;
+            int tick;
 
-            int atj;
+            int shot;
 
-            bool atk;
+            bool scored;
 
-            int atl;
+            int frame;
 
-            string[] atm;
+            string[] heroIds;
 
-            string atn;
+            string heroId;
 
-            CyleMex.Scripting.ClassHudJson ato;
+            CyleMex.Scripting.ClassHudJson hudDef;
 
-            string[] atp;
+            string[] abilities;
 
-            int atq;
+            int abilityIndex;
 
-            string atr;
+            string ability;
 
             [System.Diagnostics.DebuggerHidden]
-            public cs(int state)
+            public RunMachine(int startState)
             {
-                // The constructor's state argument sets the step at which the first MoveNext
+                // The constructor's startState argument sets the step at which the first MoveNext
                 // begins.
-                asx = state;
+                state = startState;
             }
 
             [System.Diagnostics.DebuggerHidden]

@@ -223,8 +223,8 @@ namespace CyleMex.Game
             /// samples feel on the same frame.
             /// </summary>
             internal void SampleFrame() { frameMs.Add(Time.unscaledDeltaTime * 1000f); AutoPilot.ObserveFeel(root, probe); }
-            internal void CueMove(Vector2 dir) { probe.Cue("move", AutoPilot.ln(), dir); }
-            internal void CueWhirlwind(Vector2 dir) { probe.Cue("whirlwind", AutoPilot.ln(), dir); }
+            internal void CueMove(Vector2 dir) { probe.Cue("move", AutoPilot.CueTime(), dir); }
+            internal void CueWhirlwind(Vector2 dir) { probe.Cue("whirlwind", AutoPilot.CueTime(), dir); }
             /// <summary>
             /// Index is q times the count, clamped to the last sample. With 50 samples, q 0.95
             /// gives index 47 and q 1.0 gives 49. With no samples it returns 0.

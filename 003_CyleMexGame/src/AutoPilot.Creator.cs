@@ -10,60 +10,60 @@ namespace CyleMex.Game
 {
     public sealed partial class AutoPilot
     {
-        private sealed partial class bm : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable {
+        private sealed partial class BullyRebuildMachine : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable {
             /// <summary>
             /// Resume state for MoveNext, set from the constructor argument.
             /// </summary>
-            private int afi;
+            private int state;
 
             /// <summary>
             /// Value handed to the caller at each yield.
             /// </summary>
-            private object afj;
+            private object current;
 
-            public AutoPilot afk;
+            public AutoPilot pilot;
 
             public GameRoot root;
 
-            private AutoPilot.ay afl;
+            private AutoPilot.BullyRebuildScope scope;
 
-            private MasterRoomController afm;
+            private MasterRoomController lobby;
 
-            private MasterRoomView afn;
+            private MasterRoomView view;
 
-            private CharacterCreator afo;
+            private CharacterCreator creator;
 
-            private CreatorCatalog afp;
+            private CreatorCatalog catalog;
 
-            private CharacterRecipe afq;
+            private CharacterRecipe bully;
 
-            private string afr;
+            private string picked;
 
-            private bool afs;
+            private bool centredBefore;
 
-            private float aft;
+            private float hpBefore;
 
-            private float afu;
+            private float hpAfterOne;
 
-            private Vector2 afv;
+            private Vector2 spotBefore;
 
-            private bool afw;
+            private bool broken;
 
-            private float afx;
+            private float stolenBefore;
 
-            private float afy;
+            private float before;
 
-            private float afz;
+            private float after;
 
-            private int aga;
+            private int start;
 
             /// <summary>
-            /// a is the starting state, stored as given.
+            /// startState is the starting state, stored as given.
             /// </summary>
             [System.Diagnostics.DebuggerHidden]
-            public bm(int a)
+            public BullyRebuildMachine(int startState)
             {
-                this.afi = a;
+                this.state = startState;
             }
 
             /// <summary>

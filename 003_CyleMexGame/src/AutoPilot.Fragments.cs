@@ -13,8 +13,8 @@ namespace CyleMex.Game
 {
     /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine,
     /// LanHostMachine in AutoPilot.12, RoomTypesMachine in .16, BombMachine in .Bomb), and the
-    /// fields of the machines whose steps sit in those files. ce, cj, cs and bm have no steps: they
-    /// end at their first MoveNext.
+    /// fields of the machines whose steps sit in those files. PadMachine, LanJoinMachine,
+    /// RunMachine and BullyRebuildMachine have no steps: they end at their first MoveNext.
     public sealed partial class AutoPilot
     {
         /// The row, score and hill lookups of the Bomb and King of the Hill machines.
@@ -28,7 +28,7 @@ namespace CyleMex.Game
         private static int ScoreSum(ref FormAndMatch scope) => scope.match.Scores.Values.Sum();
         private static Actor HillOf(ref HillScope scope) => Hill(scope.match);
         internal static string LabelOf(Button button) => ButtonLabel(button);
-        internal static double ln() => Now();
+        internal static double CueTime() => Now();
 
         private struct HillScope
         {
@@ -76,9 +76,9 @@ namespace CyleMex.Game
             public bool ToDelete(GameTypeEntry e) => e.Location == location;
         }
 
-        private sealed class ae { }
-        private sealed class ag { }
-        private sealed class ay { }
+        private sealed class LanJoinScope { }
+        private sealed class RunScope { }
+        private sealed class BullyRebuildScope { }
 
         private sealed partial class BombMachine
         {
@@ -120,39 +120,39 @@ namespace CyleMex.Game
             void IDisposable.Dispose() { }
         }
 
-        private sealed partial class ce
+        private sealed partial class PadMachine
         {
-            private int anl;
-            private object anm;
-            private InputSettings.BackgroundBehavior ano;
-            private List<Gamepad> anp;
-            private List<InputDevice> anq;
-            private Gamepad anr;
+            private int state;
+            private object current;
+            private InputSettings.BackgroundBehavior background;
+            private List<Gamepad> gamepads;
+            private List<InputDevice> others;
+            private Gamepad pad;
             public GameRoot root;
             bool IEnumerator.MoveNext() => false;
             void IDisposable.Dispose() { }
         }
 
-        private sealed partial class cj
+        private sealed partial class LanJoinMachine
         {
-            object IEnumerator<object>.Current => apm;
-            object IEnumerator.Current => apm;
+            object IEnumerator<object>.Current => current;
+            object IEnumerator.Current => current;
             bool IEnumerator.MoveNext() => false;
             void IEnumerator.Reset() => throw new NotSupportedException();
         }
 
-        private sealed partial class cs
+        private sealed partial class RunMachine
         {
-            object IEnumerator<object>.Current => asy;
-            object IEnumerator.Current => asy;
+            object IEnumerator<object>.Current => current;
+            object IEnumerator.Current => current;
             bool IEnumerator.MoveNext() => false;
             void IEnumerator.Reset() => throw new NotSupportedException();
         }
 
-        private sealed partial class bm
+        private sealed partial class BullyRebuildMachine
         {
-            object IEnumerator<object>.Current => afj;
-            object IEnumerator.Current => afj;
+            object IEnumerator<object>.Current => current;
+            object IEnumerator.Current => current;
             bool IEnumerator.MoveNext() => false;
             void IEnumerator.Reset() => throw new NotSupportedException();
         }
