@@ -85,7 +85,7 @@ namespace CyleMex.Game
             int startTick = root.Session.Sim.Tick;
             ScriptedInput = fighter =>
             {
-                Actor onCart = AheadCart();
+                Actor onCart = NearestCart();
                 if (onCart == null) return default;
 
                 Vector2 push = onCart.Position - fighter.Position;
@@ -146,7 +146,7 @@ namespace CyleMex.Game
             // 21600 frames is six minutes at 60 fps, the limit the failure message below names.
             for (int guard = 0; guard < 21600 && match.State != MatchState.Victory; guard++)
             {
-                Actor onCart = AheadCart();
+                Actor onCart = NearestCart();
                 // The push shot is taken once, when the cart ahead shows frame row 1 or 2 and the
                 // rider is within 400 units of it.
                 if (!pushShot && onCart != null && (onCart.FrameRow == 1 || onCart.FrameRow == 2)

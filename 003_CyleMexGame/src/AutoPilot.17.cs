@@ -264,7 +264,7 @@ namespace CyleMex.Game
             room.ShowChatTab(ChatTab.Game);
             room.SendChat("gl hf");
             room.SendChat("what the fuck");
-            Expect(m.Game.Lines.Any(Greeting) && !m.Game.Lines.Any(UnfilteredSwear), "the Game tab's chat was not filtered");
+            Expect(m.Game.Lines.Any(FilteredSwear) && !m.Game.Lines.Any(UnfilteredSwear), "the Game tab's chat was not filtered");
             yield return Frames(20);
             yield return Shot("03_room");
 

@@ -37,32 +37,32 @@ namespace CyleMex.Game
             yield return Frames(3);
             Expect(create.Form.Type == MatchType.Rounds,
                 "the switches' form is on " + create.Form.Type + ", not Rounds");
-            Expect(Row("RoundWins", ref create)?.isOn ?? false,
+            Expect(RowToggle("RoundWins", ref create)?.isOn ?? false,
                 "no Round Wins toggle on Rounds, or it is off");
-            Expect(Row("AllowMounts", ref create)?.isOn ?? false,
+            Expect(RowToggle("AllowMounts", ref create)?.isOn ?? false,
                 "no Allow Mounts toggle, or it is off though the room turned mounts on");
-            Expect(RowGO("MountSpeed", ref create) != null && RowGO("MountCast", ref create) != null,
+            Expect(RowRect("MountSpeed", ref create) != null && RowRect("MountCast", ref create) != null,
                 "mounts on, but no Mount Speed or Mount Cast rows");
             var scoreLabel = create.transform.Find("Body/Label_ScoretoWin")?.GetComponent<Text>();
             Expect(scoreLabel != null && scoreLabel.text == "Rounds to Win",
                 "the score row is not Rounds to Win with Round Wins on");
 
-            Expect(RowGO("ZoomOut", ref create) != null, "no Max Zoom Out row");
+            Expect(RowRect("ZoomOut", ref create) != null, "no Max Zoom Out row");
             // The lowest rows of the form must not cover any of the three action buttons.
             foreach (string above in new[] { "MountCast", "RingDamage", "AllowMounts", "ZoomOut" })
                 foreach (string action in new[] { "CreateGame", "Default", "Cancel" })
-                    Expect(!Overlap(RowGO(above, ref create), RowGO(action, ref create)), "the form's " + above +
+                    Expect(!Overlap(RowRect(above, ref create), RowRect(action, ref create)), "the form's " + above +
                         " row overlaps its " + action + " button");
             yield return FormTabsClear(create, "on Rounds with mounts on");
             yield return Shot("ctf_00_create_rounds_switches");
 
             // Turning Allow Mounts off takes the mount's rows away again.
-            Row("AllowMounts", ref create).isOn = false;
+            RowToggle("AllowMounts", ref create).isOn = false;
             yield return Frames(3);
             // Turning the toggle off should leave the form's Mounts at 2 and no Mount Speed row.
             // Mounts = 1 is what the switches' form used to turn them on.
             Expect(create.Form.Mode.Mounts == 2
-                && RowGO("MountSpeed", ref create) == null, "turning mounts off left the mount's rows");
+                && RowRect("MountSpeed", ref create) == null, "turning mounts off left the mount's rows");
 
             // Capture the Flag defaults to mounts on.
             var ctfForm = create.Form.Clone();
@@ -135,14 +135,14 @@ namespace CyleMex.Game
                 please = root.Session?.LocalFighter;
                 // Flag state is sampled on every frame, so a flag taken and returned between
                 // screenshots still counts.
-                anyTaken |= FlagAt(Team.Red, ref create) || FlagAt(Team.Blue, ref create);
+                anyTaken |= FlagTaken(Team.Red, ref create) || FlagTaken(Team.Blue, ref create);
                 if (!mounted && please != null && please.HasStatus("mounted"))
                 {
                     mounted = true;
                     yield return Frames(10);
                     yield return Shot("ctf_04_mounted");
                 }
-                if (!takenScreen && (FlagAt(Team.Red, ref create) || FlagAt(Team.Blue, ref create)))
+                if (!takenScreen && (FlagTaken(Team.Red, ref create) || FlagTaken(Team.Blue, ref create)))
                 {
                     takenScreen = true;
                     yield return Frames(30);
@@ -184,14 +184,14 @@ namespace CyleMex.Game
             deathmatch.Type = MatchType.Deathmatch;
             create.Open(deathmatch, edit: false);
             yield return Frames(3);
-            Expect(Child("CleanSweep") == null, "a Clean Sweep switch on Deathmatch");
+            Expect(FormChild("CleanSweep") == null, "a Clean Sweep switch on Deathmatch");
 
             var rounds = create.Form.Clone();
             rounds.Type = MatchType.Rounds;
             rounds.ScoreToWin = 50;
             create.Open(rounds, edit: false);
             yield return Frames(3);
-            var sweep = Child("CleanSweep")?.GetComponent<Toggle>();
+            var sweep = FormChild("CleanSweep")?.GetComponent<Toggle>();
             Expect(sweep != null, "no Clean Sweep switch on Rounds");
             if (sweep == null) yield break;
             // Setting the toggle off and then on makes a change event fire even when the form
@@ -200,7 +200,7 @@ namespace CyleMex.Game
             sweep.isOn = true;
             yield return Frames(3);
             Expect(create.Form.Mode.CleanSweep == 1, "the switch did not turn Clean Sweep on");
-            ChipCheck("");
+            CheckSwitchRows("");
             yield return Shot("sweep_01_create");
 
             var full = create.Form.Clone();
@@ -209,7 +209,7 @@ namespace CyleMex.Game
             full.Mode.HitPause = 1;
             create.Open(full, edit: false);
             yield return Frames(3);
-            ChipCheck("with the Fog of War, Friendly Fire and Hit Pause on");
+            CheckSwitchRows("with the Fog of War, Friendly Fire and Hit Pause on");
             Expect(create.Form.Mode.CleanSweep == 1, "reopening the form lost Clean Sweep");
             yield return Shot("sweep_02_create_full");
 

@@ -97,8 +97,8 @@ namespace CyleMex.Game
                 .Select(p => p.Fighter).ToList();
             // Despite the list's name, "enemies" holds every bot fighter; the one on the player's
             // team becomes the teammate and the other two are the targets.
-            Fighter other = me != null ? enemies.FirstOrDefault(IsTeam) : null;
-            List<Fighter> mates = me != null ? enemies.Where(IsMate).ToList() : null;
+            Fighter other = me != null ? enemies.FirstOrDefault(IsTeammate) : null;
+            List<Fighter> mates = me != null ? enemies.Where(IsFoe).ToList() : null;
             Expect(me != null && other != null && mates.Count == 2,
                 "not the player and a teammate against two");
             if (me == null || other == null || mates.Count != 2) yield break;
@@ -125,7 +125,7 @@ namespace CyleMex.Game
             for (int i = 0; i < 24 && !apart; i++)
             {
                 heading = SimMath.Direction(i * Mathf.PI / 12);
-                apart = Open(at + heading * 350f) && Open(at - heading * 300f)
+                apart = IsOpenGround(at + heading * 350f) && IsOpenGround(at - heading * 300f)
                     && rocks.Clear(at, at + heading * 350f) && rocks.Clear(at, at - heading * 300f);
             }
             Expect(apart, "no open ground round the player's spawn");
@@ -167,7 +167,7 @@ namespace CyleMex.Game
             Actor line = null;
             Vector2 stood = Vector2.zero, spot = Vector2.zero;
             Vector2 axis = Vector2.right;
-            foreach (Actor actor in match.World.LevelObjects.Where(SightLines.Blocks).OrderBy(clear))
+            foreach (Actor actor in match.World.LevelObjects.Where(SightLines.Blocks).OrderBy(SqDistanceToMe))
             {
                 HitShape box = actor.HitBox;
                 if (box.Kind != ShapeKind.Box) continue;
@@ -185,7 +185,7 @@ namespace CyleMex.Game
                     // open ground 160 further out, where the teammate is later placed.
                     Vector2 inside = box.Center - around * (facing + 110f);
                     Vector2 outside = box.Center + around * (facing + 110f);
-                    if (!(Open(inside) && Open(outside) && Open(outside + around * 160f))) continue;
+                    if (!(IsOpenGround(inside) && IsOpenGround(outside) && IsOpenGround(outside + around * 160f))) continue;
                     line = actor;
                     stood = inside;
                     spot = outside;
@@ -205,7 +205,7 @@ namespace CyleMex.Game
             Place(mates[1], cover);
             Place(other, cover + new Vector2(60, 0));
 
-            ScriptedInput = Wait;
+            ScriptedInput = HoldStill;
             trips = root.Session.Sim.Tick;
             while (root.Session.Sim.Tick < trips + 10) yield return null;
             yield return Frames(2);
@@ -232,7 +232,7 @@ namespace CyleMex.Game
 
         // Shows each tab of the settings card in turn and checks that only its rows show,
         // that no row overlaps another row or a button, and that every row sits inside the card.
-        IEnumerator DescribeCards(CreateGamePanel create, string when, string shot)
+        IEnumerator WalkSettingsTabs(CreateGamePanel create, string when, string shot)
         {
             // Looks up the parts of the panel's body by name; a missing one gives null.
             RectTransform Part(string name) => create.transform.Find("Body/" + name) as RectTransform;

@@ -35,31 +35,31 @@ namespace CyleMex.Game
 			create.Open(s, false, false);
 			yield return Frames(3);
 			// The damage row must be hidden while Friendly Fire is off and appear once it is on.
-			Expect(Display("FriendlyFireDamage") == null, "the damage row shows with Friendly Fire off");
-			var friendlyFire = Display("FriendlyFire")?.GetComponent<Toggle>();
+			Expect(FormRow("FriendlyFireDamage") == null, "the damage row shows with Friendly Fire off");
+			var friendlyFire = FormRow("FriendlyFire")?.GetComponent<Toggle>();
 			Expect(friendlyFire != null, "no Friendly Fire switch on the form");
 			if (friendlyFire == null) yield break;
 			friendlyFire.isOn = true;
 			yield return Frames(3);
 			Expect(create.Form.Mode.FriendlyFireOn, "the switch did not turn Friendly Fire on");
-			Expect(Display("FriendlyFireDamage") != null, "no damage row with Friendly Fire on");
+			Expect(FormRow("FriendlyFireDamage") != null, "no damage row with Friendly Fire on");
 			Expect(create.ShowTabOf("FriendlyFireDamage"), "the friendly damage row is on no tab");
 			yield return Shot("ff_01_create");
 
 			//  The fog switch is flipped here only to look at its rows and then off again; the main walk runs with Friendly Fire alone.
-			var fog = Display("FogOfWar")?.GetComponent<Toggle>();
+			var fog = FormRow("FogOfWar")?.GetComponent<Toggle>();
 			if (fog != null) fog.isOn = true;
 			yield return Frames(3);
 			foreach (var name in new[] { "FriendlyFire", "FriendlyFireDamage", "FogOfWar", "FogConeAngle", "FogConeLength", "ZoomOut", "MountCast" })
 			{
-				Expect(Display(name) != null, $"no {name} row with Fog of War and Friendly Fire on");
-				foreach (var button in new[] { "CreateGame", "Default", "Cancel" }) Expect(!Overlap(Display(name), Display(button)), $"the form's {name} row overlaps its {button} button");
+				Expect(FormRow(name) != null, $"no {name} row with Fog of War and Friendly Fire on");
+				foreach (var button in new[] { "CreateGame", "Default", "Cancel" }) Expect(!Overlap(FormRow(name), FormRow(button)), $"the form's {name} row overlaps its {button} button");
 			}
 			yield return FormTabsClear(create, "with the Fog of War and Friendly Fire on");
 			create.ShowTabOf("FriendlyFireDamage");
 			yield return Shot("ff_02_create_with_fog");
 			// The toggle is looked up again, since switching fog on can rebuild the form's rows.
-			fog = Display("FogOfWar")?.GetComponent<Toggle>();
+			fog = FormRow("FogOfWar")?.GetComponent<Toggle>();
 			if (fog != null) fog.isOn = false;
 			yield return Frames(3);
 

@@ -29,7 +29,7 @@ namespace CyleMex.Game
         private static bool UnfilteredInsult(ChatEntry l) => Lambdas.HasProfanity(l);
         private static bool UnfilteredSwear(ChatEntry l) => Lambdas.HasProfanity2(l);
         /// The room's own line back filtered ("what the fuck" comes back as "what the heck").
-        private static bool Greeting(ChatEntry l) => Lambdas.IsWhatTheHeck(l);
+        private static bool FilteredSwear(ChatEntry l) => Lambdas.IsWhatTheHeck(l);
         private static bool IsBot(RoomMember m) => Lambdas.IsBot3(m);
         /// A member who takes part: on a team, or the local player before seating.
         private static bool Plays(RoomMember m) => new ChatCheck { room = GameRoot.Instance.MasterRoom.LocalRoom }.IsSeatedOrLocal(m);
@@ -46,14 +46,14 @@ namespace CyleMex.Game
             && room.Members.Any(m => !m.IsBot && m != room.Local && m.OnTeam && !string.IsNullOrEmpty(m.ClassId));
 
         // ---- the create form's rows
-        private static RectTransform Display(string name) => Form.transform.Find("Body/" + name) as RectTransform;
-        private static Transform Child(string name) => Display(name);
+        private static RectTransform FormRow(string name) => Form.transform.Find("Body/" + name) as RectTransform;
+        private static Transform FormChild(string name) => FormRow(name);
         private static RectTransform Row(CreateGamePanel create, string name) => create.transform.Find("Body/" + name) as RectTransform;
-        private static Toggle Row(string name, ref CreateGamePanel create) => Row(create, name)?.GetComponent<Toggle>();
-        private static RectTransform RowGO(string name, ref CreateGamePanel create) => Row(create, name);
+        private static Toggle RowToggle(string name, ref CreateGamePanel create) => Row(create, name)?.GetComponent<Toggle>();
+        private static RectTransform RowRect(string name, ref CreateGamePanel create) => Row(create, name);
         private static bool HasRow(CreateGamePanel create, string name) => Row(create, name) is RectTransform r && r.gameObject.activeInHierarchy;
         private static Rect Placed(RectTransform rect) => WorldRect(rect);
-        private IEnumerator FormTabsClear(CreateGamePanel create, string when, string shot = null) => DescribeCards(create, when, shot);
+        private IEnumerator FormTabsClear(CreateGamePanel create, string when, string shot = null) => WalkSettingsTabs(create, when, shot);
 
         /// The rows are there and clear of the form's buttons.
         private static void CheckRows(CreateGamePanel create, IEnumerable<string> rows, string when)
@@ -67,14 +67,14 @@ namespace CyleMex.Game
         }
 
         /// The form's switch rows that are showing sit clear of its buttons.
-        private static void ChipCheck(string when) =>
-            CheckRows(Form, new[] { "CleanSweep", "FogOfWar", "FriendlyFire", "HitPause" }.Where(s => Display(s) != null), when);
+        private static void CheckSwitchRows(string when) =>
+            CheckRows(Form, new[] { "CleanSweep", "FogOfWar", "FriendlyFire", "HitPause" }.Where(s => FormRow(s) != null), when);
 
         // ---- match helpers
         private static Actor Hill(Match match) => match.World.LevelObjects.FirstOrDefault(a => a.Def.Id == "koth_hill");
 
         /// The payload cart nearest the local fighter.
-        private static Actor AheadCart()
+        private static Actor NearestCart()
         {
             World world = GameRoot.Instance.Session?.World;
             Fighter me = Me;
@@ -84,27 +84,27 @@ namespace CyleMex.Game
         }
 
         /// A team's flag is off its stand: carried or dropped.
-        private static bool FlagAt(Team team, ref CreateGamePanel create)
+        private static bool FlagTaken(Team team, ref CreateGamePanel create)
         {
             World world = GameRoot.Instance.Session?.World;
             return world != null && world.Fighters.Any(f => f.Team != team && f.HasStatus("has_flag") && !f.IsDead);
         }
 
         /// Open ground a fighter can stand on.
-        private static bool Open(Vector2 at)
+        private static bool IsOpenGround(Vector2 at)
         {
             World world = GameRoot.Instance.Session.World;
             return world.Config.Bounds.Contains(at) && world.Navigation.Grid(30f).IsOpen(at);
         }
 
         /// Walls nearest the player first.
-        private static float clear(Actor wall) => Me == null ? 0f : (wall.Position - Me.Position).sqrMagnitude;
+        private static float SqDistanceToMe(Actor wall) => Me == null ? 0f : (wall.Position - Me.Position).sqrMagnitude;
 
         /// The first opposing bot: the one the fog test stands in front of the player.
         private static Fighter FirstFoe() => GameRoot.Instance.Session.Match.Players
-            .Where(p => p.IsBot && p.Fighter != null).Select(p => p.Fighter).FirstOrDefault(IsMate);
-        private static bool IsTeam(Fighter f) => Me != null && f.Team == Me.Team;
-        private static bool IsMate(Fighter f) => Me != null && f.Team != Me.Team;
+            .Where(p => p.IsBot && p.Fighter != null).Select(p => p.Fighter).FirstOrDefault(IsFoe);
+        private static bool IsTeammate(Fighter f) => Me != null && f.Team == Me.Team;
+        private static bool IsFoe(Fighter f) => Me != null && f.Team != Me.Team;
 
         private static InputFrame Facing(Fighter f, Vector2 toward)
         {
@@ -114,7 +114,7 @@ namespace CyleMex.Game
         }
         private Func<Fighter, InputFrame> AimAt => f => Facing(f, (FirstFoe()?.Position ?? f.Position + Vector2.right) - f.Position);
         private Func<Fighter, InputFrame> AimAway => f => Facing(f, f.Position - (FirstFoe()?.Position ?? f.Position + Vector2.right));
-        private Func<Fighter, InputFrame> Wait => f => InputFrame.Idle(f.Position, f.Rotation);
+        private Func<Fighter, InputFrame> HoldStill => f => InputFrame.Idle(f.Position, f.Rotation);
 
         /// Sets the local fighter down at a spot.
         private static void Arrive(float x, float y) => Place(Me, new Vector2(x, y));
