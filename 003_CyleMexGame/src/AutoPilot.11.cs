@@ -140,8 +140,8 @@ namespace CyleMex.Game
                     yield return Ticks(6);
                     // The rocket may hit something and die before it turns, so a dead rocket also
                     // counts as a pass.
-                    var bumped = rocket.IsDead || rocket.Direction.y > 0.95f;
-                    Check(bumped, $"the rocket turned toward the stick (direction {rocket.Direction})");
+                    var turned = rocket.IsDead || rocket.Direction.y > 0.95f;
+                    Check(turned, $"the rocket turned toward the stick (direction {rocket.Direction})");
 
                     // the cursor belongs to the ship again when the rocket's leash is spent
                     deadline = 0;
@@ -163,9 +163,9 @@ namespace CyleMex.Game
                 SetPad(pad, rightStick: up, button: GamepadButton.DpadDown);
                 yield return Frames(3);
                 SetPad(pad, rightStick: up);
-                var moved2 = EventSystem.current != null &&
+                var dpadFocused = EventSystem.current != null &&
                              EventSystem.current.currentSelectedGameObject != null;
-                Check(moved2, "the d-pad focused a menu button");
+                Check(dpadFocused, "the d-pad focused a menu button");
 
                 // B closes the menu, and must not also lay a mine in game
                 SetPad(pad, rightStick: up, button: GamepadButton.B);
@@ -185,8 +185,8 @@ namespace CyleMex.Game
                 // B is held for 40 ticks so the mine has time to appear among the owned actors.
                 yield return Ticks(40);
                 SetPad(pad, rightStick: up);
-                var mines = local.OwnedActors.Any(m => m.Def.Id == "mine");
-                Check(mines, "B lays a mine in game (Q)");
+                var laidMine = local.OwnedActors.Any(m => m.Def.Id == "mine");
+                Check(laidMine, "B lays a mine in game (Q)");
 
                 yield return Shot("02_pad_mine");
 

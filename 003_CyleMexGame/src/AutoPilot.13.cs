@@ -28,11 +28,11 @@ namespace CyleMex.Game
         private IEnumerator RunJoin(GameRoot root, bool viaServer)
         {
             var lobby = root.MasterRoom;
-            var app = lobby.Model;
+            var model = lobby.Model;
             lobby.OpenJoin();
             // Expect only records a failure and the coroutine carries on; an unexpected screen
             // here makes the later checks fail one after another rather than stopping the run.
-            Expect(app.Screen == ContentScreen.JoinCustom, "Join Custom did not open");
+            Expect(model.Screen == ContentScreen.JoinCustom, "Join Custom did not open");
             yield return WaitFor(() => lobby.Games.Status == BackendStatus.Ready, 90f);
             Expect(viaServer
                        ? lobby.Games.Rows.Any(r => r.Hosted)
@@ -56,7 +56,7 @@ namespace CyleMex.Game
                 yield return Frames(5);
                 // Only a Confirm popup is answered; any other popup stays open and later shows up
                 // in the failure message of the wait for the room.
-                if (app.TopPopup?.Kind == PopupKind.Confirm) lobby.Answer(app.TopPopup, true);
+                if (model.TopPopup?.Kind == PopupKind.Confirm) lobby.Answer(model.TopPopup, true);
             }
 
             // Both conditions are needed: the room can appear before the hop to the host is ready,
@@ -64,19 +64,19 @@ namespace CyleMex.Game
             yield return WaitFor(() => lobby.OnlineRoom != null && lobby.Hop.State == HopState.Ready, 30f);
             var room = lobby.OnlineRoom;
             Expect(room != null && lobby.Hop.State == HopState.Ready,
-                   $"did not get into the game on the host's PC (hop {lobby.Hop.State}, {app.TopPopup?.Message})");
+                   $"did not get into the game on the host's PC (hop {lobby.Hop.State}, {model.TopPopup?.Message})");
             if (room == null) yield break;
             log.WriteLine($"joined via {lobby.Hop.Kind}, relayed {lobby.Hop.Relayed}, {lobby.Hop.Address}");
 
             // Settings, read-only for a guest.
             lobby.OpenSettings();
             yield return Frames(10);
-            Expect(app.Screen == ContentScreen.EditSettings && lobby.SettingsReadOnly,
-                   $"a guest's View Settings did not open read-only ({app.Screen})");
+            Expect(model.Screen == ContentScreen.EditSettings && lobby.SettingsReadOnly,
+                   $"a guest's View Settings did not open read-only ({model.Screen})");
             yield return Shot("02_edit_guest_readonly");
             lobby.Back();
             yield return Frames(5);
-            Expect(app.Screen == ContentScreen.Room, "Back from View Settings did not return to the room");
+            Expect(model.Screen == ContentScreen.Room, "Back from View Settings did not return to the room");
 
             // A seat; the class pick that may come with it is closed.
             if (room.ActiveTeams.Count > 1) lobby.JoinSlot(RoomSlots.Of(room.ActiveTeams[1]));
@@ -104,15 +104,15 @@ namespace CyleMex.Game
             // The host goes: the guest must be out of the room with a
             // message that says so.
             yield return WaitFor(() => lobby.Session is null, 120f);
-            Expect(!lobby.Hop.Active && !app.InRoom, "the host left, but this game stayed in its room");
+            Expect(!lobby.Hop.Active && !model.InRoom, "the host left, but this game stayed in its room");
             yield return Frames(10);
             // The message is compared word for word, so any change to the host-left text in the
             // game fails this check.
-            Expect(app.TopPopup?.Kind == PopupKind.Error && app.TopPopup.Message == "The host closed the game.",
-                   $"no \"host closed the game\" message ({app.TopPopup?.Message})");
+            Expect(model.TopPopup?.Kind == PopupKind.Error && model.TopPopup.Message == "The host closed the game.",
+                   $"no \"host closed the game\" message ({model.TopPopup?.Message})");
             yield return Shot("11_join_host_left");
             // The popup is closed with a yes so a later run starts with no popup open.
-            if (app.TopPopup != null) lobby.Answer(app.TopPopup, true);
+            if (model.TopPopup != null) lobby.Answer(model.TopPopup, true);
         }
 
         // The shipped "Lanes of Ruin" mode: created through Host Custom
@@ -121,7 +121,7 @@ namespace CyleMex.Game
         private IEnumerator RunMoba(GameRoot root)
         {
             var lobby = root.MasterRoom;
-            var app = lobby.Model;
+            var model = lobby.Model;
             var view = root.MasterRoomView;
 
             // The build's own copy of the type goes into the library.
@@ -142,12 +142,12 @@ namespace CyleMex.Game
             var form = view.CreateForm;
             // A clone is edited and passed back in Open, so the form's own settings are not
             // changed before the type's locks apply.
-            var mode = form.Form.Clone();
-            mode.Host = HostMode.Offline;
+            var settings = form.Form.Clone();
+            settings.Host = HostMode.Offline;
             // Fog is turned on before the type is chosen so the check below shows that the type's
             // lock really turned it off.
-            mode.Mode.Fog = 1;
-            form.Open(mode, false, false);
+            settings.Mode.Fog = 1;
+            form.Open(settings, false, false);
             yield return Frames(2);
 
             var next = form.transform.Find("Body/TypeNext")?.GetComponent<Button>();
@@ -175,11 +175,11 @@ namespace CyleMex.Game
             form.Submit();
             // Up to 3600 frames, about a minute at 60 fps, are spent waiting for either the room
             // or an error popup, whichever comes first.
-            for (int guard = 0; guard < 3600 && app.TopPopup?.Kind != PopupKind.Error && lobby.LocalRoom == null; guard++)
+            for (int guard = 0; guard < 3600 && model.TopPopup?.Kind != PopupKind.Error && lobby.LocalRoom == null; guard++)
                 yield return null;
 
             var room = lobby.LocalRoom;
-            Expect(room != null, $"the siege did not open: {app.TopPopup?.Message ?? "no room"}");
+            Expect(room != null, $"the siege did not open: {model.TopPopup?.Message ?? "no room"}");
             if (room == null) yield break;
 
             // The local player plays the Wizard, and bots fill the rest.

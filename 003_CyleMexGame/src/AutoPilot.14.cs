@@ -171,10 +171,10 @@ namespace CyleMex.Game
             Expect(lobby.Session.InMatch, "the online match did not start");
             if (lobby.Session.InMatch)
             {
-                IDebugMenu panel = root;
-                panel.Options.Set(DebugLayers.PlayerNames, true);
-                panel.Options.Set(DebugLayers.Chat, true);
-                var centered = panel.CenteredCamera;
+                IDebugMenu debug = root;
+                debug.Options.Set(DebugLayers.PlayerNames, true);
+                debug.Options.Set(DebugLayers.Chat, true);
+                var centered = debug.CenteredCamera;
                 // The camera is centered only if it was not already, and line 179 runs the same
                 // command again under the same condition, so the camera option is left as it was
                 // found.
@@ -191,9 +191,9 @@ namespace CyleMex.Game
                     // Takes the newest full snapshot at or before the latest tick. An index of -1,
                     // from no snapshot or no local fighter, is logged as missing rather than read.
                     var newest = net.Frames.LatestFullAtOrBefore(net.Frames.Latest);
-                    var id = newest != null && mine != null ? newest.IndexOfEntity(mine.Id) : -1;
-                    var snap = id >= 0
-                        ? $"({newest.Entities[id].X:0.#}, {newest.Entities[id].Y:0.#}) at tick {newest.Tick}"
+                    var entityIndex = newest != null && mine != null ? newest.IndexOfEntity(mine.Id) : -1;
+                    var snap = entityIndex >= 0
+                        ? $"({newest.Entities[entityIndex].X:0.#}, {newest.Entities[entityIndex].Y:0.#}) at tick {newest.Tick}"
                         : "not in the newest snapshot";
                     log.WriteLine($"prediction: {pred.Blocks} blocks, {pred.Mispredictions} corrected ({pred.Attributed} explained), max {pred.MaxError:0.##} px, lead {pred.Lead}, clock x{net.Input.Rate:0.000}; drawn at {mine?.Position} (predicted {net.PredictedFighterId == mine?.Id}), the newest snapshot has it at {snap}");
                 }
@@ -216,8 +216,8 @@ namespace CyleMex.Game
                 LocalBrain = null;
                 if (!centered)
                     root.Run(DebugCommand.CenterCamera);
-                panel.Options.Set(DebugLayers.Chat, false);
-                panel.Options.Set(DebugLayers.PlayerNames, false);
+                debug.Options.Set(DebugLayers.Chat, false);
+                debug.Options.Set(DebugLayers.PlayerNames, false);
 
                 root.OnlinePlayAgain();
                 // Allows up to 600 frames for the match to end, then 20 more frames for the room

@@ -18,9 +18,9 @@ namespace CyleMex.Game
     {
         IEnumerator Payload(GameRoot root)
         {
-            MasterRoomController room = root.MasterRoom;
+            MasterRoomController lobby = root.MasterRoom;
             MasterRoomView view = root.MasterRoomView;
-            room.OpenCreate();
+            lobby.OpenCreate();
             yield return Frames(5);
 
             // Arena's slider: step its Next through its whole rotation until Payload's arena has the
@@ -51,23 +51,23 @@ namespace CyleMex.Game
             panel.Submit();
             // The room opens asynchronously after Submit; this waits up to 600 frames, about ten
             // seconds at 60 fps, before giving up.
-            for (int guard = 0; guard < 600 && room.LocalRoom == null; guard++) yield return null;
-            OfflineRoom offline = room.LocalRoom;
-            Expect(offline != null, "the Payload game did not open");
-            if (offline == null) yield break;
-            Expect(offline.ActiveTeams.Count == 2 && offline.ActiveTeams[0] == Team.Red && offline.ActiveTeams[1] == Team.Blue,
+            for (int guard = 0; guard < 600 && lobby.LocalRoom == null; guard++) yield return null;
+            OfflineRoom room = lobby.LocalRoom;
+            Expect(room != null, "the Payload game did not open");
+            if (room == null) yield break;
+            Expect(room.ActiveTeams.Count == 2 && room.ActiveTeams[0] == Team.Red && room.ActiveTeams[1] == Team.Blue,
                    "Payload is Red against Blue");
             // WhyNotAddTeam returns null when a team may be added, so a non-null reason here means
             // Payload stays at two teams.
-            Expect(offline.WhyNotAddTeam() != null, "a third team could be added to Payload");
+            Expect(room.WhyNotAddTeam() != null, "a third team could be added to Payload");
             // Five bots with the local player make six fighters, three a side if the room balances
             // them.
-            for (int i = 0; i < 5; i++) room.AddBot(null);
+            for (int i = 0; i < 5; i++) lobby.AddBot(null);
             yield return Frames(20);
             yield return Shot("pl_02_room");
 
-            Expect(offline.WhyNotStart() == null, $"the room cannot start: {offline.WhyNotStart()}");
-            room.StartMatch();
+            Expect(room.WhyNotStart() == null, $"the room cannot start: {room.WhyNotStart()}");
+            lobby.StartMatch();
             Expect(root.Session != null && root.Session.Match.Rules.Custom?.Id == "payload",
                    "Start Game did not start Payload");
             if (root.Session == null) yield break;
@@ -85,10 +85,10 @@ namespace CyleMex.Game
             int startTick = root.Session.Sim.Tick;
             ScriptedInput = fighter =>
             {
-                Actor onCart = NearestCart();
-                if (onCart == null) return default;
+                Actor cart = NearestCart();
+                if (cart == null) return default;
 
-                Vector2 push = onCart.Position - fighter.Position;
+                Vector2 push = cart.Position - fighter.Position;
                 // Inside one unit of the cart the stick is released, so the fighter does not
                 // jitter across it; otherwise it pushes at full stick, 127.
                 push = push.sqrMagnitude > 1f ? push.normalized * 127f : default;
@@ -138,19 +138,19 @@ namespace CyleMex.Game
             // 77, so the rest of the match plays the same way each run.
             ScriptedInput = null;
             LocalBrain = root.Content.Bots.Create(BotSkill.Hard, 77);
-            bool pushShot = false, victoryHeld = false;
-            int plays = 0, deliveries = 0;
+            bool pushShot = false, deliveredShot = false;
+            int playShots = 0, deliveries = 0;
             // A copy of the scores at this point, so deliveries made before the bot took over are
             // not counted.
             Dictionary<Team, int> seen = match.Scores.ToDictionary(kv => kv.Key, kv => kv.Value);
             // 21600 frames is six minutes at 60 fps, the limit the failure message below names.
             for (int guard = 0; guard < 21600 && match.State != MatchState.Victory; guard++)
             {
-                Actor onCart = NearestCart();
+                Actor cart = NearestCart();
                 // The push shot is taken once, when the cart ahead shows frame row 1 or 2 and the
                 // rider is within 400 units of it.
-                if (!pushShot && onCart != null && (onCart.FrameRow == 1 || onCart.FrameRow == 2)
-                    && rider != null && (onCart.Position - rider.Position).magnitude < 400f)
+                if (!pushShot && cart != null && (cart.FrameRow == 1 || cart.FrameRow == 2)
+                    && rider != null && (cart.Position - rider.Position).magnitude < 400f)
                 {
                     pushShot = true;
                     yield return Shot("pl_05_pushing");
@@ -165,16 +165,16 @@ namespace CyleMex.Game
                     if (seen.TryGetValue(kv.Key, out int was) && kv.Value > was) deliveries++;
                     seen[kv.Key] = kv.Value;
                 }
-                if (!victoryHeld && deliveries > 0)
+                if (!deliveredShot && deliveries > 0)
                 {
-                    victoryHeld = true;
+                    deliveredShot = true;
                     yield return Frames(20);
                     yield return Shot("pl_06_delivered");
                 }
 
                 // With guard counting from 0, this fires on frames 1799, 3599 and so on, one shot
                 // per 1800 frames.
-                if (guard % 1800 == 1799) yield return Shot($"pl_07_play_{plays++}");
+                if (guard % 1800 == 1799) yield return Shot($"pl_07_play_{playShots++}");
                 yield return null;
             }
             Expect(deliveries > 0, "nobody delivered the cart in six minutes");
@@ -233,8 +233,8 @@ namespace CyleMex.Game
 
             // A keyboard device is added for the test, so key presses can be queued without
             // touching a real keyboard.
-            UnityEngine.InputSystem.Keyboard fake = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>("AutoPilotKeyboard");
-            fake.MakeCurrent();
+            UnityEngine.InputSystem.Keyboard keyboard = UnityEngine.InputSystem.InputSystem.AddDevice<UnityEngine.InputSystem.Keyboard>("AutoPilotKeyboard");
+            keyboard.MakeCurrent();
             // The finally block restores pad-only input and removes the added keyboard, even when
             // a check throws or the run stops early.
             root.LocalInput.PadOnly = false;                     // gameplay listens to keys and clicks again
@@ -242,26 +242,26 @@ namespace CyleMex.Game
             {
                 Submit(screen, "Key_ultimate");                  // the keyboard Ultimate, moved to G
                 yield return Frames(2);
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.G), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.G), -1);
                 yield return UntilBound(screen);
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                 Check(bindings.PathOf("ultimate", false) == "<Keyboard>/g" && bindings.Label("ultimate", false) == "G",
                       $"G rebinds the Ultimate key ({bindings.PathOf("ultimate", false)} = {bindings.Label("ultimate", false)})");
 
                 Submit(screen, "Key_primary");
                 yield return Frames(2);
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Escape), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.Escape), -1);
                 yield return UntilBound(screen);                 // Escape cancels this one (it is the ESC shortcut)
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                 yield return Frames(3);
                 // The primary binding keeps its default mouse button, and the menu stays on
                 // Controls rather than Escape closing it.
                 Check(bindings.PathOf("primary", false) == "<Mouse>/leftButton" && root.Menus.Current == screen,
                       $"Escape cancels a rebind and stays in Controls (primary = {bindings.PathOf("primary", false)})");
                 // A tap of Shift, so the keyboard is the device in use.
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.LeftShift), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.LeftShift), -1);
                 yield return Frames(3);
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                 yield return Frames(2);
                 Check(!root.LocalInput.PadActive && KeyLabels.Expand("{ultimate} {primary}", showPad: true) == "[G] [LMB]",
                       "with the keyboard in use tooltips name keys (" + KeyLabels.Expand("{ultimate} {primary}", showPad: true) + ")");
@@ -289,15 +289,15 @@ namespace CyleMex.Game
                 Check(me.Action == 3, $"pad A now uses Ability (action {me.Action})");
                 SetPad(pad, default, default, 0, null);
                 yield return Ticks(3);
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.G), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(UnityEngine.InputSystem.Key.G), -1);
                 yield return Ticks(3);
                 Check(me.Action == 7, $"G now uses the Ultimate (action {me.Action})");
-                UnityEngine.InputSystem.InputSystem.QueueStateEvent(fake, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
+                UnityEngine.InputSystem.InputSystem.QueueStateEvent(keyboard, new UnityEngine.InputSystem.LowLevel.KeyboardState(), -1);
                 yield return Ticks(3);
             }
             finally
             {
-                if (fake.added) UnityEngine.InputSystem.InputSystem.RemoveDevice(fake);
+                if (keyboard.added) UnityEngine.InputSystem.InputSystem.RemoveDevice(keyboard);
                 root.LocalInput.PadOnly = true;
             }
 

@@ -79,8 +79,8 @@ namespace CyleMex.Game {
                 } else {
                     atFall = false;
                 }
-                string str = "out of lives, the player watches as a spectator where it fell ({0} at {1}, fell at {2})";
-                Check(atFall, string.Format(str, spectator?.Def.Id, spectator?.Position, fallen.Position));
+                string fellMessage = "out of lives, the player watches as a spectator where it fell ({0} at {1}, fell at {2})";
+                Check(atFall, string.Format(fellMessage, spectator?.Def.Id, spectator?.Position, fallen.Position));
                 // Without a non-combatant spectator, none of the checks that follow could hold.
                 if (spectator == null || !spectator.Def.NonCombatant) {
                     yield break;
@@ -90,23 +90,23 @@ namespace CyleMex.Game {
                 yield return Shot("10_spectator_free");
                 yield return AutoPilot.MouseClick(mouse, MouseButton.Left);
                 Fighter latched = session.World.Find(spectator.ViewTargetId) as Fighter;
-                bool flag = latched != null;
-                if (flag) {
-                    flag = !latched.Def.NonCombatant;
+                bool onFighter = latched != null;
+                if (onFighter) {
+                    onFighter = !latched.Def.NonCombatant;
                 }
-                string str3 = "a left click latches onto a fighter (";
-                Check(flag, str3 + latched?.Name + ")");
+                string latchMessage = "a left click latches onto a fighter (";
+                Check(onFighter, latchMessage + latched?.Name + ")");
                 bool cursor = root.WatchedCursor.HasValue && latched != null && root.WatchedCursor.Value == latched.Cursor;
                 Check(cursor, "the watched fighter's cursor shows");
                 yield return Shot("10_spectator_latched");
                 yield return AutoPilot.MouseClick(mouse, MouseButton.Left);
                 Fighter next = session.World.Find(spectator.ViewTargetId) as Fighter;
-                bool flag0 = next != null;
-                if (flag0) {
-                    flag0 = next != latched;
+                bool movedOn = next != null;
+                if (movedOn) {
+                    movedOn = next != latched;
                 }
-                string str4 = "another left click: the next fighter (";
-                Check(flag0, str4 + next?.Name + ")");
+                string nextMessage = "another left click: the next fighter (";
+                Check(movedOn, nextMessage + next?.Name + ")");
                 yield return AutoPilot.MouseClick(mouse, MouseButton.Right);
                 // The previous fighter may have died or turned ghost since, and then it cannot be
                 // watched again, so those outcomes pass as well.

@@ -18,9 +18,9 @@ namespace CyleMex.Game
         /// </summary>
         private IEnumerator RebuildEverythingInTheCreatorCoroutine(GameRoot root)
         {
-            var mrc = root.MasterRoom;
+            var lobby = root.MasterRoom;
             var view = root.MasterRoomView;
-            var creator = mrc.Creator;
+            var creator = lobby.Creator;
             var catalog = creator.Catalog;
             var bully = CreatorSamples.BullyFromScratch(catalog);
 
@@ -48,13 +48,13 @@ namespace CyleMex.Game
 
             creator.ShowPage("stats");
             foreach (var knob in catalog.Stats) creator.SetStat(knob, bully.Stats[knob.Key]);
-            var bat = creator.AddBar();
-            var barHe = bully.Bars[0];
-            creator.SetBarName(bat, barHe.Name);
-            creator.SetBarIcon(bat, barHe.Icon);
+            var bar = creator.AddBar();
+            var sampleBar = bully.Bars[0];
+            creator.SetBarName(bar, sampleBar.Name);
+            creator.SetBarIcon(bar, sampleBar.Icon);
             // An empty colour is skipped rather than set, which keeps the bar's default colour.
-            if (barHe.Color.Length > 0) creator.SetBarColor(bat, barHe.Color);
-            foreach (var field in creator.Moves.BarFields) creator.SetBarValue(bat, field, barHe.Values[field.Key]);
+            if (sampleBar.Color.Length > 0) creator.SetBarColor(bar, sampleBar.Color);
+            foreach (var field in creator.Moves.BarFields) creator.SetBarValue(bar, field, sampleBar.Values[field.Key]);
             view.CreatorForm.Rebuild();
             yield return Frames(15);
             yield return Shot("cc_31_rebuilt_stats");
@@ -68,14 +68,14 @@ namespace CyleMex.Game
             creator.SetMoveName(melee, swing.Name);
             creator.SetMoveIcon(melee, swing.Icon);
             foreach (var field in creator.Moves.MoveFields) creator.SetMoveValue(melee, field, swing.Values[field.Key]);
-            var beat = creator.AddStep(melee.Steps, "melee");
-            foreach (var pair in swing.Steps[0].Values) creator.SetStepValue(beat, creator.Moves.Step("melee").Field(pair.Key), pair.Value);
+            var meleeStep = creator.AddStep(melee.Steps, "melee");
+            foreach (var pair in swing.Steps[0].Values) creator.SetStepValue(meleeStep, creator.Moves.Step("melee").Field(pair.Key), pair.Value);
             // The new step comes with its own hits, which are cleared so that only the sample's
             // hits are added.
-            beat.Hits.Clear();
+            meleeStep.Hits.Clear();
             foreach (var hit in swing.Steps[0].Hits)
             {
-                var h = creator.AddHit(beat, hit.Kind);
+                var h = creator.AddHit(meleeStep, hit.Kind);
                 foreach (var value in hit.Values) creator.SetHitValue(h, creator.Moves.Effect(hit.Kind).Fields.First(f => f.Key == value.Key), value.Value);
             }
             var variant = creator.AddComboSwing(melee);
@@ -90,7 +90,7 @@ namespace CyleMex.Game
             // Finisher steps are cloned from the sample as they stand rather than rebuilt through
             // the step setters.
             thrust.Steps.Clear();
-            foreach (var beat2 in swing.Finisher.Steps) thrust.Steps.Add(beat2.Clone());
+            foreach (var step in swing.Finisher.Steps) thrust.Steps.Add(step.Clone());
             // Touch marks the recipe as changed after direct edits that went around the creator's
             // setters.
             creator.Touch();
@@ -121,11 +121,11 @@ namespace CyleMex.Game
             view.CreatorForm.Show3D(false);
 
             // To the fight itself, against one who holds still.
-            mrc.SaveCharacter(thenTry: true);
+            lobby.SaveCharacter(thenTry: true);
             // Waits up to 2400 frames for Save & Try It to open a session. If none opens, the test
             // stops here instead of hanging.
             for (var i = 0; i < 2400 && root.Session == null; i++) yield return null;
-            Expect(root.Session != null, $"Save & Try It did not start a practice with the rebuilt Bully: {mrc.Model.TopPopup?.Message ?? "no popup"}");
+            Expect(root.Session != null, $"Save & Try It did not start a practice with the rebuilt Bully: {lobby.Model.TopPopup?.Message ?? "no popup"}");
             if (root.Session == null) yield break;
             // Idle input keeps the scripted stick from moving the fighter while buttons are
             // pressed directly.

@@ -127,16 +127,16 @@ namespace CyleMex.Game
             var match = root.Session.Match;
             bool mounted = false, takenScreen = false, ghostScreen = false, anyTaken = false;
             int shots = 0;
-            Fighter please;
+            Fighter local;
             // The loop is capped at 21600 frames, which the check below calls six minutes, or
             // until someone wins.
             for (int i = 0; i < 21600 && match.State != MatchState.Victory; i++)
             {
-                please = root.Session?.LocalFighter;
+                local = root.Session?.LocalFighter;
                 // Flag state is sampled on every frame, so a flag taken and returned between
                 // screenshots still counts.
                 anyTaken |= FlagTaken(Team.Red, ref create) || FlagTaken(Team.Blue, ref create);
-                if (!mounted && please != null && please.HasStatus("mounted"))
+                if (!mounted && local != null && local.HasStatus("mounted"))
                 {
                     mounted = true;
                     yield return Frames(10);
@@ -150,7 +150,7 @@ namespace CyleMex.Game
                 }
                 // The ghost shot waits until the respawn timer is below 240, so the fighter is
                 // shown partway into the wait.
-                if (!ghostScreen && please != null && please.IsGhost && please.RespawnTimer < 240)
+                if (!ghostScreen && local != null && local.IsGhost && local.RespawnTimer < 240)
                 {
                     ghostScreen = true;
                     yield return Shot("ctf_06_ghost_at_graveyard");
@@ -248,10 +248,10 @@ namespace CyleMex.Game
             var me = session.LocalFighter;
             Expect(me != null && me.Team == trio[0], "the player is not on " + trio[0]);
             if (me == null) yield break;
-            var foe = match.Players.Where(p => p.Fighter != null && p.Fighter.Team != me.Team).Select(p => p.Fighter).ToList();
-            Expect(foe.Count == 3 && match.Scores.Count == 3,
-                "not three foes on two other teams (" + foe.Count + " foes, " + match.Scores.Count + " teams)");
-            if (foe.Count != 3) yield break;
+            var foes = match.Players.Where(p => p.Fighter != null && p.Fighter.Team != me.Team).Select(p => p.Fighter).ToList();
+            Expect(foes.Count == 3 && match.Scores.Count == 3,
+                "not three foes on two other teams (" + foes.Count + " foes, " + match.Scores.Count + " teams)");
+            if (foes.Count != 3) yield break;
             foreach (var bot in match.Players.Where(p => p.IsBot && p.Fighter != null))
                 bot.Fighter.Locks |= LockFlags.Inputs;
             var teamBot = match.Players.FirstOrDefault(p => p.IsBot && p.Fighter != null && p.Fighter.Team == me.Team);
@@ -275,8 +275,8 @@ namespace CyleMex.Game
             float wideBefore = ArenaScale();
             // A team with no score entry yet counts as 0.
             int before = match.Scores.TryGetValue(me.Team, out int held) ? held : 0;
-            foreach (var man in foe)
-                man.TakeDamage(100000f, me.Team, Vector2.up, sweeper.Id);
+            foreach (var foe in foes)
+                foe.TakeDamage(100000f, me.Team, Vector2.up, sweeper.Id);
 
             for (int i = 0; i < 120 && match.State == MatchState.Playing; i++) yield return Ticks(1);
             int after = (match.Scores.TryGetValue(me.Team, out int gained) ? gained : 0) - before;

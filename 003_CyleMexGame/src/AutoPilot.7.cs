@@ -24,7 +24,7 @@ namespace CyleMex.Game
         private IEnumerator WalkCreateForm(GameRoot root)
         {
             MasterRoomController master = root.MasterRoom;
-            LobbyModel lobby = master.Model;
+            LobbyModel model = master.Model;
             MasterRoomView view = root.MasterRoomView;
             master.OpenCreate();
             yield return Frames(5);
@@ -167,7 +167,7 @@ namespace CyleMex.Game
 
             master.OpenSettings();
             yield return Frames(20);
-            Expect(lobby.Screen == ContentScreen.EditSettings, "Settings did not open");
+            Expect(model.Screen == ContentScreen.EditSettings, "Settings did not open");
             // Edit Settings reuses the create panel, so its rows are looked up on the same object.
             Check(Row(create, "HostOn") == null && Row(create, "Teams") == null && Row(create, "Apply") != null,
                 "Edit Settings has no Host On or Teams rows, and an Apply button");
@@ -175,7 +175,7 @@ namespace CyleMex.Game
 
             master.ApplySettings(create.Form);
             yield return Frames(5);
-            Expect(lobby.Screen == ContentScreen.Room, "Apply did not return to the room");
+            Expect(model.Screen == ContentScreen.Room, "Apply did not return to the room");
         }
 
         private IEnumerator FanTest(GameRoot root)

@@ -21,9 +21,9 @@ namespace CyleMex.Game
         // checks what the fog hides from the player.
         IEnumerator VerifyFogForm(GameRoot root)
         {
-            MasterRoomController room = root.MasterRoom;
+            MasterRoomController lobby = root.MasterRoom;
             MasterRoomView view = root.MasterRoomView;
-            room.OpenCreate();
+            lobby.OpenCreate();
             yield return Frames(5);
 
             CreateGamePanel window = view.CreateForm;
@@ -66,18 +66,18 @@ namespace CyleMex.Game
             window.Form.Name = "Autopilot's fog";
             window.Submit();
             // Waits up to 600 frames for the offline room to appear after submitting.
-            for (int i = 0; i < 600 && room.LocalRoom == null; i++) yield return null;
-            OfflineRoom local = room.LocalRoom;
-            Expect(local != null, "the fogged game did not open");
-            if (local == null) yield break;
+            for (int i = 0; i < 600 && lobby.LocalRoom == null; i++) yield return null;
+            OfflineRoom room = lobby.LocalRoom;
+            Expect(room != null, "the fogged game did not open");
+            if (room == null) yield break;
 
-            room.AddBot(Team.Red);
-            room.AddBot(Team.Blue);
-            room.AddBot(Team.Blue);
+            lobby.AddBot(Team.Red);
+            lobby.AddBot(Team.Blue);
+            lobby.AddBot(Team.Blue);
             yield return Frames(20);
 
-            Expect(local.WhyNotStart() == null, "the room cannot start: " + local.WhyNotStart());
-            room.StartMatch();
+            Expect(room.WhyNotStart() == null, "the room cannot start: " + room.WhyNotStart());
+            lobby.StartMatch();
             Expect(root.Session != null && root.Session.Match.Rules.Mode.FogOfWar,
                 "the match did not start with the Fog of War");
             if (root.Session == null) yield break;
@@ -89,23 +89,23 @@ namespace CyleMex.Game
 
             // Counts sim ticks rather than frames, since a tick and a frame need not match one to
             // one.
-            int trips = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < trips + 20) yield return null;
+            int fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 20) yield return null;
 
             Fighter me = root.Session.LocalFighter;
-            var enemies = match.Players.Where(p => p.IsBot && p.Fighter != null)
+            var bots = match.Players.Where(p => p.IsBot && p.Fighter != null)
                 .Select(p => p.Fighter).ToList();
-            // Despite the list's name, "enemies" holds every bot fighter; the one on the player's
-            // team becomes the teammate and the other two are the targets.
-            Fighter other = me != null ? enemies.FirstOrDefault(IsTeammate) : null;
-            List<Fighter> mates = me != null ? enemies.Where(IsFoe).ToList() : null;
-            Expect(me != null && other != null && mates.Count == 2,
+            // The bots list holds every bot fighter; the one on the player's team becomes the
+            // teammate and the other two are the foes.
+            Fighter teammate = me != null ? bots.FirstOrDefault(IsTeammate) : null;
+            List<Fighter> foes = me != null ? bots.Where(IsFoe).ToList() : null;
+            Expect(me != null && teammate != null && foes.Count == 2,
                 "not the player and a teammate against two");
-            if (me == null || other == null || mates.Count != 2) yield break;
+            if (me == null || teammate == null || foes.Count != 2) yield break;
 
             // All bots are frozen so the positions set below hold for the checks; they can still
             // be placed and turned from here.
-            foreach (Fighter fighter in enemies)
+            foreach (Fighter fighter in bots)
                 fighter.Locks |= LockFlags.Movement | LockFlags.Actions | LockFlags.Chatter;
 
             ViewFrame frame = root.Frame;
@@ -132,21 +132,21 @@ namespace CyleMex.Game
             if (!apart) yield break;
             // The first target's spawn is kept as a spot away from the test, so the teammate can
             // be parked there out of the way.
-            Vector2 cover = mates[0].Position;
-            Place(mates[0], at + heading * 350f);
-            Place(mates[1], at - heading * 300f);
-            Place(other, cover);
+            Vector2 cover = foes[0].Position;
+            Place(foes[0], at + heading * 350f);
+            Place(foes[1], at - heading * 300f);
+            Place(teammate, cover);
 
             // The player must aim along the heading for the cone to face the enemy placed ahead;
             // the sim is given ten ticks to apply it.
             ScriptedInput = AimAt;
-            trips = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < trips + 10) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 10) yield return null;
             // Two rendered frames after the ticks let the view refresh its fog before it is read.
             yield return Frames(2);
 
-            Expect(!frame.FogHides(mates[0]), "the enemy in front of the player is hidden");
-            Expect(frame.FogHides(mates[1]), "the enemy behind the player shows through the fog");
+            Expect(!frame.FogHides(foes[0]), "the enemy in front of the player is hidden");
+            Expect(frame.FogHides(foes[1]), "the enemy behind the player shows through the fog");
             // Exactly two sight cones are expected: the player's and its one teammate's; enemies'
             // cones must not be drawn under fog.
             Expect(frame.Sight.Count == 2,
@@ -155,16 +155,16 @@ namespace CyleMex.Game
 
             // Turn the player round.
             ScriptedInput = AimAway;
-            trips = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < trips + 10) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 10) yield return null;
             yield return Frames(2);
-            Expect(frame.FogHides(mates[0]) && !frame.FogHides(mates[1]),
+            Expect(frame.FogHides(foes[0]) && !frame.FogHides(foes[1]),
                 "turned round, the fog still shows the one ahead and hides the one behind");
             yield return Shot("fog_03_turned");
 
             // A wall with open ground on both sides: the player stands on one side, an enemy
             // on the other.
-            Actor line = null;
+            Actor wall = null;
             Vector2 stood = Vector2.zero, spot = Vector2.zero;
             Vector2 axis = Vector2.right;
             foreach (Actor actor in match.World.LevelObjects.Where(SightLines.Blocks).OrderBy(SqDistanceToMe))
@@ -186,44 +186,44 @@ namespace CyleMex.Game
                     Vector2 inside = box.Center - around * (facing + 110f);
                     Vector2 outside = box.Center + around * (facing + 110f);
                     if (!(IsOpenGround(inside) && IsOpenGround(outside) && IsOpenGround(outside + around * 160f))) continue;
-                    line = actor;
+                    wall = actor;
                     stood = inside;
                     spot = outside;
                     axis = around;
                     break;
                 }
-                if (line != null) break;
+                if (wall != null) break;
             }
-            Expect(line != null, "no wall on Dust with open ground on both sides");
-            if (line == null) yield break;
+            Expect(wall != null, "no wall on Dust with open ground on both sides");
+            if (wall == null) yield break;
 
             me.Position = stood;
             me.UpdateHitBox();
-            Place(mates[0], spot);
+            Place(foes[0], spot);
             // The second target and the teammate are moved off so only the wall stands between the
             // player and the enemy behind it.
-            Place(mates[1], cover);
-            Place(other, cover + new Vector2(60, 0));
+            Place(foes[1], cover);
+            Place(teammate, cover + new Vector2(60, 0));
 
             ScriptedInput = HoldStill;
-            trips = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < trips + 10) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 10) yield return null;
             yield return Frames(2);
-            Expect(frame.FogHides(mates[0]), "the enemy behind the wall at " + line.Position + " shows through it");
+            Expect(frame.FogHides(foes[0]), "the enemy behind the wall at " + wall.Position + " shows through it");
             yield return Shot("fog_04_wall");
 
             // The teammate stands beyond the hidden enemy and faces back at it across the wall, so
             // only the teammate can see it.
-            Place(other, spot + axis * 160f);
-            other.Rotation = SimMath.Angle(-axis);
-            trips = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < trips + 10) yield return null;
+            Place(teammate, spot + axis * 160f);
+            teammate.Rotation = SimMath.Angle(-axis);
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 10) yield return null;
             yield return Frames(2);
-            Expect(!frame.FogHides(mates[0]),
+            Expect(!frame.FogHides(foes[0]),
                 "the teammate looking at the enemy behind the wall doesn't show it to the player");
             yield return Shot("fog_05_teammate");
 
-            log.WriteLine("fog: wall at " + line.Position + ", looks " + frame.Sight.Count
+            log.WriteLine("fog: wall at " + wall.Position + ", looks " + frame.Sight.Count
                 + ", rocks " + rocks.Count);
 
             // Clears the scripted aim so later steps get no input from this test.
@@ -253,44 +253,44 @@ namespace CyleMex.Game
             {
                 create.ShowTab(page);
                 yield return Frames(2);
-                string screen = "on the " + tabNames[page] + " tab " + when;
+                string onTab = "on the " + tabNames[page] + " tab " + when;
 
                 var parts = create.TabParts(page).ToList();
-                Expect(parts.Count > 0, "no rows " + screen);
-                Expect(parts.All(p => p.gameObject.activeInHierarchy), "a row is hidden " + screen);
+                Expect(parts.Count > 0, "no rows " + onTab);
+                Expect(parts.All(p => p.gameObject.activeInHierarchy), "a row is hidden " + onTab);
                 for (int other = 0; other < CreateGamePanel.TabCount; other++)
                 {
                     if (other == page) continue;
                     // Other tabs' rows are tested with activeSelf, because a hidden parent would
                     // make activeInHierarchy false even for a row left switched on.
                     Expect(create.TabParts(other).All(p => !p.gameObject.activeSelf),
-                        "the " + tabNames[other] + " tab's rows show " + screen);
+                        "the " + tabNames[other] + " tab's rows show " + onTab);
                 }
 
                 // A slider's value label is checked as a row of its own, but not against its slider.
-                var checked_ = parts.SelectMany(p => p.GetComponent<Slider>() != null
+                var checkedParts = parts.SelectMany(p => p.GetComponent<Slider>() != null
                     && p.Find("Value") is RectTransform value ? new RectTransform[] { p, value }
                     : new[] { p }).ToList();
-                for (int i = 0; i < checked_.Count; i++)
-                for (int j = i + 1; j < checked_.Count; j++)
+                for (int i = 0; i < checkedParts.Count; i++)
+                for (int j = i + 1; j < checkedParts.Count; j++)
                 {
                     // A value label sits inside its own slider, so a pair where one is the other's
                     // parent always overlaps and is skipped.
-                    if (checked_[j].parent == checked_[i] || checked_[i].parent == checked_[j]) continue;
-                    Expect(!Overlap(checked_[i], checked_[j]),
-                        checked_[i].name + " overlaps " + checked_[j].name + " " + screen);
+                    if (checkedParts[j].parent == checkedParts[i] || checkedParts[i].parent == checkedParts[j]) continue;
+                    Expect(!Overlap(checkedParts[i], checkedParts[j]),
+                        checkedParts[i].name + " overlaps " + checkedParts[j].name + " " + onTab);
                 }
-                foreach (RectTransform row in checked_)
+                foreach (RectTransform row in checkedParts)
                 foreach (RectTransform button in buttons)
                     Expect(!Overlap(row, button),
-                        row.name + " overlaps " + button.name + " " + screen);
+                        row.name + " overlaps " + button.name + " " + onTab);
                 foreach (RectTransform row in parts)
                 {
                     Rect box = Placed(row);
                     // Only the rows themselves must lie inside the card; value labels are left out
                     // of this check.
                     Expect(cardBox.Contains(box.min) && cardBox.Contains(box.max),
-                        row.name + " is not inside the card " + screen);
+                        row.name + " is not inside the card " + onTab);
                 }
 
                 log.WriteLine("form " + tabNames[page] + " " + when + ": "

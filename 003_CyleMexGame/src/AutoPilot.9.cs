@@ -28,11 +28,11 @@ namespace CyleMex.Game
 			yield return Frames(5);
 			var create = view.CreateForm;
 
-			var s = create.Form.Clone();
-			s.Host = HostMode.Offline;
-			s.Type = MatchType.Melee;
-			s.ScoreToWin = 5;
-			create.Open(s, false, false);
+			var settings = create.Form.Clone();
+			settings.Host = HostMode.Offline;
+			settings.Type = MatchType.Melee;
+			settings.ScoreToWin = 5;
+			create.Open(settings, false, false);
 			yield return Frames(3);
 			// The damage row must be hidden while Friendly Fire is off and appear once it is on.
 			Expect(FormRow("FriendlyFireDamage") == null, "the damage row shows with Friendly Fire off");
@@ -90,15 +90,15 @@ namespace CyleMex.Game
 			while (root.Session.Sim.Tick < tick + 20) yield return null;
 
 			var me = root.Session.LocalFighter;
-			var scripted = match.Players.Where(p => p.IsBot && p.Fighter != null).Select(p => p.Fighter).ToList();
-			var teammate = me != null ? scripted.FirstOrDefault(f => f.Side == me.Side) : null;
-			var enemy = me != null ? scripted.FirstOrDefault(f => f.Side != me.Side) : null;
+			var bots = match.Players.Where(p => p.IsBot && p.Fighter != null).Select(p => p.Fighter).ToList();
+			var teammate = me != null ? bots.FirstOrDefault(f => f.Side == me.Side) : null;
+			var enemy = me != null ? bots.FirstOrDefault(f => f.Side != me.Side) : null;
 			var def = match.World.Content.GetActor("fireball");
 			Expect(me != null && teammate != null && enemy != null && def != null, "not the player, a teammate, an enemy and the fireball");
 			if (me == null || teammate == null || enemy == null || def == null) yield break;
 			// Locking sim, AI and input keeps the bots from moving or dodging, so each fireball
 			// lands where it is spawned.
-			foreach (var fighter in scripted) fighter.Locks |= LockFlags.Sim | LockFlags.AI | LockFlags.Input;
+			foreach (var fighter in bots) fighter.Locks |= LockFlags.Sim | LockFlags.AI | LockFlags.Input;
 			if (!((IDebugMenu)root).CenteredCamera) root.Run(DebugCommand.CenterCamera);
 			Place(teammate, me.Position + new Vector2(140, 0));
 			Place(enemy, me.Position + new Vector2(-140, 0));
