@@ -72,8 +72,8 @@ namespace CyleMex.Game
             }
 
             type = workspace.Selected;
-            var bully = workspace.Library.CopyBaseFile(type, "classes/bully.lua");
-            Expect(bully, "bully.lua was not copied in");
+            var copied = workspace.Library.CopyBaseFile(type, "classes/bully.lua");
+            Expect(copied, "bully.lua was not copied in");
             var bullyPath = System.IO.Path.Combine(type.Folder, "classes", "bully.lua");
             var body = System.IO.File.Exists(bullyPath) ? System.IO.File.ReadAllText(bullyPath) : "";
             Expect(body.Contains("v.ballCharge = v.ballCharge + (f.ult and 1.5 or 1)"),

@@ -209,25 +209,25 @@ namespace CyleMex.Game
 
             // The player's own hand stands idle.
             ScriptedInput = f => InputFrame.Idle(f.Position, 0f);
-            int walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 60) yield return null;
+            int fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 60) yield return null;
             Expect(match.World.Npcs.Count(f => f.Def.Id == "ruin_tower") == 12, "the towers do not stand");
             yield return Shot("moba_03_base");
 
             // The first wave marches.
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 900) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 900) yield return null;
             Expect(match.World.Npcs.Count(f => f.Def.Id == "ruin_footman") >= 12, "the first wave did not march");
 
             Arrive(1700, 3300);
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 90) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 90) yield return null;
             yield return Shot("moba_04_wave");
 
             // Five of the marching foes fall to the local player.
             Arrive(2560, 2560);
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 30) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 30) yield return null;
             int slain = 0;
             // ToList takes a copy first because killing a foe may change the Npcs collection while
             // it is being walked.
@@ -247,8 +247,8 @@ namespace CyleMex.Game
                 slain++;
             }
 
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 40) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 40) yield return null;
             yield return Frames(10);
 
             // The level gained opens the Skills bar; a skill is learned.
@@ -258,8 +258,8 @@ namespace CyleMex.Game
             // Learning skill "4" only works if the level gain opened the Skills bar; the button
             // press runs even when the check above has failed.
             root.ModeScreens.Press("learn", "4");
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 30) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 30) yield return null;
             yield return Frames(10);
             yield return Shot("moba_05b_learned");
             root.ModeScreens.Close();
@@ -267,15 +267,15 @@ namespace CyleMex.Game
             // Back to the base and the Shop, to buy a sword.
             var spawn = match.SpawnPoints[1];
             Arrive(spawn.x, spawn.y);
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 30) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 30) yield return null;
             root.ModeScreens.Toggle("shop");
             yield return Frames(10);
             Expect(root.ModeScreens.OpenId == "shop", "the Shop did not open");
             yield return Shot("moba_06_shop");
             root.ModeScreens.Press("buy", "iron_sword");
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 20) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 20) yield return null;
             yield return Frames(10);
             yield return Shot("moba_06b_bought");
             root.ModeScreens.Toggle("inventory");
@@ -290,17 +290,17 @@ namespace CyleMex.Game
                 lua.vars.Set("drakeAt", DynValue.NewNumber(root.Session.Sim.Tick + 2));
                 lua.vars.Set("colossusAt", DynValue.NewNumber(root.Session.Sim.Tick + 2));
             }
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 40) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 40) yield return null;
             Expect(match.World.Npcs.Any(f => f.Def.Id == "ruin_drake"), "the Drake did not come");
 
             Arrive(3520, 3420);
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 20) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 20) yield return null;
             yield return Shot("moba_08_drake");
             Arrive(1520, 1360);
-            walkedAt = root.Session.Sim.Tick;
-            while (root.Session.Sim.Tick < walkedAt + 20) yield return null;
+            fromTick = root.Session.Sim.Tick;
+            while (root.Session.Sim.Tick < fromTick + 20) yield return null;
             yield return Shot("moba_09_colossus");
 
             // Blue's mid tower, nearest the centre.
@@ -312,10 +312,10 @@ namespace CyleMex.Game
             if (tower != null)
             {
                 Arrive(tower.Position.x - 260, tower.Position.y + 200);
-                walkedAt = root.Session.Sim.Tick;
+                fromTick = root.Session.Sim.Tick;
                 // The wait ends when a Blue tower is found with y above 3400, or after 1500 ticks;
                 // the tower check itself does not fail the run.
-                while (root.Session.Sim.Tick < walkedAt + 1500 && !match.World.AllEntities().Any(e =>
+                while (root.Session.Sim.Tick < fromTick + 1500 && !match.World.AllEntities().Any(e =>
                            e.Team == Team.Blue && e.Def.Id == "ruin_tower" && e.Position.y > 3400))
                     yield return null;
                 yield return Frames(4);

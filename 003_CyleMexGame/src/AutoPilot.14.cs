@@ -25,7 +25,7 @@ namespace CyleMex.Game
     {
         /// <summary>Walks the join screen and the Create Game form, locally and on the server.</summary>
         /// <param name="root">GameRoot.</param>
-        IEnumerator CheckJoining(GameRoot root)
+        IEnumerator OnlineRoomFlow(GameRoot root)
         {
             MasterRoomController lobby = root.MasterRoom;
             var model = lobby.Model;
@@ -246,7 +246,7 @@ namespace CyleMex.Game
         }
 
         /// <summary>A game made on a game type plays on that type, end to end, and stepping back to the base leaves it.</summary>
-        IEnumerator CheckGameTypes(GameRoot root, GameTypeEntry entry)
+        IEnumerator OfflineTypedGameFlow(GameRoot root, GameTypeEntry entry)
         {
             var lobby = root.MasterRoom;
             var model = lobby.Model;
@@ -275,14 +275,14 @@ namespace CyleMex.Game
             }
             Expect(panel.Form.GameType == entry.Hash, "the offline Game Type row did not reach the new type");
 
-            var arena = panel.transform.Find("Body/ArenaNext")?.GetComponent<Button>();
+            var arenaNext = panel.transform.Find("Body/ArenaNext")?.GetComponent<Button>();
             // Presses ArenaNext until a non-zero map hash is chosen, at most 20 times. The Expect
             // then also requires that map to be the lava_pit arena.
-            for (var presses = 0; arena != null && panel.Form.Map.IsZero && presses < 20; presses++)
+            for (var presses = 0; arenaNext != null && panel.Form.Map.IsZero && presses < 20; presses++)
             {
-                arena.onClick.Invoke();
+                arenaNext.onClick.Invoke();
                 yield return Frames(2);
-                arena = panel.transform.Find("Body/ArenaNext")?.GetComponent<Button>();
+                arenaNext = panel.transform.Find("Body/ArenaNext")?.GetComponent<Button>();
             }
             Expect(!panel.Form.Map.IsZero && panel.Form.ArenaId == "lava_pit", "the offline Arena row did not reach the custom map");
             yield return Frames(3);

@@ -18,7 +18,7 @@ namespace CyleMex.Game
 {
     public sealed partial class AutoPilot : MonoBehaviour
     {
-        private IEnumerator ModeSwitcherFlow(GameRoot root)
+        private IEnumerator CaptureTheFlagFlow(GameRoot root)
         {
             MasterRoomController master = root.MasterRoom;
             var model = master.Model;

@@ -19,7 +19,7 @@ namespace CyleMex.Game
     {
         // Turns the Fog of War on in the create form, starts an offline match on Dust and
         // checks what the fog hides from the player.
-        IEnumerator VerifyFogForm(GameRoot root)
+        IEnumerator FogFlow(GameRoot root)
         {
             MasterRoomController lobby = root.MasterRoom;
             MasterRoomView view = root.MasterRoomView;

@@ -20,7 +20,7 @@ namespace CyleMex.Game
 		/// Drives the create form through Friendly Fire on, checks the form's rows and tabs, then
 		/// plays an offline melee and checks a fireball hurts a teammate half as much as an enemy.
 		/// </summary>
-		private IEnumerator BuildRuleGames(GameRoot root)
+		private IEnumerator FriendlyFireFlow(GameRoot root)
 		{
 			var lobby = root.MasterRoom;
 			var view = root.MasterRoomView;

@@ -17,17 +17,17 @@ namespace CyleMex.Game
     public sealed partial class AutoPilot
     {
         private IEnumerator MobaTest(GameRoot root) => RunMoba(root);
-        private IEnumerator FogTest(GameRoot root) => VerifyFogForm(root);
-        private IEnumerator FriendlyFireTest(GameRoot root) => BuildRuleGames(root);
+        private IEnumerator FogTest(GameRoot root) => FogFlow(root);
+        private IEnumerator FriendlyFireTest(GameRoot root) => FriendlyFireFlow(root);
         private IEnumerator CleanSweepTest(GameRoot root) => CleanSweepFlow(root);
         private IEnumerator CreateFormTest(GameRoot root) => WalkCreateForm(root);
         private IEnumerator PayloadTest(GameRoot root) => Payload(root);
-        private IEnumerator CaptureTheFlagTest(GameRoot root) => ModeSwitcherFlow(root);
+        private IEnumerator CaptureTheFlagTest(GameRoot root) => CaptureTheFlagFlow(root);
         private IEnumerator GameTypesTest(GameRoot root) => GameTypes(root);
         private IEnumerator GameTypesJoinTest(GameRoot root) => GameTypeJoins(root);
-        private IEnumerator OfflineTypedGame(GameRoot root, GameTypeEntry type) => CheckGameTypes(root, type);
+        private IEnumerator OfflineTypedGame(GameRoot root, GameTypeEntry type) => OfflineTypedGameFlow(root, type);
         private IEnumerator LanJoinTest(GameRoot root, bool viaServer) => RunJoin(root, viaServer);
-        private IEnumerator OnlineRoomTest(GameRoot root) => CheckJoining(root);
+        private IEnumerator OnlineRoomTest(GameRoot root) => OnlineRoomFlow(root);
         private IEnumerator GamepadTest(GameRoot root) => Pad(root);
         private IEnumerator RebindTest(GameRoot root, UnityEngine.InputSystem.Gamepad pad) => Bindings(root, pad);
         private IEnumerator BullyRebuildTest(GameRoot root) => RebuildEverythingInTheCreatorCoroutine(root);
