@@ -12,9 +12,10 @@ using UnityEngine.UI;
 namespace CyleMex.Game
 {
     /// The shared state and lookups of the test state machines (HitPauseMachine, KothMachine,
-    /// LanHostMachine in AutoPilot.12, RoomTypesMachine in .16, BombMachine in .Bomb), and the
-    /// fields of the machines whose steps sit in those files. PadMachine, LanJoinMachine,
-    /// RunMachine and BullyRebuildMachine have no steps: they end at their first MoveNext.
+    /// LanHostMachine in AutoPilot.HitPauseKothLanHost, RoomTypesMachine in .RoomTypes,
+    /// BombMachine in .Bomb), and the fields of the machines whose steps sit in those files.
+    /// PadMachine, LanJoinMachine, RunMachine and BullyRebuildMachine have no steps: they end at
+    /// their first MoveNext.
     public sealed partial class AutoPilot
     {
         /// The row, score and hill lookups of the Bomb and King of the Hill machines.

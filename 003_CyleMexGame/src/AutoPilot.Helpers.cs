@@ -23,7 +23,7 @@ namespace CyleMex.Game
         private static CreateGamePanel Form => GameRoot.Instance.MasterRoomView.CreateForm;
         private static Fighter Me => GameRoot.Instance.Session?.LocalFighter;
 
-        // ---- chat and room checks of the default run, over Lambdas and ChatCheck (AutoPilot.4.cs)
+        // ---- chat and room checks of the default run, over Lambdas and ChatCheck (AutoPilot.BotBrainsAndClosures.cs)
         private static bool Echoed() => new ChatCheck { model = Lobby }.SawHello();
         private static bool Masked() => new ChatCheck { model = Lobby }.SawFilteredLine();
         private static bool UnfilteredInsult(ChatEntry l) => Lambdas.HasProfanity(l);
