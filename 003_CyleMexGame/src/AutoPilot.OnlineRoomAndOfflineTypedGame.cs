@@ -175,9 +175,9 @@ namespace CyleMex.Game
                 debug.Options.Set(DebugLayers.PlayerNames, true);
                 debug.Options.Set(DebugLayers.Chat, true);
                 var centered = debug.CenteredCamera;
-                // The camera is centered only if it was not already, and line 179 runs the same
-                // command again under the same condition, so the camera option is left as it was
-                // found.
+                // The camera is centered only if it was not already, and the same command runs
+                // again further down under the same condition, so the camera option is left as it
+                // was found.
                 if (!centered)
                     root.Run(DebugCommand.CenterCamera);
                 yield return FeelRun(root);
@@ -240,8 +240,8 @@ namespace CyleMex.Game
                 yield return null;
             Expect(!model.InRoom && model.Screen == ContentScreen.Home, "leaving the online room did not return to Home");
 
-            // Returns the chat to the General tab after line 114 switched it to the Game tab for
-            // the room.
+            // Returns the chat to the General tab after the ShowChatTab call above switched it to
+            // the Game tab for the room.
             lobby.ShowChatTab(ChatTab.General);
         }
 
