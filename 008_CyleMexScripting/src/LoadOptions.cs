@@ -81,11 +81,13 @@ namespace CyleMex.Scripting
         }
     }
 
+#if LEGACY_ISSUE_SEVERITY // the copy in IssueSeverity.cs is the one its callers use
     public enum IssueSeverity
     {
         Warning,
         Error,
     }
+#endif
 
     public sealed class ContentIssue
     {
